@@ -1,0 +1,17 @@
+namespace Soltano.Protocol.Ip
+{
+  using System;
+  using System.Reflection;
+
+  public static class SoltanoProtocolIpInfo
+    {
+        /// <summary>
+        /// Returns the assembly path and version for logging.
+        /// </summary>
+        public static string Version()
+        {
+            var cAss = Assembly.GetExecutingAssembly();
+            return $"{cAss.GetName().CodeBase.Remove(0, 8)} - {cAss.GetName().Version}";
+        }
+    }
+}
