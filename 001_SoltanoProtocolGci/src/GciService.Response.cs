@@ -468,7 +468,7 @@ namespace Soltano.Protocol.Gci
                 case VTTypes.FLOAT64:
                     // A 28-byte frame has no data area, so the 64-bit value is read from P3 and
                     // P4; in a larger frame the data bytes are returned instead.
-                    if (gciMsg.Size == 28)
+                    if (gciMsg.Size != 28)
                     {
                         value = gciMsg.GetData();
                     }

@@ -80,7 +80,7 @@ namespace Soltano.Protocol.UdpIp
             // Options are applied before binding, so options that must precede Bind take effect.
             if (options != null) {
                 foreach (SocketOption so in options)
-                    so.Set(client:client.Client);
+                    so.Set(client.Client);
             }
 
             // A timeout of 0 or -1 means the socket calls block without limit.

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using Soltano.Driver.Contracts;
+
+namespace Soltano.Protocol.Gci
+{
+    public class ParReadBlockSortRes
+    {
+        public List<DrvParameter> BlockAccessParameters { get; } = new List<DrvParameter>();
+        public List<DrvParameter> SingleAccessParameters { get; } = new List<DrvParameter>();
+    }
+}
