@@ -375,7 +375,7 @@ namespace Soltano.Protocol.TcpIp
 				if (data.Length == 0)
 				{
 					Log.ROn?.Abort("invalid data", LinkId, timeout, InvalidDataError, LogMask, LogCat.LogCommunication);
-					return new TxFrameRes(InvalidDataError);
+					return new TxFrameRes(InvalidDataError, LanrovelExtErrorClass.Contravent);
 				}
 
 				if (!_tcpStream.CanWrite)

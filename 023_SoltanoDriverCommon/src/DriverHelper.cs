@@ -213,8 +213,8 @@ namespace Soltano.Driver.Common
                 return Convert.ChangeType(defaultValue, type);
             }
 
-            // When the key is present, the default is returned unconverted on both the
-            // unsupported-type path and the parse-failure path.
+            // When the key is present, the default is returned unconverted on the unsupported-type
+            // path; a value that does not parse gives the default converted, as a missing key does.
             try
             {
                 // the value is found, so read it (use the culture invariant version of Convert)
@@ -244,7 +244,7 @@ namespace Soltano.Driver.Common
             catch (Exception e)
             {
                 log.ROn?.Catch("ABORT", name, defaultValue, $"{e}", logMask, LogCat.LCatDriverIntrnl);
-                return defaultValue;
+                return Convert.ChangeType(defaultValue, type);
             }
         }
 

@@ -135,10 +135,8 @@ namespace Soltano.Protocol.UdpIp
                                dgram,
                                _logMask,
                                LogCat.Protocol);
-                // Dictionary.Add throws on a duplicate key, so a second datagram from the same
-                // sender endpoint lands in the general catch and stops the receive chain.
-                _messages.Add(key:src,
-                              value:dgram);
+                // A second datagram from the same sender endpoint replaces its first.
+                _messages[src] = dgram;
 
                 // Each completed receive re-arms the next one, so datagrams are collected one
                 // after another until the client is closed.

@@ -1,0 +1,18 @@
+using System;
+using System.IO;
+using Soltano.Logger;
+
+namespace Soltano.Tests
+{
+    /// <summary> The log the tests hand to the parts: a real file log under a temporary ProgramData. </summary>
+    internal static class TestLog
+    {
+        internal static readonly Logging Log = Create();
+
+        private static Logging Create()
+        {
+            Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Path.GetTempPath(), "soltano-tests"));
+            return new Logging("Soltano.Tests");
+        }
+    }
+}
