@@ -16,7 +16,7 @@ namespace Soltano.Logger
     /// </summary>
     public class Logging : LogWriter, ISoltanoLog, ISoltanoLogSvc
     {
-        private readonly object _fileLock = new object();
+        private static readonly object _fileLock = new object();
         private readonly List<string> _headerBinaries = new List<string>();
         private readonly LogWriter _neop, _on, _std, _dbg, _sync;
         private bool _shutdown;

@@ -72,7 +72,10 @@ namespace Soltano.Tests
             // a value that does not parse gives the default as the type asked for
             Assert.Equal(100u, DriverHelper.GetConfigValue(config, "MonitoringRefreshCycle", 100, typeof(uint), TestLog.Log, LogCat.None));
 
-            Assert.Contains(File.ReadLines(TestLog.Log.FilePath), line => line.Contains("ON Abort GetConfigValue (LCatDriverIntrnl): not found TxTimeout 1000"));
+            string text;
+            using (var reader = new StreamReader(new FileStream(TestLog.Log.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                text = reader.ReadToEnd();
+            Assert.Contains(text.Split('\n'), line => line.Contains("ON Abort GetConfigValue (LCatDriverIntrnl): not found TxTimeout 1000"));
         }
 
         private static uint ToUint(IPAddress address) => BitConverter.ToUInt32(address.GetAddressBytes().Reverse().ToArray(), 0);
