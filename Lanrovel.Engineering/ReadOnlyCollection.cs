@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Lanrovel.Engineering
+{
+    /// <summary>
+    /// Read-only snapshot of any sequence, such as a list of a derived element type.
+    /// </summary>
+    public class ReadOnlyCollection<T> : System.Collections.ObjectModel.ReadOnlyCollection<T>
+    {
+        public ReadOnlyCollection(IEnumerable<T> items)
+            : base(items.ToList())
+        {
+        }
+    }
+}
