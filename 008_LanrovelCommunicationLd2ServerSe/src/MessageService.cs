@@ -305,7 +305,7 @@ public class MessageService : Proto.Communication.CommunicationBase
         var bags = results.Select(s =>
         {
             var b = new PropertyBag();
-            s.ToDictionary().ToList().ForEach(t => b.Bag.Add(t.Key, new ConfigurationEntry() {Value = mapper.Map<Value>(t.Value)}));
+            s.ToDictionary().ToList().ForEach(t => b.Bag.Add(t.Key, new ConfigurationEntry() {DataType = mapper.Map<Proto.ItemDataType>(t.Value.GetType()), Value = mapper.Map<Value>(t.Value)}));
             return b;
         }).ToArray();
         var r = mapper.Map<ScanResponse>(request);
@@ -374,7 +374,7 @@ public class MessageService : Proto.Communication.CommunicationBase
     /// <inheritdoc/>
     public override async Task NotifyOnChannelStateChange(EmptyRequest request, IServerStreamWriter<ChannelStateResponse> responseStream, Grpc.Core.ServerCallContext context)
     {
-        var clientHandle     = GetClientHandle(context, 0);
+        var clientHandle     = GetClientHandle(context, request.Client);
         var pipes            = GetPipes(clientHandle);
         var asyncEnumerator = pipes.ChannelChangedPipe.Reader.ReadAllAsync().GetAsyncEnumerator();
 
@@ -395,7 +395,7 @@ public class MessageService : Proto.Communication.CommunicationBase
     /// <inheritdoc/>
     public override async Task NotifyOnConnectionChange(EmptyRequest request, IServerStreamWriter<ConnectionOpenCloseResponse> responseStream, Grpc.Core.ServerCallContext context)
     {
-        var clientHandle     = GetClientHandle(context, 0);
+        var clientHandle     = GetClientHandle(context, request.Client);
         var pipes            = GetPipes(clientHandle);
         var asyncEnumerator = pipes.ConnectionChangedPipe.Reader.ReadAllAsync().GetAsyncEnumerator();
 
@@ -416,7 +416,7 @@ public class MessageService : Proto.Communication.CommunicationBase
     /// <inheritdoc/>
     public override async Task NotifyOnDataReceived(EmptyRequest request, IServerStreamWriter<ItemDataChangeResponse> responseStream, Grpc.Core.ServerCallContext context)
     {
-        var clientHandle     = GetClientHandle(context, 0);
+        var clientHandle     = GetClientHandle(context, request.Client);
         var pipes            = GetPipes(clientHandle);
         var asyncEnumerator = pipes.DataChangedPipe.Reader.ReadAllAsync().GetAsyncEnumerator();
 

@@ -1,0 +1,7 @@
+namespace Lanrovel.Communication.Ld2.Shared.Contracts;
+
+public enum DriverCommandResult
+{
+    Success,
+    NotSupported
+}
