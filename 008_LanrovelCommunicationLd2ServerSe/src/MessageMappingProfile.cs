@@ -26,7 +26,7 @@ public class MessageMappingProfile : Profile
         CreateMap<int, FileHandle>().ConvertUsing(v => new FileHandle(v));
         CreateMap<ErrorCode, uint>().ConvertUsing(e => e.Value);
         CreateMap<Timestamp, DateTime>().ConvertUsing(t => t.ToDateTime());
-        CreateMap<object, Value>().ConvertUsing(o => ToValue(o));
+        CreateMap<object, Value>().ConvertUsing(o => ToValue(o)!);
         CreateMap<Value, object>().ConvertUsing(v => FromValue(v)!);
         CreateMap<Type, ItemDataType>().ConvertUsing(t => (ItemDataType)Enum.GetValues<Handles.ItemDataType>().FirstOrDefault(d => d.ToClrType() == t));
 
@@ -88,10 +88,11 @@ public class MessageMappingProfile : Profile
     }
 
     /// <summary>
-    /// A value in the protocol's form: small integers in the int field, uint and long in the long field.
+    /// A value in the protocol's form: small integers in the int field, uint and long in the long field; none for null.
     /// </summary>
-    private static Value ToValue(object value) => value switch
+    private static Value? ToValue(object? value) => value switch
     {
+        null => null,
         byte or sbyte or short or ushort or int => new Value { NumberIntValue = Convert.ToInt32(value) },
         uint or long => new Value { NumberLongValue = Convert.ToInt64(value) },
         ulong u => new Value { NumberUlongValue = u },

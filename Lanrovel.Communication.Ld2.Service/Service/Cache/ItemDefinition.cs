@@ -8,7 +8,7 @@ using Lanrovel.Communication.Ld2.Shared.Contracts;
 namespace Lanrovel.Communication.Ld2.Service.Cache;
 
 /// <summary>
-/// A device parameter of a connection; each read keeps the value as <see cref="LastValue"/>.
+/// A device parameter of a connection; each read, and each write by reading back, keeps the value as <see cref="LastValue"/>.
 /// </summary>
 public sealed class ItemDefinition(ItemDefinitionHandle handle, ItemDefinitionConfiguration configuration, IConnection connection, ClientHandle client) : IItemDefinition
 {
@@ -32,6 +32,6 @@ public sealed class ItemDefinition(ItemDefinitionHandle handle, ItemDefinitionCo
     public Task WriteValueAsync(ItemDataType dataType, object? value)
     {
         var error = connection.Write(parameter, value);
-        return error == SoltanoError.None ? Task.CompletedTask : throw new InvalidOperationException(((uint)error).ToString(CultureInfo.InvariantCulture));
+        return error == SoltanoError.None ? ReadValueAsync() : throw new InvalidOperationException(((uint)error).ToString(CultureInfo.InvariantCulture));
     }
 }

@@ -7,8 +7,8 @@ using Lanrovel.Logging.Contracts;
 namespace Lanrovel.Communication.Ld2.Service.Cache;
 
 /// <summary>
-/// Reads its items each interval and, while enabled, pushes those whose value changed to its client,
-/// unless the client suspended data changes on the channel.
+/// Each interval, while enabled and while its client has the channel open with data changes not
+/// suspended, reads its items and pushes those whose value changed since the last push.
 /// </summary>
 public sealed class ItemGroup : IDisposable
 {
@@ -54,7 +54,7 @@ public sealed class ItemGroup : IDisposable
 
     private async void Cycle()
     {
-        if (!IsEnabled || Interlocked.Exchange(ref running, 1) == 1)
+        if (!IsEnabled || !channel.TryGetView(Client, out var view) || !view.DataChangedEventsEnabled || Interlocked.Exchange(ref running, 1) == 1)
         {
             return;
         }
@@ -70,7 +70,7 @@ public sealed class ItemGroup : IDisposable
                     changed.Add(item.ToValueWithHandle());
                 }
             }
-            if (changed.Count > 0 && channel.TryGetView(Client, out var view) && view.DataChangedEventsEnabled)
+            if (changed.Count > 0)
             {
                 await channel.Push.OnDataChange(Client, channel.Info.Handle, changed).ConfigureAwait(false);
             }

@@ -1,0 +1,42 @@
+using Lanrovel.AdapterProtocol.gRPC.Generated;
+using Xunit;
+
+namespace Ld2Server.Tests;
+
+public class HeartbeatTests
+{
+    [Fact]
+    public async Task BeatsWhileConfirmedAndStopsTheServerWithoutConfirmation()
+    {
+        await using var server = await Ld2TestServer.StartAsync();
+        var stopping = new TaskCompletionSource();
+        server.App.Lifetime.ApplicationStopping.Register(() => stopping.TrySetResult());
+        using var beats = server.Client.HeartbeatStream(new HeartbeatRequest());
+
+        for (var beat = 1; beat <= 3; beat++)
+        {
+            Assert.True(await beats.ResponseStream.MoveNext(CancellationToken.None));
+            Assert.Equal($"Heartbeat:{beat}", beats.ResponseStream.Current.Message);
+            await server.Client.ConfirmAliveAsync(new ConfirmAliveRequest { Message = beats.ResponseStream.Current.Message });
+        }
+        Assert.True(await beats.ResponseStream.MoveNext(CancellationToken.None));
+        Assert.False(stopping.Task.IsCompleted);
+
+        // Unconfirmed, the server waits three times 5 s and then stops itself.
+        await stopping.Task.WaitAsync(TimeSpan.FromSeconds(25));
+    }
+
+    [Fact]
+    public async Task StopApplicationStopsOnlyWhenNoClientHoldsItems()
+    {
+        await using var server = await Ld2TestServer.StartAsync();
+        var connection = await server.OpenConnectionAsync();
+        await server.CreateDefinitionAsync(connection, 0x2002, 0, ItemDataType.Ushort);
+
+        await server.Client.StopApplicationAsync(new StopApplicationRequest());
+        Assert.False(server.App.Lifetime.ApplicationStopping.IsCancellationRequested);
+        await server.Client.CloseChannelAsync(new ChannelCloseRequest { Client = Ld2TestServer.ClientId, HandleChannel = server.Channel });
+        await server.Client.StopApplicationAsync(new StopApplicationRequest());
+        Assert.True(server.App.Lifetime.ApplicationStopping.IsCancellationRequested);
+    }
+}
