@@ -4,8 +4,8 @@
 //   device ADDRESS                    starts a device; ADDRESS is its bus address (no spaces, no '/')
 //   param INDEX SUBINDEX TYPE VALUE   a parameter of the device above; INDEX and SUBINDEX decimal or 0x-hex;
 //                                     TYPE a .NET type name: Byte SByte Int16 UInt16 Int32 UInt32 Int64 UInt64
-//                                     Single Double Boolean String; VALUE the rest of the line (numbers
-//                                     decimal or 0x-hex, '.' as decimal point)
+//                                     Single Double Boolean String, or Byte[]; VALUE the rest of the line (numbers
+//                                     decimal or 0x-hex, '.' as decimal point; Byte[] as hexadecimal digits)
 //   dir PATH                          a directory of the device's file system ('/'-separated, absolute)
 //   file PATH TEXT                    a file holding TEXT, the rest of the line ("\n" for a line break)
 // A device with a dir or file line has a file system (1 MiB); writes change the devices in memory only.
@@ -61,6 +61,7 @@ public sealed class DeviceBus
     private static int ParseNumber(string text) => Convert.ToInt32(ParseValue(text, typeof(int)));
 
     private static object ParseValue(string text, Type type) =>
+        type == typeof(byte[]) ? Convert.FromHexString(text) :
         text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) && type != typeof(string)
             ? Convert.ChangeType(ulong.Parse(text[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture), type, CultureInfo.InvariantCulture)
             : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);

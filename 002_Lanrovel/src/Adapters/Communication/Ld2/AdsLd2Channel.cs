@@ -17,6 +17,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Value = Lanrovel.AdapterProtocol.gRPC.Generated.Value;
+using ItemDataType = Lanrovel.AdapterProtocol.gRPC.Generated.ItemDataType;
 
 namespace Lanrovel.Adapters.Communication.Ld2
 {
@@ -461,7 +462,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
             {
                 Client = Process.GetCurrentProcess().Id,
                 HandleChannel = new ChannelHandle() { Value = Handle },
-                Address = connectionId + this.Credentials?.Username + "/" + this.Credentials?.Password
+                Address = connectionId + "/" + this.Credentials?.Username + "/" + this.Credentials?.Password
             };
             try
             {
@@ -1879,7 +1880,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
                         valueResult.StringValue = Convert.ToString(value);
                         break;
                     case ItemDataType.DateTime:
-                        valueResult.DateTime = Convert.ToDateTime(value).ToTimestamp();
+                        valueResult.DateTime = Convert.ToDateTime(value).ToUniversalTime().ToTimestamp();
                         break;
                     case ItemDataType.Byte:
                         valueResult.NumberIntValue = Convert.ToByte(value);
@@ -2051,9 +2052,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
                         result = Convert.ToString(value.StringValue);
                         break;
                     case ItemDataType.DateTime:
-                        // Timestamp does not implement IConvertible, so this conversion throws and
-                        // the value comes back as a bare object.
-                        result = Convert.ToDateTime(value.DateTime);
+                        result = value.DateTime.ToDateTime();
                         break;
                     case ItemDataType.Byte:
                         result = Convert.ToByte(value.NumberIntValue);

@@ -26,10 +26,10 @@ namespace Lanrovel.Adapters.Communication.Ld2
         private IDeviceFileServicesAdapter DeviceFileServicesAdapter { get; }
         private readonly List<AdsLd2Channel> channels = new List<AdsLd2Channel>();
         /// <summary>
-        /// This is the fixed install location that the server is started from. It is separate from
-        /// the registry path that decides whether the channel is offered.
+        /// This is the location that the server is started from: the registry path that offered the
+        /// channel, or the fixed install location before any search found one.
         /// </summary>
-        private readonly string ld2Path = Path.Combine(
+        private string ld2Path = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "LCommunication",
             "Ld2",
@@ -94,6 +94,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
                 // that exists. A missing entry or a null value gives no channels.
                 if (File.Exists(ld2Path_value?.ToString()))
                 {
+                    ld2Path = ld2Path_value.ToString();
                     channels.Add(new AdsLd2Channel(this, "{EEC24E0F-4726-4215-8869-1C686AD3DEAE}", "EASY ADS EtherCAT", 3));
                 }
             }
@@ -1089,8 +1090,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
             {
                 tracing.EnterMethod();
 
-                var workingDirectory = Path.Combine(
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles), "LCommunication", "Ld2");
+                var workingDirectory = Path.GetDirectoryName(ld2Path);
 
                 var info = new ProcessStartInfo()
                 {
