@@ -39,6 +39,12 @@ namespace Lanrovel.Engineering
             this.ContextObject = context;
         }
 
+        /// <summary> a flag as the error: true marks the result as failed, false leaves it without error </summary>
+        public Result(TContext context, TResult result, bool hasError)
+            : this(context, result, hasError ? (object)true : null)
+        {
+        }
+
         public TContext ContextObject { get; }
     }
 }

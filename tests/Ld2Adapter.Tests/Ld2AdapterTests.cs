@@ -75,9 +75,11 @@ namespace Ld2Adapter.Tests
 
             Assert.Equal(new[] { Servo, Controller }, found.Select(connection => connection.AccessPath));
             Assert.True(created.ResultObject);
+            Assert.False(created.HasError);
             // Created with the channel's credentials, each is the server's connection to the device found.
             Assert.Equal(found.Select(connection => connection.ConnectionHandle), connections.Cast<AdsLd2Connection>().Select(connection => connection.ConnectionHandle));
-            Assert.True(adapter.OpenMultiConnections(connections).ResultObject);
+            var opened = adapter.OpenMultiConnections(connections);
+            Assert.True(opened.ResultObject && !opened.HasError);
             Assert.All(connections, connection => Assert.True(connection.IsOpen));
             adapter.CloseMultiConnections(connections);
             Assert.All(connections, connection => Assert.False(connection.IsOpen));

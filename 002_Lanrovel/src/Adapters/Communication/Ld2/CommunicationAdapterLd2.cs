@@ -351,7 +351,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
                 }
             }
 
-            var callResult = new Result<IEnumerable<IResult<IChannel, IConnection>>, bool>(consResult, result, result);
+            var callResult = new Result<IEnumerable<IResult<IChannel, IConnection>>, bool>(consResult, result, !result);
 
             tracing.LeaveMethod(callResult, result);
 
@@ -383,7 +383,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
                 }
             }
 
-            var opresult = new Result<IEnumerable<IResult<IConnection, bool>>, bool>(consResult, result, result);
+            var opresult = new Result<IEnumerable<IResult<IConnection, bool>>, bool>(consResult, result, !result);
 
             tracing.LeaveMethod();
 
