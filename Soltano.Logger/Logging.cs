@@ -14,7 +14,7 @@ namespace Soltano.Logger
     /// holds time, thread, level, entry kind, calling function, its categories and its values.
     /// Lines of a level that is off, or whose categories are all outside Mask, are not written.
     /// </summary>
-    public class Logging : LogWriter, ISoltanoLog, ISoltanoLogSvc
+    public partial class Logging : LogWriter, ISoltanoLog, ISoltanoLogSvc
     {
         private static readonly object _fileLock = new object();
         private readonly List<string> _headerBinaries = new List<string>();

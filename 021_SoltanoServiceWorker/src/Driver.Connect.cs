@@ -160,7 +160,7 @@ namespace Soltano.Service.Worker
                 _log.ROn?.Abort(Name, idConnection, res.ErrorCode);
             }
 
-            return Contracts.ServerResult.FromDriverResult(res);
+            return ServerResult.FromDriverResult(res);
         }
 
         public ServerResult Disconnect(string idConnection)
@@ -182,7 +182,7 @@ namespace Soltano.Service.Worker
                 _log.ROn?.Abort(Name, idConnection, res.ErrorCode);
             }
 
-            return Contracts.ServerResult.FromDriverResult(res);
+            return ServerResult.FromDriverResult(res);
         }
 
     }

@@ -73,7 +73,7 @@ namespace Soltano.Service.Worker
                 if (IsOpen == false)
                 {
                     _log.ROn?.Abort("driver not open", Name, dataList.Count, E_SOLTANO_NOT_OPEN);
-                    return new (new Contracts.Error(E_SOLTANO_NOT_OPEN, (uint)FormatDescription.Decimal));
+                    return new (new Error(E_SOLTANO_NOT_OPEN, (uint)FormatDescription.Decimal));
                 }
                 driverResults = DriverInterface.ReadParameters(driverParameters.Keys);
             }
@@ -143,5 +143,10 @@ namespace Soltano.Service.Worker
             _log.RNeop?.Neop("leave", Name, driverParameters.Count, errCnt, res.Success, res.Error.ErrorCode);
             return res;
         }
+
+        private void HandleNotFoundError(DrvReadParameterResult driverResult) => HandleNotFoundError(new DrvWriteParameterResult(driverResult.Parameter, driverResult));
+
+        private void HandleSingleParameterError(ReadParameterResult serverResult, ref Dictionary<string, int> offline, ref int errCnt)
+            => HandleSingleParameterError(new WriteParameterResult(serverResult.Parameter, serverResult.Error), ref offline, ref errCnt);
     }
 }

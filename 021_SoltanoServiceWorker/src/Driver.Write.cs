@@ -72,7 +72,7 @@ namespace Soltano.Service.Worker
                 if (IsOpen == false)
                 {
                     _log.ROn?.Abort("driver not open", Name, dataList.Count, E_SOLTANO_NOT_OPEN);
-                    return new (new Contracts.Error(E_SOLTANO_NOT_OPEN, (uint)FormatDescription.Decimal));
+                    return new (new Error(E_SOLTANO_NOT_OPEN, (uint)FormatDescription.Decimal));
                 }
 
                 driverResults = DriverInterface.WriteParameters(writeRequests);

@@ -118,7 +118,7 @@ namespace Soltano.Service.Worker
 
                 lock (_openConnThreadResults)
                 {
-                    var connResult = new OpenSingleConnectionResult(_openConnThreadResults[connRequest].Handle, connRequest);
+                    var connResult = new OpenSingleConnectionResult(_openConnThreadResults[connRequest], connRequest);
                     connResults.Add(connResult);
 
                     if (connResult.Failed)

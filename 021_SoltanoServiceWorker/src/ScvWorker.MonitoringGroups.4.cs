@@ -1,6 +1,7 @@
 namespace Soltano.Service.Worker
 {
     using Soltano.Logger.Contracts;
+    using static Soltano.Logger.Contracts.F;
     using Soltano.Logger;
     using Soltano.Service.Contracts;
     using Soltano.Service.Worker.Contracts;

@@ -67,7 +67,7 @@ namespace Soltano.Service.Worker
 
     public void OnStart ()
     {
-      _monitoringDeadbandPerMill = ReadDeadbandFromConfig();
+      _monitoringDeadbandPerMill = ReadDeadbandFromConfig(MonitoringDeadbandPerMillDefault);
       _log.RNeop?.Neop ("enter/leave", _monitoringDeadbandPerMill);
     }
 

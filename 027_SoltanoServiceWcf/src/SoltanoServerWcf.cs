@@ -14,6 +14,8 @@ using Soltano.Service.Worker.Contracts;
 
 namespace Soltano.Service.Wcf
 {
+    using Worker = Soltano.Logger.Contracts.Worker;
+
     /// <summary>
     /// The host is built around this existing object (see OnStart), and WCF accepts a ready-made
     /// service instance only when the instance context mode is Single. Every client call therefore

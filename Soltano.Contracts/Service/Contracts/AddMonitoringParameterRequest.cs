@@ -1,0 +1,10 @@
+using System;
+
+namespace Soltano.Service.Contracts
+{
+    [Serializable]
+    public class AddMonitoringParameterRequest : GroupRequest
+    {
+        public Parameter MonitoringParameter { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Soltano.Service.Contracts
+{
+    [Serializable]
+    public class ClientLogRequest : ClientRequest
+    {
+        public string Txt { get; set; }
+    }
+}

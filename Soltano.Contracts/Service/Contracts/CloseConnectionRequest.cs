@@ -1,0 +1,10 @@
+using System;
+
+namespace Soltano.Service.Contracts
+{
+    [Serializable]
+    public class CloseConnectionRequest : ClientRequest
+    {
+        public uint HandleConnection { get; set; }
+    }
+}

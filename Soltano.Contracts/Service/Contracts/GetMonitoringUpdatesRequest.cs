@@ -1,0 +1,9 @@
+using System;
+
+namespace Soltano.Service.Contracts
+{
+    [Serializable]
+    public class GetMonitoringUpdatesRequest : GroupRequest
+    {
+    }
+}

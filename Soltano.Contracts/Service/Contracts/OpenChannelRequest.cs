@@ -1,0 +1,10 @@
+using System;
+
+namespace Soltano.Service.Contracts
+{
+    [Serializable]
+    public class OpenChannelRequest : ClientRequest
+    {
+        public string IdDriver { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Soltano.Service.Contracts
+{
+    [Serializable]
+    public class RemoveMonitoringParameterRequest : GroupRequest
+    {
+        public uint HandleMonitoringParameter { get; set; }
+    }
+}

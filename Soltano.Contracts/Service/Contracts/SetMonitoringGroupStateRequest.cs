@@ -1,0 +1,10 @@
+using System;
+
+namespace Soltano.Service.Contracts
+{
+    [Serializable]
+    public class SetMonitoringGroupStateRequest : GroupRequest
+    {
+        public bool IsActive { get; set; }
+    }
+}
