@@ -92,7 +92,7 @@ namespace Soltano.Service.Worker
                 }
                 // The log id is built as connection id plus parameter id; this lookup runs before
                 // the client is validated.
-                var paramId = $"{GetConnection(request.Parameter.HandleConnection).Id}/{request.Parameter.Id}";
+                var paramId = $"{GetConnection(request.Parameter.HandleConnection)?.Id}/{request.Parameter.Id}";
                 if (request.Value==null) 
                 {
                     _log.Abort("invalid value", request.HandleClient, paramId, 0xDDE10008);

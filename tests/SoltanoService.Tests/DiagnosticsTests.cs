@@ -1,0 +1,48 @@
+using System.Text.RegularExpressions;
+using Soltano.Service.Contracts;
+using Xunit;
+
+namespace SoltanoService.Tests
+{
+    public class DiagnosticsTests
+    {
+        [Fact]
+        public void ListsAndClientLogWriteToTheServiceLog()
+        {
+            var service = TestService.Service;
+            var client = TestService.Register("diagnostics");
+            var channel = TestService.OpenChannel(client, TestDriver.DriverId);
+            var connection = TestService.OpenConnection(client, channel, "dev1");
+            var group = service.CreateMonitoringGroup(new CreateMonitoringGroupRequest { HandleClient = client, RefreshTime = 1000 }).Handle;
+            var parameter = new Parameter { HandleConnection = connection, Index = 0x5FFF, SubIndex = 1, DataType = 3 };
+            var entry = service.AddMonitoringParameter(new AddMonitoringParameterRequest { HandleClient = client, HandleGroup = group, MonitoringParameter = parameter }).Handle;
+
+            // the parameters of a group are listed on the most detailed level only
+            TestService.Log.NeopReleased = true;
+            try
+            {
+                service.ListDrivers();
+                service.ListClients();
+                service.ListChannels();
+                service.ListConnections();
+                service.ListMonitoringGroups();
+                service.ListParametersInMonitoringGroup(new ListParametersInMonitoringGroupRequest { HandleClient = client, HandleGroup = group });
+                service.ClientLog(new ClientLogRequest { HandleClient = client, Txt = "a line of the client" });
+            }
+            finally
+            {
+                TestService.Log.NeopReleased = false;
+            }
+
+            var log = TestService.LogText();
+            Assert.Matches($@"Std ListDrivers \(None\): {Regex.Escape(TestDriver.DriverId)}", log);
+            Assert.Matches($@"Std ListClients \(None\): {client} diagnostics", log);
+            Assert.Matches($@"Std ListChannels \(\w+\): list {channel} {Regex.Escape(TestDriver.DriverId)} {client}", log);
+            Assert.Matches($@"Std ListConnections \(None\): {connection} dev1 {client} {channel}", log);
+            Assert.Matches($@"Std ListMonitoringGroups \(None\): list {group} {client} False", log);
+            Assert.Matches($@"Neop ListParametersInMonitoringGroup \(None\): list {group} {client} {entry} {parameter.Id}", log);
+            Assert.Matches(@"CLIENT Client Client \(WFC\): a line of the client", log);
+            Assert.True(service.UnregisterClient(new UnregisterClientRequest { HandleClient = client }).Success);
+        }
+    }
+}
