@@ -81,8 +81,10 @@ namespace Soltano.Logger
                 if (!(values[i] is LogCat))
                     line.Append(' ').Append(Format(values[i]));
             }
+            // other writers of the same file (a second load of this assembly, another process) may hold it open
             lock (_fileLock)
-                File.AppendAllText(FilePath, line.AppendLine().ToString());
+                using (var writer = new StreamWriter(new FileStream(FilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)))
+                    writer.Write(line.AppendLine().ToString());
         }
 
         private static string Format(object value)
