@@ -1,0 +1,23 @@
+using System;
+using Lanrovel.Engineering;
+using Lanrovel.Engineering.Device.Contracts.Services;
+
+namespace Lanrovel.Implementations.Device
+{
+    /// <summary>
+    /// Registers the device services: strategies, descriptions and modules of devices. The
+    /// start-up fills the strategy manager with its registrars and function-strategy factories.
+    /// </summary>
+    public class DeviceModule : ManagerModule<IDeviceStrategyManager>
+    {
+        public DeviceModule(Action<IDeviceStrategyManager> registerStrategies)
+            : base(registerStrategies)
+        {
+        }
+
+        public override void AddServices(EngineeringServicesContainer services)
+        {
+            services.Add<IDeviceStrategyManager, DeviceStrategyManager>();
+        }
+    }
+}
