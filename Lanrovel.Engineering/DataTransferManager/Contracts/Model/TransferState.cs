@@ -1,0 +1,10 @@
+namespace Lanrovel.Engineering.DataTransferManager.Contracts.Model
+{
+    public enum TransferState
+    {
+        InProgress,
+        Succeeded,
+        Failed,
+        Aborted,
+    }
+}
