@@ -17,7 +17,10 @@ namespace Lanrovel.Implementations.Device
 
         public override void AddServices(EngineeringServicesContainer services)
         {
-            services.Add<IDeviceStrategyManager, DeviceStrategyManager>();
+            services.Add<IDeviceStrategyManager, DeviceStrategyManager>()
+                .Add<IDescriptionManager, DescriptionManager>()
+                .Add<ILxdDescriptionManager, DescriptionManager>()
+                .Add<IDeviceModuleManager, DeviceModuleManager>();
         }
     }
 }
