@@ -966,8 +966,18 @@ public class MessageService : Proto.Communication.CommunicationBase
     {
         GetChannel(request.Client, request.HandleChannel, out var channel);
         var item = channel.ItemCache.GetDefinition(mapper.Map<ItemDefinitionHandle>(request.HandleItem));
-        await item!.WriteValueAsync(mapper.Map<ItemDataType>(request.DataType), mapper.Map<object>(request.Value)).ConfigureAwait(false);
-        return mapper.Map<ItemDefinitionWriteResponse>(request);
+        var response = mapper.Map<ItemDefinitionWriteResponse>(request);
+        try
+        {
+            await item!.WriteValueAsync(mapper.Map<ItemDataType>(request.DataType), mapper.Map<object>(request.Value)).ConfigureAwait(false);
+        }
+        catch (InvalidOperationException e) when (uint.TryParse(e.Message, out var error))
+        {
+            // The device's error (e.g. 1, parameter not found) goes back in the response, as for a bulk write.
+            response.Error = error;
+        }
+
+        return response;
     }
     #endregion
 }

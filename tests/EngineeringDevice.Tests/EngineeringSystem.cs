@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Engineering.ComponentModel.DeviceStrategies;
+using Lanrovel.Adapters.Communication.Ld2;
 using Lanrovel.Engineering;
 using Lanrovel.Engineering.Device.Contracts.Services;
 using Lanrovel.Engineering.Device.Contracts.Strategies;
 using Lanrovel.Engineering.Parameter.Contracts.Services;
+using Lanrovel.Implementations.Communication;
+using Lanrovel.Implementations.ConnectionManager;
 using Lanrovel.Implementations.DataTransferManager;
 using Lanrovel.Implementations.Device;
 using Lanrovel.Implementations.Parameter;
@@ -15,12 +18,14 @@ using Microsoft.Practices.Unity;
 
 namespace EngineeringDevice.Tests
 {
-    /// <summary>The engineering system with the device model's modules, started once for all tests.</summary>
+    /// <summary>The engineering system with the communication (the LD2 adapter) and the device model's modules, started once for all tests.</summary>
     public static class EngineeringSystem
     {
         private static readonly Lazy<bool> Started = new Lazy<bool>(() =>
         {
             SystemManager.Initialize(null)
+                .Add(new CommunicationModule(pool => pool.Register(new CommunicationAdapterLd2())))
+                .Add(new ConnectionManagerModule())
                 .Add(new ProjectManagerModule())
                 .Add(new DeviceModule(manager => manager.AddDeviceStrategies(new NoStrategies()).AddDeviceStrategies(new TestStrategies())))
                 .Add(new ParameterModule())

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Lanrovel.Engineering;
+using Lanrovel.Engineering.Communication.Contracts.Model;
 using Lanrovel.Engineering.Device.Contracts.Services;
 using Lanrovel.Engineering.Parameter.Contracts.Model;
 using Lanrovel.Engineering.Parameter.Contracts.Services;
+using Lanrovel.Implementations.ConnectionManager;
 using Lanrovel.Implementations.Device;
 using Lanrovel.Implementations.ProjectManager;
 using Lanrovel.Model.Device;
@@ -16,7 +18,8 @@ namespace Lanrovel.Implementations.Parameter
     /// <summary>
     /// The parameters of each device, from its description and those of the modules in its slots.
     /// Values are read from and written to the device while it has an open connection, else kept
-    /// with the device (a parameter nothing has written yet reads as its default).
+    /// with the device (a parameter nothing has written yet reads as its default). A write needs
+    /// the parameter's write access and a valid value.
     /// </summary>
     internal sealed class ParameterManager : ICodeParameterManager, IIndexParameterManager
     {
@@ -24,6 +27,9 @@ namespace Lanrovel.Implementations.Parameter
 
         [Dependency]
         public IDeviceModuleManager DeviceModuleManager { get; set; }
+
+        [Dependency]
+        public DeviceItems Items { get; set; }
 
         public IParameter GetParameter(IDevice device, ParameterId parameterId)
         {
@@ -48,15 +54,27 @@ namespace Lanrovel.Implementations.Parameter
         public IParameterResult Read(IParameter parameter)
         {
             var deviceParameter = (DeviceParameter)parameter;
-            object value = null;
-            if (!((deviceParameter.Device as ProjectDevice)?.OfflineValues.TryGetValue(parameter.Id, out value) ?? false))
+            ParameterDefinition definition = deviceParameter.Definition;
+            IConnection connection = this.Items.GetOpenConnection(deviceParameter.Device);
+            if (connection != null)
             {
-                value = deviceParameter.Definition.Default;
+                IResult<ParameterId, object> read = this.Items.Read(connection, parameter.Id, DeviceItems.ItemDataTypeOf(definition.DataType));
+                if (read.HasError)
+                {
+                    return new ParameterResult(parameter, null, read.ErrorObject);
+                }
+
+                return new ParameterResult(parameter, ToValue(parameter, read.ResultObject, true), null);
             }
 
-            return value == null
+            if (!((ProjectDevice)deviceParameter.Device).OfflineValues.TryGetValue(parameter.Id, out object kept))
+            {
+                kept = definition.Default;
+            }
+
+            return kept == null
                 ? new ParameterResult(parameter, null, string.Format(CultureInfo.InvariantCulture, "{0}: the device holds no value", parameter.Id))
-                : new ParameterResult(parameter, new ParameterValue(parameter, value, true, false), null);
+                : new ParameterResult(parameter, new ParameterValue(parameter, kept, true, false), null);
         }
 
         public ReadOnlyCollection<IParameterResult> Read(IEnumerable<IParameter> parameters)
@@ -66,17 +84,7 @@ namespace Lanrovel.Implementations.Parameter
 
         public IParameterValue CreateParameterValue(IParameter parameter, object value, object deviceValue = null)
         {
-            ParameterDefinition definition = ((DeviceParameter)parameter).Definition;
-            object given = value ?? deviceValue;
-            try
-            {
-                object converted = definition.Convert(given);
-                return new ParameterValue(parameter, converted, definition.IsInRange(converted), false);
-            }
-            catch (Exception exception) when (exception is FormatException || exception is InvalidCastException || exception is OverflowException || exception is ArgumentNullException)
-            {
-                return new ParameterValue(parameter, given, false, false);
-            }
+            return ToValue(parameter, value ?? deviceValue, false);
         }
 
         public IParameterParseResult Parse(IParameter parameter, string text)
@@ -99,13 +107,38 @@ namespace Lanrovel.Implementations.Parameter
                 return new ParameterResult(parameter, parameterValue, string.Format(CultureInfo.InvariantCulture, "{0}: {1} is not a valid value", parameter.Id, parameterValue.Value));
             }
 
-            ((ProjectDevice)((DeviceParameter)parameter).Device).OfflineValues[parameter.Id] = parameterValue.DeviceValue;
-            return new ParameterResult(parameter, parameterValue, null);
+            var deviceParameter = (DeviceParameter)parameter;
+            IConnection connection = this.Items.GetOpenConnection(deviceParameter.Device);
+            if (connection == null)
+            {
+                ((ProjectDevice)deviceParameter.Device).OfflineValues[parameter.Id] = parameterValue.DeviceValue;
+                return new ParameterResult(parameter, parameterValue, null);
+            }
+
+            IResult<ParameterId, bool> written = this.Items.Write(connection, parameter.Id, DeviceItems.ItemDataTypeOf(deviceParameter.Definition.DataType), parameterValue.DeviceValue);
+            return written.HasError
+                ? new ParameterResult(parameter, parameterValue, written.ErrorObject)
+                : new ParameterResult(parameter, new ParameterValue(parameter, parameterValue.Value, true, true), null);
         }
 
         public ReadOnlyCollection<IParameterResult> Write(IEnumerable<IParameterValue> parameterValues, ParameterValueDataSource dataSource)
         {
             return new ReadOnlyCollection<IParameterResult>(parameterValues.Select(this.Write).ToList());
+        }
+
+        /// <summary>The value in the parameter's data type; invalid where it cannot be converted or lies out of range.</summary>
+        private static ParameterValue ToValue(IParameter parameter, object value, bool isVerified)
+        {
+            ParameterDefinition definition = ((DeviceParameter)parameter).Definition;
+            try
+            {
+                object converted = definition.Convert(value);
+                return new ParameterValue(parameter, converted, definition.IsInRange(converted), isVerified);
+            }
+            catch (Exception exception) when (exception is FormatException || exception is InvalidCastException || exception is OverflowException || exception is ArgumentNullException)
+            {
+                return new ParameterValue(parameter, value, false, isVerified);
+            }
         }
 
         private List<DeviceParameter> CreateParameters(IDevice device)

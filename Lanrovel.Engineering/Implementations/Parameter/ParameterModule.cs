@@ -10,7 +10,8 @@ namespace Lanrovel.Implementations.Parameter
         {
             services.Add<IParameterManager, ParameterManager>()
                 .Add<ICodeParameterManager, ParameterManager>()
-                .Add<IIndexParameterManager, ParameterManager>();
+                .Add<IIndexParameterManager, ParameterManager>()
+                .Add<IParameterCommunication, ParameterCommunication>();
         }
 
         public void Initialize()

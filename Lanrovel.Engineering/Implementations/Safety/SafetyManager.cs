@@ -1,11 +1,15 @@
 using System.Collections.Generic;
+using System.IO.Hashing;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using Lanrovel.Engineering;
+using Lanrovel.Engineering.Communication.Contracts.Model;
 using Lanrovel.Engineering.Device.Contracts.Services;
 using Lanrovel.Engineering.PackageManagement.Contracts.Model;
 using Lanrovel.Engineering.SafetyEditor.Contracts.Model;
 using Lanrovel.Engineering.SafetyEditor.Contracts.Services;
+using Lanrovel.Implementations.ConnectionManager;
 using Lanrovel.Implementations.Device;
 using Lanrovel.Model.Device;
 using Microsoft.Practices.Unity;
@@ -21,8 +25,13 @@ namespace Lanrovel.Implementations.Safety
     {
         private readonly System.Runtime.CompilerServices.ConditionalWeakTable<IDevice, SafetyData> data = new System.Runtime.CompilerServices.ConditionalWeakTable<IDevice, SafetyData>();
 
+        private const string SafetyFolder = "/NVM/safety/";
+
         [Dependency]
         public IDeviceModuleManager DeviceModuleManager { get; set; }
+
+        [Dependency]
+        public DeviceItems Items { get; set; }
 
         public bool HasParameterisedSafetyOption(IDevice device)
         {
@@ -34,9 +43,27 @@ namespace Lanrovel.Implementations.Safety
             return this.SafetyDescriptions(device).Any(description => description.SafetyHosts.Contains(hostApplication));
         }
 
+        /// <summary>
+        /// Reads the safety parameter set (SafePar.ssf) and download password (SafePWD.pwd) from the
+        /// device's folder /NVM/safety; the CRC is the CRC-32 of the parameter set.
+        /// </summary>
         public ISafetyData UploadSafetyData(IDevice device, CancelationToken cancelationToken)
         {
-            return null;
+            IConnection connection = this.Items.GetOpenConnection(device);
+            IDeviceFileServicesAdapter files = connection?.Channel.CommunicationAdapter.GetDeviceFileServicesAdapter(connection);
+            IResult<byte[]> parameterSet = files?.ReadFile(connection, SafetyFolder + "SafePar.ssf", null).Result;
+            if (parameterSet == null || parameterSet.HasError || cancelationToken.IsAborted)
+            {
+                return null;
+            }
+
+            IResult<byte[]> password = files.ReadFile(connection, SafetyFolder + "SafePWD.pwd", null).Result;
+            return cancelationToken.IsAborted ? null : new SafetyData
+            {
+                ParameterSet = parameterSet.ResultObject,
+                ParameterSetCrc = Crc32.HashToUInt32(parameterSet.ResultObject),
+                DownloadPassword = password.HasError ? null : password.ResultObject,
+            };
         }
 
         public byte[] GetSafetyParameterset(IDevice device)
