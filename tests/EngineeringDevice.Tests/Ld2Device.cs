@@ -61,7 +61,7 @@ namespace EngineeringDevice.Tests
             var communication = SystemManager.GetService<ICommunication>();
             if (this.channel == null)
             {
-                this.channel = SystemManager.GetService<ICommunicationAdapterPool>().GetAvailableChannels().Single(found => found.Name == "EASY ADS EtherCAT");
+                this.channel = SystemManager.GetService<ICommunicationAdapterPool>().GetAvailableChannels().First(found => found.Name == "EASY ADS EtherCAT");
                 communication.Open(this.channel);
             }
 

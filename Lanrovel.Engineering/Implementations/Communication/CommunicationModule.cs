@@ -8,24 +8,17 @@ namespace Lanrovel.Implementations.Communication
     /// The module of the communication: registers the adapter pool and the communication service;
     /// on initialization the application's action registers its adapters in the pool.
     /// </summary>
-    public class CommunicationModule : IEngineeringModule
+    public class CommunicationModule : ManagerModule<ICommunicationAdapterPool>
     {
-        private readonly Action<ICommunicationAdapterPool> registerCommunicationAdapters;
-
         public CommunicationModule(Action<ICommunicationAdapterPool> registerCommunicationAdapters)
+            : base(registerCommunicationAdapters)
         {
-            this.registerCommunicationAdapters = registerCommunicationAdapters;
         }
 
-        public void AddServices(EngineeringServicesContainer services)
+        public override void AddServices(EngineeringServicesContainer services)
         {
             services.Add<ICommunicationAdapterPool, CommunicationAdapterPool>()
                 .Add<ICommunication, CommunicationService>();
-        }
-
-        public void Initialize()
-        {
-            this.registerCommunicationAdapters?.Invoke(SystemManager.GetService<ICommunicationAdapterPool>());
         }
     }
 }
