@@ -12,5 +12,12 @@ namespace Lanrovel.Engineering
             : base(items.ToList())
         {
         }
+
+        public T[] ToArray()
+        {
+            T[] items = new T[this.Count];
+            this.CopyTo(items, 0);
+            return items;
+        }
     }
 }

@@ -21,7 +21,6 @@ using Lanrovel.Engineering.Firmware.Contracts.IoTraceCodes;
 using Lanrovel.Engineering.Firmware.Contracts.Model;
 using Lanrovel.Engineering.Firmware.Contracts.Services;
 using Lanrovel.Engineering.Firmware.Contracts.Strategies;
-using Lanrovel.Engineering.Firmware.Implementations;
 using Lanrovel.Engineering.WpfInfrastructure;
 using Lanrovel.OpcUaClient.Errors;
 using Lanrovel.OSLoader.LocalDownloadStrategies;

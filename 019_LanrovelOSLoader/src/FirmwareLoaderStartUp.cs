@@ -6,12 +6,15 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
+#if COMMUNICATION_ADAPTERS_GDD_OPCUA_SOLTANO
 using Lanrovel.Adapters.Communication.GDD;
 using Lanrovel.Adapters.Communication.GDD.Contracts;
 using Lanrovel.Adapters.Communication.SOLTANO;
 using Lanrovel.Adapters.Communication.OpcUa;
+#endif
 using Lanrovel.Engineering;
 using Lanrovel.Engineering.Adapter;
+using Lanrovel.Engineering.StartUp;
 using Lanrovel.Engineering.EasyLicense.Implementations;
 using Lanrovel.Engineering.GuiSupport;
 using Lanrovel.Engineering.GuiSupport.Implementations;
@@ -172,6 +175,7 @@ namespace Lanrovel.OSLoader
         /// <param name="communicationAdapterPool">Pool of communication adapters.</param>
         public void RegisterCommunicationAdapter(ICommunicationAdapterPool communicationAdapterPool)
         {
+#if COMMUNICATION_ADAPTERS_GDD_OPCUA_SOLTANO
             // Passed to CommunicationModule as a callback; the GDD adapter is registered only when
             // the GDrivers directory exists, while OPC UA and SOLTANO are always registered.
             CommunicationAdapterGdd communicationAdapterGdd = new CommunicationAdapterGdd();
@@ -200,6 +204,7 @@ namespace Lanrovel.OSLoader
             communicationAdapterPool.Register(new CommunicationAdapterOpcUa(SystemManager.GetService<ICertificatesManager>()));
 
             communicationAdapterPool.Register(new CommunicationAdapterSoltano());
+#endif
         }
 
         /// <summary>

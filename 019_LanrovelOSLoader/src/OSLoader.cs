@@ -8,31 +8,21 @@ namespace Lanrovel.OSLoader
 	using System.Security.Cryptography;
 	using Engineering;
 	using Engineering.Certificates.Contracts;
-	using Engineering.Certificates.Contracts.Model;
 	using Engineering.Communication.Contracts.Model;
 
 
-	using Engineering.EasyLicense.Contracts;
-	using Engineering.EasyLicense.Contracts.Model;
 	using Engineering.EasyLicense.Implementations;
 
 	using Engineering.Firmware.Contracts.Model;
 	using Engineering.Firmware.Contracts.Strategies;
-	using Engineering.GuiSupport.Contracts;
-	using Engineering.GuiSupport.Contracts.StartUpPageView;
 	using Engineering.GuiSupport.Implementations;
 	using Engineering.Infrastructure.ProgressNotification;
-	using Engineering.LPK;
-	using Engineering.LPK.Model;
 
 	using LocalBatchValidationStrategies;
-	using Jalnenia.SignatureVerification;
 	using Microsoft.Practices.Unity;
 	using OSLExe;
 
-	using Utilities;
 
-	using static Communication.OpcUa.CommunicationOpcUa;
 	using Graphics = System.Drawing.Graphics;
 
 	/// <summary>

@@ -178,7 +178,7 @@ namespace Lanrovel.OSLoader
         }
 
         [ExcludeFromCodeCoverage]
-        public void WriteLogLineInternalInfo(int classId, string messageText, int messageId, string data)
+        public void WriteLogLineInternalInfo(int classId, string messageText, int messageId = 0, string data = "")
         {
             var timeStamp = GetTimeString();
             var messageText1 = GetMessageText(QualityInfo, messageText, messageId, data);
@@ -187,7 +187,7 @@ namespace Lanrovel.OSLoader
         }
 
         [ExcludeFromCodeCoverage]
-        public void WriteLogLine(int classId, int messageQuality, DateTime timeStamp, string messageText, int messageId, string data)
+        public void WriteLogLine(int classId, int messageQuality, DateTime timeStamp, string messageText, int messageId = 0, string data = "")
         {
             var messageText1 = GetMessageText(messageQuality, messageText, messageId, data);
             var messageQualityString = "INFO";

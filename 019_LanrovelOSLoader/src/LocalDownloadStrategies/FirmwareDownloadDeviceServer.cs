@@ -9,15 +9,11 @@ using Lanrovel.Engineering.Communication.Contracts.Model;
 using Lanrovel.Engineering.Firmware.Contracts.Model;
 using Lanrovel.Engineering.Firmware.Contracts.Services;
 using Lanrovel.Engineering.Firmware.Contracts.Strategies;
-using Lanrovel.Engineering.Firmware.Strategies;
 using Lanrovel.OpcUaClient.Errors;
 using Lanrovel.OSLoader.Contracts;
 using Lanrovel.OSLoader.Properties;
-using Adapters.Communication.OpcUa;
 using Microsoft.Practices.Unity;
-using OCT.PlatformDevices;
 using Xceed.FileSystem;
-using Implementations.Device;
 
 namespace Lanrovel.OSLoader.LocalDownloadStrategies
 {

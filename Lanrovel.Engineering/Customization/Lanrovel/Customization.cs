@@ -17,5 +17,7 @@ namespace Lanrovel.Engineering.Customization.Lanrovel
         public string ProductName { get; }
 
         public ICustomizedFolder CustomizedFolder { get; }
+
+        public IEasyStarterCustomization EasyStarter { get; } = new CommunicationCustomization();
     }
 }

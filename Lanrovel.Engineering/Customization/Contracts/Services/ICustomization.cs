@@ -6,5 +6,7 @@ namespace Lanrovel.Engineering.Customization.Contracts.Services
         string ProductName { get; }
 
         ICustomizedFolder CustomizedFolder { get; }
+
+        IEasyStarterCustomization EasyStarter { get; }
     }
 }

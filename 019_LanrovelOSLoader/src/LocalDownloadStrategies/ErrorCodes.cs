@@ -1,0 +1,8 @@
+namespace Lanrovel.OSLoader.LocalDownloadStrategies
+{
+    /// <summary>Results of the boot-loader adapters.</summary>
+    internal static class ErrorCodes
+    {
+        public const int Ok = 0;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lanrovel.OSLoader.LocalDownloadStrategies
+{
+    /// <summary>A firmware download that CommunicationHelper.GetFirmwareDownloadStrategy hands out.</summary>
+    public class FirmwareDownloadRemovableDataMedia : UnwrittenFirmwareDownload
+    {
+    }
+}

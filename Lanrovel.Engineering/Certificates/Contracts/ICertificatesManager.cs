@@ -1,0 +1,7 @@
+namespace Lanrovel.Engineering.Certificates.Contracts
+{
+    /// <summary>Keeps the certificates of servers the user trusts.</summary>
+    public interface ICertificatesManager
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lanrovel.Engineering.PackageManagement.Contracts.Services.Strategies
+{
+    /// <summary>Installs one kind of package.</summary>
+    public interface IInstallPackageStrategy
+    {
+    }
+}

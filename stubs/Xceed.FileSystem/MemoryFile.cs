@@ -1,0 +1,39 @@
+// Stand-in for Xceed's MemoryFile: a file held in memory.
+using System.IO;
+
+namespace Xceed.FileSystem
+{
+    public class MemoryFile : AbstractFile
+    {
+        private byte[] content;
+
+        public override bool Exists => this.content != null;
+
+        public override Stream OpenRead()
+        {
+            return new MemoryStream(this.content ?? throw new FileNotFoundException("The memory file has not been written."), false);
+        }
+
+        public override Stream CreateWrite()
+        {
+            return new ContentStream(this);
+        }
+
+        /// <summary>Keeps what was written as the file's content when it is closed.</summary>
+        private sealed class ContentStream : MemoryStream
+        {
+            private readonly MemoryFile file;
+
+            public ContentStream(MemoryFile file)
+            {
+                this.file = file;
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                this.file.content = this.ToArray();
+                base.Dispose(disposing);
+            }
+        }
+    }
+}
