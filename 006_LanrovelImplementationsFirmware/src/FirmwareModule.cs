@@ -1,15 +1,17 @@
 namespace Lanrovel.Implementations.Firmware
 {
 	using Engineering;
+	using Engineering.Firmware.Contracts.Services;
 
 	/// <summary>
-	/// The module of the firmware implementations. The lfw readers are created by their users, so
-	/// the module registers no service.
+	/// The module of the firmware implementations: it registers the firmware provider. The lfw
+	/// readers are created by their users.
 	/// </summary>
 	public class FirmwareModule : IEngineeringModule
 	{
 		public void AddServices(EngineeringServicesContainer services)
 		{
+			services.Add<IFirmwareProvider, FirmwareProvider>();
 		}
 
 		public void Initialize()

@@ -25,6 +25,7 @@ namespace Lanrovel.OSLoader
         {
             this.page = page;
             this.addresses.Columns.Add("Address", Resources.PreparationControl_Address);
+            this.addresses.Rows.Add();
             this.connection.Items.AddRange(Connections);
             this.connection.SelectedIndex = 0;
             this.Controls.Add(this.addresses);

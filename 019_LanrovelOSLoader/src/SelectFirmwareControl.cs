@@ -32,11 +32,11 @@ namespace Lanrovel.OSLoader
             this.file.Text = lastFile ?? string.Empty;
             this.file.TextChanged += (sender, e) => this.FileChanged();
             // The page turns Next on whenever it is shown, so the file is checked again after that.
-            this.VisibleChanged += (sender, e) =>
+            this.ParentChanged += (sender, e) =>
             {
-                if (this.Visible && this.IsHandleCreated)
+                if (this.Parent != null && this.Parent.IsHandleCreated)
                 {
-                    this.BeginInvoke(new MethodInvoker(this.FileChanged));
+                    this.Parent.BeginInvoke(new MethodInvoker(this.FileChanged));
                 }
             };
         }

@@ -21,14 +21,13 @@ namespace Lanrovel.OSLoader.Contracts
 		/// </summary>
 		public bool IsUsb
 		{
-			// Each read runs a new WMI query, so the result reflects the drives connected right
-			// now, at the cost of a full scan.
+			// Each read of a removable drive runs a new WMI query, so the result reflects the
+			// drives connected right now, at the cost of a full scan.
 			get
 			{
-				IEnumerable<string> usbDrives = this.GetUsbDrivesLetters();
 				// Both conditions must hold: a removable drive whose root, such as "E:\", appears
 				// among the logical disks on a USB disk drive.
-				return this.DrvInfo.DriveType == DriveType.Removable && usbDrives.Contains(this.DrvInfo.RootDirectory.Name);
+				return this.DrvInfo.DriveType == DriveType.Removable && this.GetUsbDrivesLetters().Contains(this.DrvInfo.RootDirectory.Name);
 			}
 		}
 		#endregion

@@ -62,25 +62,24 @@ namespace Lanrovel.OSLoader.LocalBatchValidationStrategies
 			{
 				if (string.Compare(cmdLineEntry, DisableTypeCheck, System.StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					// Add throws on a duplicate key, and the dictionary is static, so the same
-					// flag given twice, or a second call in one process, raises ArgumentException.
-					NonDefaultArguments.Add(cmdLineEntry, true);
+					// The dictionary is static, so a flag stays set for later calls in one process.
+					NonDefaultArguments[cmdLineEntry] = true;
 				}
 				else if (string.Compare(cmdLineEntry, EraseExternalFlash, System.StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					NonDefaultArguments.Add(cmdLineEntry, true);
+					NonDefaultArguments[cmdLineEntry] = true;
 				}
 				else if (string.Compare(cmdLineEntry, Controller, System.StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					NonDefaultArguments.Add(cmdLineEntry, true);
+					NonDefaultArguments[cmdLineEntry] = true;
 				}
 				else if (string.Compare(cmdLineEntry, AllowBootloaderUpdate, System.StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					NonDefaultArguments.Add(cmdLineEntry, true);
+					NonDefaultArguments[cmdLineEntry] = true;
 				}
 				else if (string.Compare(cmdLineEntry, SkipParameterCommunication, System.StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					NonDefaultArguments.Add(cmdLineEntry, true);
+					NonDefaultArguments[cmdLineEntry] = true;
 				}
 				else
 				{
