@@ -12,6 +12,7 @@ using Lanrovel.Adapters.Communication.GDD.Contracts;
 using Lanrovel.Adapters.Communication.SOLTANO;
 using Lanrovel.Adapters.Communication.OpcUa;
 #endif
+using Lanrovel.Adapters.Communication.Ld2;
 using Lanrovel.Engineering;
 using Lanrovel.Engineering.Adapter;
 using Lanrovel.Engineering.StartUp;
@@ -175,6 +176,7 @@ namespace Lanrovel.OSLoader
         /// <param name="communicationAdapterPool">Pool of communication adapters.</param>
         public void RegisterCommunicationAdapter(ICommunicationAdapterPool communicationAdapterPool)
         {
+            communicationAdapterPool.Register(new CommunicationAdapterLd2());
 #if COMMUNICATION_ADAPTERS_GDD_OPCUA_SOLTANO
             // Passed to CommunicationModule as a callback; the GDD adapter is registered only when
             // the GDrivers directory exists, while OPC UA and SOLTANO are always registered.

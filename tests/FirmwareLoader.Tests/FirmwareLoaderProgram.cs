@@ -2,12 +2,28 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using Microsoft.Win32;
 
 namespace FirmwareLoader.Tests
 {
     /// <summary>Starts the Firmware Loader with mono, with its home folder in a folder of the test; makes firmware files.</summary>
     internal static class FirmwareLoaderProgram
     {
+        /// <summary>The tests that share the registry of the LD2 adapter and so run one at a time.</summary>
+        public const string Collection = "Firmware Loader registry";
+
+        static FirmwareLoaderProgram()
+        {
+            // Mono keeps the registry in files; these tests and the programs they start use their own.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "FirmwareLoaderRegistry" + Guid.NewGuid().ToString("N")));
+        }
+
+        /// <summary>The key of the LD2 adapter's settings in this test run's registry.</summary>
+        public static RegistryKey OpenLd2Key()
+        {
+            return Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Lanrovel\Ld2");
+        }
+
         public static string Exe => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Lanrovel.OSLoader.exe");
 
         public static Process Start(string home, string arguments)

@@ -9,6 +9,7 @@ using Xunit;
 namespace FirmwareLoader.Tests
 {
     /// <summary>The wizard window: Preparation, Firmware selection and Establish connection.</summary>
+    [Collection(FirmwareLoaderProgram.Collection)]
     public class WizardTests : IDisposable
     {
         private readonly string home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "FirmwareLoader" + Guid.NewGuid().ToString("N"))).FullName;

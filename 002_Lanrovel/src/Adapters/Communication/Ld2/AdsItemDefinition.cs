@@ -30,6 +30,8 @@ namespace Lanrovel.Adapters.Communication.Ld2
 
         public string AccessPath { get; }
 
+        public string Id => $"{AccessPath}.par_{Index}_{SubIndex}_{ItemDataType}";
+
         public int ConnectionHandle => connection.ConnectionHandle;
 
         public int Index { get; }

@@ -1,0 +1,107 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Win32;
+using Xunit;
+
+namespace FirmwareLoader.Tests
+{
+    /// <summary>
+    /// A batch run checks the device behind the LD2 server against the firmware file. The program
+    /// finds the server program through the registry value of the LD2 adapter and starts it with the
+    /// device file written here.
+    /// </summary>
+    [Collection(FirmwareLoaderProgram.Collection)]
+    public class BatchRunTests : IDisposable
+    {
+        // The type key is code 38 (index 0x5FFF - 38), the hardware platform code 39, the version code 99.
+        private const string Devices = @"device 127.0.0.1
+param 0x5FD9 0 UInt32 0x19000950
+param 0x5FD8 0 UInt32 1
+param 0x5F9C 0 String 01.02.03
+device 127.0.0.2
+param 0x5FD9 0 UInt32 0x29000950
+param 0x5FD8 0 UInt32 1
+param 0x5F9C 0 String 01.02.03
+";
+
+        private readonly string home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "FirmwareLoader" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public void Dispose()
+        {
+            using (RegistryKey key = FirmwareLoaderProgram.OpenLd2Key())
+            {
+                key.DeleteValue("ExePath", false);
+            }
+
+            Directory.Delete(this.home, true);
+        }
+
+        [Fact]
+        public void TheDeviceIsReadThroughLd2AndAnIncompatibleFirmwareIsRefused()
+        {
+            File.WriteAllText(Path.Combine(this.home, "Devices.txt"), Devices);
+            FirmwareLoaderProgram.WriteFirmware(Path.Combine(this.home, "i950.lfw"), "Variant=I950AE\nSubType=Corial\nHwPlatform=1,3");
+            FirmwareLoaderProgram.WriteFirmware(Path.Combine(this.home, "other.lfw"), "Variant=I950AE\nSubType=Corial\nHwPlatform=2");
+            var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            using (RegistryKey key = FirmwareLoaderProgram.OpenLd2Key())
+            {
+                key.SetValue("ExePath", Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "Lanrovel.Communication.Ld2.Server", "bin", output.Parent.Name, "net10.0", "Ld2.Server"));
+            }
+
+            // A program waits at its end until the server it started has stopped, so the runs go side by side.
+            string[] runs =
+            {
+                "i900 i950.lfw Controller 127.0.0.1 compatible.log",
+                "i900 i950.lfw Controller 127.0.0.2 typekey.log",
+                "i900 i950.lfw Controller 127.0.0.2 disabled.log DisableTypeCheck",
+                "i900 other.lfw Controller 127.0.0.1 platform.log",
+            };
+            int[] codes = runs.Select((arguments, run) => this.Start(run, arguments)).ToList().Select(process =>
+            {
+                process.WaitForExit();
+                return process.ExitCode;
+            }).ToArray();
+
+            Assert.Equal(new[] { 0, 11, 0, 10 }, codes);
+            Assert.Contains("Read (C00038/000) :419432784 - Success", File.ReadAllText(Path.Combine(this.home, "compatible.log")));
+        }
+
+        /// <summary>
+        /// Starts the program from a folder of its own with the address of a free port in its
+        /// settings, its libraries taken from the build; the server it starts takes that port.
+        /// </summary>
+        private Process Start(int run, string arguments)
+        {
+            var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            string folder = Directory.CreateDirectory(Path.Combine(this.home, "program" + run)).FullName;
+            foreach (string file in new[] { "Lanrovel.OSLoader.exe", "FirmwareCodes.xml" })
+            {
+                File.Copy(Path.Combine(output.FullName, file), Path.Combine(folder, file));
+            }
+
+            int port = FreePort();
+            string settings = File.ReadAllText(Path.Combine(output.FullName, "Lanrovel.OSLoader.exe.config"))
+                .Replace("</configuration>", $"<appSettings><add key=\"Ld2ServerAddress\" value=\"127.0.0.1:{port}\" /></appSettings></configuration>");
+            File.WriteAllText(Path.Combine(folder, "Lanrovel.OSLoader.exe.config"), settings);
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "Lanrovel.OSLoader.exe") + "\" " + arguments) { UseShellExecute = false, WorkingDirectory = this.home };
+            start.EnvironmentVariables["MONO_PATH"] = output.FullName;
+            start.EnvironmentVariables["Ld2Server__DeviceFile"] = Path.Combine(this.home, "Devices.txt");
+            start.EnvironmentVariables["Ld2Server__Port"] = port.ToString(CultureInfo.InvariantCulture);
+            return Process.Start(start);
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
