@@ -46,6 +46,7 @@ namespace Soltano.Logger
         public ISoltanoLogWriter RStd => StdReleased ? _std : null;
         public ISoltanoLogWriter RDbg => DbgReleased ? _dbg : null;
         public ISoltanoLogWriter RSync => SyncReleased ? _sync : null;
+        public ISoltanoLogWriter RData => RDbg;
 
         public void LogHeaderBinaryList(string action, string name, string version)
         {

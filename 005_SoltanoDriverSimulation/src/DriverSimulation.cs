@@ -301,10 +301,13 @@ namespace Soltano.Driver.Simulation
             }
             else
             {
-                // In file mode the connection must be one of the addresses read from the CSV. An
-                // address that is not there makes the dictionary lookup throw instead of returning
-                // an error result.
-                simulatedType = _typesPerIds[connection];
+                // In file mode the connection must be one of the addresses read from the CSV with a
+                // known type; any other address gets the error of a missing type.
+                if (!_typesPerIds.TryGetValue(connection, out simulatedType))
+                {
+                    Log.OnCompAbortDbg("no device type for the address", connection, 3722514438U /*SoltanoErrorCodes.DrvNoSimulationTypeSelected*/, LogCat.Global);
+                    return new DriverResult(3722514438U /*SoltanoErrorCodes.DrvNoSimulationTypeSelected*/);
+                }
                 Log.RfNeop("got type", connection, simulatedType, LogCat.Global); // this is real info. for a possible new option
             }
 

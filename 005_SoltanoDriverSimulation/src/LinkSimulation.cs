@@ -561,10 +561,10 @@ namespace Soltano.Driver.Simulation
         target = _sign ? ((long)_random.Next() << 32) + (long)_random.Next() : -((long)_random.Next() << 32) + (long)_random.Next();
         break;
       case (int)Soltano.Driver.Contracts.DataType.UNSIGNED8:
-        target = (int)(_sign ? (byte)_random.Next() + (byte)128 : (byte)_random.Next());
+        target = (int)(_sign ? (byte)(_random.Next() | 128) : (byte)_random.Next());
         break;
       case (int)Soltano.Driver.Contracts.DataType.UNSIGNED16:
-        target = (int)(_sign ? (ushort)_random.Next() + (ushort)32768 : (ushort)_random.Next());
+        target = (int)(_sign ? (ushort)(_random.Next() | 32768) : (ushort)_random.Next());
         break;
       case (int)Soltano.Driver.Contracts.DataType.UNSIGNED32:
         // The sum is formed in long, so this branch lands between 2^31 and 2^32 - 1. The other

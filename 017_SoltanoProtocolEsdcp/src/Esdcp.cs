@@ -37,6 +37,16 @@ namespace Soltano.Protocol.Esdcp
         private const int DiscoverTxTimeout = 10;
 
         /// <summary>
+        /// The time a listener takes beyond its listen time to close
+        /// </summary>
+        private const int ListenerCloseTime = 1000;
+
+        /// <summary>
+        /// The time a listener thread takes to bind its socket, waited before a request is sent
+        /// </summary>
+        private const int ListenerStartTime = 200;
+
+        /// <summary>
         /// The esdcp resp remote port
         /// </summary>
         private const int EsdcpRespRemotePort = 3677;

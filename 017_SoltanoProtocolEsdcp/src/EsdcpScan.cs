@@ -40,9 +40,9 @@ namespace Soltano.Protocol.Esdcp
             }
 
             ThreadPriority priority = Thread.CurrentThread.Priority;
-            // The listener thread starts before any discover is sent, so replies that arrive right
-            // after the broadcast are already being collected. It runs at the caller's priority so
-            // it is not starved while the sends run.
+            // The listener thread starts ListenerStartTime before any discover is sent, so replies
+            // that arrive right after the broadcast are already being collected. It runs at the
+            // caller's priority so it is not starved while the sends run.
             Thread thread = new Thread(() => ReceiveEsdcpIdentityRespThread(timeout)) { Priority = priority };
             thread.Start();
 
@@ -57,10 +57,10 @@ namespace Soltano.Protocol.Esdcp
                 return new EsdcpScanResult(3722514533u);
             }
 
-            // The listener gets the same timeout for its own listen. If it has not finished within
-            // this timeout, it is aborted and the scan reports the timeout code instead of a
-            // partial list.
-            if (!thread.Join(timeout))
+            // The listener listens for the same timeout and then closes its socket, so it is given
+            // ListenerCloseTime more. If it has not finished by then, it is aborted and the scan
+            // reports the timeout code instead of a partial list.
+            if (!thread.Join(timeout + ListenerCloseTime))
             {
                 thread.Abort();
                 Log.ROn?.Abort("timeout", 3722514448u, LogMask, LogCat.ProtocolCode);
@@ -114,7 +114,7 @@ namespace Soltano.Protocol.Esdcp
                 return new DrvScanResultExtended(3722514533u);
             }
 
-            if (!thread.Join(timeout))
+            if (!thread.Join(timeout + ListenerCloseTime))
             {
                 thread.Abort();
                 Log.ROn?.Abort("timeout", 3722514448u, LogMask, LogCat.ProtocolCode);
@@ -165,7 +165,7 @@ namespace Soltano.Protocol.Esdcp
                 return new DriverResult(3722514533u);
             }
 
-            if (!thread.Join(timeout))
+            if (!thread.Join(timeout + ListenerCloseTime))
             {
                 thread.Abort();
                 Log.ROn?.Abort("timeout", 3722514448u, LogMask, LogCat.ProtocolCode);
@@ -194,6 +194,7 @@ namespace Soltano.Protocol.Esdcp
         private void SendEsdcpDiscoverByAllMatchingNetworkInterfaces(string networkToScan, out bool networkFound)
         {
             networkFound = false;
+            Thread.Sleep(ListenerStartTime);
 
             foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
             {
@@ -431,6 +432,7 @@ namespace Soltano.Protocol.Esdcp
         private void SendEsdcpConfigSetByAllMatchingNetworkInterfaces(IDictionary<string, object> configData, out bool networkFound)
         {
             networkFound = false;
+            Thread.Sleep(ListenerStartTime);
 
             foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
             {

@@ -311,7 +311,7 @@ namespace Soltano.Driver.EthernetNrt
         private IEnumerable<string> GetScannableTypes()
         {
             var scanableTypesOverride = new List<string>(((string)DriverHelper.GetConfigValue(ConfigData,
-                ESDCSTR.SCANABLE_TYPES, _scanableTypesDefault, typeof(string), Log, LogMask)).Split(','));
+                ESDCSTR.SCANABLE_TYPES, string.Join(",", _scanableTypesDefault), typeof(string), Log, LogMask)).Split(','));
 
             foreach (var scanableType in _scanableTypesDefault)
             {

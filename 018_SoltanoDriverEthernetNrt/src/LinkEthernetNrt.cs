@@ -48,7 +48,7 @@ namespace Soltano.Driver.EthernetNrt
             _port = CPortNrtEthernet;
             string id = null;
             // The default port 9410 is preset so a connection string without a port keeps it.
-            res = GetIpAndPortAndSetId(connection, ref _ipAddress, ref _port, ref id, Log, LogMask);
+            res = GetIpAndPortAndSetId(connection, out _ipAddress, ref _port, out id, Log, LogMask);
             Id = id;
             // The MAC is read by ARP only when the parent driver enables verification by MAC and
             // the caller asks for it; otherwise the invalid marker stands in.
@@ -175,6 +175,8 @@ namespace Soltano.Driver.EthernetNrt
                 return res;
             }
 
+            // as in Connect(): the frames of the open bus are taken only while Connected
+            Connected = true;
             res = ConnectGci(nrtProperties.SegmSize, nrtProperties.SuppSvc);
             if (res.Failed)
             {

@@ -84,6 +84,10 @@ namespace Soltano.Driver.Common
 
                 return new DriverResult(ex.HResult, LanrovelExtErrorClass.Idpp);
             }
+            finally
+            {
+                configReader.Close();
+            }
 
             Log.RNeop?.Neop("leave", configFileName, LogMask, LogCat.Config);
             // An empty result means success. A file with no Config element also ends here, and
@@ -102,6 +106,13 @@ namespace Soltano.Driver.Common
             ConfigData.Remove(itemName);
             ConfigData.Add(itemName, itemValue);
         }
+
+        /// <summary> the configuration value of itemName as T, or defaultValue when it is missing (see DriverHelper.GetConfigValue) </summary>
+        protected T GetConfigValue<T>(string itemName, T defaultValue) => GetConfigValue<T>(itemName, (object)defaultValue);
+
+        /// <summary> as above, with a default of another type that is converted to T </summary>
+        protected T GetConfigValue<T>(string itemName, object defaultValue) =>
+            (T)DriverHelper.GetConfigValue(ConfigData, itemName, defaultValue, typeof(T), Log, LogMask);
 
         /// <summary> frame work function: read needed configuration </summary>
         protected abstract void DefaultConfig();

@@ -12,6 +12,8 @@ namespace Soltano.Logger.Contracts
         ISoltanoLogWriter RStd { get; }
         ISoltanoLogWriter RDbg { get; }
         ISoltanoLogWriter RSync { get; }
+        /// <summary> the writer of the values a call reads or writes: the debug level </summary>
+        ISoltanoLogWriter RData { get; }
         bool NeopReleased { get; }
         bool OnReleased { get; }
         bool StdReleased { get; }

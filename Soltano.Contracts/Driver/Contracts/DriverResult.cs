@@ -8,6 +8,12 @@ namespace Soltano.Driver.Contracts
     /// </summary>
     public class DriverResult
     {
+        /// <summary> codes of the low-level device drivers (USB): no answer in time, a bad argument, an empty frame, no such device </summary>
+        public const uint LLDD_RESULT_COMMAND_TIMEOUT = 0xDDE11901;
+        public const uint LLDD_RESULT_INVALID_PARAMETER = 0xDDE11902;
+        public const uint LLDD_RESULT_INVALID_TRANSMIT_BUFFER = 0xDDE11903;
+        public const uint LLDD_RESULT_DEVICE_NA = 0xDDE11904;
+
         public uint ErrorCode { get; set; }
         public LanrovelExtErrorClass ErrorClass { get; set; } = LanrovelExtErrorClass.Soltano;
         public bool Failed => SoltanoErr.IsError(ErrorCode);

@@ -1,0 +1,83 @@
+// Stand-in for WinUSBNet's USBDevice, USBDeviceInfo, USBDeviceDescriptor and USBInterface. The
+// devices are not found on a bus: a test or example attaches them, each a GciDevice stand-in
+// that answers GCI frames with a 2-byte FNV hash appended.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace MadWizard.WinUSBNet
+{
+    public class USBDeviceInfo
+    {
+        public string DevicePath { get; internal set; }
+        internal string Guid;
+        internal USBDeviceDescriptor Descriptor;
+        internal HashedGciEndpoint Endpoint;
+    }
+
+    public class USBDeviceDescriptor
+    {
+        public string Manufacturer { get; internal set; }
+        public string SerialNumber { get; internal set; }
+        public string FullName => $"{Manufacturer} {Product}";
+        public string Product { get; internal set; }
+    }
+
+    public class USBInterface
+    {
+        public byte Protocol { get; internal set; }
+    }
+
+    public class USBDevice : IDisposable
+    {
+        private static readonly List<USBDeviceInfo> Attached = new List<USBDeviceInfo>();
+
+        public USBDevice(USBDeviceInfo deviceInfo)
+        {
+            lock (Attached)
+            {
+                if (!Attached.Contains(deviceInfo))
+                    throw new USBException("device not attached: " + deviceInfo.DevicePath);
+            }
+            Descriptor = deviceInfo.Descriptor;
+            Pipes = new[] { new USBPipe(deviceInfo.Endpoint, true), new USBPipe(deviceInfo.Endpoint, false) };
+        }
+
+        public USBDeviceDescriptor Descriptor { get; }
+        public USBInterface[] Interfaces { get; } = { new USBInterface() };
+        public USBPipe[] Pipes { get; }
+
+        /// <summary> the attached devices of the interface class guid </summary>
+        public static USBDeviceInfo[] GetDevices(string guid)
+        {
+            lock (Attached)
+                return Attached.Where(info => string.Equals(info.Guid, guid, StringComparison.OrdinalIgnoreCase)).ToArray();
+        }
+
+        /// <summary> plugs in a device of interface class guid whose GCI parameters come from parameterFile (stand-in only) </summary>
+        public static USBDeviceInfo Attach(string guid, string manufacturer, string serialNumber, string parameterFile)
+        {
+            var info = new USBDeviceInfo
+            {
+                DevicePath = $@"\\?\usb#{guid}#{serialNumber}",
+                Guid = guid,
+                Descriptor = new USBDeviceDescriptor { Manufacturer = manufacturer, SerialNumber = serialNumber, Product = "GCI device" },
+                Endpoint = new HashedGciEndpoint(new GciDevice.GciDevice(parameterFile)),
+            };
+            lock (Attached)
+                Attached.Add(info);
+            return info;
+        }
+
+        /// <summary> unplugs a device (stand-in only) </summary>
+        public static void Detach(USBDeviceInfo info)
+        {
+            lock (Attached)
+                Attached.Remove(info);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
