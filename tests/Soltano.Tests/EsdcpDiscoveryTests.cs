@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -34,23 +35,27 @@ namespace Soltano.Tests
                 Directory.CreateDirectory(Path.Combine(programData, "LCommunication", "Communication", "Soltano"));
                 File.WriteAllText(Path.Combine(programData, "LCommunication", "Communication", "Soltano", "Soltano.Driver.Ethernet.xml"),
                     "<Soltano><Config ScanTimeout=\"1000\" EsdcpConfigureTimeout=\"1000\" ScanableTypes=\"E94\" /></Soltano>");
-                using (var stand = Start($"netns exec {device} mono {Path.Combine(Folder, "GciDevice.exe")} {Drivers.DeviceFile} 0 --esdcp"))
+                var stand = Start($"netns exec {device} mono {Path.Combine(Folder, "GciDevice.exe")} {Drivers.DeviceFile} 0 --esdcp");
+                List<string> lines;
+                try
                 {
                     stand.StandardOutput.ReadLine();
                     var run = Start($"netns exec {host} mono {Path.Combine(Folder, "EthernetDiscovery.exe")} {host} 00-0A-3B-00-00-01 10.231.0.7 255.255.0.0 10.231.0.1 axis-7", programData);
-                    var lines = run.StandardOutput.ReadToEnd().Split('\n').Select(l => l.Trim()).ToList();
+                    lines = run.StandardOutput.ReadToEnd().Split('\n').Select(l => l.Trim()).ToList();
                     run.WaitForExit();
-                    stand.Kill();
-
-                    Assert.Contains("Scan: 0x00000000 10.231.0.2", lines);
-                    var devices = lines.Where(l => l.StartsWith("Device: ")).ToList();
-                    Assert.Equal(new[]
-                    {
-                        "Device: MacAddress=00-0A-3B-00-00-01 IpAddress=10.231.0.2 SubnetMask=255.255.255.0 DefaultGateway=10.231.0.1 Name=axis-1",
-                        "Device: MacAddress=00-0A-3B-00-00-01 IpAddress=10.231.0.7 SubnetMask=255.255.0.0 DefaultGateway=10.231.0.1 Name=axis-7",
-                    }, devices);
-                    Assert.Contains("ConfigureDevice: 0x00000000", lines);
                 }
+                finally
+                {
+                    stand.Kill();
+                }
+
+                Assert.Contains("Scan: 0x00000000 10.231.0.2", lines);
+                Assert.Equal(new[]
+                {
+                    "Device: MacAddress=00-0A-3B-00-00-01 IpAddress=10.231.0.2 SubnetMask=255.255.255.0 DefaultGateway=10.231.0.1 Name=axis-1",
+                    "Device: MacAddress=00-0A-3B-00-00-01 IpAddress=10.231.0.7 SubnetMask=255.255.0.0 DefaultGateway=10.231.0.1 Name=axis-7",
+                }, lines.Where(l => l.StartsWith("Device: ")));
+                Assert.Contains("ConfigureDevice: 0x00000000", lines);
             }
             finally
             {
