@@ -1,12 +1,11 @@
-// Stand-in for WinUSBNet's USBException: a WinUSB operation failed.
+// Stand-in for WinUSBNet's USBException.
 using System;
 
 namespace MadWizard.WinUSBNet
 {
     public class USBException : Exception
     {
-        public USBException(string message)
-            : base(message)
+        public USBException(string message, Exception innerException = null) : base(message, innerException)
         {
         }
     }
