@@ -80,7 +80,7 @@ namespace Lanrovel.Adapters.Communication.OpcUa
 
         /// <inheritdoc />
         public IResult<IChannel, IConnection> CreateConnection(IChannel channel, string connectionId) =>
-            new Result<IChannel, IConnection>(channel, Cast(channel).AddConnection(connectionId));
+            new Result<IChannel, IConnection>(channel, Cast(channel).GetConnection(connectionId));
 
         /// <summary>
         /// Opens a session to the controller, with the connection's credentials or else the
@@ -131,19 +131,12 @@ namespace Lanrovel.Adapters.Communication.OpcUa
         }
 
         /// <inheritdoc />
-        public IResult<IEnumerable<IResult<IChannel, IConnection>>, bool> CreateMultiConnections(IChannel channel, IEnumerable<string> connectionIds)
-        {
-            var results = connectionIds.Select(id => CreateConnection(channel, id)).ToList();
-            return new Result<IEnumerable<IResult<IChannel, IConnection>>, bool>(results, true);
-        }
+        public IResult<IEnumerable<IResult<IChannel, IConnection>>, bool> CreateMultiConnections(IChannel channel, IEnumerable<string> connectionIds) =>
+            MultiConnectionResult.Of(connectionIds.Select(id => CreateConnection(channel, id)));
 
         /// <inheritdoc />
-        public IResult<IEnumerable<IResult<IConnection, bool>>, bool> OpenMultiConnections(IEnumerable<IConnection> connections)
-        {
-            var results = connections.Select(Open).ToList();
-            var success = results.All(result => !result.HasError);
-            return new Result<IEnumerable<IResult<IConnection, bool>>, bool>(results, success, !success);
-        }
+        public IResult<IEnumerable<IResult<IConnection, bool>>, bool> OpenMultiConnections(IEnumerable<IConnection> connections) =>
+            MultiConnectionResult.Of(connections.Select(Open));
 
         /// <inheritdoc />
         public IResult<IEnumerable<IConnection>, bool> CloseMultiConnections(IEnumerable<IConnection> connections)

@@ -1,6 +1,6 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Lanrovel.Engineering.Communication.Contracts.Model;
 using Softing.Opc.Ua.Client;
@@ -16,7 +16,7 @@ namespace Lanrovel.Adapters.Communication.OpcUa
     {
         public const string ChannelName = "EASY OPC UA";
 
-        private readonly List<OpcUaConnection> connections = new List<OpcUaConnection>();
+        private readonly ConcurrentDictionary<string, OpcUaConnection> connections = new ConcurrentDictionary<string, OpcUaConnection>();
 
         public OpcUaChannel(CommunicationAdapterOpcUa communicationAdapter)
         {
@@ -62,16 +62,7 @@ namespace Lanrovel.Adapters.Communication.OpcUa
         /// <inheritdoc />
         public Credentials Credentials { get; set; }
 
-        internal IEnumerable<OpcUaConnection> Connections
-        {
-            get
-            {
-                lock (connections)
-                {
-                    return connections.ToList();
-                }
-            }
-        }
+        internal IEnumerable<OpcUaConnection> Connections => connections.Values;
 
         /// <inheritdoc />
         public string GetDisplayName() => Name;
@@ -79,22 +70,14 @@ namespace Lanrovel.Adapters.Communication.OpcUa
         /// <inheritdoc />
         public void RemoveConnection(IConnection connection)
         {
-            lock (connections)
+            if (connection is OpcUaConnection known)
             {
-                connections.Remove(connection as OpcUaConnection);
+                connections.TryRemove(known.Id, out _);
             }
         }
 
-        internal OpcUaConnection AddConnection(string id)
-        {
-            var connection = new OpcUaConnection(this, id);
-            lock (connections)
-            {
-                connections.Add(connection);
-            }
-
-            return connection;
-        }
+        /// <summary>The channel's connection to the controller, made when there is none yet.</summary>
+        internal OpcUaConnection GetConnection(string id) => connections.GetOrAdd(id, key => new OpcUaConnection(this, key));
 
         /// <summary>Whether a handler trusts the controller's certificate; without one it is not trusted.</summary>
         internal bool IsTrusted(X509Certificate2 certificate)

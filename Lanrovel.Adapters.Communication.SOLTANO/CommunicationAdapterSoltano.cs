@@ -208,20 +208,12 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public IResult<IEnumerable<IResult<IChannel, IConnection>>, bool> CreateMultiConnections(IChannel channel, IEnumerable<string> connectionIds)
-        {
-            var results = connectionIds.Select(id => CreateConnection(channel, id)).ToList();
-            var success = results.All(result => !result.HasError);
-            return new Result<IEnumerable<IResult<IChannel, IConnection>>, bool>(results, success, !success);
-        }
+        public IResult<IEnumerable<IResult<IChannel, IConnection>>, bool> CreateMultiConnections(IChannel channel, IEnumerable<string> connectionIds) =>
+            MultiConnectionResult.Of(connectionIds.Select(id => CreateConnection(channel, id)));
 
         /// <inheritdoc />
-        public IResult<IEnumerable<IResult<IConnection, bool>>, bool> OpenMultiConnections(IEnumerable<IConnection> connections)
-        {
-            var results = connections.Select(Open).ToList();
-            var success = results.All(result => !result.HasError);
-            return new Result<IEnumerable<IResult<IConnection, bool>>, bool>(results, success, !success);
-        }
+        public IResult<IEnumerable<IResult<IConnection, bool>>, bool> OpenMultiConnections(IEnumerable<IConnection> connections) =>
+            MultiConnectionResult.Of(connections.Select(Open));
 
         /// <inheritdoc />
         public IResult<IEnumerable<IConnection>, bool> CloseMultiConnections(IEnumerable<IConnection> connections)

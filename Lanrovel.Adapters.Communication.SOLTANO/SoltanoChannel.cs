@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using Lanrovel.Engineering.Communication.Contracts.Model;
 
@@ -13,7 +12,7 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
     /// </summary>
     public class SoltanoChannel : IChannel
     {
-        private readonly List<SoltanoConnection> connections = new List<SoltanoConnection>();
+        private readonly ConcurrentDictionary<string, SoltanoConnection> connections = new ConcurrentDictionary<string, SoltanoConnection>();
 
         public SoltanoChannel(CommunicationAdapterSoltano communicationAdapter, string id)
         {
@@ -72,16 +71,7 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         /// <summary>Gets the monitored items by their entry handles.</summary>
         internal ConcurrentDictionary<uint, SoltanoItem> Items { get; } = new ConcurrentDictionary<uint, SoltanoItem>();
 
-        internal IEnumerable<SoltanoConnection> Connections
-        {
-            get
-            {
-                lock (connections)
-                {
-                    return connections.ToList();
-                }
-            }
-        }
+        internal IEnumerable<SoltanoConnection> Connections => connections.Values;
 
         /// <inheritdoc />
         public string GetDisplayName() => Name;
@@ -89,27 +79,14 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         /// <inheritdoc />
         public void RemoveConnection(IConnection connection)
         {
-            lock (connections)
+            if (connection is SoltanoConnection known)
             {
-                connections.Remove(connection as SoltanoConnection);
+                connections.TryRemove(known.Id, out _);
             }
         }
 
         /// <summary>The channel's connection to the device, made when there is none yet.</summary>
-        internal SoltanoConnection GetConnection(string id)
-        {
-            lock (connections)
-            {
-                var connection = connections.FirstOrDefault(known => known.Id == id);
-                if (connection == null)
-                {
-                    connection = new SoltanoConnection(this, id);
-                    connections.Add(connection);
-                }
-
-                return connection;
-            }
-        }
+        internal SoltanoConnection GetConnection(string id) => connections.GetOrAdd(id, key => new SoltanoConnection(this, key));
 
         /// <summary>Tells that the closed channel reports neither data nor state changes any more.</summary>
         internal void RaiseClosed()
