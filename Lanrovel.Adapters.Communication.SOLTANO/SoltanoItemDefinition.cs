@@ -17,6 +17,9 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
 
         public SoltanoConnection Connection { get; }
 
+        /// <summary>Gets the connection's id and "par_&lt;index&gt;_&lt;subindex&gt;_&lt;type&gt;".</summary>
+        public string Id => $"{Connection.Id}.par_{Index}_{SubIndex}_{ItemDataType}";
+
         public ushort Index { get; }
 
         public byte SubIndex { get; }
