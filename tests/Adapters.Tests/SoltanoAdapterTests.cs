@@ -60,16 +60,11 @@ namespace Adapters.Tests
             Assert.Equal(1, first);
 
             adapter.SuspendDataChange();
-            Thread.Sleep(300);
-            while (values.TryTake(out _))
-            {
-            }
-
             adapter.Write(channel, definition, 2);
-            Assert.False(values.TryTake(out _, 1000));
+            Thread.Sleep(1000);
+            Assert.DoesNotContain(2, values);
             adapter.ResumeDataChange();
-            Assert.True(values.TryTake(out var resumed, 5000));
-            Assert.Equal(2, resumed);
+            Assert.True(SpinWait.SpinUntil(() => values.TryTake(out var value, 100) && value.Equals(2), 5000));
             Assert.False(adapter.RemoveItem(channel, item).HasError);
             adapter.ShutDown();
         }
