@@ -6,12 +6,10 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
-#if COMMUNICATION_ADAPTERS_GDD_OPCUA_SOLTANO
 using Lanrovel.Adapters.Communication.GDD;
 using Lanrovel.Adapters.Communication.GDD.Contracts;
 using Lanrovel.Adapters.Communication.SOLTANO;
 using Lanrovel.Adapters.Communication.OpcUa;
-#endif
 using Lanrovel.Adapters.Communication.Ld2;
 using Lanrovel.Engineering;
 using Lanrovel.Engineering.Adapter;
@@ -177,7 +175,6 @@ namespace Lanrovel.OSLoader
         public void RegisterCommunicationAdapter(ICommunicationAdapterPool communicationAdapterPool)
         {
             communicationAdapterPool.Register(new CommunicationAdapterLd2());
-#if COMMUNICATION_ADAPTERS_GDD_OPCUA_SOLTANO
             // Passed to CommunicationModule as a callback; the GDD adapter is registered only when
             // the GDrivers directory exists, while OPC UA and SOLTANO are always registered.
             CommunicationAdapterGdd communicationAdapterGdd = new CommunicationAdapterGdd();
@@ -206,7 +203,6 @@ namespace Lanrovel.OSLoader
             communicationAdapterPool.Register(new CommunicationAdapterOpcUa(SystemManager.GetService<ICertificatesManager>()));
 
             communicationAdapterPool.Register(new CommunicationAdapterSoltano());
-#endif
         }
 
         /// <summary>
