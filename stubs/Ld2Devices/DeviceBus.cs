@@ -8,7 +8,8 @@
 //                                     decimal or 0x-hex, '.' as decimal point; Byte[] as hexadecimal digits)
 //   dir PATH                          a directory of the device's file system ('/'-separated, absolute)
 //   file PATH TEXT                    a file holding TEXT, the rest of the line ("\n" for a line break)
-// A device with a dir or file line has a file system (1 MiB); writes change the devices in memory only.
+//   binfile PATH HEX                  a file holding the bytes HEX (hexadecimal digits)
+// A device with a dir, file or binfile line has a file system (1 MiB); writes change the devices in memory only.
 using System.Globalization;
 
 namespace Ld2Devices;
@@ -50,6 +51,9 @@ public sealed class DeviceBus
                 case "file":
                     var text = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(2) ?? "";
                     (device!.Files ??= new DeviceFileSystem()).Add(parts[1], System.Text.Encoding.UTF8.GetBytes(text.Replace("\\n", "\n")));
+                    break;
+                case "binfile":
+                    (device!.Files ??= new DeviceFileSystem()).Add(parts[1], Convert.FromHexString(parts[2]));
                     break;
                 default:
                     throw new FormatException($"{path}:{number}: unknown entry '{parts[0]}'");

@@ -5,7 +5,7 @@ using Lanrovel.Engineering.Device.Contracts.Services;
 namespace Lanrovel.Implementations.Device
 {
     /// <summary>
-    /// Registers the device services: strategies, descriptions and modules of devices. The
+    /// Registers the device services: strategies, descriptions and modules of devices, and the fault reset. The
     /// start-up fills the strategy manager with its registrars and function-strategy factories.
     /// </summary>
     public class DeviceModule : ManagerModule<IDeviceStrategyManager>
@@ -20,7 +20,8 @@ namespace Lanrovel.Implementations.Device
             services.Add<IDeviceStrategyManager, DeviceStrategyManager>()
                 .Add<IDescriptionManager, DescriptionManager>()
                 .Add<ILxdDescriptionManager, DescriptionManager>()
-                .Add<IDeviceModuleManager, DeviceModuleManager>();
+                .Add<IDeviceModuleManager, DeviceModuleManager>()
+                .Add<IResetError, DeviceErrorReset>();
         }
     }
 }

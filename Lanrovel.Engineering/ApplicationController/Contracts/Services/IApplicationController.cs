@@ -1,0 +1,9 @@
+namespace Lanrovel.Engineering.ApplicationController.Contracts.Services
+{
+    /// <summary>What the running application is.</summary>
+    public interface IApplicationController
+    {
+        /// <summary>The frame the application runs in.</summary>
+        ApplicationFrames ApplicationFrame { get; }
+    }
+}
