@@ -36,7 +36,8 @@ namespace CommissioningSequence.Services
         {
             this.device = device;
             this.timer?.Dispose();
-            this.timer = new Timer(state => this.Poll(), null, 0, Timeout.Infinite);
+            this.timer = new Timer(state => this.Poll(), null, Timeout.Infinite, Timeout.Infinite);
+            this.timer.Change(0, Timeout.Infinite);
         }
 
         private void Poll()
