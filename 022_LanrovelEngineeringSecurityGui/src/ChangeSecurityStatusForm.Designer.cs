@@ -67,7 +67,7 @@ namespace Lanrovel.Engineering.Security.Gui
             // parameterControl1
             // 
             resources.ApplyResources(this.parameterControl1, "parameterControl1");
-            this.parameterControl1.LanrovelLayout = Lanrovel.Gui.ParameterToolbox.LanrovelLayout.DropDown;
+            this.parameterControl1.LanrovelLayout = (int)Lanrovel.Gui.ParameterToolbox.LanrovelLayout.DropDown;
             this.parameterControl1.Name = "parameterControl1";
             this.parameterControl1.ParameterId = "I5905:10";
             this.parameterControl1.ParameterMonitor = this.parameterMonitorComponent;

@@ -1,4 +1,3 @@
-using Lanrovel.Engineering.Security.Gui.Properties;
 
 namespace Lanrovel.Engineering.Security.Gui
 {

@@ -8,7 +8,6 @@ using Lanrovel.Engineering.ConnectionManager.Contracts.Services;
 using Lanrovel.Engineering.Gui.Common;
 using Lanrovel.Engineering.ParameterStateManager.Contracts.Services;
 using Lanrovel.Engineering.Security.Contracts.Services;
-using Lanrovel.Engineering.Security.Gui.Properties;
 using Lanrovel.Gui.ParameterToolbox;
 using Lanrovel.Model.Device;
 using Microsoft.Practices.Unity;

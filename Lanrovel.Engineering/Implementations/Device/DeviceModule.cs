@@ -1,6 +1,7 @@
 using System;
 using Lanrovel.Engineering;
 using Lanrovel.Engineering.Device.Contracts.Services;
+using Lanrovel.Engineering.Device.Contracts.Services.Identification;
 
 namespace Lanrovel.Implementations.Device
 {
@@ -21,6 +22,7 @@ namespace Lanrovel.Implementations.Device
                 .Add<IDescriptionManager, DescriptionManager>()
                 .Add<ILxdDescriptionManager, DescriptionManager>()
                 .Add<IDeviceModuleManager, DeviceModuleManager>();
+            services.Add<IOnlineIdentification, OnlineIdentification>();
         }
     }
 }

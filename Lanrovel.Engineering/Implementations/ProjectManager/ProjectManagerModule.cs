@@ -1,5 +1,6 @@
 using Lanrovel.Engineering;
 using Lanrovel.Engineering.Device.Contracts.Services;
+using Lanrovel.Engineering.ProjectManager.Contracts.Services;
 
 namespace Lanrovel.Implementations.ProjectManager
 {
@@ -9,6 +10,7 @@ namespace Lanrovel.Implementations.ProjectManager
         public void AddServices(EngineeringServicesContainer services)
         {
             services.Add<IDeviceManager, DeviceManager>();
+            services.Add<IProjectManager, ProjectManager>().Add<IObjectFactory, ProjectManager>().Add<IDeviceLinks, DeviceLinks>();
         }
 
         public void Initialize()

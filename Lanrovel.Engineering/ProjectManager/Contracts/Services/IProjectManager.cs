@@ -1,0 +1,20 @@
+using Lanrovel.Model.ProjectManager;
+
+namespace Lanrovel.Engineering.ProjectManager.Contracts.Services
+{
+    /// <summary>The elements of the current project, each below its parent.</summary>
+    public interface IProjectManager
+    {
+        IProject CurrentProject { get; }
+
+        /// <summary>Puts the element below the parent, taking it from where it was.</summary>
+        void Insert(IProjectElement parent, IProjectElement element);
+
+        /// <summary>Takes the element and the elements below it from the project.</summary>
+        void Remove(IProjectElement element);
+
+        /// <summary>The elements of the type below the parent: its children only, or all below it when recursive.</summary>
+        ReadOnlyCollection<T> GetElementsByType<T>(IProjectElement parent, bool recursive)
+            where T : IProjectElement;
+    }
+}
