@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using Lanrovel.Engineering;
 using Lanrovel.Engineering.Communication.Contracts.Model;
 using Lanrovel.Engineering.Communication.Contracts.Services;
 using Lanrovel.Engineering.ConnectionManager.Contracts.Model;
@@ -33,6 +34,7 @@ namespace Lanrovel.Implementations.ConnectionManager
             if (connection != null && connection.IsOpen)
             {
                 this.Communication.Close(connection);
+                SystemManager.GetService<DeviceItems>().Forget(connection);
             }
         }
 

@@ -63,6 +63,12 @@ namespace Lanrovel.Implementations.ConnectionManager
             return new Result<ParameterId, bool>(parameterId, error == null, Error(parameterId, error));
         }
 
+        /// <summary>Drops the definitions made on the connection: a closed connection takes them with it.</summary>
+        public void Forget(IConnection connection)
+        {
+            this.definitions.Remove(connection);
+        }
+
         private static string Error(ParameterId parameterId, object error)
         {
             return error == null ? null : string.Format(CultureInfo.InvariantCulture, "{0}: {1}", parameterId, (error as Exception)?.Message ?? error);
