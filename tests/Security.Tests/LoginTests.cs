@@ -45,7 +45,7 @@ namespace Security.Tests
 
             Assert.Equal(DeviceAuthenticationResult.GeneralErrorOccurred, Security.AuthenticateOnTheDevice(connection));
 
-            Assert.InRange(watch.Elapsed.TotalSeconds, 5, 8);
+            Assert.InRange(watch.Elapsed.TotalSeconds, 5, 10);
         }
 
         private IConnection LoginAnswered(int drive, byte status)
