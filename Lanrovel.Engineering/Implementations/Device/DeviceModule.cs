@@ -1,11 +1,12 @@
 using System;
 using Lanrovel.Engineering;
 using Lanrovel.Engineering.Device.Contracts.Services;
+using Lanrovel.Engineering.Device.Contracts.Services.Identification;
 
 namespace Lanrovel.Implementations.Device
 {
     /// <summary>
-    /// Registers the device services: strategies, descriptions and modules of devices, and the fault reset. The
+    /// Registers the device services: strategies, descriptions and modules of devices, and the fault reset, the online identification. The
     /// start-up fills the strategy manager with its registrars and function-strategy factories.
     /// </summary>
     public class DeviceModule : ManagerModule<IDeviceStrategyManager>
@@ -22,6 +23,7 @@ namespace Lanrovel.Implementations.Device
                 .Add<ILxdDescriptionManager, DescriptionManager>()
                 .Add<IDeviceModuleManager, DeviceModuleManager>()
                 .Add<IResetError, DeviceErrorReset>();
+            services.Add<IOnlineIdentification, OnlineIdentification>();
         }
     }
 }

@@ -13,5 +13,11 @@ namespace Lanrovel.Engineering.WpfInfrastructure
                 new WindowInteropHelper(window).Owner = owner.Handle;
             }
         }
+
+        /// <summary>Makes the tool's main form, the first form it opened, the owner of the WPF window.</summary>
+        public static void SetOwnerFromMainForm(Window window)
+        {
+            SetOwner(window, System.Windows.Forms.Application.OpenForms.Count > 0 ? System.Windows.Forms.Application.OpenForms[0] : null);
+        }
     }
 }

@@ -5,5 +5,7 @@ namespace Lanrovel.Engineering.ApplicationController.Contracts.Services
     {
         /// <summary>The frame the application runs in.</summary>
         ApplicationFrames ApplicationFrame { get; }
+
+        bool IsSwitchSet(ApplicationSwitches applicationSwitch);
     }
 }
