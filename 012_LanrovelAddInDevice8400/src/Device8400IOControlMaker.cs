@@ -64,18 +64,18 @@ namespace Lanrovel.AddIn.Device8400
                     case MotecDeviceModule.CanSafety:
                         return new Device8400CanSafetyIOTabControl();
                     case MotecDeviceModule.EtherCat:
-                    case MotecDeviceModule.Ethernet:
+                    case MotecDeviceModule.EtherNet:
                     case MotecDeviceModule.Profibus:
                     case MotecDeviceModule.Profinet:
                     case MotecDeviceModule.PowerLink:
-                    case MotecDeviceModule.ModbusTcpIp:
+                    case MotecDeviceModule.MotecTcpIp:
                         return new Device8400EthercatProfinetProfibusIOTabControl();
                     case MotecDeviceModule.EtherCatSafety:
-                    case MotecDeviceModule.EthernetSafety:
+                    case MotecDeviceModule.EtherNetSafety:
                     case MotecDeviceModule.ProfibusSafety:
                     case MotecDeviceModule.ProfinetSafety:
                     case MotecDeviceModule.PowerLinkSafety:
-                    case MotecDeviceModule.ModbusTcpIpSafety:
+                    case MotecDeviceModule.MotecTcpIpSafety:
                         return new Device8400EthercatProfinetProfibusSafetyIOTabControl();
                     // An unrecognised module, or no module at all, falls back to the easy terminal
                     // view rather than showing nothing.

@@ -8,6 +8,11 @@
 //                                     decimal or 0x-hex, '.' as decimal point; Byte[] as hexadecimal digits)
 //   dir PATH                          a directory of the device's file system ('/'-separated, absolute)
 //   file PATH TEXT                    a file holding TEXT, the rest of the line ("\n" for a line break)
+//   table INDEX SUBINDEX SELINDEX SELSUBINDEX TYPE VALUE
+//                                     a row of a table parameter: it reads as the row whose number (from 0) the
+//                                     parameter SELINDEX:SELSUBINDEX holds, past the last row as zeros (e.g. a logbook)
+//   clears INDEX SUBINDEX TINDEX TSUBINDEX
+//                                     writing a value other than 0 to the parameter empties the table TINDEX:TSUBINDEX
 // A device with a dir or file line has a file system (1 MiB); writes change the devices in memory only.
 using System.Globalization;
 
@@ -50,6 +55,13 @@ public sealed class DeviceBus
                 case "file":
                     var text = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(2) ?? "";
                     (device!.Files ??= new DeviceFileSystem()).Add(parts[1], System.Text.Encoding.UTF8.GetBytes(text.Replace("\\n", "\n")));
+                    break;
+                case "table":
+                    var row = line.Split(' ', 7, StringSplitOptions.RemoveEmptyEntries);
+                    device!.AddRow(ParseNumber(row[1]), ParseNumber(row[2]), ParseNumber(row[3]), ParseNumber(row[4]), ParseValue(row[6], Type.GetType("System." + row[5], true)!));
+                    break;
+                case "clears":
+                    device!.AddClear(ParseNumber(parts[1]), ParseNumber(parts[2]), ParseNumber(parts[3]), ParseNumber(parts[4]));
                     break;
                 default:
                     throw new FormatException($"{path}:{number}: unknown entry '{parts[0]}'");

@@ -60,6 +60,12 @@ namespace Lanrovel.AddIn.Device8400.FunctionExtensions
                 return;
             }
 
+            this.TransferAllData(owner, srcIDevice, device);
+        }
+
+        /// <summary>Takes all data of the source device into the device, the transfer's direction given by the device's connection.</summary>
+        internal void TransferAllData(IWin32Window owner, IDevice srcIDevice, IDevice device)
+        {
             bool hasConnection = (GetService<IConnectionManager>().GetConnection(device) != null);
             IDataTransferManager dataTransferManager = GetService<IDataTransferManager>();
             ITransferProcess transferProcess = dataTransferManager.CreateTransferProcess();
@@ -185,7 +191,7 @@ namespace Lanrovel.AddIn.Device8400.FunctionExtensions
         /// opposite connection state, so the base device itself is never listed; the result may be
         /// empty.
         /// </summary>
-        private ICollection<IDevice> GetDeviceList(IDevice baseDevice)
+        internal ICollection<IDevice> GetDeviceList(IDevice baseDevice)
         {
             List<IDevice> deviceList = new List<IDevice>();
             IDeviceManager deviceManager = GetService<IDeviceManager>();

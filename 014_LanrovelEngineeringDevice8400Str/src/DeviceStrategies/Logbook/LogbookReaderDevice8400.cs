@@ -292,7 +292,7 @@ namespace Lanrovel.Engineering.Device8400.Strategies.DeviceStrategies.Logbook
 						default: name = "???"; break;
 					}
 
-					return string.Format(Lanrovel.CultureSettings.RegionalSettings, "{0} {1}", name, index + 1);
+					return string.Format(Lanrovel.Engineering.CultureSettings.RegionalSettings, "{0} {1}", name, index + 1);
 				}
 				else
 				{
