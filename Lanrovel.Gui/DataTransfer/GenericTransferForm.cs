@@ -53,12 +53,6 @@ namespace Lanrovel.Gui.DataTransfer
             }
         }
 
-        /// <summary>Whether the process's transfers are running.</summary>
-        public bool IsRunning => this.running > 0;
-
-        /// <summary>The messages and errors the transfers reported.</summary>
-        public IEnumerable<string> Messages => this.messages.Items.Cast<string>();
-
         public void Initialize(ITransferProcess transferProcess)
         {
             this.transferProcess = transferProcess;
@@ -118,7 +112,7 @@ namespace Lanrovel.Gui.DataTransfer
         /// <summary>While the transfers run, closing aborts them; the window closes once they are done.</summary>
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            if (this.IsRunning)
+            if (this.running > 0)
             {
                 e.Cancel = true;
                 foreach (ITransfer transfer in this.transferProcess.Transfers)

@@ -16,8 +16,6 @@ namespace Lanrovel.Gui.DiagnosisControl
             this.Controls.Add(this.tabs);
         }
 
-        public ReadOnlyCollection<IDiagnosisMonitorControl> DiagnosisControls => this.controls.AsReadOnly();
-
         public void InitializeContainer(ReadOnlyCollection<IDiagnosisMonitorControl> diagnosisControls)
         {
             foreach (IDiagnosisMonitorControl diagnosisControl in diagnosisControls)

@@ -38,6 +38,7 @@ namespace Lanrovel.Implementations.GciManager
             return size.HasError ? (uint?)null : size.ResultObject;
         }
 
+        /// <summary>Nothing to close: the device's connection stays open for the device.</summary>
         public void CloseConnection(IGciConnection connection)
         {
         }
