@@ -11,8 +11,8 @@ namespace Lanrovel.AddIn.Device8400
 {
     /// <summary>
     /// Reads a device's logbook in the background through the logbook strategy of its family: each
-    /// entry read comes with <see cref="LogbookEntriesAdded"/>, the whole logbook with
-    /// <see cref="LogbookEntriesReady"/> once the read is complete (not after an abort).
+    /// entry read comes with <see cref="LogbookEntriesAdded"/>, the logbook with the entries read with
+    /// <see cref="LogbookEntriesReady"/> once the read has ended (not after an abort).
     /// </summary>
     public abstract class LogReaderBase : ILogbookReaderObserver, IDisposable
     {
@@ -54,7 +54,7 @@ namespace Lanrovel.AddIn.Device8400
             Task.Run(() =>
             {
                 ILogbook logbook = reader.Read(this);
-                if (this.state == LogbookReaderState.Completed)
+                if (this.state != LogbookReaderState.Aborted)
                 {
                     this.LogbookEntriesReady?.Invoke(this, new LogbookDataEventArgs(logbook.Items, logbook));
                 }
