@@ -9,6 +9,11 @@
 //   dir PATH                          a directory of the device's file system ('/'-separated, absolute)
 //   file PATH TEXT                    a file holding TEXT, the rest of the line ("\n" for a line break)
 //   binfile PATH HEX                  a file holding the bytes HEX (hexadecimal digits)
+//   table INDEX SUBINDEX SELINDEX SELSUBINDEX TYPE VALUE
+//                                     a row of a table parameter: it reads as the row whose number (from 0) the
+//                                     parameter SELINDEX:SELSUBINDEX holds, past the last row as zeros (e.g. a logbook)
+//   clears INDEX SUBINDEX TINDEX TSUBINDEX
+//                                     writing a value other than 0 to the parameter empties the table TINDEX:TSUBINDEX
 // A device with a dir, file or binfile line has a file system (1 MiB); writes change the devices in memory only.
 using System.Globalization;
 
@@ -54,6 +59,13 @@ public sealed class DeviceBus
                     break;
                 case "binfile":
                     (device!.Files ??= new DeviceFileSystem()).Add(parts[1], Convert.FromHexString(parts[2]));
+                    break;
+                case "table":
+                    var row = line.Split(' ', 7, StringSplitOptions.RemoveEmptyEntries);
+                    device!.AddRow(ParseNumber(row[1]), ParseNumber(row[2]), ParseNumber(row[3]), ParseNumber(row[4]), ParseValue(row[6], Type.GetType("System." + row[5], true)!));
+                    break;
+                case "clears":
+                    device!.AddClear(ParseNumber(parts[1]), ParseNumber(parts[2]), ParseNumber(parts[3]), ParseNumber(parts[4]));
                     break;
                 default:
                     throw new FormatException($"{path}:{number}: unknown entry '{parts[0]}'");
