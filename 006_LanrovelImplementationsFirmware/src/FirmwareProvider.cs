@@ -20,7 +20,7 @@ namespace Lanrovel.Implementations.Firmware
 		private readonly Lazy<XElement> codes = new Lazy<XElement>(() =>
 			XElement.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FirmwareCodes.xml")));
 
-		/// <summary>Opens a binary .lfw file of the i700/i900 family; other files give null.</summary>
+		/// <summary>Opens a binary .lfw file of the i700/i900, 8400, i300/i400/i500 or GlobalDrive family; other files give null.</summary>
 		public IFirmware OpenFirmware(string lfwFile)
 		{
 			using (var lfw = new LfwFile())
@@ -35,6 +35,12 @@ namespace Lanrovel.Implementations.Firmware
 					case TargetType.PPCADA:
 					case TargetType.CPCADA:
 						return new FirmwareiX00(lfw);
+					case TargetType.MDS:
+						return new Firmware8400(lfw);
+					case TargetType.Altivar:
+						return new Firmwarei300(lfw);
+					case TargetType.DCTRL:
+						return new FirmwareGlobalDrive(lfw);
 					default:
 						return null;
 				}
