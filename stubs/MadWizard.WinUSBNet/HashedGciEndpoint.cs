@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace MadWizard.WinUSBNet
 {
-    internal class HashedGciEndpoint
+    internal class HashedGciEndpoint : UsbEndpoint
     {
         private readonly GciDevice.GciDevice _device;
         private readonly BlockingCollection<byte[]> _answers = new BlockingCollection<byte[]>();
@@ -18,7 +18,7 @@ namespace MadWizard.WinUSBNet
         }
 
         /// <summary> a frame from the host: answered when its hash is right </summary>
-        internal void Receive(byte[] frame)
+        internal override void Receive(byte[] frame)
         {
             var length = frame.Length - 2;
             if (length < 0 || !Hash(frame, length).SequenceEqual(frame.Skip(length)))
@@ -29,7 +29,7 @@ namespace MadWizard.WinUSBNet
         }
 
         /// <summary> the next answer into buffer, as much as fits; throws on abort (OperationCanceledException) or timeout </summary>
-        internal int Send(byte[] buffer, int offset, int length, int timeout, CancellationToken abort)
+        internal override int Send(byte[] buffer, int offset, int length, int timeout, CancellationToken abort)
         {
             if (!_answers.TryTake(out var answer, timeout, abort))
                 throw new TimeoutException("no answer within " + timeout + " ms");

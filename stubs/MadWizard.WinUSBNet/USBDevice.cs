@@ -1,6 +1,7 @@
 // Stand-in for WinUSBNet's USBDevice, USBDeviceInfo, USBDeviceDescriptor and USBInterface. The
 // devices are not found on a bus: a test or example attaches them, each a GciDevice stand-in
-// that answers GCI frames with a 2-byte FNV hash appended.
+// that answers GCI frames with a 2-byte FNV hash appended, or a device (a boot loader) whose
+// answers are read as a byte stream.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +13,7 @@ namespace MadWizard.WinUSBNet
         public string DevicePath { get; internal set; }
         internal string Guid;
         internal USBDeviceDescriptor Descriptor;
-        internal HashedGciEndpoint Endpoint;
+        internal UsbEndpoint Endpoint;
     }
 
     public class USBDeviceDescriptor
@@ -58,12 +59,23 @@ namespace MadWizard.WinUSBNet
         /// <summary> plugs in a device of interface class guid whose GCI parameters come from parameterFile (stand-in only) </summary>
         public static USBDeviceInfo Attach(string guid, string manufacturer, string serialNumber, string parameterFile)
         {
+            return Attach(guid, manufacturer, serialNumber, "GCI device", new HashedGciEndpoint(new GciDevice.GciDevice(parameterFile)));
+        }
+
+        /// <summary> plugs in a device of interface class guid that answers each transfer written with bytes read back as a stream (stand-in only) </summary>
+        public static USBDeviceInfo Attach(string guid, string manufacturer, string serialNumber, Func<byte[], byte[]> answer)
+        {
+            return Attach(guid, manufacturer, serialNumber, "Boot loader", new StreamEndpoint(answer));
+        }
+
+        private static USBDeviceInfo Attach(string guid, string manufacturer, string serialNumber, string product, UsbEndpoint endpoint)
+        {
             var info = new USBDeviceInfo
             {
                 DevicePath = $@"\\?\usb#{guid}#{serialNumber}",
                 Guid = guid,
-                Descriptor = new USBDeviceDescriptor { Manufacturer = manufacturer, SerialNumber = serialNumber, Product = "GCI device" },
-                Endpoint = new HashedGciEndpoint(new GciDevice.GciDevice(parameterFile)),
+                Descriptor = new USBDeviceDescriptor { Manufacturer = manufacturer, SerialNumber = serialNumber, Product = product },
+                Endpoint = endpoint,
             };
             lock (Attached)
                 Attached.Add(info);

@@ -15,10 +15,10 @@ namespace MadWizard.WinUSBNet
 
     public class USBPipe
     {
-        private readonly HashedGciEndpoint _endpoint;
+        private readonly UsbEndpoint _endpoint;
         private CancellationTokenSource _abort = new CancellationTokenSource();
 
-        internal USBPipe(HashedGciEndpoint endpoint, bool isIn)
+        internal USBPipe(UsbEndpoint endpoint, bool isIn)
         {
             _endpoint = endpoint;
             IsIn = isIn;

@@ -48,8 +48,8 @@ namespace FirmwareLoader.Tests
             }
         }
 
-        /// <summary>A binary .lfw file of the i700/i900 family; the comment holds Variant=, HwPlatform= and the like.</summary>
-        public static void WriteFirmware(string file, string comment)
+        /// <summary>A binary .lfw file (of the i700/i900 family unless the product code says otherwise); the comment holds Variant=, HwPlatform= and the like.</summary>
+        public static void WriteFirmware(string file, string comment, string productCode = "LFWIX950SW010001", byte[] data = null)
         {
             byte[] commentBytes = Encoding.UTF8.GetBytes(comment);
             using (var writer = new BinaryWriter(File.Create(file)))
@@ -57,14 +57,14 @@ namespace FirmwareLoader.Tests
                 writer.Write(1);
                 writer.Write(7);
                 writer.Write(0);
-                writer.Write(Encoding.ASCII.GetBytes("LFWIX950SW010001"));
+                writer.Write(Encoding.ASCII.GetBytes(productCode));
                 writer.Write(0);
                 writer.Write(0);
                 writer.Write(new byte[300]);
                 writer.Write(0u);
                 writer.Write((uint)commentBytes.Length);
                 writer.Write(commentBytes);
-                writer.Write(new byte[] { 1, 2, 3 });
+                writer.Write(data ?? new byte[] { 1, 2, 3 });
             }
         }
     }
