@@ -12,16 +12,23 @@ namespace Soltano.Service.Host
     /// Runs the service: the worker, which loads the drivers beside it, and its WCF front end on
     /// net.pipe://localhost/SOLTANOService, until Enter, Ctrl+C or SIGTERM.
     /// </summary>
-    internal static class Program
+    public static class Program
     {
-        private static void Main()
+        /// <summary> the worker and its WCF front end, joined and started; the front end's host is open </summary>
+        public static SoltanoServerWcf Start(Logging log)
         {
-            var log = new Logging("Soltano.Service");
             var worker = new SoltanoServerWorker(log);
             var service = new SoltanoServerWcf(worker, log);
             worker.SetInterface(service);
             worker.OnStart();
             service.OnStart("");
+            return service;
+        }
+
+        private static void Main()
+        {
+            var log = new Logging("Soltano.Service");
+            var service = Start(log);
             Console.WriteLine("Soltano service started on net.pipe://localhost/SOLTANOService; Enter, Ctrl+C or SIGTERM stops it.");
 
             var stop = new ManualResetEvent(false);

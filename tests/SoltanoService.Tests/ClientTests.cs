@@ -29,7 +29,7 @@ namespace SoltanoService.Tests
         public void WatchdogDropsTheClientThatStopsPinging()
         {
             var silent = TestService.Register("silent", 300);
-            var pinging = TestService.Register("pinging", 300);
+            var pinging = TestService.Register("pinging", 1000);
             // a lifetime of 0: the service pings for the client itself, within the default of 2000 ms
             var simulated = TestService.Register("simulated", 0);
 

@@ -11,8 +11,8 @@ namespace SoltanoService.Tests
         {
             var service = TestService.Service;
             var client = TestService.Register("diagnostics");
-            var channel = TestService.OpenChannel(client, TestDriver.DriverId);
-            var connection = TestService.OpenConnection(client, channel, "dev1");
+            var channel = TestService.OpenChannel(client, TestService.SimulationDriver);
+            var connection = TestService.OpenConnection(client, channel, "001");
             var group = service.CreateMonitoringGroup(new CreateMonitoringGroupRequest { HandleClient = client, RefreshTime = 1000 }).Handle;
             var parameter = new Parameter { HandleConnection = connection, Index = 0x5FFF, SubIndex = 1, DataType = 3 };
             var entry = service.AddMonitoringParameter(new AddMonitoringParameterRequest { HandleClient = client, HandleGroup = group, MonitoringParameter = parameter }).Handle;
@@ -35,10 +35,10 @@ namespace SoltanoService.Tests
             }
 
             var log = TestService.LogText();
-            Assert.Matches($@"Std ListDrivers \(None\): {Regex.Escape(TestDriver.DriverId)}", log);
+            Assert.Matches($@"Std ListDrivers \(None\): {Regex.Escape(TestService.SimulationDriver)}", log);
             Assert.Matches($@"Std ListClients \(None\): {client} diagnostics", log);
-            Assert.Matches($@"Std ListChannels \(\w+\): list {channel} {Regex.Escape(TestDriver.DriverId)} {client}", log);
-            Assert.Matches($@"Std ListConnections \(None\): {connection} dev1 {client} {channel}", log);
+            Assert.Matches($@"Std ListChannels \(\w+\): list {channel} SOLTANO\.Simulation {client} SOLTANO\.Simulation", log);
+            Assert.Matches($@"Std ListConnections \(None\): {connection} 001 {client} {channel}", log);
             Assert.Matches($@"Std ListMonitoringGroups \(None\): list {group} {client} False", log);
             Assert.Matches($@"Neop ListParametersInMonitoringGroup \(None\): list {group} {client} {entry} {parameter.Id}", log);
             Assert.Matches(@"CLIENT Client Client \(WFC\): a line of the client", log);

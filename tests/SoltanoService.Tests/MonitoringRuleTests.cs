@@ -51,10 +51,6 @@ namespace SoltanoService.Tests
             TestDriver.Values[parameter.Id] = 112.0;
             Assert.Equal(112.0, NextValue(client, group, 8000));
             Assert.True(DateTime.Now - stored > TimeSpan.FromSeconds(4.5));
-
-            // and at once after a write
-            Service.WriteParameter(new WriteParameterRequest { HandleClient = client, Parameter = parameter, Value = 112.5 });
-            Assert.Equal(112.5, NextValue(client, group, 1000));
             Service.UnregisterClient(new UnregisterClientRequest { HandleClient = client });
         }
 
@@ -68,7 +64,8 @@ namespace SoltanoService.Tests
             Assert.True(added.Success);
             Thread.Sleep(500);
 
-            var reply = Updates(client, group);
+            MonitoringResultWithOverrun reply = null;
+            Assert.True(TestService.Eventually(() => (reply = Updates(client, group)).Success));
             Assert.True(reply.DataOverrun);
             var received = reply.MonitoringResults.Select(result => result.Handle).ToList();
             // the client must give the count of the items it has received

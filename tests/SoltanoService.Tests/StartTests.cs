@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Soltano.Service.Contracts;
 using Xunit;
 
 namespace SoltanoService.Tests
@@ -8,7 +9,7 @@ namespace SoltanoService.Tests
     public class StartTests
     {
         [Fact]
-        public void StartOpensTheServiceAndStopsOnEnter()
+        public void StartOpensTheServiceAndStopsOnEnter_AndTheWorkerFindsTheDrivers()
         {
             var programData = Path.Combine(TestService.ProgramData, "start");
             var start = new ProcessStartInfo("mono", "Soltano.Service.Host.exe")
@@ -30,6 +31,14 @@ namespace SoltanoService.Tests
             var log = File.ReadAllText(Path.Combine(programData, "LCommunication", "Log", "Soltano.Service.log"));
             Assert.Contains("NetNamedPipeBinding ready SOLTANOServiceNamedPipe net.pipe://localhost/SOLTANOService", log);
             Assert.Contains("leave, WCF stopped", log);
+
+            // the worker finds the drivers in its folder
+            var client = TestService.Register("start");
+            var drivers = TestService.Service.GetAvailableDrivers(new GetAvailableDriversRequest { HandleClient = client }).AvailableDrivers;
+            Assert.Contains(TestService.SimulationDriver, drivers);
+            Assert.Contains(TestService.EthernetDriver, drivers);
+            Assert.Contains(TestService.UsbDriver, drivers);
+            TestService.Service.UnregisterClient(new UnregisterClientRequest { HandleClient = client });
         }
     }
 }

@@ -3,8 +3,7 @@ using System.IO;
 using System.Threading;
 using Soltano.Logger;
 using Soltano.Service.Contracts;
-using Soltano.Service.Wcf;
-using Soltano.Service.Worker;
+using Soltano.Service.Host;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,20 +23,31 @@ namespace SoltanoService.Tests
         internal static readonly Logging Log;
         internal static readonly ISoltanoServiceInterface Service;
 
+        internal const string SimulationDriver = "{9C4DFAE0-AD00-48DE-8CAD-741CD7D8ED21}";
+        internal const string EthernetDriver = "{4E5C5AE5-363F-48A2-8EBB-C0B12BE286BA}";
+        internal const string UsbDriver = "{BEFE7F49-8639-4348-9156-5BD41CA3ED25}";
+
         static TestService()
         {
             Environment.SetEnvironmentVariable("ProgramData", ProgramData);
-            var config = Path.Combine(ProgramData, "LCommunication", "Communication", "Soltano");
-            Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, "Soltano.Service.xml"), $"<Soltano><Config MaxReceiveSize=\"{MaxReceiveSize}\" DeadBandPerMill=\"{DeadBandPerMill}\" /></Soltano>");
+            Configure("Soltano.Service.xml", $"MaxReceiveSize=\"{MaxReceiveSize}\" DeadBandPerMill=\"{DeadBandPerMill}\"");
+            // three simulated nodes 000, 001, 002; the Ethernet driver's device is the GCI device stand-in
+            Configure("Soltano.Driver.Simulation.xml", "ConfigByFile=\"0\" NodeCnt=\"3\" Simulate8400=\"1\" Simulate9400=\"1\" TypeByRandom=\"0\" ReadDelayPerAccess=\"0\" ReadDelayPerParam=\"0\"");
+            Configure("Soltano.Driver.Ethernet.xml", "ConnectTimeout=\"2000\" VerifyByMac=\"0\" UseGciKeepAlive=\"0\" ScanableTypes=\"E94\" ScanTimeout=\"1000\" EsdcpConfigureTimeout=\"1000\"");
             Log = new Logging("SoltanoService.Tests");
-            var worker = new SoltanoServerWorker(Log);
-            var service = new SoltanoServerWcf(worker, Log);
-            worker.SetInterface(service);
-            worker.OnStart();
-            service.OnStart("");
-            Service = service;
+            Service = Program.Start(Log);
         }
+
+        /// <summary> writes %ProgramData%/LCommunication/Communication/Soltano/xmlName with the items (name="value" ...) </summary>
+        internal static void Configure(string xmlName, string items, string programData = null)
+        {
+            var folder = Path.Combine(programData ?? ProgramData, "LCommunication", "Communication", "Soltano");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, xmlName), $"<Soltano><Config {items} /></Soltano>");
+        }
+
+        /// <summary> the parameter file of the GCI device stand-in </summary>
+        internal static string DeviceFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "device.txt");
 
         internal static uint Register(string clientId, uint timeoutLifetime = 60000)
         {
