@@ -6,7 +6,7 @@ namespace Lanrovel.Engineering
     /// <summary>
     /// Read-only snapshot of any sequence, such as a list of a derived element type.
     /// </summary>
-    public class ReadOnlyCollection<T> : System.Collections.ObjectModel.ReadOnlyCollection<T>
+    public class ReadOnlyCollection<T> : System.Collections.ObjectModel.ReadOnlyCollection<T>, IReadOnlyCollection<T>
     {
         public ReadOnlyCollection(IEnumerable<T> items)
             : base(items.ToList())

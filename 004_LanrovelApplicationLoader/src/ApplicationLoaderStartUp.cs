@@ -35,7 +35,9 @@ namespace Lanrovel.ApplicationLoader
     using Lanrovel.Implementations.ProgramBinFileTransfer;
     using Lanrovel.Implementations.ProjectManager;
     using Lanrovel.Implementations.Safety;
+#if SECURITY_MODULE // until the security module (028) is built
     using Lanrovel.Engineering.Security.Implementations;
+#endif
     using Lanrovel.Engineering.StartUp;
     using Lanrovel.Engineering.PackageManagement.Contracts.Services;
     using Lanrovel.Engineering.PackageManagement.Contracts.Services.Strategies;
@@ -148,7 +150,11 @@ namespace Lanrovel.ApplicationLoader
                             .Add(new ProjectManagerModule())
                             .Add(new ProgramBinFileTransferModule())
                             .Add(new SafetyModule())
+#if SECURITY_MODULE
                             .Add(new SecurityModule());
+#else
+                            ;
+#endif
 
             // Modules are initialized before the system starts, so Startup sees all of them.
             modulesContainer.InitializeModules();

@@ -976,11 +976,11 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
 
             foreach (var objectPattern in lxd.Identity.LanrovelSoftwareIdentification.ObjectValuePatterns)
             {
-                // The "0x" prefix is removed and the rest is parsed as a decimal number, so the
-                // digits are read in base 10. For example, "0x0003" becomes 3, bit 1 is set, and
-                // the result is true. Only the first pattern for 0x2012/0x0F is used. If that
-                // pattern fails to parse, the loop goes on to later entries.
-                if (objectPattern.Index == 0x2012 && objectPattern.SubIndex == 0x0F && ushort.TryParse(objectPattern.Pattern.Replace("0x", string.Empty), out ushort pattern))
+                // The "0x" prefix is removed and the rest is parsed as a hexadecimal number. For
+                // example, "0x0012" becomes 0x12, bit 1 is set, and the result is true. Only the
+                // first pattern for 0x2012/0x0F is used. If that pattern fails to parse, the loop
+                // goes on to later entries.
+                if (objectPattern.Index == 0x2012 && objectPattern.SubIndex == 0x0F && ushort.TryParse(objectPattern.Pattern.Replace("0x", string.Empty), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out ushort pattern))
                 {
                     return (pattern & 0x0002) != 0;
                 }
@@ -995,7 +995,7 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
 
         internal const string PortFilePrefix = "Port";
 
-        private static readonly List<string> ChannelsWithFileTransferSupport = new List<string> { "{BEFE7F49-8639-4348-9156-5BD41CA3ED25}" /*IMotecDriveConfigurationChannel.ChannelGuidString*/, "{4E5C5AE5-363F-48A2-8EBB-C0B12BE286BA}" /* EasyStarter Controller Uses the MotecDrive */ };
+        private static readonly List<string> ChannelsWithFileTransferSupport = new List<string> { "{BEFE7F49-8639-4348-9156-5BD41CA3ED25}" /*IMotecDriveConfigurationChannel.ChannelGuidString*/, "{4E5C5AE5-363F-48A2-8EBB-C0B12BE286BA}" /* EasyStarter Controller Uses the MotecDrive */, "{EEC24E0F-4726-4215-8869-1C686AD3DEAE}" /* EASY ADS EtherCAT (LD2), whose file services write files */ };
 
         /// <summary>
         /// PLC_RETAIN_DATA and parErr.i7psf are deleted but are not in the accepted list, so a
@@ -1048,7 +1048,7 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
                 {
                     if (connection.Channel?.Id != null)
                     {
-                        // Only the two listed channel IDs support the download. The comparison is
+                        // Only the listed channel IDs support the download. The comparison is
                         // an exact, case-sensitive string match.
                         return ChannelsWithFileTransferSupport.Contains(connection.Channel.Id);
                     }

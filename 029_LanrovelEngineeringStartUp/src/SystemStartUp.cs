@@ -6,8 +6,10 @@ using Lanrovel.Engineering.Certificates.Contracts;
 using Lanrovel.Engineering.Communication.Contracts.Services;
 using Lanrovel.Engineering.Device.Contracts.Services;
 using Lanrovel.Engineering.Device8200.Strategies.FunctionExtensions;
+#if DEVICE_8400_STRATEGIES // until the 8400 strategies (014) are built
 using Lanrovel.Engineering.Device8400.Strategies.DeviceStrategies;
 using Lanrovel.Engineering.Device8400.Strategies.FunctionStrategies;
+#endif
 using Lanrovel.Engineering.Device9300.Strategies.FunctionExtension;
 using Lanrovel.Engineering.Device9400.Strategies.DeviceStrategies;
 using Lanrovel.Engineering.Device9400.Strategies.FunctionStrategies;
@@ -27,10 +29,14 @@ using Lanrovel.Engineering.DeviceStrategies.Strategies;
 using Lanrovel.Engineering.PackageManagement.Contracts.Services;
 using Lanrovel.Engineering.StrategyLibrary.EASYStarter;
 using Lanrovel.PackageStrategy.StrategyLibrary;
+#if COMMUNICATION_ADAPTERS_GDD_OPCUA_SOLTANO // until these adapters are built
 using Lanrovel.Adapters.Communication.SOLTANO;
+#endif
 using Lanrovel.Adapters.Communication.Ld2;
+#if COMMUNICATION_ADAPTERS_GDD_OPCUA_SOLTANO
 using Lanrovel.Adapters.Communication.Opc;
 using Lanrovel.Adapters.Communication.OpcUa;
+#endif
 using Lanrovel.Engineering.StrategyLibrary;
 
 namespace Lanrovel.Engineering.StartUp
@@ -87,7 +93,11 @@ namespace Lanrovel.Engineering.StartUp
             // this chain is the order in which the registrars are handed to the manager; if the
             // manager lets a later registrar override an earlier one for the same device,
             // reordering changes which strategy wins.
+#if DEVICE_8400_STRATEGIES
             deviceStrategyManager.AddDeviceStrategies(new DeviceStrategiesRegistrar8400()) //8400
+#else
+            deviceStrategyManager
+#endif
                 .AddDeviceStrategies(new DeviceStrategiesRegistrar9400()) //9400
                 .AddDeviceStrategies(new DeviceStrategiesRegistrarC5x0()) // c5x0
                 .AddDeviceStrategies(new DeviceStrategiesRegistrarI500())
@@ -110,7 +120,9 @@ namespace Lanrovel.Engineering.StartUp
             // family comments name which device line each factory belongs to; a new family needs
             // its own factory added to this chain.
             deviceStrategyManager.AddFunctionStrategyFactory(new FunctionStrategyFactory8200())           // 8200
+#if DEVICE_8400_STRATEGIES
                 .AddFunctionStrategyFactory(new FunctionStrategyFactory8400())                           // 8400
+#endif
                 .AddFunctionStrategyFactory(new FunctionStrategyFactory9300())                           // 9300
                 .AddFunctionStrategyFactory(new FunctionStrategyFactory9400())                           // 9400
                 .AddFunctionStrategyFactory(new FunctionStrategyFactoryC500())                           // c5xx
@@ -131,6 +143,7 @@ namespace Lanrovel.Engineering.StartUp
         {
             // Each adapter is registered with the pool separately; none of these calls depends on
             // a returned value.
+#if COMMUNICATION_ADAPTERS_GDD_OPCUA_SOLTANO
             communicationAdapterPool.Register(new CommunicationAdapterOpc());
 
             // The OPC UA adapter needs the certificate manager, which is fetched from
@@ -140,6 +153,7 @@ namespace Lanrovel.Engineering.StartUp
             communicationAdapterPool.Register(new CommunicationAdapterOpcUa(SystemManager.GetService<ICertificatesManager>()));
 
             communicationAdapterPool.Register(new CommunicationAdapterSoltano());
+#endif
 
             communicationAdapterPool.Register(new CommunicationAdapterLd2());
         }

@@ -7,6 +7,7 @@ namespace Ld2Devices;
 public sealed class Device
 {
     private readonly ConcurrentDictionary<(int Index, int SubIndex), object> parameters = new();
+    private readonly ConcurrentDictionary<(int Index, int SubIndex), object> commands = new();
 
     public Device(string address) => Address = address;
 
@@ -18,6 +19,11 @@ public sealed class Device
     public DeviceFileSystem? Files { get; internal set; }
 
     internal void Add(int index, int subIndex, object value) => parameters[(index, subIndex)] = value;
+
+    /// <summary>
+    /// Adds a command parameter: a value written to it is carried out at once, so it reads its idle value again.
+    /// </summary>
+    internal void AddCommand(int index, int subIndex, object idle) => parameters[(index, subIndex)] = commands[(index, subIndex)] = idle;
 
     /// <summary>
     /// The parameter's value, of the type it was given; KeyNotFoundException when the device has no such parameter.
@@ -32,5 +38,9 @@ public sealed class Device
     {
         var current = Read(index, subIndex);
         parameters[(index, subIndex)] = Convert.ChangeType(value, current.GetType(), CultureInfo.InvariantCulture);
+        if (commands.TryGetValue((index, subIndex), out var idle))
+        {
+            parameters[(index, subIndex)] = idle;
+        }
     }
 }

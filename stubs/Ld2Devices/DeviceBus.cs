@@ -8,6 +8,8 @@
 //                                     decimal or 0x-hex, '.' as decimal point; Byte[] as hexadecimal digits)
 //   dir PATH                          a directory of the device's file system ('/'-separated, absolute)
 //   file PATH TEXT                    a file holding TEXT, the rest of the line ("\n" for a line break)
+//   command INDEX SUBINDEX TYPE       a command parameter: it reads 0, and 0 again once written (the device carries
+//                                     the command out at once)
 // A device with a dir or file line has a file system (1 MiB); writes change the devices in memory only.
 using System.Globalization;
 
@@ -50,6 +52,9 @@ public sealed class DeviceBus
                 case "file":
                     var text = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(2) ?? "";
                     (device!.Files ??= new DeviceFileSystem()).Add(parts[1], System.Text.Encoding.UTF8.GetBytes(text.Replace("\\n", "\n")));
+                    break;
+                case "command":
+                    device!.AddCommand(ParseNumber(parts[1]), ParseNumber(parts[2]), ParseValue("0", Type.GetType("System." + parts[3], true)!));
                     break;
                 default:
                     throw new FormatException($"{path}:{number}: unknown entry '{parts[0]}'");

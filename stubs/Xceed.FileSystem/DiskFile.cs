@@ -14,6 +14,8 @@ namespace Xceed.FileSystem
 
         public override bool Exists => File.Exists(this.path);
 
+        public override string FullName => this.path;
+
         public override Stream OpenRead()
         {
             return File.OpenRead(this.path);

@@ -16,24 +16,7 @@ namespace Xceed.FileSystem
 
         public override Stream CreateWrite()
         {
-            return new ContentStream(this);
-        }
-
-        /// <summary>Keeps what was written as the file's content when it is closed.</summary>
-        private sealed class ContentStream : MemoryStream
-        {
-            private readonly MemoryFile file;
-
-            public ContentStream(MemoryFile file)
-            {
-                this.file = file;
-            }
-
-            protected override void Dispose(bool disposing)
-            {
-                this.file.content = this.ToArray();
-                base.Dispose(disposing);
-            }
+            return new WrittenContentStream(content => this.content = content);
         }
     }
 }

@@ -8,7 +8,8 @@ namespace Lanrovel.Implementations.ModuleRepository
     {
         public void AddServices(EngineeringServicesContainer services)
         {
-            services.Add<IModuleRepositoryServer, ModuleRepositoryServer>();
+            services.Add<IModuleRepositoryServer, ModuleRepositoryServer>()
+                .Add<IModuleRepositoryAccess, ModuleRepositoryAccess>();
         }
 
         public void Initialize()

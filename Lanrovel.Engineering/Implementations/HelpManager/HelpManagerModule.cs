@@ -1,0 +1,16 @@
+using Lanrovel.Engineering;
+
+namespace Lanrovel.Implementations.HelpManager
+{
+    /// <summary>The module of the online help; nothing in the repository asks for a service of it.</summary>
+    public class HelpManagerModule : IEngineeringModule
+    {
+        public void AddServices(EngineeringServicesContainer services)
+        {
+        }
+
+        public void Initialize()
+        {
+        }
+    }
+}
