@@ -49,12 +49,22 @@ namespace Lanrovel.ApplicationLoader
                 }
             }
 
-            IDevice device = Connect(line.Connection);
-            if (device == null)
+            var communication = SystemManager.GetService<ICommunication>();
+            var opened = new List<IChannel>();
+            try
             {
-                return Fail(logFile, Helper.ErrorLzsIsOffline);
+                IDevice device = Connect(communication, opened, line.Connection);
+                return device == null ? Fail(logFile, Helper.ErrorLzsIsOffline) : Download(line, settings, device, logFile);
             }
+            finally
+            {
+                // The channels' streams end with them, so the program can end.
+                opened.ForEach(communication.Close);
+            }
+        }
 
+        private static int Download(BatchLineParserResult line, Dictionary<string, string> settings, IDevice device, OldStyleLogFile logFile)
+        {
             var additionalData = Enum.GetValues(typeof(Helper.AdditionalDataKey)).Cast<Helper.AdditionalDataKey>()
                 .Where(key => settings.ContainsKey(key.ToString())).ToDictionary(key => key, key => settings[key.ToString()]);
             var communication = settings.TryGetValue("Communication", out string text) ? (NonBusServerCommunication)Enum.Parse(typeof(NonBusServerCommunication), text, true) : NonBusServerCommunication.BusServer;
@@ -83,12 +93,17 @@ namespace Lanrovel.ApplicationLoader
         }
 
         /// <summary>The device at the address, on the first channel that reaches it; null where none does.</summary>
-        private static IDevice Connect(string address)
+        private static IDevice Connect(ICommunication communication, List<IChannel> opened, string address)
         {
-            var communication = SystemManager.GetService<ICommunication>();
             foreach (IChannel channel in SystemManager.GetService<ICommunicationAdapterPool>().GetAvailableChannels())
             {
-                IResult<IChannel, IConnection> connection = communication.Open(channel).HasError ? null : communication.CreateConnection(channel, address);
+                bool open = !communication.Open(channel).HasError;
+                if (open)
+                {
+                    opened.Add(channel);
+                }
+
+                IResult<IChannel, IConnection> connection = open ? communication.CreateConnection(channel, address) : null;
                 IDevice device = connection == null || connection.HasError ? null : SystemManager.GetService<IDeviceManager>().CreateDevice(connection.ResultObject);
                 if (device != null)
                 {
@@ -100,7 +115,7 @@ namespace Lanrovel.ApplicationLoader
         }
 
         /// <summary>Writes the transfer's progress, errors and messages to the console and the log, in the loader's texts.</summary>
-        private sealed class MessageHandler : ITransferMessageHandler
+        internal sealed class MessageHandler : ITransferMessageHandler
         {
             private readonly OldStyleLogFile logFile;
             private readonly HashSet<ITransfer> finished = new HashSet<ITransfer>();

@@ -995,7 +995,7 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
 
         internal const string PortFilePrefix = "Port";
 
-        private static readonly List<string> ChannelsWithFileTransferSupport = new List<string> { "{BEFE7F49-8639-4348-9156-5BD41CA3ED25}" /*IMotecDriveConfigurationChannel.ChannelGuidString*/, "{4E5C5AE5-363F-48A2-8EBB-C0B12BE286BA}" /* EasyStarter Controller Uses the MotecDrive */, "{EEC24E0F-4726-4215-8869-1C686AD3DEAE}" /* EASY ADS EtherCAT (LD2), whose file services write files */ };
+        private static readonly List<string> ChannelsWithFileTransferSupport = new List<string> { "{BEFE7F49-8639-4348-9156-5BD41CA3ED25}" /*IMotecDriveConfigurationChannel.ChannelGuidString*/, "{4E5C5AE5-363F-48A2-8EBB-C0B12BE286BA}" /* EasyStarter Controller Uses the MotecDrive */, "eec24e0f-4726-4215-8869-1c686ad3deae" /* EASY ADS EtherCAT (LD2), whose file services write files */ };
 
         /// <summary>
         /// PLC_RETAIN_DATA and parErr.i7psf are deleted but are not in the accepted list, so a

@@ -49,9 +49,10 @@ namespace Lanrovel.Engineering.StrategyLibrary.Common
             return this.Done(file, WebRequestMethods.Ftp.DeleteFile);
         }
 
+        /// <summary>Whether the server cannot change into the folder.</summary>
         public bool CheckIfFtpFolderIsMissing(Uri folder)
         {
-            return !this.Done(folder, WebRequestMethods.Ftp.PrintWorkingDirectory);
+            return !this.Done(folder.AbsoluteUri.EndsWith("/", StringComparison.Ordinal) ? folder : new Uri(folder.AbsoluteUri + "/"), WebRequestMethods.Ftp.ListDirectory);
         }
 
         /// <summary>Creates the folder, and the folders above it that are missing.</summary>

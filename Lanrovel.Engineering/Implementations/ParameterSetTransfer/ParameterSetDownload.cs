@@ -47,9 +47,10 @@ namespace Lanrovel.Implementations.ParameterSetTransfer
             ((ParameterSetDownloadTransfer)transfer).SetStartStopOptions(inhibitController, stopApplication, startApplication, enableController);
         }
 
-        public void SetValuesToDownload(IParameterSetDownloadTransfer transfer, int numberOfParameterSets, Dictionary<int, IEnumerable<IParameterValue>> values)
+        /// <summary>The device holds one parameter set, so the values of every set given go to it, in the order of the sets.</summary>
+        public void SetValuesToDownload(IParameterSetDownloadTransfer transfer, int parameterSets, Dictionary<int, IEnumerable<IParameterValue>> values)
         {
-            ((ParameterSetDownloadTransfer)transfer).Values = values.OrderBy(set => set.Key).Take(numberOfParameterSets).SelectMany(set => set.Value).ToList();
+            ((ParameterSetDownloadTransfer)transfer).Values = values.OrderBy(set => set.Key).SelectMany(set => set.Value).ToList();
         }
 
         public int NumberOfParameterSets(IDevice device)

@@ -14,7 +14,11 @@ namespace Lanrovel.Engineering.ParameterSetTransfer.Contracts.Services
         /// <summary>Before the download: inhibit the controller, stop the application; after it: start the application, enable the controller.</summary>
         void SetStartStopOptions(IParameterSetDownloadTransfer transfer, bool inhibitController, bool stopApplication, bool startApplication, bool enableController);
 
-        void SetValuesToDownload(IParameterSetDownloadTransfer transfer, int numberOfParameterSets, Dictionary<int, IEnumerable<IParameterValue>> values);
+        /// <summary>
+        /// The values to write, by parameter set: with parameterSets 0 those of key 0 go to the device's
+        /// active set, with n those of sets 1 to n to those sets.
+        /// </summary>
+        void SetValuesToDownload(IParameterSetDownloadTransfer transfer, int parameterSets, Dictionary<int, IEnumerable<IParameterValue>> values);
 
         /// <summary>The number of parameter sets the device holds.</summary>
         int NumberOfParameterSets(IDevice device);

@@ -18,7 +18,10 @@ namespace Lanrovel.Engineering.ParameterSetTransfer.Contracts.Services
         /// </summary>
         void SetStartStopOptions(IParameterSetDownloadTransfer transfer, bool inhibitController, bool stopApplication, bool startApplication, bool enableController, bool loadLanrovelDefault, bool saveParameterSet);
 
-        /// <summary>The values to write, by parameter set; numberOfParameterSets is the number of sets the device takes.</summary>
-        void SetValuesToDownload(IParameterSetDownloadTransfer transfer, int numberOfParameterSets, Dictionary<int, IEnumerable<IParameterValue>> values);
+        /// <summary>
+        /// The values to write, by parameter set: with parameterSets 0 those of key 0 go to the device's
+        /// active set, with n those of sets 1 to n to those sets.
+        /// </summary>
+        void SetValuesToDownload(IParameterSetDownloadTransfer transfer, int parameterSets, Dictionary<int, IEnumerable<IParameterValue>> values);
     }
 }

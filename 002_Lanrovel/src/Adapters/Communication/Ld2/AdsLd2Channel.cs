@@ -1531,10 +1531,9 @@ namespace Lanrovel.Adapters.Communication.Ld2
             tracing.EnterMethod();
             try
             {
-                // This stream has no cancellation token and no latch, so it keeps running after
-                // Disconnect until the service ends it.
+                // The stream ends with the data stream, when Disconnect cancels it.
                 var response = GrpcClient.Instance.CommunicationService.NotifyOnConnectionChange(new EmptyRequest() { Client = Process.GetCurrentProcess().Id });
-                while (await response.ResponseStream.MoveNext().ConfigureAwait(false))
+                while (await response.ResponseStream.MoveNext(source.Token).ConfigureAwait(false))
                 {
                     {
                         var result = response.ResponseStream.Current;
