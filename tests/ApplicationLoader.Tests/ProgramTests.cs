@@ -32,6 +32,10 @@ namespace ApplicationLoader.Tests
             (int exitCode, string output) = this.loader.Run("/Connection=" + LoaderFixture.Drive);
             Assert.Equal(Helper.ErrorExBatchInvalidNumberOfParameters & 0xFF, exitCode);
             Assert.Contains(ApplicationLoaderTextHandler.GetErrorText(Helper.ErrorExBatchInvalidNumberOfParameters), output);
+
+            (exitCode, output) = this.loader.Run("/Connection=127.0.0.99 /DataFile=" + this.loader.Write("none.gdc", "[ParameterSet 1]\n"));
+            Assert.Equal(1, exitCode);
+            Assert.Contains(ApplicationLoaderTextHandler.GetErrorText(Helper.ErrorLzsIsOffline), output);
         }
 
         [Fact]
@@ -57,6 +61,19 @@ namespace ApplicationLoader.Tests
             Assert.True(helper.SaveParameterSets(drive, messageHandler));
             messageHandler.WaitForFinish(helper.TransferProcess.Transfers[0]);
             Assert.Equal(1, Convert.ToInt32(this.loader.Read(drive, new CodeId(2, 1))));
+        }
+
+        [Fact]
+        public void NothingIsDownloadedToADeviceWhoseControllerCannotBeInhibited()
+        {
+            IDevice drive = this.loader.Connect(LoaderFixture.DriveWithoutInhibit);
+            var helper = new Helper();
+            string error = null;
+            helper.Message += (type, message, number) => error = type == 4 ? message : error;
+
+            Assert.False(this.loader.Download(helper, this.loader.Write("locked.gdc", "[ParameterSet 1]\nC00011/0=3000\n"), drive, null, Lanrovel.Engineering.LforceFilesTransfer.Contracts.Model.NonBusServerCommunication.BusServer));
+            Assert.Equal("The controller could not be inhibited.", error);
+            Assert.Equal(1500, Convert.ToInt32(this.loader.Read(drive, new CodeId(11))));
         }
     }
 }
