@@ -27,7 +27,8 @@ namespace Lanrovel.Implementations.Firmware
 			{
 				if (!lfw.OpenExBinFile(lfwFile) || !lfw.ValidateLfw() || lfw.ProcessLfw() != 0)
 				{
-					return null;
+					lfw.CloseExBinFile();
+					return OpenXmlFirmware(lfwFile);
 				}
 
 				switch (lfw.TargetSystem)
@@ -72,8 +73,35 @@ namespace Lanrovel.Implementations.Firmware
 				.ToDictionary(code => (string)code.Attribute("Name"), ToCodeDescription);
 		}
 
+		/// <summary>A file that is no binary .lfw: an XML .lfw container of an i-series Motec device or an i500 module; others give null.</summary>
+		private static IFirmware OpenXmlFirmware(string lfwFile)
+		{
+			using (var lfw = new LfwXmlFile(lfwFile))
+			{
+				switch (lfw.TargetSystem)
+				{
+					case TargetType.MotecS:
+						return new FirmwareIsM(lfw);
+					case TargetType.I500Module:
+						return new FirmwareI500Module(lfw);
+					default:
+						return null;
+				}
+			}
+		}
+
 		private static string GetFamilyName(IFirmware firmware)
 		{
+			if (firmware is IFirmwareIsM)
+			{
+				return "IsM";
+			}
+
+			if (firmware is IFirmwareI500Module)
+			{
+				return "I500Module";
+			}
+
 			return firmware is IFirmwareiX00 ? "iX00" : null;
 		}
 

@@ -6,9 +6,9 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
-#if COMMUNICATION_ADAPTERS_GDD_OPCUA_SOLTANO
 using Lanrovel.Adapters.Communication.GDD;
 using Lanrovel.Adapters.Communication.GDD.Contracts;
+#if COMMUNICATION_ADAPTERS_OPCUA_SOLTANO
 using Lanrovel.Adapters.Communication.SOLTANO;
 using Lanrovel.Adapters.Communication.OpcUa;
 #endif
@@ -177,7 +177,6 @@ namespace Lanrovel.OSLoader
         public void RegisterCommunicationAdapter(ICommunicationAdapterPool communicationAdapterPool)
         {
             communicationAdapterPool.Register(new CommunicationAdapterLd2());
-#if COMMUNICATION_ADAPTERS_GDD_OPCUA_SOLTANO
             // Passed to CommunicationModule as a callback; the GDD adapter is registered only when
             // the GDrivers directory exists, while OPC UA and SOLTANO are always registered.
             CommunicationAdapterGdd communicationAdapterGdd = new CommunicationAdapterGdd();
@@ -201,6 +200,7 @@ namespace Lanrovel.OSLoader
                 }
             }
 
+#if COMMUNICATION_ADAPTERS_OPCUA_SOLTANO
             // Depends on the certificates service, which CertificatesModule must provide before
             // this callback runs.
             communicationAdapterPool.Register(new CommunicationAdapterOpcUa(SystemManager.GetService<ICertificatesManager>()));

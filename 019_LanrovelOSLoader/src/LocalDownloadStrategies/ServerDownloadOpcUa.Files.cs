@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xceed.FileSystem;
 
 namespace Lanrovel.OSLoader.LocalDownloadStrategies
@@ -15,9 +16,34 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
             }
         }
 
+        /// <summary>
+        /// Reads the file into memory through the open connection of the channel and address (the
+        /// transfer's own, or the one opened for the parameters after it was closed); null when
+        /// there is none, the read fails or does not end within the timeout (none when 0).
+        /// </summary>
         public AbstractFile ReadFileFromServer(string filePath, string fileName, int timeout, OldStyleLogFile oldStyleLogFile)
         {
-            throw new NotImplementedException("Reading files over OPC UA is not written yet.");
+            var connection = CommunicationHelper.GetActiveConnection(ChannelId, Ip);
+            var fileAdapter = connection?.Channel?.CommunicationAdapter?.GetDeviceFileServicesAdapter(connection);
+            if (fileAdapter == null)
+            {
+                return null;
+            }
+
+            var read = fileAdapter.ReadFile(connection, filePath + "/" + fileName, null);
+            if (!(timeout > 0 ? read.Wait(timeout) : read.Wait(Timeout.Infinite)) || read.Result.HasError)
+            {
+                oldStyleLogFile?.WriteLogLineInternalError(12, $"Read of {filePath}/{fileName} failed: {(read.IsCompleted ? read.Result.ErrorObject : "timeout")}", -420, true);
+                return null;
+            }
+
+            var memoryFile = new MemoryFile();
+            using (var stream = memoryFile.CreateWrite())
+            {
+                stream.Write(read.Result.ResultObject, 0, read.Result.ResultObject.Length);
+            }
+
+            return memoryFile;
         }
     }
 }

@@ -275,13 +275,20 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
         /// <returns></returns>
         public AbstractFile ReadFileFromServer(string filePath, string fileName, int timeout, OldStyleLogFile oldStyleLogFile)
         {
-            if (!SftpAccess.IsConnected)
+            if (SftpAccess == null)
             {
                 return null;
             }
 
             try
             {
+                // The download closes the session before the device programs; the device's log is
+                // read after that, on a new session of the same client.
+                if (!SftpAccess.IsConnected)
+                {
+                    SftpAccess.Connect();
+                }
+
                 // The file is kept in memory and not written to the local disk.
                 var memoryFile = new MemoryFile();
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Lanrovel.Engineering;
+using Lanrovel.Engineering.Communication.Contracts.Model;
 using Lanrovel.Engineering.Firmware.Contracts.Model;
 using Lanrovel.Engineering.Firmware.Contracts.Services;
 using Lanrovel.Engineering.Firmware.Contracts.Strategies;
@@ -12,7 +13,8 @@ namespace OSLExe
 {
     /// <summary>
     /// The batch run: the command line (program, device family, firmware file, target, ...) is read
-    /// by the validation strategy of the family, then the device is checked against the firmware.
+    /// by the validation strategy of the family, then the device is checked against the firmware and,
+    /// when it fits, the firmware is loaded into it.
     /// </summary>
     internal static class BatchRun
     {
@@ -63,6 +65,7 @@ namespace OSLExe
             IFirmwareProvider provider = SystemManager.GetService<IFirmwareProvider>();
             IFirmware firmware = provider.OpenFirmware(parser.LfwFile);
             int result = (int)ReturnCode.FtUnknown;
+            Dictionary<CodeDescriptionTag, object> onlineValues = null;
             if (firmware == null)
             {
                 Console.WriteLine(Resources.Batch_NoFirmware, parser.LfwFile);
@@ -70,7 +73,7 @@ namespace OSLExe
             else
             {
                 result = HeadlessServices.InfoCodeCheck(provider, firmware, parser.CommunicationType, parser.CommunicationDefine,
-                    provider.GetCommunicationChannelName(firmware, parser.CommunicationType), parser.Credentials, out _, out _);
+                    provider.GetCommunicationChannelName(firmware, parser.CommunicationType), parser.Credentials, out _, out onlineValues);
             }
 
             string text = string.Format(Resources.Batch_CheckResult, parser.LfwFile, result);
@@ -82,8 +85,13 @@ namespace OSLExe
             else
             {
                 FirmwareLoaderStartUp.LogFile.WriteLogLineInternalError(0, text, result);
+                return result;
             }
 
+            // The login of the file transfer: the OPC UA user's, else the FTP user (SFTP: "sftp") with the FTP password.
+            result = DownloadStart.Run(firmware, parser.CommunicationType, parser.CommunicationDefine,
+                parser.Credentials ?? new Credentials(parser.FtpUser, parser.FtpPassword), parser.ResetTimeout, onlineValues);
+            Console.WriteLine(Resources.Batch_DownloadResult, parser.LfwFile, parser.CommunicationDefine, result);
             return result;
         }
     }

@@ -1,3 +1,4 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("FirmwareLoader.Tests")]
+[assembly: InternalsVisibleTo("FirmwareServerDownload.Tests")]
