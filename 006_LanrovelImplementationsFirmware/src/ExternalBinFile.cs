@@ -80,7 +80,7 @@ namespace Lanrovel.Implementations.Firmware
 			}
 		}
 
-		/// <summary>The bytes that go to the device: the unpacked entries of an archive, else the file's length.</summary>
+		/// <summary>The bytes that go to the device: the unpacked entries of an archive (none of a broken one), else the file's length.</summary>
 		internal long DataSize
 		{
 			get
@@ -95,9 +95,16 @@ namespace Lanrovel.Implementations.Firmware
 					return this.File.Length;
 				}
 
-				using (ZipArchive archive = ZipFile.OpenRead(this.File.FullName))
+				try
 				{
-					return archive.Entries.Sum(entry => entry.Length);
+					using (ZipArchive archive = ZipFile.OpenRead(this.File.FullName))
+					{
+						return archive.Entries.Sum(entry => entry.Length);
+					}
+				}
+				catch (InvalidDataException)
+				{
+					return 0;
 				}
 			}
 		}

@@ -42,8 +42,14 @@ namespace Lanrovel.Implementations.Firmware
 			}
 		}
 
+		/// <summary>The family's info codes; null for a kind of communication that reaches no device of it (a data medium).</summary>
 		public ReadOnlyCollection<IRawCodeDescription> GetInfoCodeSequence(IFirmware firmware, string communicationType)
 		{
+			if (!this.GetCommunicationChannelName(firmware, communicationType).Any())
+			{
+				return null;
+			}
+
 			return this.GetCodes(firmware, "InfoCode", code => true);
 		}
 

@@ -18,6 +18,7 @@ namespace Lanrovel.OSLoader
     {
         private readonly ConnectDevice page;
         private readonly Label state = new Label { Dock = DockStyle.Fill };
+        private readonly Button download = new Button { Dock = DockStyle.Bottom, Text = Resources.ConnectDeviceControl_Download, Visible = false };
         private Dictionary<CodeDescriptionTag, object> onlineValues;
         private int locked;
 
@@ -25,6 +26,8 @@ namespace Lanrovel.OSLoader
         {
             this.page = page;
             this.Controls.Add(this.state);
+            this.Controls.Add(this.download);
+            this.download.Click += (sender, e) => this.Download();
             CommunicationHelper.ParentControl = this;
         }
 
@@ -50,11 +53,20 @@ namespace Lanrovel.OSLoader
                 {
                     this.onlineValues = values;
                     this.state.Text = result == (int)ReturnCode.NoError ? Resources.ConnectDeviceControl_DeviceFits : string.Format(Resources.ConnectDeviceControl_DeviceRefused, result);
+                    this.download.Visible = result == (int)ReturnCode.NoError;
                 }));
             }) { IsBackground = true }.Start();
         }
 
         /// <summary>Hands the values read from the device to the next page.</summary>
+        /// <summary>Opens the download window for the checked devices; it loads the firmware into them.</summary>
+        internal OSLoader Download()
+        {
+            var window = new OSLoader(this.page.Firmware, this.page.DownloadConnection, this.page.ConnectionIds, this.page.Credentials, this.onlineValues);
+            window.Show(this.ParentForm);
+            return window;
+        }
+
         public void PersistDataByNext()
         {
             this.page.CommSetting1 = this.onlineValues;

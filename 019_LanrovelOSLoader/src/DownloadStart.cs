@@ -27,8 +27,9 @@ namespace Lanrovel.OSLoader
         /// <param name="login">User and password of the file transfer (FTP, SFTP, OPC UA); may be null.</param>
         /// <param name="resetTimeout">Seconds a device may take to come back after its restart; none when 0 or less.</param>
         /// <param name="onlineValues">The values the check read from the device (its version picks the SFTP port).</param>
+        /// <param name="observe">Subscribes to the strategy's progress and messages before it downloads.</param>
         public static int Run(IFirmware firmware, string communicationType, string connectionId, Credentials login, int resetTimeout,
-            IDictionary<CodeDescriptionTag, object> onlineValues, ProgressChangedFirmwareEventHandler progress = null)
+            IDictionary<CodeDescriptionTag, object> onlineValues, Action<IFirmwareDownload> observe = null)
         {
             IFirmwareProvider provider = SystemManager.GetService<IFirmwareProvider>();
             IConfiguration configuration = SystemManager.GetService<IConfiguration>();
@@ -43,13 +44,15 @@ namespace Lanrovel.OSLoader
             {
                 if (download is IFirmwareDownloadTransferConnect transfer)
                 {
+                    // A controller takes files over SFTP unless FTP is named.
                     string type = CommunicationHelper.ElementalCommunicationDefine(communicationType);
-                    IResult<IDictionary<ConnectionResultType, object>> connected = transfer.Connect(type, connectionId, connectionId, login?.Username,
-                        Authentication(type, login, onlineValues, configuration), null);
+                    string transferType = communicationType == "Controller_FTP" ? "FTP" : type == "Controller" || type == "ControllerNew" ? "SFTP" : type;
+                    IResult<IDictionary<ConnectionResultType, object>> connected = transfer.Connect(communicationType, connectionId, null,
+                        login?.Username, Authentication(transferType, login, onlineValues, configuration), null);
                     if (connected.HasError)
                     {
                         FirmwareLoaderStartUp.LogFile.WriteLogLineInternalError(0, string.Format(Resources.Download_NotConnected, connectionId, connected.ErrorObject), 0);
-                        return ConnectionLost(type);
+                        return ConnectionLost(transferType);
                     }
                 }
 
@@ -59,10 +62,7 @@ namespace Lanrovel.OSLoader
                     timeouts = CommunicationHelper.AddTimeout(timeouts, "ResetConnectionTimeout", resetTimeout);
                 }
 
-                if (progress != null)
-                {
-                    download.ProgressChanged += progress;
-                }
+                observe?.Invoke(download);
 
                 if (download.Download(firmware, timeouts, login))
                 {

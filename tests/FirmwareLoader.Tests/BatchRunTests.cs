@@ -11,7 +11,8 @@ using Xunit;
 namespace FirmwareLoader.Tests
 {
     /// <summary>
-    /// A batch run checks the device behind the LD2 server against the firmware file. The program
+    /// A batch run checks the device behind the LD2 server against the firmware file (and then
+    /// starts the download to the controller, which finds no SFTP server). The program
     /// finds the server program through the registry value of the LD2 adapter and starts it with the
     /// device file written here.
     /// </summary>
@@ -67,7 +68,9 @@ param 0x5F9C 0 String 01.02.03
                 return process.ExitCode;
             }).ToArray();
 
-            Assert.Equal(new[] { 0, 11, 0, 10 }, codes);
+            // A device that fits gets the download, whose SFTP server is not there (22).
+            Assert.Equal(new[] { 22, 11, 22, 10 }, codes);
+            Assert.Contains("Firmware check of i950.lfw: code 0.", File.ReadAllText(Path.Combine(this.home, "compatible.log")));
             Assert.Contains("Read (C00038/000) :419432784 - Success", File.ReadAllText(Path.Combine(this.home, "compatible.log")));
         }
 
@@ -86,7 +89,7 @@ param 0x5F9C 0 String 01.02.03
 
             int port = FreePort();
             string settings = File.ReadAllText(Path.Combine(output.FullName, "Lanrovel.OSLoader.exe.config"))
-                .Replace("</configuration>", $"<appSettings><add key=\"Ld2ServerAddress\" value=\"127.0.0.1:{port}\" /></appSettings></configuration>");
+                .Replace("</configuration>", $"<appSettings><add key=\"Ld2ServerAddress\" value=\"127.0.0.1:{port}\" /><add key=\"OSLoader.SftpPort\" value=\"{FreePort()}\" /></appSettings></configuration>");
             File.WriteAllText(Path.Combine(folder, "Lanrovel.OSLoader.exe.config"), settings);
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "Lanrovel.OSLoader.exe") + "\" " + arguments) { UseShellExecute = false, WorkingDirectory = this.home };
             start.EnvironmentVariables["MONO_PATH"] = output.FullName;

@@ -1,7 +1,8 @@
 namespace Lanrovel.OSLoader.LocalDownloadStrategies
 {
-    /// <summary>A firmware download that CommunicationHelper.GetFirmwareDownloadStrategy hands out.</summary>
-    public class FirmwareDownloadFtpTcp : UnwrittenFirmwareDownload
+    /// <summary>A firmware download to a device's FTP server over TCP/IP.</summary>
+    public class FirmwareDownloadFtpTcp : FirmwareFileTransfer
     {
+        protected override IServerDownload CreateTransfer(string communicationType) => new ServerDownloadFtp();
     }
 }

@@ -16,5 +16,6 @@ namespace Lanrovel.Engineering.Firmware.Contracts.Strategies
         DeviceProgramming,
         OpcUaClassicProgramming,
         OpcUaClassicCritical,
+        FileTransfer,
     }
 }
