@@ -47,6 +47,18 @@ namespace FirmwareServerDownload.Tests
         }
 
         [Fact]
+        public void AWrongPasswordEndsAsAnUnreachedDeviceWithNothingUploaded()
+        {
+            Firmware.Write(this.home);
+
+            var (exitCode, output) = BatchProgram.Run(this.home, this.server.Root, "i900 ism.lfw 127.0.0.1 run.log",
+                "OSLoader.SftpPort", this.server.Port.ToString(CultureInfo.InvariantCulture), "OSLoader.SftpPassword", "wrong");
+
+            Assert.True(exitCode == 22, output);
+            Assert.Empty(Directory.GetFiles(Path.Combine(this.server.Root, "tmp", "tmp.firmware")));
+        }
+
+        [Fact]
         public void ByKeyAFirmwareTheDeviceRefusesFailsWithTheDevicesLogFetched()
         {
             Firmware.Write(this.home, emptySettings: true);
