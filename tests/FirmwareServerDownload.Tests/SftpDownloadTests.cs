@@ -38,9 +38,9 @@ namespace FirmwareServerDownload.Tests
             var (exitCode, output) = BatchProgram.Run(this.home, this.server.Root, "i900 ism.lfw 127.0.0.1 run.log",
                 "OSLoader.SftpPort", this.server.Port.ToString(CultureInfo.InvariantCulture), "OSLoader.SftpPassword", SftpServer.Password);
 
-            Assert.True(exitCode == 0, output);
-            Firmware.AssertUploaded(this.server.Root);
             string log = File.ReadAllText(Path.Combine(this.home, "run.log"));
+            Assert.True(exitCode == 0, output + log);
+            Firmware.AssertUploaded(this.server.Root);
             Assert.Contains("The device checks the transferred data.", log);
             Assert.Contains("Communication restored", log);
             Assert.Contains("The firmware is loaded into the device 127.0.0.1.", log);

@@ -65,7 +65,7 @@ namespace FirmwareServerDownload.Tests
                 Assert.Equal("The device fits the firmware.", control.State);
                 using (OSLoader window = control.Download())
                 {
-                    WaitWhile(() => !window.State.StartsWith("The firmware", StringComparison.Ordinal));
+                    WaitWhile(() => !window.State.StartsWith("The firmware is loaded", StringComparison.Ordinal) && !window.State.StartsWith("The download", StringComparison.Ordinal));
                     return window.State;
                 }
             }
