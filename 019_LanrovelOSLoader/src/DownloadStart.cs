@@ -15,7 +15,8 @@ namespace Lanrovel.OSLoader
     /// <summary>
     /// Loads a firmware into a device once it was checked, for the batch run and the wizard's
     /// download window: the strategy that <see cref="CommunicationHelper.GetFirmwareDownloadStrategy"/>
-    /// picks is connected to the device and downloads.
+    /// picks is connected to the device (a file transfer by the kind of connection, a boot loader by
+    /// the diagnosis adapter's serial number) and downloads.
     /// </summary>
     internal static class DownloadStart
     {
@@ -54,6 +55,12 @@ namespace Lanrovel.OSLoader
                         FirmwareLoaderStartUp.LogFile.WriteLogLineInternalError(0, string.Format(Resources.Download_NotConnected, connectionId, connected.ErrorObject), 0);
                         return ConnectionLost(transferType);
                     }
+                }
+                else if (download is IFirmwareDownloadConnect8400 bootLoader && !bootLoader.Connect(connectionId))
+                {
+                    // The boot loader is reached through the diagnosis adapter of this serial number.
+                    FirmwareLoaderStartUp.LogFile.WriteLogLineInternalError(0, string.Format(Resources.Download_NotConnected, connectionId, string.Empty), 0);
+                    return ConnectionLost(CommunicationHelper.ElementalCommunicationDefine(communicationType));
                 }
 
                 Dictionary<string, int> timeouts = CommunicationHelper.GetTimeouts(firmware, configuration);

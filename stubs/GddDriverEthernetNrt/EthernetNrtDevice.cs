@@ -1,7 +1,7 @@
 // Stand-in for a device behind the "Ethernet NRT" driver: its parameters and its own programming of a
 // firmware that was uploaded to its file system (ROOT/tmp/tmp.firmware), started by its parameter 1200.
 // Programming checks the uploaded files (there must be some, none of them empty); it then reports 20, 40,
-// 60, 80 and 100 percent in parameter 1201, restarts (the device does not answer for a while) and comes
+// 60, 80 and 100 percent in parameter 1201, restarts (the device does not answer for 3 s) and comes
 // back idle (0). A refused firmware gives 4 in 1201, the cause's number in 1202 and a line in the device
 // log ROOT/tmp/tmp.firmwarelog/firmwarelogfile.
 using System;
@@ -104,11 +104,11 @@ namespace GddDriverEthernetNrt
             }
 
             // The device restarts with the new firmware and comes back idle.
-            Thread.Sleep(500);
+            Thread.Sleep(1000);
             this.restarting = true;
             this.parameters[(StartProgramming, 0)] = (byte)0;
             this.parameters[(StatusProgramming, 0)] = (byte)0;
-            Thread.Sleep(1500);
+            Thread.Sleep(3000);
             this.restarting = false;
         }
     }

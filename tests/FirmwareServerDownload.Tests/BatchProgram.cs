@@ -22,7 +22,10 @@ namespace FirmwareServerDownload.Tests
             string drivers = Directory.CreateDirectory(Path.Combine(folder, "GDDrivers")).FullName;
             File.Copy(Path.Combine(output, "GDDrivers", "GddDriverEthernetNrt.dll"), Path.Combine(drivers, "GddDriverEthernetNrt.dll"), true);
             Firmware.WriteDevices(drivers, root, "127.0.0.1", "127.0.0.2");
-            string appSettings = string.Concat(settings.Select((value, i) => i % 2 == 0 ? $"<add key=\"{value}\" " : $"value=\"{value}\" />"));
+            // The LD2 adapter the program registers starts and pings an LD2 server it finds in the registry or running
+            // on the machine: the program's registry is its own, and no server answers at the address.
+            string appSettings = $"<add key=\"Ld2ServerAddress\" value=\"127.0.0.1:{SftpServer.FreePort()}\" />"
+                + string.Concat(settings.Select((value, i) => i % 2 == 0 ? $"<add key=\"{value}\" " : $"value=\"{value}\" />"));
             File.WriteAllText(Path.Combine(folder, "Lanrovel.OSLoader.exe.config"), File.ReadAllText(Path.Combine(output, "Lanrovel.OSLoader.exe.config"))
                 .Replace("</configuration>", $"<appSettings>{appSettings}</appSettings></configuration>"));
 
@@ -34,6 +37,7 @@ namespace FirmwareServerDownload.Tests
             };
             start.EnvironmentVariables["MONO_PATH"] = output;
             start.EnvironmentVariables["HOME"] = home;
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(home, "registry");
             using (Process process = Process.Start(start))
             {
                 string text = process.StandardOutput.ReadToEnd();

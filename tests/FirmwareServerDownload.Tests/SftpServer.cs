@@ -123,7 +123,7 @@ namespace FirmwareServerDownload.Tests
             }
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
