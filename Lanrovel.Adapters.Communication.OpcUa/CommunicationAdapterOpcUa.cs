@@ -5,6 +5,7 @@ using log4net;
 using Lanrovel.Engineering;
 using Lanrovel.Engineering.Certificates.Contracts;
 using Lanrovel.Engineering.Communication.Contracts.Model;
+using Lanrovel.Implementations.Communication;
 using Lanrovel.OpcUaClient.ControllerEngineeringInterface;
 using Opc.Ua;
 using Softing.Opc.Ua.Client;
@@ -18,7 +19,7 @@ namespace Lanrovel.Adapters.Communication.OpcUa
     /// The repository holds no parameter access over OPC UA: item definitions, items, reads and
     /// writes give an error.
     /// </summary>
-    public class CommunicationAdapterOpcUa : ICommunicationAdapter
+    public class CommunicationAdapterOpcUa : CommunicationAdapterBase
     {
         private const string NoParameterAccess = "The OPC UA channel reaches the controller's files, not its parameters";
 
@@ -34,16 +35,16 @@ namespace Lanrovel.Adapters.Communication.OpcUa
         }
 
         /// <inheritdoc />
-        public event EventHandler<ChannelEventArgs> ChannelStateChanged;
+        public override event EventHandler<ChannelEventArgs> ChannelStateChanged;
 
         /// <inheritdoc />
-        public event EventHandler<OnDataChangeEventArgs> OnDataChange;
+        public override event EventHandler<OnDataChangeEventArgs> OnDataChange;
 
         /// <inheritdoc />
-        public ReadOnlyCollection<IChannel> SearchAvailableChannels() => new ReadOnlyCollection<IChannel>(new IChannel[] { channel });
+        public override ReadOnlyCollection<IChannel> SearchAvailableChannels() => new ReadOnlyCollection<IChannel>(new IChannel[] { channel });
 
         /// <summary>Makes the client application, whose certificate stores are the certificate manager's.</summary>
-        public IResult<IChannel, bool> Open(IChannel channel)
+        public override IResult<IChannel, bool> Open(IChannel channel)
         {
             var opcUaChannel = Cast(channel);
             if (!opcUaChannel.IsOpen)
@@ -64,7 +65,7 @@ namespace Lanrovel.Adapters.Communication.OpcUa
         }
 
         /// <inheritdoc />
-        public void Close(IChannel channel)
+        public override void Close(IChannel channel)
         {
             var opcUaChannel = Cast(channel);
             if (opcUaChannel.IsOpen)
@@ -76,17 +77,17 @@ namespace Lanrovel.Adapters.Communication.OpcUa
         }
 
         /// <summary>None: controllers are not searched; a connection is made by the controller's address.</summary>
-        public ReadOnlyCollection<IConnection> SearchAvailableConnections(IChannel channel) => new ReadOnlyCollection<IConnection>(new IConnection[0]);
+        public override ReadOnlyCollection<IConnection> SearchAvailableConnections(IChannel channel) => new ReadOnlyCollection<IConnection>(new IConnection[0]);
 
         /// <inheritdoc />
-        public IResult<IChannel, IConnection> CreateConnection(IChannel channel, string connectionId) =>
+        public override IResult<IChannel, IConnection> CreateConnection(IChannel channel, string connectionId) =>
             new Result<IChannel, IConnection>(channel, Cast(channel).GetConnection(connectionId));
 
         /// <summary>
         /// Opens a session to the controller, with the connection's credentials or else the
         /// controller's default login; a failure gives the session's <see cref="OpcUaClient.Errors.OpcUaError"/>.
         /// </summary>
-        public IResult<IConnection, bool> Open(IConnection connection)
+        public override IResult<IConnection, bool> Open(IConnection connection)
         {
             var opcUaConnection = Cast(connection);
             var opcUaChannel = (OpcUaChannel)opcUaConnection.Channel;
@@ -122,7 +123,7 @@ namespace Lanrovel.Adapters.Communication.OpcUa
         }
 
         /// <inheritdoc />
-        public void Close(IConnection connection)
+        public override void Close(IConnection connection)
         {
             var opcUaConnection = Cast(connection);
             opcUaConnection.Session?.Dispose();
@@ -130,96 +131,56 @@ namespace Lanrovel.Adapters.Communication.OpcUa
             opcUaConnection.Channel.RemoveConnection(connection);
         }
 
-        /// <inheritdoc />
-        public IResult<IEnumerable<IResult<IChannel, IConnection>>, bool> CreateMultiConnections(IChannel channel, IEnumerable<string> connectionIds) =>
-            MultiConnectionResult.Of(connectionIds.Select(id => CreateConnection(channel, id)));
-
-        /// <inheritdoc />
-        public IResult<IEnumerable<IResult<IConnection, bool>>, bool> OpenMultiConnections(IEnumerable<IConnection> connections) =>
-            MultiConnectionResult.Of(connections.Select(Open));
-
-        /// <inheritdoc />
-        public IResult<IEnumerable<IConnection>, bool> CloseMultiConnections(IEnumerable<IConnection> connections)
-        {
-            var closed = connections.ToList();
-            closed.ForEach(Close);
-            return new Result<IEnumerable<IConnection>, bool>(closed, true);
-        }
-
         /// <summary>None: controllers are not searched.</summary>
-        public ReadOnlyCollection<IDictionary<string, object>> ScanExtended(IChannel channel) => new ReadOnlyCollection<IDictionary<string, object>>(new IDictionary<string, object>[0]);
+        public override ReadOnlyCollection<IDictionary<string, object>> ScanExtended(IChannel channel) => new ReadOnlyCollection<IDictionary<string, object>>(new IDictionary<string, object>[0]);
 
         /// <summary>False: controllers are not configured over this channel.</summary>
-        public bool ConfigureDevice(IChannel channel, IDictionary<string, object> configureRequest) => false;
+        public override bool ConfigureDevice(IChannel channel, IDictionary<string, object> configureRequest) => false;
 
         /// <inheritdoc />
-        public IResult<IConnection, IItemDefinition> CreateItemDefinitionByCode(IConnection connection, int code, int subCode, ItemDataType itemDataType, int byteLength) =>
+        public override IResult<IConnection, IItemDefinition> CreateItemDefinitionByCode(IConnection connection, int code, int subCode, ItemDataType itemDataType, int byteLength) =>
             new Result<IConnection, IItemDefinition>(connection, null, NoParameterAccess);
 
         /// <inheritdoc />
-        public IResult<IConnection, IItemDefinition> CreateItemDefinitionByIndex(IConnection connection, int index, int subIndex, ItemDataType itemDataType, int byteLength) =>
+        public override IResult<IConnection, IItemDefinition> CreateItemDefinitionByIndex(IConnection connection, int index, int subIndex, ItemDataType itemDataType, int byteLength) =>
             new Result<IConnection, IItemDefinition>(connection, null, NoParameterAccess);
 
         /// <inheritdoc />
-        public IResult<IItemDefinition, IItem> AddItem(IChannel channel, IItemDefinition itemDefinition) =>
+        public override IResult<IItemDefinition, IItem> AddItem(IChannel channel, IItemDefinition itemDefinition) =>
             new Result<IItemDefinition, IItem>(itemDefinition, null, NoParameterAccess);
 
         /// <inheritdoc />
-        public ReadOnlyCollection<IResult<IItemDefinition, IItem>> AddItems(IChannel channel, IEnumerable<IItemDefinition> itemDefinitions) =>
-            new ReadOnlyCollection<IResult<IItemDefinition, IItem>>(itemDefinitions.Select(definition => AddItem(channel, definition)));
+        public override IResult<IItem, bool> RemoveItem(IChannel channel, IItem item) => new Result<IItem, bool>(item, false, NoParameterAccess);
 
         /// <inheritdoc />
-        public IResult<IItem, bool> RemoveItem(IChannel channel, IItem item) => new Result<IItem, bool>(item, false, NoParameterAccess);
-
-        /// <inheritdoc />
-        public ReadOnlyCollection<IResult<IItem, bool>> RemoveItems(IChannel channel, IEnumerable<IItem> items) =>
-            new ReadOnlyCollection<IResult<IItem, bool>>(items.Select(item => RemoveItem(channel, item)));
-
-        /// <inheritdoc />
-        public IResult<IItemDefinition, object> Read(IChannel channel, IItemDefinition itemDefinition) =>
+        public override IResult<IItemDefinition, object> Read(IChannel channel, IItemDefinition itemDefinition) =>
             new Result<IItemDefinition, object>(itemDefinition, null, NoParameterAccess);
 
         /// <inheritdoc />
-        public ReadOnlyCollection<IResult<IItemDefinition, object>> Read(IChannel channel, IEnumerable<IItemDefinition> itemDefinitions) =>
-            new ReadOnlyCollection<IResult<IItemDefinition, object>>(itemDefinitions.Select(definition => Read(channel, definition)));
+        public override IResult<IItem, object> Read(IChannel channel, IItem item) => new Result<IItem, object>(item, null, NoParameterAccess);
 
         /// <inheritdoc />
-        public IResult<IItem, object> Read(IChannel channel, IItem item) => new Result<IItem, object>(item, null, NoParameterAccess);
-
-        /// <inheritdoc />
-        public ReadOnlyCollection<IResult<IItem, object>> Read(IChannel channel, IEnumerable<IItem> items) =>
-            new ReadOnlyCollection<IResult<IItem, object>>(items.Select(item => Read(channel, item)));
-
-        /// <inheritdoc />
-        public IResult<IItemDefinition, bool> Write(IChannel channel, IItemDefinition itemDefinition, object value) =>
+        public override IResult<IItemDefinition, bool> Write(IChannel channel, IItemDefinition itemDefinition, object value) =>
             new Result<IItemDefinition, bool>(itemDefinition, false, NoParameterAccess);
 
         /// <inheritdoc />
-        public ReadOnlyCollection<IResult<IItemDefinition, bool>> Write(IChannel channel, IDictionary<IItemDefinition, object> itemValues) =>
-            new ReadOnlyCollection<IResult<IItemDefinition, bool>>(itemValues.Select(itemValue => Write(channel, itemValue.Key, itemValue.Value)));
-
-        /// <inheritdoc />
-        public IResult<IItem, bool> Write(IChannel channel, IItem item, object value) => new Result<IItem, bool>(item, false, NoParameterAccess);
-
-        /// <inheritdoc />
-        public ReadOnlyCollection<IResult<IItem, bool>> Write(IChannel channel, IDictionary<IItem, object> itemValues) =>
-            new ReadOnlyCollection<IResult<IItem, bool>>(itemValues.Select(itemValue => Write(channel, itemValue.Key, itemValue.Value)));
+        public override IResult<IItem, bool> Write(IChannel channel, IItem item, object value) => new Result<IItem, bool>(item, false, NoParameterAccess);
 
         /// <summary>Nothing to suspend: the channel reports no data changes.</summary>
-        public void SuspendDataChange()
+        public override void SuspendDataChange()
         {
         }
 
         /// <summary>Nothing to resume: the channel reports no data changes.</summary>
-        public void ResumeDataChange()
+        public override void ResumeDataChange()
         {
         }
 
         /// <inheritdoc />
-        public void ShutDown() => Close(channel);
+        public override void ShutDown() => Close(channel);
 
         /// <inheritdoc />
-        public IDeviceFileServicesAdapter GetDeviceFileServicesAdapter(IConnection connection) => connection is OpcUaConnection ? fileAdapter : null;
+        public override IDeviceFileServicesAdapter GetDeviceFileServicesAdapter(IConnection connection) => connection is OpcUaConnection ? fileAdapter : null;
 
         private static OpcUaChannel Cast(IChannel channel) =>
             channel as OpcUaChannel ?? throw new ArgumentException("Invalid channel type!", nameof(channel));

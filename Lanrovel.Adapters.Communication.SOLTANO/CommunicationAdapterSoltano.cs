@@ -6,6 +6,7 @@ using System.ServiceModel;
 using System.Threading;
 using Lanrovel.Engineering;
 using Lanrovel.Engineering.Communication.Contracts.Model;
+using Lanrovel.Implementations.Communication;
 using Soltano.Driver.Contracts;
 using Soltano.Service.Contracts;
 
@@ -16,7 +17,7 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
     /// its drivers are the channels, its connections the connections, the parameters of a device
     /// the item definitions; items are monitored in a monitoring group of the service per channel.
     /// </summary>
-    public class CommunicationAdapterSoltano : ICommunicationAdapter
+    public class CommunicationAdapterSoltano : CommunicationAdapterBase
     {
         /// <summary>The address of the service's named pipe, which its host opens.</summary>
         public const string ServiceAddress = "net.pipe://localhost/SOLTANOService";
@@ -27,8 +28,8 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         /// <summary>A code's parameter index is this value less the code.</summary>
         private const int CodeBase = 0x5FFF;
 
-        /// <summary>The service's data type (VTTypes) of each item data type it has one for.</summary>
-        private static readonly Dictionary<ItemDataType, VTTypes> DataTypes = new Dictionary<ItemDataType, VTTypes>
+        /// <summary>The service's data type (VTTypes) of each item data type it has one for (the drivers' data types too).</summary>
+        public static readonly IReadOnlyDictionary<ItemDataType, VTTypes> DataTypes = new Dictionary<ItemDataType, VTTypes>
         {
             { ItemDataType.Byte, VTTypes.UINT8 },
             { ItemDataType.SByte, VTTypes.INT8 },
@@ -66,10 +67,10 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public event EventHandler<ChannelEventArgs> ChannelStateChanged;
+        public override event EventHandler<ChannelEventArgs> ChannelStateChanged;
 
         /// <inheritdoc />
-        public event EventHandler<OnDataChangeEventArgs> OnDataChange;
+        public override event EventHandler<OnDataChangeEventArgs> OnDataChange;
 
         /// <summary>The service, a client of its named pipe made on first use unless one was given.</summary>
         private ISoltanoService Service => service ?? (service = new ChannelFactory<ISoltanoService>(new NetNamedPipeBinding(), ServiceAddress).CreateChannel());
@@ -92,7 +93,7 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public ReadOnlyCollection<IChannel> SearchAvailableChannels()
+        public override ReadOnlyCollection<IChannel> SearchAvailableChannels()
         {
             try
             {
@@ -119,7 +120,7 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public IResult<IChannel, bool> Open(IChannel channel)
+        public override IResult<IChannel, bool> Open(IChannel channel)
         {
             var soltanoChannel = Cast(channel);
             if (!soltanoChannel.IsOpen)
@@ -138,7 +139,7 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public void Close(IChannel channel)
+        public override void Close(IChannel channel)
         {
             var soltanoChannel = Cast(channel);
             if (!soltanoChannel.IsOpen)
@@ -160,7 +161,7 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public ReadOnlyCollection<IConnection> SearchAvailableConnections(IChannel channel)
+        public override ReadOnlyCollection<IConnection> SearchAvailableConnections(IChannel channel)
         {
             var soltanoChannel = Cast(channel);
             var scan = Service.Scan(new ScanRequest { HandleClient = Client, HandleChannel = soltanoChannel.Handle, ConfigData = soltanoChannel.ScanPath });
@@ -168,11 +169,11 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public IResult<IChannel, IConnection> CreateConnection(IChannel channel, string connectionId) =>
+        public override IResult<IChannel, IConnection> CreateConnection(IChannel channel, string connectionId) =>
             new Result<IChannel, IConnection>(channel, Cast(channel).GetConnection(connectionId));
 
         /// <inheritdoc />
-        public IResult<IConnection, bool> Open(IConnection connection)
+        public override IResult<IConnection, bool> Open(IConnection connection)
         {
             var soltanoConnection = Cast(connection);
             if (!soltanoConnection.IsOpen)
@@ -195,7 +196,7 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public void Close(IConnection connection)
+        public override void Close(IConnection connection)
         {
             var soltanoConnection = Cast(connection);
             if (soltanoConnection.IsOpen)
@@ -208,23 +209,7 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public IResult<IEnumerable<IResult<IChannel, IConnection>>, bool> CreateMultiConnections(IChannel channel, IEnumerable<string> connectionIds) =>
-            MultiConnectionResult.Of(connectionIds.Select(id => CreateConnection(channel, id)));
-
-        /// <inheritdoc />
-        public IResult<IEnumerable<IResult<IConnection, bool>>, bool> OpenMultiConnections(IEnumerable<IConnection> connections) =>
-            MultiConnectionResult.Of(connections.Select(Open));
-
-        /// <inheritdoc />
-        public IResult<IEnumerable<IConnection>, bool> CloseMultiConnections(IEnumerable<IConnection> connections)
-        {
-            var closed = connections.ToList();
-            closed.ForEach(Close);
-            return new Result<IEnumerable<IConnection>, bool>(closed, true);
-        }
-
-        /// <inheritdoc />
-        public ReadOnlyCollection<IDictionary<string, object>> ScanExtended(IChannel channel)
+        public override ReadOnlyCollection<IDictionary<string, object>> ScanExtended(IChannel channel)
         {
             var scan = Service.ScanExtended(new ScanRequest { HandleClient = Client, HandleChannel = Cast(channel).Handle, ConfigData = channel.ScanPath });
             return new ReadOnlyCollection<IDictionary<string, object>>(
@@ -232,15 +217,15 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public bool ConfigureDevice(IChannel channel, IDictionary<string, object> configureRequest) =>
+        public override bool ConfigureDevice(IChannel channel, IDictionary<string, object> configureRequest) =>
             Service.ConfigureDevice(new ConfigureDeviceRequest { HandleClient = Client, HandleChannel = Cast(channel).Handle, ConfigData = new Dictionary<string, object>(configureRequest) }).Success;
 
         /// <inheritdoc />
-        public IResult<IConnection, IItemDefinition> CreateItemDefinitionByCode(IConnection connection, int code, int subCode, ItemDataType itemDataType, int byteLength) =>
+        public override IResult<IConnection, IItemDefinition> CreateItemDefinitionByCode(IConnection connection, int code, int subCode, ItemDataType itemDataType, int byteLength) =>
             CreateItemDefinitionByIndex(connection, CodeBase - code, subCode, itemDataType, byteLength);
 
         /// <inheritdoc />
-        public IResult<IConnection, IItemDefinition> CreateItemDefinitionByIndex(IConnection connection, int index, int subIndex, ItemDataType itemDataType, int byteLength)
+        public override IResult<IConnection, IItemDefinition> CreateItemDefinitionByIndex(IConnection connection, int index, int subIndex, ItemDataType itemDataType, int byteLength)
         {
             var soltanoConnection = Cast(connection);
             if (!DataTypes.TryGetValue(itemDataType, out var dataType))
@@ -252,7 +237,7 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public IResult<IItemDefinition, IItem> AddItem(IChannel channel, IItemDefinition itemDefinition)
+        public override IResult<IItemDefinition, IItem> AddItem(IChannel channel, IItemDefinition itemDefinition)
         {
             var soltanoChannel = Cast(channel);
             lock (soltanoChannel)
@@ -290,11 +275,7 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public ReadOnlyCollection<IResult<IItemDefinition, IItem>> AddItems(IChannel channel, IEnumerable<IItemDefinition> itemDefinitions) =>
-            new ReadOnlyCollection<IResult<IItemDefinition, IItem>>(itemDefinitions.Select(definition => AddItem(channel, definition)));
-
-        /// <inheritdoc />
-        public IResult<IItem, bool> RemoveItem(IChannel channel, IItem item)
+        public override IResult<IItem, bool> RemoveItem(IChannel channel, IItem item)
         {
             var soltanoChannel = Cast(channel);
             var soltanoItem = Cast(item);
@@ -309,61 +290,41 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <inheritdoc />
-        public ReadOnlyCollection<IResult<IItem, bool>> RemoveItems(IChannel channel, IEnumerable<IItem> items) =>
-            new ReadOnlyCollection<IResult<IItem, bool>>(items.Select(item => RemoveItem(channel, item)));
-
-        /// <inheritdoc />
-        public IResult<IItemDefinition, object> Read(IChannel channel, IItemDefinition itemDefinition)
+        public override IResult<IItemDefinition, object> Read(IChannel channel, IItemDefinition itemDefinition)
         {
             var result = Service.ReadParameter(new ReadParameterRequest { HandleClient = Client, Parameter = Cast(itemDefinition).Parameter });
             return new Result<IItemDefinition, object>(itemDefinition, result.Value, result.Success ? null : result.Error);
         }
 
         /// <inheritdoc />
-        public ReadOnlyCollection<IResult<IItemDefinition, object>> Read(IChannel channel, IEnumerable<IItemDefinition> itemDefinitions) =>
-            new ReadOnlyCollection<IResult<IItemDefinition, object>>(itemDefinitions.Select(definition => Read(channel, definition)));
-
-        /// <inheritdoc />
-        public IResult<IItem, object> Read(IChannel channel, IItem item)
+        public override IResult<IItem, object> Read(IChannel channel, IItem item)
         {
             var result = Read(channel, Cast(item).ItemDefinition);
             return new Result<IItem, object>(item, result.ResultObject, result.ErrorObject);
         }
 
         /// <inheritdoc />
-        public ReadOnlyCollection<IResult<IItem, object>> Read(IChannel channel, IEnumerable<IItem> items) =>
-            new ReadOnlyCollection<IResult<IItem, object>>(items.Select(item => Read(channel, item)));
-
-        /// <inheritdoc />
-        public IResult<IItemDefinition, bool> Write(IChannel channel, IItemDefinition itemDefinition, object value)
+        public override IResult<IItemDefinition, bool> Write(IChannel channel, IItemDefinition itemDefinition, object value)
         {
             var result = Service.WriteParameter(new WriteParameterRequest { HandleClient = Client, Parameter = Cast(itemDefinition).Parameter, Value = value });
             return new Result<IItemDefinition, bool>(itemDefinition, result.Success, result.Success ? null : result.Error);
         }
 
         /// <inheritdoc />
-        public ReadOnlyCollection<IResult<IItemDefinition, bool>> Write(IChannel channel, IDictionary<IItemDefinition, object> itemValues) =>
-            new ReadOnlyCollection<IResult<IItemDefinition, bool>>(itemValues.Select(itemValue => Write(channel, itemValue.Key, itemValue.Value)));
-
-        /// <inheritdoc />
-        public IResult<IItem, bool> Write(IChannel channel, IItem item, object value)
+        public override IResult<IItem, bool> Write(IChannel channel, IItem item, object value)
         {
             var result = Write(channel, Cast(item).ItemDefinition, value);
             return new Result<IItem, bool>(item, result.ResultObject, result.ErrorObject);
         }
 
         /// <inheritdoc />
-        public ReadOnlyCollection<IResult<IItem, bool>> Write(IChannel channel, IDictionary<IItem, object> itemValues) =>
-            new ReadOnlyCollection<IResult<IItem, bool>>(itemValues.Select(itemValue => Write(channel, itemValue.Key, itemValue.Value)));
+        public override void SuspendDataChange() => SetDataChange(false);
 
         /// <inheritdoc />
-        public void SuspendDataChange() => SetDataChange(false);
+        public override void ResumeDataChange() => SetDataChange(true);
 
         /// <inheritdoc />
-        public void ResumeDataChange() => SetDataChange(true);
-
-        /// <inheritdoc />
-        public void ShutDown()
+        public override void ShutDown()
         {
             lock (channels)
             {
@@ -378,7 +339,7 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         }
 
         /// <summary>Null: the service has no file services.</summary>
-        public IDeviceFileServicesAdapter GetDeviceFileServicesAdapter(IConnection connection) => null;
+        public override IDeviceFileServicesAdapter GetDeviceFileServicesAdapter(IConnection connection) => null;
 
         private static SoltanoChannel Cast(IChannel channel) =>
             channel as SoltanoChannel ?? throw new ArgumentException("Invalid channel type!", nameof(channel));

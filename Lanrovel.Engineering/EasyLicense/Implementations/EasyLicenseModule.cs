@@ -1,14 +1,7 @@
 namespace Lanrovel.Engineering.EasyLicense.Implementations
 {
     /// <summary>The module of the licensing; the Firmware Loader uses none of its services.</summary>
-    public class EasyLicenseModule : IEngineeringModule
+    public class EasyLicenseModule : ModuleWithoutServices
     {
-        public void AddServices(EngineeringServicesContainer services)
-        {
-        }
-
-        public void Initialize()
-        {
-        }
     }
 }

@@ -4,14 +4,7 @@ namespace Lanrovel.Engineering.GuiSupport.Implementations
     /// The module of the GUI support. The GUI's invoker is registered by SystemManager.Initialize;
     /// the module itself adds no service.
     /// </summary>
-    public class GuiSupportModule : IEngineeringModule
+    public class GuiSupportModule : ModuleWithoutServices
     {
-        public void AddServices(EngineeringServicesContainer services)
-        {
-        }
-
-        public void Initialize()
-        {
-        }
     }
 }
