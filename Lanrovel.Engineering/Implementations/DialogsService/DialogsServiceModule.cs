@@ -1,9 +1,18 @@
 using Lanrovel.Engineering;
+using Lanrovel.Engineering.DialogsService.Contracts.Services;
 
 namespace Lanrovel.Implementations.DialogsService
 {
-    /// <summary>The module of the dialogs service; the repository holds no service of it.</summary>
-    public class DialogsServiceModule : ModuleWithoutServices
+    /// <summary>Registers the dialogs service.</summary>
+    public class DialogsServiceModule : IEngineeringModule
     {
+        public void AddServices(EngineeringServicesContainer services)
+        {
+            services.Add<IDialogsService, FileDialogs>();
+        }
+
+        public void Initialize()
+        {
+        }
     }
 }

@@ -1,17 +1,67 @@
 using System.Collections.Generic;
 using System.Linq;
 using Lanrovel.Engineering;
+using Lanrovel.Engineering.ConnectionManager.Contracts.Services;
+using Lanrovel.Engineering.Device.Contracts.Services;
 using Lanrovel.Engineering.ProjectManager.Contracts.Services;
+using Lanrovel.Model.Device;
 using Lanrovel.Model.ProjectManager;
+using Microsoft.Practices.Unity;
 
 namespace Lanrovel.Implementations.ProjectManager
 {
-    /// <summary>The tree of the current project's elements, and the factory of its folders.</summary>
+    /// <summary>The tree of the current project's elements and its file, and the factory of its folders.</summary>
     internal sealed class ProjectManager : IProjectManager, IObjectFactory
     {
         private readonly Dictionary<IProjectElement, List<IProjectElement>> children = new Dictionary<IProjectElement, List<IProjectElement>>();
 
         public IProject CurrentProject { get; } = new Project();
+
+        public string FileName { get; private set; }
+
+        [Dependency]
+        public IDeviceManager DeviceManager { get; set; }
+
+        [Dependency]
+        public IConnectionManager ConnectionManager { get; set; }
+
+        public void Open(string fileName)
+        {
+            // The file is read first: one that cannot be read leaves the project as it is.
+            List<ProjectDevice> opened = ProjectFile.Read(fileName);
+            foreach (IDevice device in this.DeviceManager.Devices)
+            {
+                this.ConnectionManager.Disconnect(device);
+                this.DeviceManager.DeleteDevice(device);
+            }
+
+            lock (this.children)
+            {
+                this.children.Clear();
+            }
+
+            foreach (ProjectDevice read in opened)
+            {
+                var device = (ProjectDevice)this.DeviceManager.CreateDevice(read.EncodedType);
+                foreach (KeyValuePair<Engineering.Parameter.Contracts.Model.ParameterId, object> kept in read.OfflineValues)
+                {
+                    device.OfflineValues[kept.Key] = kept.Value;
+                }
+
+                this.Insert(this.CurrentProject, device);
+            }
+
+            this.FileName = fileName;
+        }
+
+        public void Save(string fileName, bool asCopy)
+        {
+            ProjectFile.Write(fileName, this.DeviceManager.Devices.OfType<ProjectDevice>());
+            if (!asCopy)
+            {
+                this.FileName = fileName;
+            }
+        }
 
         public void Insert(IProjectElement parent, IProjectElement element)
         {
