@@ -10,6 +10,7 @@ public sealed class Device
     private readonly ConcurrentDictionary<(int Index, int SubIndex), object> parameters = new();
     private readonly ConcurrentDictionary<(int Index, int SubIndex), Table> tables = new();
     private readonly ConcurrentDictionary<(int Index, int SubIndex), (int Index, int SubIndex)> clears = new();
+    private readonly ConcurrentDictionary<(int Index, int SubIndex), object> commands = new();
 
     public Device(string address) => Address = address;
 
@@ -35,6 +36,11 @@ public sealed class Device
         clears[(commandIndex, commandSubIndex)] = (index, subIndex);
 
     /// <summary>
+    /// Adds a command parameter: a value written to it is carried out at once, so it reads its idle value again.
+    /// </summary>
+    internal void AddCommand(int index, int subIndex, object idle) => parameters[(index, subIndex)] = commands[(index, subIndex)] = idle;
+
+    /// <summary>
     /// The parameter's value, of the type it was given; KeyNotFoundException when the device has no such parameter.
     /// </summary>
     public object Read(int index, int subIndex) =>
@@ -48,6 +54,10 @@ public sealed class Device
     {
         var current = Read(index, subIndex);
         parameters[(index, subIndex)] = Convert.ChangeType(value, current.GetType(), CultureInfo.InvariantCulture);
+        if (commands.TryGetValue((index, subIndex), out var idle))
+        {
+            parameters[(index, subIndex)] = idle;
+        }
         if (clears.TryGetValue((index, subIndex), out var cleared) && Convert.ToInt64(value, CultureInfo.InvariantCulture) != 0)
         {
             tables[cleared].Clear();

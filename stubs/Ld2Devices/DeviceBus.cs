@@ -14,6 +14,8 @@
 //                                     parameter SELINDEX:SELSUBINDEX holds, past the last row as zeros (e.g. a logbook)
 //   clears INDEX SUBINDEX TINDEX TSUBINDEX
 //                                     writing a value other than 0 to the parameter empties the table TINDEX:TSUBINDEX
+//   command INDEX SUBINDEX TYPE       a command parameter: it reads 0, and 0 again once written (the device carries
+//                                     the command out at once)
 // A device with a dir, file or binfile line has a file system (1 MiB); writes change the devices in memory only.
 using System.Globalization;
 
@@ -66,6 +68,9 @@ public sealed class DeviceBus
                     break;
                 case "clears":
                     device!.AddClear(ParseNumber(parts[1]), ParseNumber(parts[2]), ParseNumber(parts[3]), ParseNumber(parts[4]));
+                    break;
+                case "command":
+                    device!.AddCommand(ParseNumber(parts[1]), ParseNumber(parts[2]), ParseValue("0", Type.GetType("System." + parts[3], true)!));
                     break;
                 default:
                     throw new FormatException($"{path}:{number}: unknown entry '{parts[0]}'");
