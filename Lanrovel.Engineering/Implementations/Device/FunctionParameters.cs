@@ -12,7 +12,7 @@ namespace Lanrovel.Implementations.Device
     /// The parameters through which a device offers a function: the first code of the parameter group
     /// of the function's name in its description (e.g. "ControllerInhibit").
     /// </summary>
-    internal static class FunctionParameters
+    public static class FunctionParameters
     {
         /// <summary>The function's parameter; null where the description names none.</summary>
         public static IParameter Get(IDevice device, string function)

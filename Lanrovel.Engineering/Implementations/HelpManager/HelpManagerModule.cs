@@ -3,14 +3,7 @@ using Lanrovel.Engineering;
 namespace Lanrovel.Implementations.HelpManager
 {
     /// <summary>The module of the online help; nothing in the repository asks for a service of it.</summary>
-    public class HelpManagerModule : IEngineeringModule
+    public class HelpManagerModule : ModuleWithoutServices
     {
-        public void AddServices(EngineeringServicesContainer services)
-        {
-        }
-
-        public void Initialize()
-        {
-        }
     }
 }
