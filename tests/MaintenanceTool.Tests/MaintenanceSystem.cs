@@ -64,6 +64,7 @@ param 0x5FF4 0 UInt16 3000
         public void Dispose()
         {
             this.Server.Dispose();
+            Directory.Delete(Folder, true);
         }
 
         /// <summary>The file names the user gives, in turn.</summary>
