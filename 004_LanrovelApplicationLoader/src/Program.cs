@@ -58,8 +58,10 @@ namespace Lanrovel.ApplicationLoader
             }
             finally
             {
-                // The channels' streams end with them, so the program can end.
+                // The channels' streams end with them, and with their adapters' shut down where
+                // another program still holds a channel open, so the program can end.
                 opened.ForEach(communication.Close);
+                opened.Select(channel => channel.CommunicationAdapter).Distinct().ToList().ForEach(adapter => adapter.ShutDown());
             }
         }
 
