@@ -59,7 +59,7 @@ namespace Lanrovel.Adapters.Communication.GDD
             var gddChannel = Cast(channel);
             if (!gddChannel.IsOpen)
             {
-                gddChannel.IsOpen = true;
+                gddChannel.Opened = true;
                 ChannelStateChanged?.Invoke(this, new ChannelEventArgs(channel));
             }
 
@@ -73,7 +73,7 @@ namespace Lanrovel.Adapters.Communication.GDD
             if (gddChannel.IsOpen)
             {
                 gddChannel.Connections.ToList().ForEach(Close);
-                gddChannel.IsOpen = false;
+                gddChannel.Opened = false;
                 ChannelStateChanged?.Invoke(this, new ChannelEventArgs(channel));
             }
         }

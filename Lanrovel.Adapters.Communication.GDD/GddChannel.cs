@@ -1,74 +1,35 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using Lanrovel.Adapters.Communication.GDD.Contracts;
-using Lanrovel.Engineering.Communication.Contracts.Model;
+using Lanrovel.Implementations.Communication;
 
 namespace Lanrovel.Adapters.Communication.GDD
 {
     /// <summary>The channel of one GDD driver, named as the driver; its connections are devices by address.</summary>
-    public class GddChannel : IChannel
+    public class GddChannel : ChannelBase<GddConnection>
     {
-        private readonly ConcurrentDictionary<string, GddConnection> connections = new ConcurrentDictionary<string, GddConnection>();
-
         public GddChannel(CommunicationAdapterGdd communicationAdapter, IDriver driver)
+            : base(communicationAdapter)
         {
-            CommunicationAdapter = communicationAdapter;
             Driver = driver;
         }
-
-        /// <inheritdoc />
-        public event EventHandler<CertificateArgs> CertificateValidating;
-
-        /// <inheritdoc />
-        public event EventHandler<ChannelEventArgs> CloseDataChange;
-
-        /// <inheritdoc />
-        public event EventHandler<ChannelEventArgs> CloseChannelStateChange;
 
         public IDriver Driver { get; }
 
         /// <inheritdoc />
-        public ICommunicationAdapter CommunicationAdapter { get; }
+        public override string Id => Driver.Name;
 
         /// <inheritdoc />
-        public string Id => Driver.Name;
+        public override string Name => Driver.Name;
 
         /// <inheritdoc />
-        public string Name => Driver.Name;
+        public override bool IsOpen => Opened;
+
+        /// <summary>Gets or sets whether the driver is open for the channel.</summary>
+        internal bool Opened { get; set; }
 
         /// <inheritdoc />
-        public bool IsOpen { get; internal set; }
+        protected override GddConnection NewConnection(string id) => new GddConnection(this, id);
 
         /// <inheritdoc />
-        public string ScanPath { get; set; }
-
-        /// <inheritdoc />
-        public bool IsOperational => IsOpen;
-
-        /// <inheritdoc />
-        public bool RequiresAuthentication => false;
-
-        /// <inheritdoc />
-        public Credentials DefaultCredentials => null;
-
-        /// <inheritdoc />
-        public Credentials Credentials { get; set; }
-
-        internal ICollection<GddConnection> Connections => connections.Values;
-
-        /// <inheritdoc />
-        public string GetDisplayName() => Name;
-
-        /// <inheritdoc />
-        public void RemoveConnection(IConnection connection)
-        {
-            if (connection is GddConnection gddConnection)
-            {
-                connections.TryRemove(gddConnection.Address, out _);
-            }
-        }
-
-        internal GddConnection GetConnection(string address) => connections.GetOrAdd(address, id => new GddConnection(this, id));
+        protected override string IdOf(GddConnection connection) => connection.Address;
     }
 }

@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Threading;
-using Lanrovel.Engineering.Communication.Contracts.Model;
+using Lanrovel.Implementations.Communication;
 
 namespace Lanrovel.Adapters.Communication.SOLTANO
 {
@@ -10,54 +8,25 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
     /// A driver of the Soltano service: its id is the driver's, its handle the service's channel
     /// once open. The items added to it are monitored in one monitoring group of the service.
     /// </summary>
-    public class SoltanoChannel : IChannel
+    public class SoltanoChannel : ChannelBase<SoltanoConnection>
     {
-        private readonly ConcurrentDictionary<string, SoltanoConnection> connections = new ConcurrentDictionary<string, SoltanoConnection>();
-
         public SoltanoChannel(CommunicationAdapterSoltano communicationAdapter, string id)
+            : base(communicationAdapter)
         {
-            CommunicationAdapter = communicationAdapter;
             Id = id;
         }
 
         /// <inheritdoc />
-        public event EventHandler<CertificateArgs> CertificateValidating;
-
-        /// <inheritdoc />
-        public event EventHandler<ChannelEventArgs> CloseDataChange;
-
-        /// <inheritdoc />
-        public event EventHandler<ChannelEventArgs> CloseChannelStateChange;
-
-        /// <inheritdoc />
-        public ICommunicationAdapter CommunicationAdapter { get; }
-
-        /// <inheritdoc />
-        public string Id { get; }
+        public override string Id { get; }
 
         /// <summary>Gets the driver's id: the service names its drivers by their ids only.</summary>
-        public string Name => Id;
+        public override string Name => Id;
 
         /// <summary>Gets or sets the service's handle of the open channel.</summary>
         public uint Handle { get; set; }
 
         /// <inheritdoc />
-        public bool IsOpen => Handle != 0;
-
-        /// <summary>Gets or sets the configuration the driver scans with.</summary>
-        public string ScanPath { get; set; }
-
-        /// <inheritdoc />
-        public bool IsOperational => IsOpen;
-
-        /// <inheritdoc />
-        public bool RequiresAuthentication => false;
-
-        /// <inheritdoc />
-        public Credentials DefaultCredentials => null;
-
-        /// <inheritdoc />
-        public Credentials Credentials { get; set; }
+        public override bool IsOpen => Handle != 0;
 
         /// <summary>Gets or sets the service's handle of the channel's monitoring group; 0 while there is none.</summary>
         internal uint MonitoringGroup { get; set; }
@@ -71,28 +40,10 @@ namespace Lanrovel.Adapters.Communication.SOLTANO
         /// <summary>Gets the monitored items by their entry handles.</summary>
         internal ConcurrentDictionary<uint, SoltanoItem> Items { get; } = new ConcurrentDictionary<uint, SoltanoItem>();
 
-        internal IEnumerable<SoltanoConnection> Connections => connections.Values;
+        /// <inheritdoc />
+        protected override SoltanoConnection NewConnection(string id) => new SoltanoConnection(this, id);
 
         /// <inheritdoc />
-        public string GetDisplayName() => Name;
-
-        /// <inheritdoc />
-        public void RemoveConnection(IConnection connection)
-        {
-            if (connection is SoltanoConnection known)
-            {
-                connections.TryRemove(known.Id, out _);
-            }
-        }
-
-        /// <summary>The channel's connection to the device, made when there is none yet.</summary>
-        internal SoltanoConnection GetConnection(string id) => connections.GetOrAdd(id, key => new SoltanoConnection(this, key));
-
-        /// <summary>Tells that the closed channel reports neither data nor state changes any more.</summary>
-        internal void RaiseClosed()
-        {
-            CloseDataChange?.Invoke(this, new ChannelEventArgs(this));
-            CloseChannelStateChange?.Invoke(this, new ChannelEventArgs(this));
-        }
+        protected override string IdOf(SoltanoConnection connection) => connection.Id;
     }
 }
