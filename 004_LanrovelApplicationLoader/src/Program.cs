@@ -58,9 +58,8 @@ namespace Lanrovel.ApplicationLoader
             }
             finally
             {
-                // The channels' streams end with them, and with their adapters' shut down where
-                // another program still holds a channel open, so the program can end.
-                opened.ForEach(communication.Close);
+                // The adapters close their channels and end the channels' streams, also where another
+                // program still holds a channel open, so the program can end.
                 opened.Select(channel => channel.CommunicationAdapter).Distinct().ToList().ForEach(adapter => adapter.ShutDown());
             }
         }
