@@ -15,6 +15,7 @@ using Lanrovel.Implementations.Device;
 using Lanrovel.Implementations.Parameter;
 using Lanrovel.Implementations.ProjectManager;
 using Lanrovel.Logging;
+using Lanrovel.Model.Device;
 using Microsoft.Win32;
 
 namespace CommissioningSequence.Example
@@ -52,7 +53,14 @@ namespace CommissioningSequence.Example
             communication.Open(channel);
             try
             {
-                var sequence = new Sequence(SystemManager.GetService<IDeviceManager>().CreateDevice(communication.CreateConnection(channel, address).ResultObject))
+                IDevice device = SystemManager.GetService<IDeviceManager>().CreateDevice(communication.CreateConnection(channel, address).ResultObject);
+                if (device == null)
+                {
+                    Console.WriteLine("No device at " + address);
+                    return 1;
+                }
+
+                var sequence = new Sequence(device)
                 {
                     InertiaMotor = 0.001,
                     RatedSpeed = 3000,

@@ -28,7 +28,7 @@ namespace SecurityExample
     public static class Program
     {
         [STAThread]
-        public static void Main()
+        public static int Main()
         {
             SystemManager.Initialize(null)
                 .Add(new ApplicationControllerModule())
@@ -44,7 +44,14 @@ namespace SecurityExample
                 .InitializeModules();
             using (var server = new Ld2Device(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Devices.txt"))))
             {
-                IDevice device = server.Connect("10.0.0.8.1.1:1");
+                const string address = "10.0.0.8.1.1:1";
+                IDevice device = server.Connect(address);
+                if (device == null)
+                {
+                    Console.WriteLine("No device at " + address);
+                    return 1;
+                }
+
                 SystemManager.GetService<IConnectionManager>().GetConnection(device).Credentials = new Credentials("Service", "Secret123");
                 var panel = new SecuritySettingsControl { Dock = DockStyle.Fill };
                 panel.Initialize(device);
@@ -54,6 +61,8 @@ namespace SecurityExample
                 form.FormClosing += (sender, e) => panel.OnHideControl();
                 Application.Run(form);
             }
+
+            return 0;
         }
     }
 }
