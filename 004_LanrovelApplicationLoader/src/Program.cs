@@ -18,8 +18,9 @@ namespace Lanrovel.ApplicationLoader
     /// The start of the Application Loader: one batch line, one download of its data file to the device at
     /// its connection. The command file, where given, holds the download's settings, a "Name=value" a line:
     /// the names of <see cref="Helper.AdditionalDataKey"/>, Communication (BusServer, Ftp or Local),
-    /// StartController and EnableController. The exit code is 0 when the download succeeded, 1 when it
-    /// failed or was refused, the error number of a batch line that is not valid.
+    /// StartController and EnableController. A parameter set's safety data are loaded after its download.
+    /// The exit code is 0 when the download succeeded, 1 when it (or its safety data) failed or was refused,
+    /// the error number of a batch line that is not valid.
     /// </summary>
     internal static class Program
     {
@@ -79,7 +80,9 @@ namespace Lanrovel.ApplicationLoader
             }
 
             messageHandler.WaitForFinish(transfer);
-            return helper.TransferProcess.Successful ? 0 : Fail(logFile, Helper.ErrorErrDownload);
+
+            // The safety data that a parameter set's download kept go to the device after it.
+            return helper.TransferProcess.Successful && (helper.SafetyDataStore == null || helper.LoadSafetyData(device)) ? 0 : Fail(logFile, Helper.ErrorErrDownload);
         }
 
         private static bool Setting(Dictionary<string, string> settings, string name)

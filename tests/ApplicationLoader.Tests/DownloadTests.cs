@@ -80,19 +80,6 @@ namespace ApplicationLoader.Tests
         }
 
         [Fact]
-        public void TheSafetyDataOfAParameterSetAreLoadedAfterItsDownload()
-        {
-            IDevice drive = this.loader.Connect(LoaderFixture.Drive);
-            this.loader.Write("safe/Safety/SafePar.ssf", "SAFETY");
-            string set = this.loader.Write("safe/set.gdc", "Source=Customer\n[ParameterSet 1]\nC00011/0=2000\n");
-            var helper = new Helper();
-
-            Assert.True(this.loader.Download(helper, set, drive, null, NonBusServerCommunication.BusServer));
-            Assert.True(helper.LoadSafetyData(drive));
-            Assert.Equal("SAFETY", this.loader.ReadFile(drive, "/NVM/safety/SafePar.ssf"));
-        }
-
-        [Fact]
         public void ADeviceApplicationReplacesTheMotecFilesParameterisesTheIoLinkDeviceAndChangesTheFieldbus()
         {
             IDevice drive = this.loader.Connect(LoaderFixture.Motec);

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ApplicationLoader.Tests
 {
-    /// <summary>Jobs 1 and 2: the batch line, and a parameter set downloaded by the program started with mono.</summary>
+    /// <summary>Jobs 1 and 2: the batch line, and parameter sets (with their safety data) downloaded by the program started with mono.</summary>
     [Collection(LoaderFixture.Collection)]
     public class ProgramTests
     {
@@ -61,6 +61,22 @@ namespace ApplicationLoader.Tests
             Assert.True(helper.SaveParameterSets(drive, messageHandler));
             messageHandler.WaitForFinish(helper.TransferProcess.Transfers[0]);
             Assert.Equal(1, Convert.ToInt32(this.loader.Read(drive, new CodeId(2, 1))));
+        }
+
+        /// <summary>The device without the folder /NVM/safety refuses the safety data.</summary>
+        [Fact]
+        public void TheSafetyDataOfAParameterSetGoDownAfterItAndADeviceRefusingThemEndsTheProgramWith1()
+        {
+            IDevice drive = this.loader.Connect(LoaderFixture.Drive);
+            this.loader.Write("safe/Safety/SafePar.ssf", "SAFETY");
+            this.loader.Write("safe/Safety/SafePWD.pwd", "PASSWORD");
+            string set = this.loader.Write("safe/set.gdc", "Source=Customer\n[ParameterSet 1]\nC00011/0=2000\n");
+
+            (int exitCode, string output) = this.loader.Run($"/Connection={LoaderFixture.Drive} /DataFile={set}");
+
+            Assert.True(exitCode == 0, output);
+            Assert.Equal(new[] { "SAFETY", "PASSWORD" }, new[] { "/NVM/safety/SafePar.ssf", "/NVM/safety/SafePWD.pwd" }.Select(file => this.loader.ReadFile(drive, file)));
+            Assert.Equal(1, this.loader.Run($"/Connection={LoaderFixture.ProgramDrive} /DataFile={set}").ExitCode);
         }
 
         [Fact]
