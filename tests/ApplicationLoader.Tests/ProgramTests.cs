@@ -80,6 +80,18 @@ namespace ApplicationLoader.Tests
         }
 
         [Fact]
+        public void TheFirstSetOfAnI500sCustomerParameterSetGoesDownAndIsSaved()
+        {
+            IDevice drive = this.loader.Connect(LoaderFixture.I500);
+            string set = this.loader.Write("i500.gdc", "Source=Customer\nEncodedType=IOFW51AR10\n[ParameterSet 1]\nI6080=4000\nI6083:0=250\n[ParameterSet 2]\nI6080=5000\n");
+
+            (int exitCode, string output) = this.loader.Run($"/Connection={LoaderFixture.I500} /DataFile={set}");
+
+            Assert.True(exitCode == 0, output);
+            Assert.Equal(new[] { 4000, 250, 1 }, new ParameterId[] { new IndexId(0x6080, 0), new IndexId(0x6083, 0), new CodeId(2, 1) }.Select(id => Convert.ToInt32(this.loader.Read(drive, id))));
+        }
+
+        [Fact]
         public void NothingIsDownloadedToADeviceWhoseControllerCannotBeInhibited()
         {
             IDevice drive = this.loader.Connect(LoaderFixture.DriveWithoutInhibit);

@@ -5,6 +5,7 @@ using Lanrovel.Engineering;
 using Lanrovel.Engineering.ApplicationData.Contracts.Model;
 using Lanrovel.Engineering.ApplicationData.Contracts.Services;
 using Lanrovel.Engineering.Device.Contracts.Services;
+using Lanrovel.Implementations.ParameterFileManager;
 using Lanrovel.Model.Device;
 
 namespace Lanrovel.Implementations.ApplicationData
@@ -37,7 +38,12 @@ namespace Lanrovel.Implementations.ApplicationData
             switch (kind)
             {
                 case ApplicationIndexes.ParameterSet_Param:
-                    return GdcFile.Open(fileName, type);
+                    // The set of an i500 (a file made for an IOFW5... type) is an i500's parameter file, whose
+                    // Index the Application Loader takes as OS_9400PowerFirmware: it hands an i500 the values of
+                    // no other parameter file.
+                    ParameterFile content = ParameterFile.Read(new FileInfo(fileName));
+                    bool i500 = content?.EncodedType?.StartsWith("IOFW5", StringComparison.OrdinalIgnoreCase) == true;
+                    return content == null ? null : new GdcFile(fileName, i500 ? new ApplicationDataType(ApplicationIndexes.OS_9400PowerFirmware, kind) : type, content);
                 case ApplicationIndexes.OS_Firmware:
                 case ApplicationIndexes.OS_9400PowerFirmware:
                     return ApplicationArchive.Open(fileName, type);

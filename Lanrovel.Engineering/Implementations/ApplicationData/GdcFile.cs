@@ -9,7 +9,7 @@ namespace Lanrovel.Implementations.ApplicationData
     /// <summary>A parameter set file; its safety data are the files of the folder "Safety" beside it.</summary>
     internal sealed class GdcFile : ApplicationDataFile, IApplicationDataFileGdc
     {
-        private GdcFile(string fileName, ApplicationDataType dataType, ParameterFile content)
+        public GdcFile(string fileName, ApplicationDataType dataType, ParameterFile content)
             : base(fileName, dataType)
         {
             this.Source = content.Source;
@@ -24,12 +24,5 @@ namespace Lanrovel.Implementations.ApplicationData
         public bool? LoadLanrovelDefault { get; }
 
         public GdcDataSource Source { get; }
-
-        /// <summary>The file; null where it is not a parameter file.</summary>
-        public static GdcFile Open(string fileName, ApplicationDataType dataType)
-        {
-            ParameterFile content = ParameterFile.Read(new FileInfo(fileName));
-            return content == null ? null : new GdcFile(fileName, dataType, content);
-        }
     }
 }

@@ -10,8 +10,9 @@ using Lanrovel.Engineering.ParameterFileManager.Contracts.Model;
 namespace Lanrovel.Implementations.ParameterFileManager
 {
     /// <summary>
-    /// A parameter file (.gdc), a text file: "Source=" (None, Lanrovel or Customer) and
-    /// "LoadLanrovelDefault=" (true or false) before the first set, then sets "[ParameterSet n]" (n from 1)
+    /// A parameter file (.gdc), a text file: "Source=" (None, Lanrovel or Customer),
+    /// "LoadLanrovelDefault=" (true or false) and "EncodedType=" (the type of the device the file was made
+    /// for, optional) before the first set, then sets "[ParameterSet n]" (n from 1)
     /// of lines "id=value", the id as written (C00009/0, I2D01:3); '#' starts a comment line.
     /// </summary>
     internal sealed class ParameterFile : IParameterFileInfo
@@ -30,6 +31,8 @@ namespace Lanrovel.Implementations.ParameterFileManager
         public GdcDataSource Source { get; private set; }
 
         public bool? LoadLanrovelDefault { get; private set; }
+
+        public string EncodedType { get; private set; }
 
         /// <summary>The values as text, by set number.</summary>
         public SortedDictionary<int, List<KeyValuePair<ParameterId, string>>> Sets { get; } = new SortedDictionary<int, List<KeyValuePair<ParameterId, string>>>();
@@ -104,6 +107,10 @@ namespace Lanrovel.Implementations.ParameterFileManager
             else if (name == "LoadLanrovelDefault")
             {
                 this.LoadLanrovelDefault = bool.Parse(value);
+            }
+            else if (name == "EncodedType")
+            {
+                this.EncodedType = value;
             }
         }
     }
