@@ -1307,9 +1307,10 @@ namespace Soltano.Protocol.Gci
 
 
       var rqstEncoRes = _gciService.GenerateParWriteBlockRqst( valuesPerParameters );
+      // Nothing of the block is sent, so every value gets the encoder's error.
       if ( rqstEncoRes.Failed )
       {
-        totalRes.SetDrvRes( rqstEncoRes );
+        totalRes = new DrvWriteParametersResult( valuesPerParameters, rqstEncoRes.ErrorCode, rqstEncoRes.ErrorClass );
         Log.ROn?.Abort( "Rqst encode", LinkId, totalRes.ErrorCode, LogMask, LogCat.Comm );
         return totalRes;
       }

@@ -31,7 +31,11 @@ namespace Soltano.Driver.Contracts
         INT = INT16,
         DINT = INT32,
         UDINT = UINT32,
-        VISSTRING = VISIBLE_STRING,
+        /// <summary>
+        /// a visible string of fixed size, which the GCI block access counts among the fixed-size
+        /// types; no parameter here has it (VT_ILLEGAL), so a VISIBLE_STRING is never put into a block
+        /// </summary>
+        VISSTRING = 0xFFFF,
         VTSTRING = OCTET_STRING,
 
         Boolean = BOOLEAN,
