@@ -141,8 +141,8 @@ namespace Soltano.Service.Worker
                 lock (_readResultsPerClient)
                 {
                     _log.Sync(SyncSteps.MLockAchieve, nameof(_readResultsPerClient), _readResultsPerClient.GetHashCode(), syncCnt);
-                    // The reply refers to the client's shared list itself, so the size check and
-                    // segmentation run under the same lock that guards that list.
+                    // The reply takes the client's list, so the size check and segmentation run
+                    // under the same lock that guards that list.
                     readParametersResult = new ReadParametersResult
                     {
                         ReadResults = _readResultsPerClient[handleClient],
@@ -157,6 +157,8 @@ namespace Soltano.Service.Worker
                         _log.Std("segment", handleClient, _readResultsPerClient[handleClient].Count, messageSize, bindingBufferFillLimit);
                         readParametersResult = GetSegmentReadResults(handleClient, _readResultsPerClient[handleClient].Count, bindingBufferFillLimit);
                     }
+                    else
+                        _readResultsPerClient[handleClient] = new List<ReadParameterResult>(); // all handed out: nothing left for the overrun data
                 }
                 _log.Sync(SyncSteps.MLockRelease, nameof(_readResultsPerClient), _readResultsPerClient.GetHashCode(), syncCnt);
 

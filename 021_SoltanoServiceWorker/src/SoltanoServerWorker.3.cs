@@ -60,6 +60,8 @@ namespace Soltano.Service.Worker
                         // segmentation off.
                         readParametersResult = GetSegmentReadResults(handleClient, _readResultsPerClient[handleClient].Count, bindingBufferFillLimit);
                     }
+                    else
+                        _readResultsPerClient[handleClient] = new List<ReadParameterResult>(); // the last part: the next call has no data
                 }
                 // The exit is logged here only for the normal path; the early returns inside the
                 // lock log their own exit before returning.

@@ -36,6 +36,26 @@ namespace SoltanoService.Tests
         }
 
         [Fact]
+        public void OverrunDataEndsAfterTheLastPartAndRepliesKeepTheirResults()
+        {
+            var client = TestService.Register("overrun end");
+            var connection = TestService.OpenConnection(client, TestService.OpenChannel(client, TestDriver.DriverId), "dev1");
+            var parameters = Enumerable.Range(0, 20).Select(i => new Parameter { HandleConnection = connection, Index = 0x5002, SubIndex = (byte)i, DataType = 3 }).ToList();
+            var overrun = new ReadParametersOverrunDataRequest { HandleClient = client };
+
+            var last = Service.ReadParameters(new ReadParametersRequest { HandleClient = client, Parameters = parameters });
+            Assert.True(last.DataOverrun);
+            while (last.DataOverrun)
+                last = Service.ReadParametersOverrunData(overrun);
+            var lastResults = last.ReadResults.ToList();
+            Assert.Equal(0xDDE10011u, Service.ReadParametersOverrunData(overrun).Error.ErrorCode);
+
+            Service.ReadParameters(new ReadParametersRequest { HandleClient = client, Parameters = parameters.Take(1).ToList() });
+            Assert.Equal(lastResults, last.ReadResults);
+            Service.UnregisterClient(new UnregisterClientRequest { HandleClient = client });
+        }
+
+        [Fact]
         public void UnknownHandlesGiveTheirErrors()
         {
             var owner = TestService.Register("owner");
