@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using Lanrovel.Adapters.Communication.GDD.Contracts;
 using Lanrovel.Engineering;
 using Lanrovel.Engineering.Communication.Contracts.Model;
+using Lanrovel.Implementations.Communication;
 
 namespace Lanrovel.Adapters.Communication.GDD
 {
@@ -177,7 +177,7 @@ namespace Lanrovel.Adapters.Communication.GDD
             try
             {
                 object value = Driver(definition).Read(definition.Connection.Address, definition.Code, definition.SubCode);
-                return new Result<IItemDefinition, object>(itemDefinition, ToItemType(value, definition.ItemDataType));
+                return new Result<IItemDefinition, object>(itemDefinition, ItemValues.ToItemType(value, definition.ItemDataType));
             }
             catch (Exception e) when (e is IOException || e is FormatException || e is InvalidCastException || e is OverflowException)
             {
@@ -202,7 +202,7 @@ namespace Lanrovel.Adapters.Communication.GDD
             var definition = (GddItemDefinition)itemDefinition;
             try
             {
-                Driver(definition).Write(definition.Connection.Address, definition.Code, definition.SubCode, ToItemType(value, definition.ItemDataType));
+                Driver(definition).Write(definition.Connection.Address, definition.Code, definition.SubCode, ItemValues.ToItemType(value, definition.ItemDataType));
                 return new Result<IItemDefinition, bool>(itemDefinition, true);
             }
             catch (Exception e) when (e is IOException || e is FormatException || e is InvalidCastException || e is OverflowException)
@@ -247,40 +247,6 @@ namespace Lanrovel.Adapters.Communication.GDD
             }
 
             return ((GddChannel)definition.Connection.Channel).Driver;
-        }
-
-        /// <summary>The value as the scalar type the item data type names (Short = Int16, Float = Single ...).</summary>
-        private static object ToItemType(object value, ItemDataType itemDataType)
-        {
-            switch (itemDataType)
-            {
-                case ItemDataType.String:
-                    return Convert.ToString(value, CultureInfo.InvariantCulture);
-                case ItemDataType.Short:
-                    return Convert.ToInt16(value, CultureInfo.InvariantCulture);
-                case ItemDataType.UShort:
-                    return Convert.ToUInt16(value, CultureInfo.InvariantCulture);
-                case ItemDataType.Int:
-                    return Convert.ToInt32(value, CultureInfo.InvariantCulture);
-                case ItemDataType.UInt:
-                    return Convert.ToUInt32(value, CultureInfo.InvariantCulture);
-                case ItemDataType.Long:
-                    return Convert.ToInt64(value, CultureInfo.InvariantCulture);
-                case ItemDataType.ULong:
-                    return Convert.ToUInt64(value, CultureInfo.InvariantCulture);
-                case ItemDataType.Float:
-                    return Convert.ToSingle(value, CultureInfo.InvariantCulture);
-                case ItemDataType.Bool:
-                    return Convert.ToBoolean(value, CultureInfo.InvariantCulture);
-                case ItemDataType.Byte:
-                case ItemDataType.SByte:
-                case ItemDataType.Double:
-                case ItemDataType.Char:
-                case ItemDataType.DateTime:
-                    return Convert.ChangeType(value, (TypeCode)Enum.Parse(typeof(TypeCode), itemDataType.ToString()), CultureInfo.InvariantCulture);
-                default:
-                    throw new InvalidCastException($"The GDD drivers carry scalar values, not {itemDataType}");
-            }
         }
 
         private static GddChannel Cast(IChannel channel) =>
