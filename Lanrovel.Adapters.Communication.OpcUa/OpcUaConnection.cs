@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Lanrovel.Engineering.Communication.Contracts.Model;
 using Lanrovel.OpcUaClient.ControllerEngineeringInterface;
 
@@ -19,6 +21,9 @@ namespace Lanrovel.Adapters.Communication.OpcUa
 
         /// <summary>Gets or sets the session to the controller; null while closed.</summary>
         public ControllerSession Session { get; set; }
+
+        /// <summary>Gets the item definitions made over the session, by index, subindex and data type.</summary>
+        internal Dictionary<Tuple<int, int, ItemDataType>, OpcUaItemDefinition> ItemDefinitions { get; } = new Dictionary<Tuple<int, int, ItemDataType>, OpcUaItemDefinition>();
 
         /// <inheritdoc />
         public IChannel Channel { get; }

@@ -80,7 +80,7 @@ namespace Lanrovel.Adapters.Communication.OpcUa
         public IResult DeleteDirectory(IConnection connection, string path) => Delete(connection, path);
 
         /// <summary>Runs the operation on the connection's session; its failure is the result's error.</summary>
-        private static IResult<T> Run<T>(IConnection connection, Func<ControllerSession, IOpcUaMethods, T> operation)
+        internal static IResult<T> Run<T>(IConnection connection, Func<ControllerSession, IOpcUaMethods, T> operation)
         {
             var session = (connection as OpcUaConnection)?.Session;
             if (session == null)

@@ -1,5 +1,6 @@
-// Stand-in for the "Ethernet NRT" driver of the GDDrivers folder: the devices it reaches by address, read
-// from EthernetNrtDevices.txt beside this library whenever an unknown address is connected.
+// Stand-in for the "Ethernet NRT" driver of the GDDrivers folder: the devices it reaches by address (each a
+// device that programs its own firmware, stubs/FirmwareDevice), read from EthernetNrtDevices.txt beside
+// this library whenever an unknown address is connected.
 //
 // Device file (one entry a line; blank lines and lines starting with '#' are skipped):
 //   device ADDRESS ROOT           a device; ROOT is the folder that holds its file system (/tmp/... below it)
@@ -9,13 +10,14 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using FirmwareDevice;
 using Lanrovel.Adapters.Communication.GDD.Contracts;
 
 namespace GddDriverEthernetNrt
 {
     public class EthernetNrtDriver : IDriver
     {
-        private readonly ConcurrentDictionary<string, EthernetNrtDevice> devices = new ConcurrentDictionary<string, EthernetNrtDevice>();
+        private readonly ConcurrentDictionary<string, ProgrammingDevice> devices = new ConcurrentDictionary<string, ProgrammingDevice>();
 
         public string Name => "Ethernet NRT";
 
@@ -26,7 +28,7 @@ namespace GddDriverEthernetNrt
                 this.Load();
             }
 
-            return this.devices.TryGetValue(address, out EthernetNrtDevice device) && device.Connect();
+            return this.devices.TryGetValue(address, out ProgrammingDevice device) && device.Connect();
         }
 
         public void Disconnect(string address)
@@ -37,13 +39,13 @@ namespace GddDriverEthernetNrt
 
         public void Write(string address, int code, int subCode, object value) => this.Find(address).Write(code, subCode, value);
 
-        private EthernetNrtDevice Find(string address) =>
-            this.devices.TryGetValue(address, out EthernetNrtDevice device) ? device : throw new IOException($"No device at {address}");
+        private ProgrammingDevice Find(string address) =>
+            this.devices.TryGetValue(address, out ProgrammingDevice device) ? device : throw new IOException($"No device at {address}");
 
         private void Load()
         {
             string file = Path.Combine(Path.GetDirectoryName(typeof(EthernetNrtDriver).Assembly.Location), "EthernetNrtDevices.txt");
-            EthernetNrtDevice device = null;
+            ProgrammingDevice device = null;
             foreach (string[] parts in File.ReadAllLines(file).Select(line => line.Trim())
                 .Where(line => line.Length > 0 && !line.StartsWith("#", StringComparison.Ordinal))
                 .Select(line => line.Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries)))
@@ -51,7 +53,7 @@ namespace GddDriverEthernetNrt
                 switch (parts[0])
                 {
                     case "device":
-                        device = this.devices.GetOrAdd(parts[1], address => new EthernetNrtDevice(address, parts[2]));
+                        device = this.devices.GetOrAdd(parts[1], address => new ProgrammingDevice(address, parts[2]));
                         break;
                     case "param":
                         device?.Define(int.Parse(parts[1], CultureInfo.InvariantCulture), int.Parse(parts[2], CultureInfo.InvariantCulture), parts[3]);

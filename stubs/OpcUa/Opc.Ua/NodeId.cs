@@ -1,5 +1,6 @@
 // Stand-in for the node addressing types of the OPC UA stack (namespace Opc.Ua): node ids, browse
-// names, display texts and the read request, as the client library 007 uses them.
+// names, display texts and the read and write requests, as the client library 007 and the OPC UA adapter
+// use them.
 using System;
 
 namespace Opc.Ua
@@ -94,6 +95,21 @@ namespace Opc.Ua
         public NodeId NodeId { get; set; }
 
         public uint AttributeId { get; set; }
+    }
+
+    /// <summary>A value to write to an attribute of a node.</summary>
+    public class WriteValue
+    {
+        public NodeId NodeId { get; set; }
+
+        public uint AttributeId { get; set; }
+
+        public DataValue Value { get; set; }
+    }
+
+    public class DataValue
+    {
+        public object Value { get; set; }
     }
 
     /// <summary>A structure value; its body is the decoded structure.</summary>

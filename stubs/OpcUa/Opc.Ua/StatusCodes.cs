@@ -19,8 +19,10 @@ namespace Opc.Ua
         public const uint BadSecurityModeRejected = 0x80540000;
         public const uint BadTooManySessions = 0x80560000;
         public const uint BadBrowseNameDuplicated = 0x80610000;
+        public const uint BadTypeMismatch = 0x80740000;
         public const uint BadMethodInvalid = 0x80750000;
         public const uint BadSecureChannelClosed = 0x80860000;
+        public const uint BadDeviceFailure = 0x808B0000;
         public const uint BadInvalidArgument = 0x80AB0000;
         public const uint BadMaxConnectionsReached = 0x80B70000;
 

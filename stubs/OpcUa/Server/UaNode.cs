@@ -4,6 +4,7 @@
 // "EngineeringItf/PM/PM1/Connect".
 using System;
 using System.Collections.Generic;
+using FirmwareDevice;
 using Opc.Ua;
 
 namespace OpcUa.StandIn
@@ -31,7 +32,7 @@ namespace OpcUa.StandIn
         public NodeId TypeDefinition { get; }
 
         /// <summary>The value of a variable.</summary>
-        public object Value { get; set; }
+        public virtual object Value { get; set; }
 
         /// <summary>The behaviour of a method: called with the object id and the input arguments, it gives
         /// the output arguments or throws a ServiceResultException with the bad status.</summary>
@@ -62,6 +63,25 @@ namespace OpcUa.StandIn
         public UaNode AddFileDirectory(string name, string directory)
         {
             return Adopt(new UaFileDirectory(Server, ChildId(name), name, directory));
+        }
+
+        /// <summary>Adds the parameter access of a controller, PM1's "Parameter" object (see UaParameters) over
+        /// the controller's parameter table; the server does not listen while the controller restarts.</summary>
+        public UaNode AddParameters(string name, ProgrammingDevice controller)
+        {
+            controller.Restarting += down =>
+            {
+                if (down) Server.Stop();
+                else Server.Start();
+            };
+            return Adopt(new UaParameters(Server, ChildId(name), name, new Dictionary<string, ProgrammingDevice> { { string.Empty, controller } }, false));
+        }
+
+        /// <summary>Adds the parameter access of the devices behind a controller, ETC1's "Parameter" object
+        /// (see UaParameters) over the parameter tables of the devices by their addresses.</summary>
+        public UaNode AddParameters(string name, IDictionary<string, ProgrammingDevice> devices)
+        {
+            return Adopt(new UaParameters(Server, ChildId(name), name, devices, true));
         }
 
         internal NodeId ChildId(string name)

@@ -1,9 +1,9 @@
 // Stand-in for the controller's OPC UA server (a device, not rebuilt), in process. A test or example
 // makes one for a host and its ports, sets it up (product uri, build version, MaxByteStringLength,
-// certificate, users, the nodes below Objects) and starts it; the client stand-in then reaches it at
-// opc.tcp://<host>:<port>. No socket is opened. Each port offers an endpoint without security (unless
-// SecurityNone is false) and, when a certificate is set, one with SignAndEncrypt/Basic256Sha256 that
-// presents it.
+// certificate, users, the nodes below Objects, among them the parameter access of UaParameters) and
+// starts it; the client stand-in then reaches it at opc.tcp://<host>:<port>. No socket is opened. Each
+// port offers an endpoint without security (unless SecurityNone is false) and, when a certificate is set,
+// one with SignAndEncrypt/Basic256Sha256 that presents it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -186,15 +186,45 @@ namespace OpcUa.StandIn
             }
         }
 
+        /// <summary>Reads a variable's value; one whose device does not answer gives BadDeviceFailure.</summary>
         internal DataValueEx Read(ReadValueId readValueId)
         {
             lock (nodes)
             {
-                var node = Find(readValueId.NodeId);
-                var status = node == null ? StatusCodes.BadNodeIdUnknown
-                    : readValueId.AttributeId != Attributes.Value || !UaNode.VariableType.Equals(node.TypeDefinition) ? StatusCodes.BadAttributeIdInvalid
-                    : StatusCodes.Good;
-                return new DataValueEx { StatusCode = status, Value = status == StatusCodes.Good ? node.Value : null };
+                var status = Variable(readValueId.NodeId, readValueId.AttributeId, out var node);
+                try
+                {
+                    return new DataValueEx { StatusCode = status, Value = status == StatusCodes.Good ? node.Value : null };
+                }
+                catch (IOException)
+                {
+                    return new DataValueEx { StatusCode = StatusCodes.BadDeviceFailure };
+                }
+            }
+        }
+
+        /// <summary>Writes a variable's value; one whose device does not answer gives BadDeviceFailure.</summary>
+        internal StatusCode Write(WriteValue writeValue)
+        {
+            lock (nodes)
+            {
+                var status = Variable(writeValue.NodeId, writeValue.AttributeId, out var node);
+                try
+                {
+                    if (status == StatusCodes.Good)
+                    {
+                        node.Value = writeValue.Value?.Value;
+                    }
+                    return status;
+                }
+                catch (ServiceResultException exception)
+                {
+                    return exception.Result.Code;
+                }
+                catch (IOException)
+                {
+                    return StatusCodes.BadDeviceFailure;
+                }
             }
         }
 
@@ -238,12 +268,31 @@ namespace OpcUa.StandIn
             }
         }
 
+        /// <summary>Removes a node that no folder holds, e.g. a parameter's variable.</summary>
+        internal void Unregister(NodeId nodeId)
+        {
+            lock (nodes)
+            {
+                nodes.Remove(nodeId);
+            }
+        }
+
+        /// <summary>The node of the id; null for none or no id.</summary>
         internal UaNode Find(NodeId nodeId)
         {
             lock (nodes)
             {
-                return nodes.TryGetValue(nodeId, out var node) ? node : null;
+                return nodeId != null && nodes.TryGetValue(nodeId, out var node) ? node : null;
             }
+        }
+
+        /// <summary>Good when the node is a variable and the attribute its value.</summary>
+        private StatusCode Variable(NodeId nodeId, uint attributeId, out UaNode node)
+        {
+            node = Find(nodeId);
+            return node == null ? StatusCodes.BadNodeIdUnknown
+                : attributeId != Attributes.Value || !UaNode.VariableType.Equals(node.TypeDefinition) ? StatusCodes.BadAttributeIdInvalid
+                : StatusCodes.Good;
         }
 
         private static string Key(string host, int port) => host.ToLowerInvariant() + ":" + port;

@@ -1,4 +1,4 @@
-// Stand-in for the session, browse, read and method call classes of the Softing OPC UA client SDK
+// Stand-in for the session, browse, read, write and method call classes of the Softing OPC UA client SDK
 // (namespace Softing.Opc.Ua.Client). The session talks to the in-process controller stand-in
 // (OpcUa.StandIn.UaServer) at its url; a timer checks every KeepAliveInterval ms that the server still
 // holds the session and reports that through KeepAlive.
@@ -64,6 +64,8 @@ namespace Softing.Opc.Ua.Client
         public IList<ReferenceDescriptionEx> Browse(NodeId nodeId) => Server.Browse(nodeId);
 
         public DataValueEx Read(ReadValueId readValueId) => Server.Read(readValueId);
+
+        public StatusCode Write(WriteValue writeValue) => Server.Write(writeValue);
 
         internal StatusCode Call(NodeId objectId, NodeId methodId, object[] inputArguments, out IList<object> outputArguments)
         {

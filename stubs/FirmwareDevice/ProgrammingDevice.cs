@@ -1,18 +1,19 @@
-// Stand-in for a device behind the "Ethernet NRT" driver: its parameters and its own programming of a
-// firmware that was uploaded to its file system (ROOT/tmp/tmp.firmware), started by its parameter 1200.
-// Programming checks the uploaded files (there must be some, none of them empty); it then reports 20, 40,
-// 60, 80 and 100 percent in parameter 1201, restarts (the device does not answer for 3 s) and comes
-// back idle (0). A refused firmware gives 4 in 1201, the cause's number in 1202 and a line in the device
-// log ROOT/tmp/tmp.firmwarelog/firmwarelogfile.
+// Stand-in for a device that programs its own firmware (a device behind the "Ethernet NRT" driver, a
+// controller behind OPC UA): its parameter table, by number (the driver's code, the controller's index)
+// and subnumber, and its own programming of a firmware that was uploaded to its file system
+// (ROOT/tmp/tmp.firmware), started by its parameter 1200. Programming checks the uploaded files (there
+// must be some, none of them empty); it then reports 20, 40, 60, 80 and 100 percent in parameter 1201,
+// restarts (the device does not answer for 3 s) and comes back idle (0). A refused firmware gives 4 in
+// 1201, the cause's number in 1202 and a line in the device log ROOT/tmp/tmp.firmwarelog/firmwarelogfile.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
 
-namespace GddDriverEthernetNrt
+namespace FirmwareDevice
 {
-    internal class EthernetNrtDevice
+    public class ProgrammingDevice
     {
         private const int StartProgramming = 1200;
         private const int StatusProgramming = 1201;
@@ -25,7 +26,7 @@ namespace GddDriverEthernetNrt
         private readonly string root;
         private volatile bool restarting;
 
-        public EthernetNrtDevice(string address, string root)
+        public ProgrammingDevice(string address, string root)
         {
             this.Address = address;
             this.root = root;
@@ -35,6 +36,9 @@ namespace GddDriverEthernetNrt
         }
 
         public string Address { get; }
+
+        /// <summary>Raised as the device goes down for its restart (true) and as it is back (false).</summary>
+        public event Action<bool> Restarting;
 
         public void Define(int code, int subCode, object value) => this.parameters[(code, subCode)] = value;
 
@@ -106,10 +110,12 @@ namespace GddDriverEthernetNrt
             // The device restarts with the new firmware and comes back idle.
             Thread.Sleep(1000);
             this.restarting = true;
+            this.Restarting?.Invoke(true);
             this.parameters[(StartProgramming, 0)] = (byte)0;
             this.parameters[(StatusProgramming, 0)] = (byte)0;
             Thread.Sleep(3000);
             this.restarting = false;
+            this.Restarting?.Invoke(false);
         }
     }
 }
