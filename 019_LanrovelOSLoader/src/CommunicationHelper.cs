@@ -664,9 +664,10 @@ namespace Lanrovel.OSLoader
                     }
 
 
-                    // ContextObject is the item definition of the read; only the first tag for a
-                    // given definition is kept, and later duplicates are ignored.
-                    if (! result.ItemCodeDescriptionManagement.ContainsKey((IItemDefinition)readValue.ContextObject))
+                    // ContextObject is the item definition of the read (none when it could not be
+                    // made); only the first tag for a given definition is kept, and later duplicates
+                    // are ignored.
+                    if (readValue.ContextObject != null && ! result.ItemCodeDescriptionManagement.ContainsKey((IItemDefinition)readValue.ContextObject))
                     {
                         result.ItemCodeDescriptionManagement.Add((IItemDefinition)readValue.ContextObject, code.CodeDescriptionTag);
                     }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Lanrovel.Engineering;
 using Lanrovel.Engineering.Customization.Contracts.Services;
@@ -24,7 +25,7 @@ namespace Lanrovel.OSLoader
             if (args.Length > 0)
             {
                 startUp.InitializeSystem(null);
-                return BatchRun.Run(Environment.GetCommandLineArgs());
+                return BatchRun.Run(new[] { Environment.GetCommandLineArgs()[0] }.Concat(args).ToArray());
             }
 
             Application.EnableVisualStyles();
