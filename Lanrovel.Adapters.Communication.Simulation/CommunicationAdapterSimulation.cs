@@ -23,6 +23,12 @@ namespace Lanrovel.Adapters.Communication.Simulation
         /// <summary>A code's parameter index is this value less the code.</summary>
         private const int CodeBase = 0x5FFF;
 
+        /// <summary>The device name (0x1008:0), by which a device gives its type.</summary>
+        private const int DeviceName = 0x1008;
+
+        /// <summary>The code at which the driver simulates the device's type (an 8400's is an E84…).</summary>
+        private const int DeviceTypeCode = 200;
+
         private readonly ITracing tracing;
         private readonly SimulationChannel channel;
 
@@ -160,6 +166,11 @@ namespace Lanrovel.Adapters.Communication.Simulation
             if (!CommunicationAdapterSoltano.DataTypes.TryGetValue(itemDataType, out var dataType))
             {
                 return new Result<IConnection, IItemDefinition>(connection, null, $"The simulation driver has no data type for {itemDataType}");
+            }
+
+            if (index == DeviceName && subIndex == 0)
+            {
+                index = CodeBase - DeviceTypeCode;
             }
 
             return new Result<IConnection, IItemDefinition>(connection, new SimulationItemDefinition(Cast(connection), (ushort)index, (byte)subIndex, itemDataType, (ushort)dataType));

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using Lanrovel.Adapters.Communication.Simulation;
 using Lanrovel.EASYStarter.Commands;
 using Lanrovel.Engineering;
 using Lanrovel.Engineering.ConnectionManager.Contracts.Services;
@@ -57,11 +58,15 @@ namespace MaintenanceTool.Tests
             Assert.True(Eventually(() => Equals((byte)1, Read(highLine, 2, 1))));
             Assert.True(toolbar.ImportCommand.CanExecute(null));
 
-            // The devices found online join the project: the simulated ones, not the drives again.
+            // The devices found online join the project: the simulated ones (the 8400 line with its
+            // type and description), not the drives again.
             Assert.True(toolbar.HandleShortcut(Keys.Insert));
             var connections = SystemManager.GetService<IConnectionManager>();
             Assert.Equal(2, SystemManager.GetService<IDeviceManager>().Devices.Count(found => connections.GetConnection(found)?.Channel.Name == "SOLTANO.Simulation"));
             Assert.Equal(2, SystemManager.GetService<IDeviceManager>().Devices.Count(found => connections.GetConnection(found)?.Channel.Name == "EASY ADS EtherCAT"));
+            IDevice simulated = SystemManager.GetService<IDeviceManager>().Devices.Single(found => (connections.GetConnection(found) as SimulationConnection)?.Id == "sim-1");
+            Assert.Equal("E84AFGHC", simulated.ToString());
+            Assert.Equal("8400 HighLine C", SystemManager.GetService<IDescriptionManager>().GetDescription(simulated).Name);
         }
 
         private static void Select(IDevice device) => SystemManager.GetService<INavigator>().SelectElement(device);
