@@ -67,14 +67,19 @@ param 0x5FF4 0 UInt16 3000
             Directory.Delete(Folder, true);
         }
 
-        /// <summary>The file names the user gives, in turn.</summary>
+        /// <summary>The file names the user gives, in turn; the errors the user is shown.</summary>
         public sealed class Answers : IDialogsService
         {
             public Queue<string> FileNames { get; } = new Queue<string>();
 
+            /// <summary>The errors shown to the user.</summary>
+            public List<string> Errors { get; } = new List<string>();
+
             public string AskOpenFileName(string filter) => this.FileNames.Dequeue();
 
             public string AskSaveFileName(string filter) => this.FileNames.Dequeue();
+
+            public void ShowError(string text) => this.Errors.Add(text);
         }
     }
 

@@ -61,6 +61,26 @@ namespace MaintenanceTool.Tests
         }
 
         [Fact]
+        public void OpeningAFileThatIsNoProjectFileIsReportedAndTheProjectStays()
+        {
+            var toolbar = new MainToolbarViewModel();
+            IDevice device = Devices.CreateDevice("E84AFGHC4001");
+            string text = Path.Combine(MaintenanceSystem.Folder, "notes.txt");
+            string description = Path.Combine(MaintenanceSystem.Folder, "E84AFGHC.xml");
+            File.WriteAllText(text, "no project");
+            File.WriteAllText(description, "<Device EncodedType=\"E84AFGHC\" />");
+            int errors = MaintenanceSystem.Dialogs.Errors.Count;
+
+            MaintenanceSystem.Dialogs.FileNames.Enqueue(text);
+            Assert.True(toolbar.HandleShortcut(Keys.Control | Keys.O));
+            MaintenanceSystem.Dialogs.FileNames.Enqueue(description);
+            Assert.True(toolbar.HandleShortcut(Keys.Control | Keys.O));
+            Assert.Equal(errors + 2, MaintenanceSystem.Dialogs.Errors.Count);
+            Assert.Contains(device, Devices.Devices);
+            Devices.DeleteDevice(device);
+        }
+
+        [Fact]
         public void ChangeViewsSwitchesBetweenTheDeviceListAndTheMonitorView()
         {
             var toolbar = new MainToolbarViewModel();

@@ -3,7 +3,7 @@ using Lanrovel.Engineering.DialogsService.Contracts.Services;
 
 namespace Lanrovel.Implementations.DialogsService
 {
-    /// <summary>Asks with the file dialogs of Windows Forms.</summary>
+    /// <summary>Asks with the file dialogs of Windows Forms; errors in a message box.</summary>
     internal sealed class FileDialogs : IDialogsService
     {
         public string AskOpenFileName(string filter)
@@ -14,6 +14,11 @@ namespace Lanrovel.Implementations.DialogsService
         public string AskSaveFileName(string filter)
         {
             return Ask(new SaveFileDialog { Filter = filter });
+        }
+
+        public void ShowError(string text)
+        {
+            MessageBox.Show(text, null, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         private static string Ask(FileDialog dialog)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Lanrovel.Engineering.Parameter.Contracts.Model;
@@ -34,7 +35,13 @@ namespace Lanrovel.Implementations.ProjectManager
         public static List<ProjectDevice> Read(string fileName)
         {
             var devices = new List<ProjectDevice>();
-            foreach (XElement element in XElement.Load(fileName).Elements("Device"))
+            XElement project = XElement.Load(fileName);
+            if (project.Name != "Project")
+            {
+                throw new InvalidDataException(fileName + " is no project file");
+            }
+
+            foreach (XElement element in project.Elements("Device"))
             {
                 var device = new ProjectDevice((string)element.Attribute("EncodedType"));
                 foreach (XElement value in element.Elements("Value"))

@@ -8,5 +8,8 @@ namespace Lanrovel.Engineering.DialogsService.Contracts.Services
 
         /// <summary>The file the user names to save to; null when the user cancels.</summary>
         string AskSaveFileName(string filter);
+
+        /// <summary>Tells the user of an error.</summary>
+        void ShowError(string text);
     }
 }
