@@ -30,7 +30,7 @@ namespace MaintenanceTool.Tests
         private static IParameterManager Parameters => SystemManager.GetService<IParameterManager>();
 
         [Fact]
-        public void TheToolbarsCommandsReachTheSelectedDrive()
+        public void TheToolbarsCommandsReachTheDriveSelectedInTheDeviceList()
         {
             var toolbar = new MainToolbarViewModel();
             IDevice drive = this.system.Server.Connect(MaintenanceSystem.Drive);
@@ -69,7 +69,14 @@ namespace MaintenanceTool.Tests
             Assert.Equal("8400 HighLine C", SystemManager.GetService<IDescriptionManager>().GetDescription(simulated).Name);
         }
 
-        private static void Select(IDevice device) => SystemManager.GetService<INavigator>().SelectElement(device);
+        /// <summary>Selects the device in the window's device list, which lists it.</summary>
+        private static void Select(IDevice device)
+        {
+            var workArea = new WorkAreaViewModel();
+            workArea.Refresh();
+            Assert.Contains(device, workArea.Devices);
+            workArea.SelectedDevice = device;
+        }
 
         /// <summary>Runs the command on the selected device, which it can, and reads the code of the device then.</summary>
         private static object Run(CommandBase command, int code, int subCode = 0)

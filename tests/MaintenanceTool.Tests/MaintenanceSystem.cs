@@ -13,8 +13,8 @@ namespace MaintenanceTool.Tests
 {
     /// <summary>
     /// The Maintenance Tool's engineering system, started once for all tests as its App starts it,
-    /// with the LD2 server's stand-in running for the whole run (a drive naming its function codes
-    /// and an 8400 HighLine). The program's folder is the test host's, so the start-up is pointed at
+    /// with the LD2 server's stand-in running for the whole run (a drive naming its function codes,
+    /// an 8400 HighLine and an i500). The program's folder is the test host's, so the start-up is pointed at
     /// a folder of this run that holds a Simulation folder with the simulated devices' list; the
     /// Soltano configuration folder (ProgramData) is one of this run too. The user's answers in file
     /// dialogs are the test's.
@@ -23,6 +23,7 @@ namespace MaintenanceTool.Tests
     {
         public const string Drive = "10.0.0.15.1.1:1";
         public const string HighLine = "10.0.0.15.1.2:2";
+        public const string I500 = "10.0.0.15.1.3:3";
 
         public static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "MaintenanceTool" + Guid.NewGuid().ToString("N"))).FullName;
 
@@ -39,6 +40,8 @@ param 0x1008 0 String E84AFGHC4001
 param 0x5FFD 1 Byte 0
 param 0x5FFD 19 Byte 0
 param 0x5FF4 0 UInt16 3000
+device " + I500 + @"
+param 0x1008 0 String IOFW51AR10
 ";
 
         public MaintenanceSystem()

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using Lanrovel.Engineering;
 using Lanrovel.Engineering.AddInManagement.Contracts.Model;
 using Lanrovel.Engineering.AddInManagement.Contracts.Services;
 
@@ -16,6 +18,13 @@ namespace Lanrovel.Implementations.AddInManagement
             this.addIns.Add(addIn);
             addIn.StartUpAddIn();
             return this;
+        }
+
+        public ReadOnlyCollection<IAddInControlDescription> GetControlDescriptions(object context)
+        {
+            return new ReadOnlyCollection<IAddInControlDescription>(this.addIns
+                .SelectMany(addIn => addIn.GetControlDescriptions(context) ?? Enumerable.Empty<IAddInControlDescription>())
+                .OrderBy(description => (description as AddInControlDescription)?.Order ?? 0));
         }
 
         public IAddInControlDescription CreateAddInControlDescription(IAddIn addIn, string id, string text, int order, object image)
