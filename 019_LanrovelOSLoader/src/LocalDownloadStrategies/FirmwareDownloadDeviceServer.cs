@@ -960,7 +960,8 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                     lock (this.messageQueue)
                     {
                         // The emptiness check is done under the lock. The continue skips the
-                        // dequeue, and the thread sleeps briefly instead of spinning.
+                        // dequeue, and the thread waits briefly instead of spinning, with the lock
+                        // released meanwhile so that SetMessage is not held up.
                         if (this.messageQueue.Count == 0)
                         {
                             if (this.stopWorker)
@@ -968,7 +969,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                                 break;
                             }
 
-                            Thread.Sleep(10);
+                            Monitor.Wait(this.messageQueue, 10);
                             continue;
                         }
                     }
