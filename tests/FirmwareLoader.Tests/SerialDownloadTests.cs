@@ -52,14 +52,17 @@ namespace FirmwareLoader.Tests
             Assert.Equal((2, 1), (unit.Erasures, unit.Restarts));
         }
 
-        [Fact]
-        public void AnImageWhoseChecksumFailsStopsTheDownloadBeforeTheFlashIsErased()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AnImageWhoseChecksumFailsStopsTheDownloadBeforeTheFlashIsErased(bool i500)
         {
-            string file = this.WriteImages("84.lfw", "LFW84AVSC0010001", "HardwareInterfaceIdControlUnit=0x1234", (1, Image(1, 600), string.Empty));
+            string file = i500 ? this.WriteImages("i5.lfw", "LFWI5MA000010001", string.Empty, (1, Image(4, 600), string.Empty))
+                : this.WriteImages("84.lfw", "LFW84AVSC0010001", "HardwareInterfaceIdControlUnit=0x1234", (1, Image(1, 600), string.Empty));
             byte[] bytes = File.ReadAllBytes(file);
             bytes[bytes.Length - 1] ^= 0xFF;
             File.WriteAllBytes(file, bytes);
-            BootLoader8400 loader = Loader8400();
+            BootLoader8400 loader = i500 ? LoaderI500("01.02.03.04") : Loader8400();
             using (var line = new PseudoTerminal(loader.Serve))
             {
                 Assert.Equal((false, -81), Download(file, "DiagnosisAdapter", download => ((IFirmwareDownloadConnect8400)download).Connect(line.SlavePath)));

@@ -333,7 +333,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                             // program CU - internal space
                             if (2 != fw84.DoSomethingInternalCU)
                             {
-                                loadFile = this.GetCheckedFile(files8400, 1, ref success);
+                                loadFile = MultipleControllerHelper.GetCheckedFile(files8400, 1, ref success, ref errorCode);
 
                                 if (loadFile != null)
                                 {
@@ -354,7 +354,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                             // program CU - external space
                             if (2 != fw84.DoSomethingExternalCU)
                             {
-                                loadFile = this.GetCheckedFile(files8400, 2, ref success);
+                                loadFile = MultipleControllerHelper.GetCheckedFile(files8400, 2, ref success, ref errorCode);
 
                                 if (loadFile != null)
                                 {
@@ -371,7 +371,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                             // program BU - internal space
                             if (2 != fw84.DoSomethingBU)
                             {
-                                loadFile = this.GetCheckedFile(files8400, 4, ref success);
+                                loadFile = MultipleControllerHelper.GetCheckedFile(files8400, 4, ref success, ref errorCode);
 
                                 if (loadFile != null)
                                 {
@@ -388,7 +388,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                             // program CU2 - internal space
                             if (2 != fw84.DoSomethingSecondCU)
                             {
-                                loadFile = this.GetCheckedFile(files8400, 8, ref success);
+                                loadFile = MultipleControllerHelper.GetCheckedFile(files8400, 8, ref success, ref errorCode);
 
                                 if (loadFile != null)
                                 {
@@ -405,7 +405,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                             // program MCI - internal space
                             if (2 != fw84.DoSomethingMci1)
                             {
-                                loadFile = this.GetCheckedFile(files8400, 16, ref success);
+                                loadFile = MultipleControllerHelper.GetCheckedFile(files8400, 16, ref success, ref errorCode);
 
                                 if (loadFile != null)
                                 {
@@ -639,22 +639,6 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
             }
 
             return false;
-        }
-
-        /// <summary>
-        /// The chosen image of the controller. A chosen image whose checksum does not match stops
-        /// the download with -81 before anything is erased.
-        /// </summary>
-        private ILfwFileSingle GetCheckedFile(IEnumerable<ILfwFileSingle> files8400, uint controller, ref bool success)
-        {
-            ILfwFileSingle file = MultipleControllerHelper.GetValidFile(files8400, controller);
-            if (file == null && MultipleControllerHelper.GetValidFileSize(files8400, controller) != 0)
-            {
-                this.LastError = -81;
-                success = false;
-            }
-
-            return file;
         }
 
         /// <summary>

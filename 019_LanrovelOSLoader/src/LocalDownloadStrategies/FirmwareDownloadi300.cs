@@ -352,7 +352,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                     {
                         case BootProtocol8400.DownloadStates.CProgIntCu:
                             {
-                                var validFile = MultipleControllerHelper.GetValidFile(lwfFiles, 1u);
+                                var validFile = MultipleControllerHelper.GetCheckedFile(lwfFiles, 1u, ref progState, ref retVal);
                                 if (validFile != null)
                                 {
                                     this.SetMessage(new MessageHandler("Load Option Unit firmware", 66));
@@ -400,7 +400,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                             break;
                         case BootProtocol8400.DownloadStates.CProgEeprom:
                             {
-                                var validFile = MultipleControllerHelper.GetValidFile(lwfFiles, 64u);
+                                var validFile = MultipleControllerHelper.GetCheckedFile(lwfFiles, 64u, ref progState, ref retVal);
                                 if (validFile != null)
                                 {
                                     this.SetMessage(new MessageHandler("Load EEPROM data", 67));
@@ -516,7 +516,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                             break;
                         case BootProtocol8400.DownloadStates.CProgFpga:
                             {
-                                var validFile = MultipleControllerHelper.GetValidFile(lwfFiles, 128u);
+                                var validFile = MultipleControllerHelper.GetCheckedFile(lwfFiles, 128u, ref progState, ref retVal);
                                 if (validFile != null)
                                 {
                                     this.SetMessage(new MessageHandler("Load FPGA data", 70));
@@ -588,8 +588,8 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
             }
             ClearMessages();
 
-            // An error from a programming step takes precedence. Failures from checks and restarts
-            // only count when programming succeeded.
+            // An error from a programming step takes precedence. Failures from checks and restarts,
+            // and an image's checksum (-81), only count when programming succeeded.
             if (this.LastError == 0)
             {
                 this.LastError = retVal;

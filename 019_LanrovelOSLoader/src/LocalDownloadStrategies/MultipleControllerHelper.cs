@@ -672,6 +672,22 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
 		}
 
 		/// <summary>
+		/// The chosen image of the controller. A chosen image whose checksum does not match gives
+		/// null, the error -81 and success cleared: the download stops before the image's flash is erased.
+		/// </summary>
+		public static ILfwFileSingle GetCheckedFile(IEnumerable<ILfwFileSingle> arrayOfBin, uint controller, ref bool success, ref int error)
+		{
+			ILfwFileSingle file = GetValidFile(arrayOfBin, controller);
+			if (file == null && GetValidFileSize(arrayOfBin, controller) != 0)
+			{
+				error = -81;
+				success = false;
+			}
+
+			return file;
+		}
+
+		/// <summary>
 		/// Calculates a simple checksum which is built by adding all bytes starting with a default value of 0.
 		/// Exceeding the 32-Bit size limit is acceptable because the result is truncated to 32-Bit by intention.
 		/// </summary>
