@@ -16,7 +16,7 @@ namespace Lanrovel.OSLoader
     /// Loads a firmware into a device once it was checked, for the batch run and the wizard's
     /// download window: the strategy that <see cref="CommunicationHelper.GetFirmwareDownloadStrategy"/>
     /// picks is connected to the device (a file transfer by the kind of connection, a boot loader by
-    /// the diagnosis adapter's serial number) and downloads.
+    /// the diagnosis adapter's serial number, a GlobalDrive by its COM port and baud rates) and downloads.
     /// </summary>
     internal static class DownloadStart
     {
@@ -29,8 +29,10 @@ namespace Lanrovel.OSLoader
         /// <param name="resetTimeout">Seconds a device may take to come back after its restart; none when 0 or less.</param>
         /// <param name="onlineValues">The values the check read from the device (its version picks the SFTP port).</param>
         /// <param name="observe">Subscribes to the strategy's progress and messages before it downloads.</param>
+        /// <param name="baudRateBootstrap">A GlobalDrive's baud rate from its reset on.</param>
+        /// <param name="baudRateTransfer">A GlobalDrive's baud rate of the image's transfer.</param>
         public static int Run(IFirmware firmware, string communicationType, string connectionId, Credentials login, int resetTimeout,
-            IDictionary<CodeDescriptionTag, object> onlineValues, Action<IFirmwareDownload> observe = null)
+            IDictionary<CodeDescriptionTag, object> onlineValues, Action<IFirmwareDownload> observe = null, int baudRateBootstrap = 0, int baudRateTransfer = 0)
         {
             IFirmwareProvider provider = SystemManager.GetService<IFirmwareProvider>();
             IConfiguration configuration = SystemManager.GetService<IConfiguration>();
@@ -56,9 +58,11 @@ namespace Lanrovel.OSLoader
                         return ConnectionLost(transferType);
                     }
                 }
-                else if (download is IFirmwareDownloadConnect8400 bootLoader && !bootLoader.Connect(connectionId))
+                else if ((download is IFirmwareDownloadConnect8400 bootLoader && !bootLoader.Connect(connectionId))
+                    || (download is IFirmwareDownloadConnectGlobalDrive comPort && !comPort.Connect(connectionId, baudRateBootstrap, baudRateTransfer, string.Empty, true)))
                 {
-                    // The boot loader is reached through the diagnosis adapter of this serial number.
+                    // The boot loader is reached through the diagnosis adapter of this serial number;
+                    // a GlobalDrive through this COM port, reset by DTR.
                     FirmwareLoaderStartUp.LogFile.WriteLogLineInternalError(0, string.Format(Resources.Download_NotConnected, connectionId, string.Empty), 0);
                     return ConnectionLost(CommunicationHelper.ElementalCommunicationDefine(communicationType));
                 }

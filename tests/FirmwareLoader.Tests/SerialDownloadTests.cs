@@ -124,7 +124,7 @@ namespace FirmwareLoader.Tests
         }
 
         [Fact]
-        public void AGlobalDriveFirmwareIsLoadedOverTheComPortAfterAResetByDtr()
+        public void AGlobalDriveFirmwareIsLoadedFromTheBatchLineOverTheComPortAfterAResetByDtr()
         {
             byte[] preLoader = Image(7, 32), exLoader = Image(8, 100), image = Image(9, 600);
             File.WriteAllBytes(Path.Combine(this.folder, "pre.bin"), preLoader);
@@ -136,12 +136,14 @@ namespace FirmwareLoader.Tests
             var device = new GlobalDriveLoader { CpuId = 0xC5, ExLoaderSize = 100, Acknowledge = 0xAA, Nak = 0x55, ControlCard = 0x08, FlashIds = new ushort[] { 0x0001, 0x22C4 }, FlashIdBlock = 0x07, BlockSize = 256 };
             using (var line = new PseudoTerminal(device.Serve))
             {
-                Assert.Equal((true, 0), Download(file, "ComPort", download => ((IFirmwareDownloadConnectGlobalDrive)download).Connect(line.SlavePath, 9600, 115200, "M-17", true)));
+                var (exitCode, output) = FirmwareLoaderProgram.Run(this.folder, $"GlobalDrive gd_9300.lfw {line.SlavePath} 9600 115200 run.log");
+                Assert.True(exitCode == 0, output + File.ReadAllText(Path.Combine(this.folder, "run.log")));
             }
 
             Assert.Equal(preLoader.Concat(exLoader), device.PreLoader.Concat(device.ExLoader));
             Assert.Equal(4, device.BaudRateIndex);
-            string downloadInfo = DateTime.Now.ToString("MMM dd yyyy", CultureInfo.InvariantCulture).PadRight(14) + "M-17".PadRight(14) + "gd".PadRight(14);
+            // The batch line names no module number.
+            string downloadInfo = DateTime.Now.ToString("MMM dd yyyy", CultureInfo.InvariantCulture).PadRight(14) + new string(' ', 14) + "gd".PadRight(14);
             Assert.Equal(image.Take(64).Concat(Encoding.ASCII.GetBytes(downloadInfo)).Concat(image.Skip(106)).Concat(Enumerable.Repeat((byte)0xFE, 168)), device.Flash);
         }
 

@@ -90,7 +90,8 @@ namespace OSLExe
 
             // The login of the file transfer: the OPC UA user's, else the FTP user (SFTP: "sftp") with the FTP password.
             result = DownloadStart.Run(firmware, parser.CommunicationType, parser.CommunicationDefine,
-                parser.Credentials ?? new Credentials(parser.FtpUser, parser.FtpPassword), parser.ResetTimeout, onlineValues);
+                parser.Credentials ?? new Credentials(parser.FtpUser, parser.FtpPassword), parser.ResetTimeout, onlineValues,
+                baudRateBootstrap: parser.BaudRateBootstrap, baudRateTransfer: parser.BaudRateTransfer);
             Console.WriteLine(Resources.Batch_DownloadResult, parser.LfwFile, parser.CommunicationDefine, result);
             return result;
         }
