@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using ApplicationLoader.Tests;
 using Microsoft.Win32;
 using Xunit;
 
@@ -45,15 +46,8 @@ param 0x5F9C 0 String 01.02.03
         [Fact]
         public void TheDeviceIsReadThroughLd2AndAnIncompatibleFirmwareIsRefused()
         {
-            File.WriteAllText(Path.Combine(this.home, "Devices.txt"), Devices);
-            FirmwareLoaderProgram.WriteFirmware(Path.Combine(this.home, "i950.lfw"), "Variant=I950AE\nSubType=Corial\nHwPlatform=1,3");
+            this.WriteDevicesAndServer();
             FirmwareLoaderProgram.WriteFirmware(Path.Combine(this.home, "other.lfw"), "Variant=I950AE\nSubType=Corial\nHwPlatform=2");
-            var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            using (RegistryKey key = FirmwareLoaderProgram.OpenLd2Key())
-            {
-                key.SetValue("ExePath", Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "Lanrovel.Communication.Ld2.Server", "bin", output.Parent.Name, "net10.0", "Ld2.Server"));
-            }
-
             // A program waits at its end until the server it started has stopped, so the runs go side by side.
             string[] runs =
             {
@@ -72,6 +66,39 @@ param 0x5F9C 0 String 01.02.03
             Assert.Equal(new[] { 22, 11, 22, 10 }, codes);
             Assert.Contains("Firmware check of i950.lfw: code 0.", File.ReadAllText(Path.Combine(this.home, "compatible.log")));
             Assert.Contains("Read (C00038/000) :419432784 - Success", File.ReadAllText(Path.Combine(this.home, "compatible.log")));
+        }
+
+        [Fact]
+        public void ABinaryFirmwareGoesAsItsFileToAControllerOverFtpAndOntoADataMedium()
+        {
+            this.WriteDevicesAndServer();
+            string medium = Directory.CreateDirectory(Path.Combine(this.home, "medium")).FullName;
+            byte[] firmware = File.ReadAllBytes(Path.Combine(this.home, "i950.lfw"));
+            // The controller's FTP server is on FTP's own port.
+            using (var ftp = new FtpServer(this.home, 21, "lanrovelftp", "ftp-secret"))
+            {
+                Process[] runs = { this.Start(0, "i900 i950.lfw Controller 127.0.0.1 lanrovelftp ftp-secret ftp.log"), this.Start(1, $"i900 i950.lfw TargetDir={medium} medium.log") };
+                Assert.All(runs, process =>
+                {
+                    process.WaitForExit();
+                    Assert.Equal(0, process.ExitCode);
+                });
+                Assert.Equal(firmware, File.ReadAllBytes(Path.Combine(ftp.Root, "i950.lfw")));
+            }
+
+            Assert.Equal(firmware, File.ReadAllBytes(Path.Combine(medium, "i950.lfw")));
+        }
+
+        /// <summary>The LD2 server's devices, its program in the registry value of the LD2 adapter, and the firmware i950.lfw that fits 127.0.0.1.</summary>
+        private void WriteDevicesAndServer()
+        {
+            File.WriteAllText(Path.Combine(this.home, "Devices.txt"), Devices);
+            FirmwareLoaderProgram.WriteFirmware(Path.Combine(this.home, "i950.lfw"), "Variant=I950AE\nSubType=Corial\nHwPlatform=1,3");
+            var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            using (RegistryKey key = FirmwareLoaderProgram.OpenLd2Key())
+            {
+                key.SetValue("ExePath", Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "Lanrovel.Communication.Ld2.Server", "bin", output.Parent.Name, "net10.0", "Ld2.Server"));
+            }
         }
 
         /// <summary>
