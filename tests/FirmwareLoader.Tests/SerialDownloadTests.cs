@@ -52,14 +52,17 @@ namespace FirmwareLoader.Tests
             Assert.Equal((2, 1), (unit.Erasures, unit.Restarts));
         }
 
-        [Fact]
-        public void AnImageWhoseChecksumFailsStopsTheDownloadBeforeTheFlashIsErased()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AnImageWhoseChecksumFailsStopsTheDownloadBeforeTheFlashIsErased(bool i500)
         {
-            string file = this.WriteImages("84.lfw", "LFW84AVSC0010001", "HardwareInterfaceIdControlUnit=0x1234", (1, Image(1, 600), string.Empty));
+            string file = i500 ? this.WriteImages("i5.lfw", "LFWI5MA000010001", string.Empty, (1, Image(4, 600), string.Empty))
+                : this.WriteImages("84.lfw", "LFW84AVSC0010001", "HardwareInterfaceIdControlUnit=0x1234", (1, Image(1, 600), string.Empty));
             byte[] bytes = File.ReadAllBytes(file);
             bytes[bytes.Length - 1] ^= 0xFF;
             File.WriteAllBytes(file, bytes);
-            BootLoader8400 loader = Loader8400();
+            BootLoader8400 loader = i500 ? LoaderI500("01.02.03.04") : Loader8400();
             using (var line = new PseudoTerminal(loader.Serve))
             {
                 Assert.Equal((false, -81), Download(file, "DiagnosisAdapter", download => ((IFirmwareDownloadConnect8400)download).Connect(line.SlavePath)));
@@ -121,7 +124,7 @@ namespace FirmwareLoader.Tests
         }
 
         [Fact]
-        public void AGlobalDriveFirmwareIsLoadedOverTheComPortAfterAResetByDtr()
+        public void AGlobalDriveFirmwareIsLoadedFromTheBatchLineOverTheComPortAfterAResetByDtr()
         {
             byte[] preLoader = Image(7, 32), exLoader = Image(8, 100), image = Image(9, 600);
             File.WriteAllBytes(Path.Combine(this.folder, "pre.bin"), preLoader);
@@ -133,12 +136,14 @@ namespace FirmwareLoader.Tests
             var device = new GlobalDriveLoader { CpuId = 0xC5, ExLoaderSize = 100, Acknowledge = 0xAA, Nak = 0x55, ControlCard = 0x08, FlashIds = new ushort[] { 0x0001, 0x22C4 }, FlashIdBlock = 0x07, BlockSize = 256 };
             using (var line = new PseudoTerminal(device.Serve))
             {
-                Assert.Equal((true, 0), Download(file, "ComPort", download => ((IFirmwareDownloadConnectGlobalDrive)download).Connect(line.SlavePath, 9600, 115200, "M-17", true)));
+                var (exitCode, output) = FirmwareLoaderProgram.Run(this.folder, $"GlobalDrive gd_9300.lfw {line.SlavePath} 9600 115200 run.log");
+                Assert.True(exitCode == 0, output + File.ReadAllText(Path.Combine(this.folder, "run.log")));
             }
 
             Assert.Equal(preLoader.Concat(exLoader), device.PreLoader.Concat(device.ExLoader));
             Assert.Equal(4, device.BaudRateIndex);
-            string downloadInfo = DateTime.Now.ToString("MMM dd yyyy", CultureInfo.InvariantCulture).PadRight(14) + "M-17".PadRight(14) + "gd".PadRight(14);
+            // The batch line names no module number.
+            string downloadInfo = DateTime.Now.ToString("MMM dd yyyy", CultureInfo.InvariantCulture).PadRight(14) + new string(' ', 14) + "gd".PadRight(14);
             Assert.Equal(image.Take(64).Concat(Encoding.ASCII.GetBytes(downloadInfo)).Concat(image.Skip(106)).Concat(Enumerable.Repeat((byte)0xFE, 168)), device.Flash);
         }
 
