@@ -1531,8 +1531,9 @@ namespace Lanrovel.Adapters.Communication.Ld2
             tracing.EnterMethod();
             try
             {
-                // The stream ends with the data stream, when Disconnect cancels it.
-                var response = GrpcClient.Instance.CommunicationService.NotifyOnConnectionChange(new EmptyRequest() { Client = Process.GetCurrentProcess().Id });
+                // The stream ends with the data stream, when Disconnect cancels it; however the loop
+                // ends, the call is disposed, so it does not keep the client from shutting down.
+                using var response = GrpcClient.Instance.CommunicationService.NotifyOnConnectionChange(new EmptyRequest() { Client = Process.GetCurrentProcess().Id });
                 while (await response.ResponseStream.MoveNext(source.Token).ConfigureAwait(false))
                 {
                     {
@@ -1655,8 +1656,8 @@ namespace Lanrovel.Adapters.Communication.Ld2
         }
 
         /// <summary>
-        /// This cancels the streams and shuts down the shared client without waiting on the
-        /// latches, so stream loops may still be unwinding when it returns.
+        /// This cancels the streams, waits for their loops to end (up to 5 s each) and shuts down
+        /// the shared client.
         /// </summary>
         public void ShutDown()
         {
@@ -1666,6 +1667,8 @@ namespace Lanrovel.Adapters.Communication.Ld2
                 source.Cancel();
                 source2.Cancel();
                 sourceHeartbeatStream.Cancel();
+                dataReceivedClosure.Wait(TimeSpan.FromSeconds(5));
+                channelReceivedClosure.Wait(TimeSpan.FromSeconds(5));
                 GrpcClient.Instance.ShutDown();
             }
             catch (Exception e)

@@ -1,3 +1,4 @@
+using System;
 using System.Configuration;
 using Grpc.Core;
 using CommunicationClient = Lanrovel.AdapterProtocol.gRPC.Generated.Communication.CommunicationClient;
@@ -39,7 +40,10 @@ namespace Lanrovel.Adapters.Communication.Ld2
 
         public CommunicationClient CommunicationService { get; }
 
-        /// <summary>Closes the connection to the server; calls under way are left to end.</summary>
+        /// <summary>
+        /// Closes the connection to the server and waits for it, up to 5 s, so that gRPC's threads
+        /// end with it; calls under way are left to end.
+        /// </summary>
         public void ShutDown()
         {
             lock (SyncRoot)
@@ -50,7 +54,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
                 }
             }
 
-            _ = channel.ShutdownAsync();
+            channel.ShutdownAsync().Wait(TimeSpan.FromSeconds(5));
         }
     }
 }
