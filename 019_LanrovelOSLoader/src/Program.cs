@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using Lanrovel.Engineering;
+using Lanrovel.Engineering.Communication.Contracts.Services;
 using Lanrovel.Engineering.Customization.Contracts.Services;
 using Lanrovel.Engineering.Customization.Lanrovel;
 using Lanrovel.OSLoader.Properties;
@@ -21,17 +22,26 @@ namespace Lanrovel.OSLoader
             SystemManager.RegisterInstance<ICustomization>(new Customization("Lanrovel " + Resources.Main_Title));
             FirmwareLoaderStartUp.LogFile = new OldStyleLogFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Lanrovel", "Logs", "FirmwareLoader"), 500, false);
             var startUp = new FirmwareLoaderStartUp();
-            if (args.Length > 0)
+            try
             {
-                startUp.InitializeSystem(null);
-                return BatchRun.Run(Environment.GetCommandLineArgs());
-            }
+                if (args.Length > 0)
+                {
+                    startUp.InitializeSystem(null);
+                    return BatchRun.Run(Environment.GetCommandLineArgs());
+                }
 
-            Application.EnableVisualStyles();
-            var main = new Main();
-            startUp.InitializeSystem(main);
-            Application.Run(main);
-            return 0;
+                Application.EnableVisualStyles();
+                var main = new Main();
+                startUp.InitializeSystem(main);
+                Application.Run(main);
+                return 0;
+            }
+            finally
+            {
+                // The adapters close their channels and end the channels' streams, also where another
+                // program still holds a channel open, so the program can end.
+                SystemManager.GetService<ICommunicationAdapterPool>().ShutDown();
+            }
         }
     }
 }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using Lanrovel.Adapters.Communication.Ld2;
 using Microsoft.Win32;
 using Xunit;
 
@@ -45,14 +46,8 @@ param 0x5F9C 0 String 01.02.03
         [Fact]
         public void TheDeviceIsReadThroughLd2AndAnIncompatibleFirmwareIsRefused()
         {
-            File.WriteAllText(Path.Combine(this.home, "Devices.txt"), Devices);
-            FirmwareLoaderProgram.WriteFirmware(Path.Combine(this.home, "i950.lfw"), "Variant=I950AE\nSubType=Corial\nHwPlatform=1,3");
+            this.WriteDevicesAndFirmware();
             FirmwareLoaderProgram.WriteFirmware(Path.Combine(this.home, "other.lfw"), "Variant=I950AE\nSubType=Corial\nHwPlatform=2");
-            var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            using (RegistryKey key = FirmwareLoaderProgram.OpenLd2Key())
-            {
-                key.SetValue("ExePath", Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "Lanrovel.Communication.Ld2.Server", "bin", output.Parent.Name, "net10.0", "Ld2.Server"));
-            }
 
             // A program waits at its end until the server it started has stopped, so the runs go side by side.
             string[] runs =
@@ -62,7 +57,7 @@ param 0x5F9C 0 String 01.02.03
                 "i900 i950.lfw Controller 127.0.0.2 disabled.log DisableTypeCheck",
                 "i900 other.lfw Controller 127.0.0.1 platform.log",
             };
-            int[] codes = runs.Select((arguments, run) => this.Start(run, arguments)).ToList().Select(process =>
+            int[] codes = runs.Select((arguments, run) => this.Start(run, arguments, FreePort())).ToList().Select(process =>
             {
                 process.WaitForExit();
                 return process.ExitCode;
@@ -74,11 +69,53 @@ param 0x5F9C 0 String 01.02.03
             Assert.Contains("Read (C00038/000) :419432784 - Success", File.ReadAllText(Path.Combine(this.home, "compatible.log")));
         }
 
+        [Fact]
+        public void TheRunEndsWhileAnotherProgramHoldsTheLd2ChannelOpen()
+        {
+            this.WriteDevicesAndFirmware();
+            int port = FreePort();
+            Environment.SetEnvironmentVariable("Ld2Server__Port", port.ToString(CultureInfo.InvariantCulture));
+            Environment.SetEnvironmentVariable("Ld2Server__DeviceFile", Path.Combine(this.home, "Devices.txt"));
+            GrpcClient.ServerAddress = "127.0.0.1:" + port;
+            GrpcClient.Instance.ShutDown(); // a client made by an earlier test goes; the next one takes the address
+            var other = new CommunicationAdapterLd2();
+            Assert.False(other.Open(other.SearchAvailableChannels().Single()).HasError);
+            try
+            {
+                using (Process process = this.Start(0, "i900 i950.lfw Controller 127.0.0.1 held.log", port))
+                {
+                    if (!process.WaitForExit(60000))
+                    {
+                        process.Kill();
+                        Assert.Fail("The batch run did not end while another program held the LD2 channel open.");
+                    }
+                }
+
+                Assert.Contains("Firmware check of i950.lfw: code 0.", File.ReadAllText(Path.Combine(this.home, "held.log")));
+            }
+            finally
+            {
+                other.ShutDown();
+            }
+        }
+
+        /// <summary>The device file of the LD2 server, the firmware i950.lfw that fits 127.0.0.1, and the server program in the registry.</summary>
+        private void WriteDevicesAndFirmware()
+        {
+            File.WriteAllText(Path.Combine(this.home, "Devices.txt"), Devices);
+            FirmwareLoaderProgram.WriteFirmware(Path.Combine(this.home, "i950.lfw"), "Variant=I950AE\nSubType=Corial\nHwPlatform=1,3");
+            var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            using (RegistryKey key = FirmwareLoaderProgram.OpenLd2Key())
+            {
+                key.SetValue("ExePath", Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "Lanrovel.Communication.Ld2.Server", "bin", output.Parent.Name, "net10.0", "Ld2.Server"));
+            }
+        }
+
         /// <summary>
-        /// Starts the program from a folder of its own with the address of a free port in its
-        /// settings, its libraries taken from the build; the server it starts takes that port.
+        /// Starts the program from a folder of its own with the address of the port in its
+        /// settings, its libraries taken from the build; a server it starts takes that port.
         /// </summary>
-        private Process Start(int run, string arguments)
+        private Process Start(int run, string arguments, int port)
         {
             var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             string folder = Directory.CreateDirectory(Path.Combine(this.home, "program" + run)).FullName;
@@ -87,7 +124,6 @@ param 0x5F9C 0 String 01.02.03
                 File.Copy(Path.Combine(output.FullName, file), Path.Combine(folder, file));
             }
 
-            int port = FreePort();
             string settings = File.ReadAllText(Path.Combine(output.FullName, "Lanrovel.OSLoader.exe.config"))
                 .Replace("</configuration>", $"<appSettings><add key=\"Ld2ServerAddress\" value=\"127.0.0.1:{port}\" /><add key=\"OSLoader.SftpPort\" value=\"{FreePort()}\" /></appSettings></configuration>");
             File.WriteAllText(Path.Combine(folder, "Lanrovel.OSLoader.exe.config"), settings);

@@ -72,6 +72,10 @@ namespace MaintenanceTool.Tests
             public void Register(ICommunicationAdapter communicationAdapter) => this.Adapters.Add(communicationAdapter);
 
             public ReadOnlyCollection<IChannel> GetAvailableChannels() => new ReadOnlyCollection<IChannel>(new IChannel[0]);
+
+            public void ShutDown()
+            {
+            }
         }
     }
 }

@@ -26,5 +26,13 @@ namespace Lanrovel.Implementations.Communication
                 return new ReadOnlyCollection<IChannel>(this.adapters.SelectMany(adapter => adapter.SearchAvailableChannels()));
             }
         }
+
+        public void ShutDown()
+        {
+            lock (this.adapters)
+            {
+                this.adapters.ForEach(adapter => adapter.ShutDown());
+            }
+        }
     }
 }

@@ -9,5 +9,8 @@ namespace Lanrovel.Engineering.Communication.Contracts.Services
 
         /// <summary>The channels that the registered adapters offer now.</summary>
         ReadOnlyCollection<IChannel> GetAvailableChannels();
+
+        /// <summary>Shuts the registered adapters down: they close their channels and end their streams.</summary>
+        void ShutDown();
     }
 }
