@@ -1,7 +1,10 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Lanrovel.Adapters.Communication.Simulation;
 using Lanrovel.Engineering.Communication.Contracts.Model;
+using Soltano.Driver.Common;
 using Xunit;
 
 namespace MaintenanceTool.Tests
@@ -25,8 +28,11 @@ namespace MaintenanceTool.Tests
 
             Assert.True(adapter.Open(adapter.CreateConnection(channel, "elsewhere").ResultObject).HasError);
             Assert.True(adapter.CreateItemDefinitionByIndex(drive, 0x2000, 0, ItemDataType.DateTime, 0).HasError);
+            // The shut down closes the driver: its blacklist thread, a foreground thread, ends.
+            var blacklist = (Thread)typeof(DriverCommon).GetProperty("BlacklistThread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(((SimulationChannel)channel).Driver);
             adapter.ShutDown();
             Assert.False(channel.IsOpen);
+            Assert.False(blacklist.IsAlive);
         }
 
         [Fact]
