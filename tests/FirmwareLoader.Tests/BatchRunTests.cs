@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using ApplicationLoader.Tests;
+using Lanrovel.Adapters.Communication.Ld2;
 using Microsoft.Win32;
 using Xunit;
 
@@ -46,8 +47,9 @@ param 0x5F9C 0 String 01.02.03
         [Fact]
         public void TheDeviceIsReadThroughLd2AndAnIncompatibleFirmwareIsRefused()
         {
-            this.WriteDevicesAndServer();
+            this.WriteDevicesAndFirmware();
             FirmwareLoaderProgram.WriteFirmware(Path.Combine(this.home, "other.lfw"), "Variant=I950AE\nSubType=Corial\nHwPlatform=2");
+
             // A program waits at its end until the server it started has stopped, so the runs go side by side.
             string[] runs =
             {
@@ -56,7 +58,7 @@ param 0x5F9C 0 String 01.02.03
                 "i900 i950.lfw Controller 127.0.0.2 disabled.log DisableTypeCheck",
                 "i900 other.lfw Controller 127.0.0.1 platform.log",
             };
-            int[] codes = runs.Select((arguments, run) => this.Start(run, arguments)).ToList().Select(process =>
+            int[] codes = runs.Select((arguments, run) => this.Start(run, arguments, FreePort())).ToList().Select(process =>
             {
                 process.WaitForExit();
                 return process.ExitCode;
@@ -71,13 +73,13 @@ param 0x5F9C 0 String 01.02.03
         [Fact]
         public void ABinaryFirmwareGoesAsItsFileToAControllerOverFtpAndOntoADataMedium()
         {
-            this.WriteDevicesAndServer();
+            this.WriteDevicesAndFirmware();
             string medium = Directory.CreateDirectory(Path.Combine(this.home, "medium")).FullName;
             byte[] firmware = File.ReadAllBytes(Path.Combine(this.home, "i950.lfw"));
             // The controller's FTP server is on FTP's own port.
             using (var ftp = new FtpServer(this.home, 21, "lanrovelftp", "ftp-secret"))
             {
-                Process[] runs = { this.Start(0, "i900 i950.lfw Controller 127.0.0.1 lanrovelftp ftp-secret ftp.log"), this.Start(1, $"i900 i950.lfw TargetDir={medium} medium.log") };
+                Process[] runs = { this.Start(0, "i900 i950.lfw Controller 127.0.0.1 lanrovelftp ftp-secret ftp.log", FreePort()), this.Start(1, $"i900 i950.lfw TargetDir={medium} medium.log", FreePort()) };
                 Assert.All(runs, process =>
                 {
                     process.WaitForExit();
@@ -89,8 +91,38 @@ param 0x5F9C 0 String 01.02.03
             Assert.Equal(firmware, File.ReadAllBytes(Path.Combine(medium, "i950.lfw")));
         }
 
-        /// <summary>The LD2 server's devices, its program in the registry value of the LD2 adapter, and the firmware i950.lfw that fits 127.0.0.1.</summary>
-        private void WriteDevicesAndServer()
+        [Fact]
+        public void TheRunEndsWhileAnotherProgramHoldsTheLd2ChannelOpen()
+        {
+            this.WriteDevicesAndFirmware();
+            int port = FreePort();
+            Environment.SetEnvironmentVariable("Ld2Server__Port", port.ToString(CultureInfo.InvariantCulture));
+            Environment.SetEnvironmentVariable("Ld2Server__DeviceFile", Path.Combine(this.home, "Devices.txt"));
+            GrpcClient.ServerAddress = "127.0.0.1:" + port;
+            GrpcClient.Instance.ShutDown(); // a client made by an earlier test goes; the next one takes the address
+            var other = new CommunicationAdapterLd2();
+            Assert.False(other.Open(other.SearchAvailableChannels().Single()).HasError);
+            try
+            {
+                using (Process process = this.Start(0, "i900 i950.lfw Controller 127.0.0.1 held.log", port))
+                {
+                    if (!process.WaitForExit(60000))
+                    {
+                        process.Kill();
+                        Assert.Fail("The batch run did not end while another program held the LD2 channel open.");
+                    }
+                }
+
+                Assert.Contains("Firmware check of i950.lfw: code 0.", File.ReadAllText(Path.Combine(this.home, "held.log")));
+            }
+            finally
+            {
+                other.ShutDown();
+            }
+        }
+
+        /// <summary>The device file of the LD2 server, the firmware i950.lfw that fits 127.0.0.1, and the server program in the registry.</summary>
+        private void WriteDevicesAndFirmware()
         {
             File.WriteAllText(Path.Combine(this.home, "Devices.txt"), Devices);
             FirmwareLoaderProgram.WriteFirmware(Path.Combine(this.home, "i950.lfw"), "Variant=I950AE\nSubType=Corial\nHwPlatform=1,3");
@@ -102,10 +134,10 @@ param 0x5F9C 0 String 01.02.03
         }
 
         /// <summary>
-        /// Starts the program from a folder of its own with the address of a free port in its
-        /// settings, its libraries taken from the build; the server it starts takes that port.
+        /// Starts the program from a folder of its own with the address of the port in its
+        /// settings, its libraries taken from the build; a server it starts takes that port.
         /// </summary>
-        private Process Start(int run, string arguments)
+        private Process Start(int run, string arguments, int port)
         {
             var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             string folder = Directory.CreateDirectory(Path.Combine(this.home, "program" + run)).FullName;
@@ -114,7 +146,6 @@ param 0x5F9C 0 String 01.02.03
                 File.Copy(Path.Combine(output.FullName, file), Path.Combine(folder, file));
             }
 
-            int port = FreePort();
             string settings = File.ReadAllText(Path.Combine(output.FullName, "Lanrovel.OSLoader.exe.config"))
                 .Replace("</configuration>", $"<appSettings><add key=\"Ld2ServerAddress\" value=\"127.0.0.1:{port}\" /><add key=\"OSLoader.SftpPort\" value=\"{FreePort()}\" /></appSettings></configuration>");
             File.WriteAllText(Path.Combine(folder, "Lanrovel.OSLoader.exe.config"), settings);
