@@ -111,10 +111,11 @@ namespace Soltano.Driver.Simulation
                 _typeByRandom = GetConfigValue("TypeByRandom", 0);
 
                 // Numbered mode needs at least one type, because Connect divides by this count.
-                // Returning here leaves Initialized false.
+                // Returning here leaves Initialized false and ends the blacklist thread started above.
                 if (_simulatedTypes.Count == 0)
                 {
                     Log.OnCompAbortDbg("no device type selected to be simulated", 3722514438U /*SoltanoErrorCodes.DrvNoSimulationTypeSelected*/, LogCat.Global);
+                    ShutdownBlacklist();
                     return new DriverResult(3722514438U /*SoltanoErrorCodes.DrvNoSimulationTypeSelected*/);
                 }
 
@@ -136,7 +137,15 @@ namespace Soltano.Driver.Simulation
                 }
                 var filename = GetConfigValue<string>("File", 0);
                 path += filename;
-                _typesPerIds = ReadConfig(path);
+                try
+                {
+                    _typesPerIds = ReadConfig(path);
+                }
+                catch
+                {
+                    ShutdownBlacklist();
+                    throw;
+                }
             }
 
             // Both read delays are passed to every link as strings in the link config built in
@@ -155,7 +164,7 @@ namespace Soltano.Driver.Simulation
         {
             var result = new Dictionary<string, string>();
             // The file must exist and be readable. Otherwise StreamReader throws out of
-            // Initialize, and Initialized stays false.
+            // Initialize, which ends the blacklist thread, and Initialized stays false.
             using (StreamReader sr = new StreamReader(path))
             {
                 while(!sr.EndOfStream)

@@ -74,6 +74,21 @@ namespace Soltano.Driver.Common
             Log.RNeop?.Neop("Blacklist initialized", LogMask, LogCat.Misc);
         }
 
+        /// <summary> method ending BlacklistThread, by Shutdown or by an Initialize that failed after starting it </summary>
+        protected void ShutdownBlacklist()
+        {
+            // The flag is set before the event so that the woken thread sees it when its loop
+            // condition is checked again.
+            TerminateBlacklistThread = true;
+            Log.RSync?.Sync(SyncSteps.Signal, "TriggerBlacklistThreadEvent", TriggerBlacklistThreadEvent.GetHashCode());
+            TriggerBlacklistThreadEvent.Set();
+            // The thread gets two cycles to finish its current pass, including its node-check
+            // joins. For example, the default of 5000 allows 10000 ms before the thread is
+            // aborted.
+            if(!BlacklistThread.Join(BlackListCycle*2))
+                BlacklistThread.Abort();
+        }
+
 
 
 

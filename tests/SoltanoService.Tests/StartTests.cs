@@ -40,5 +40,28 @@ namespace SoltanoService.Tests
             Assert.Contains(TestService.UsbDriver, drivers);
             TestService.Service.UnregisterClient(new UnregisterClientRequest { HandleClient = client });
         }
+
+        [Fact]
+        public void TheClientEndsAfterTheSimulationDriverFailedToOpenWithoutItsSettingsFile()
+        {
+            // without Soltano.Driver.Simulation.xml the driver's Initialize fails after it started its
+            // blacklist thread, a foreground thread; the client opens the channel, then stops the service
+            var start = new ProcessStartInfo("mono", $"SoltanoServiceClient.exe {TestService.SimulationDriver} \"\"")
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["ProgramData"] = Path.Combine(TestService.ProgramData, "no-settings");
+            using (var client = Process.Start(start))
+            {
+                var ended = client.WaitForExit(20000);
+                if (!ended)
+                    client.Kill();
+                Assert.True(ended, "a thread of the driver keeps the client alive");
+                Assert.Contains("OpenChannel: 0x80070003", client.StandardOutput.ReadToEnd());
+                Assert.Equal(1, client.ExitCode);
+            }
+        }
     }
 }
