@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using ApplicationLoader.Tests;
 using Lanrovel.Adapters.Communication.Ld2;
+using Lanrovel.Engineering.Communication.Contracts.Model;
 using Microsoft.Win32;
 using Xunit;
 
@@ -96,12 +97,7 @@ param 0x5F9C 0 String 01.02.03
         {
             this.WriteDevicesAndFirmware();
             int port = FreePort();
-            Environment.SetEnvironmentVariable("Ld2Server__Port", port.ToString(CultureInfo.InvariantCulture));
-            Environment.SetEnvironmentVariable("Ld2Server__DeviceFile", Path.Combine(this.home, "Devices.txt"));
-            GrpcClient.ServerAddress = "127.0.0.1:" + port;
-            GrpcClient.Instance.ShutDown(); // a client made by an earlier test goes; the next one takes the address
-            var other = new CommunicationAdapterLd2();
-            Assert.False(other.Open(other.SearchAvailableChannels().Single()).HasError);
+            var (other, _) = this.OpenLd2Channel(port);
             try
             {
                 using (Process process = this.Start(0, "i900 i950.lfw Controller 127.0.0.1 held.log", port))
@@ -119,6 +115,45 @@ param 0x5F9C 0 String 01.02.03
             {
                 other.ShutDown();
             }
+        }
+
+        [Fact]
+        public void AnotherProgramGoesOnReadingTheDeviceAfterTheRunClosedItsConnection()
+        {
+            this.WriteDevicesAndFirmware();
+            int port = FreePort();
+            var (other, channel) = this.OpenLd2Channel(port);
+            IConnection held = other.CreateConnection(channel, "127.0.0.1").ResultObject;
+            Assert.True(other.Open(held).ResultObject);
+            try
+            {
+                using (Process process = this.Start(0, "i900 i950.lfw Controller 127.0.0.1 closed.log", port))
+                {
+                    process.WaitForExit();
+                }
+
+                // The run opened and closed the server's one connection to 127.0.0.1, which the other program holds.
+                Assert.Contains("Firmware check of i950.lfw: code 0.", File.ReadAllText(Path.Combine(this.home, "closed.log")));
+                IItemDefinition typeKey = other.CreateItemDefinitionByCode(held, 38, 0, ItemDataType.UInt, 0).ResultObject;
+                Assert.Equal(0x19000950u, other.Read(channel, typeKey).ResultObject);
+            }
+            finally
+            {
+                other.ShutDown();
+            }
+        }
+
+        /// <summary>Another program: an LD2 adapter with its channel open on the server that it starts on the port with the device file written here.</summary>
+        private (CommunicationAdapterLd2, IChannel) OpenLd2Channel(int port)
+        {
+            Environment.SetEnvironmentVariable("Ld2Server__Port", port.ToString(CultureInfo.InvariantCulture));
+            Environment.SetEnvironmentVariable("Ld2Server__DeviceFile", Path.Combine(this.home, "Devices.txt"));
+            GrpcClient.ServerAddress = "127.0.0.1:" + port;
+            GrpcClient.Instance.ShutDown(); // a client made by an earlier test goes; the next one takes the address
+            var other = new CommunicationAdapterLd2();
+            IChannel channel = other.SearchAvailableChannels().Single();
+            Assert.False(other.Open(channel).HasError);
+            return (other, channel);
         }
 
         /// <summary>The device file of the LD2 server, the firmware i950.lfw that fits 127.0.0.1, and the server program in the registry.</summary>

@@ -26,9 +26,13 @@ public sealed class ConnectionCache(ChannelCacheEntry channel) : IConnectionCach
 
     public void Remove(ConnectionHandle handle, ClientHandle client)
     {
-        if (connections.TryRemove(handle, out var connection))
+        if (connections.TryGetValue(handle, out var connection))
         {
             connection.Close(client);
+            if (!connection.IsOpen)
+            {
+                connections.TryRemove(handle, out _);
+            }
         }
     }
 
