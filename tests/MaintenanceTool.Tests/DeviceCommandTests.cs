@@ -58,8 +58,9 @@ namespace MaintenanceTool.Tests
             Assert.True(Eventually(() => Equals((byte)1, Read(highLine, 2, 1))));
             Assert.True(toolbar.ImportCommand.CanExecute(null));
 
-            // The devices found online join the project: the simulated ones (the 8400 line with its
-            // type and description), not the drives again.
+            // The devices found online join the project once, however often Insert is pressed: the
+            // simulated ones (the 8400 line with its type and description), not the HighLine the scan finds again.
+            Assert.True(toolbar.HandleShortcut(Keys.Insert));
             Assert.True(toolbar.HandleShortcut(Keys.Insert));
             var connections = SystemManager.GetService<IConnectionManager>();
             Assert.Equal(2, SystemManager.GetService<IDeviceManager>().Devices.Count(found => connections.GetConnection(found)?.Channel.Name == "SOLTANO.Simulation"));

@@ -14,7 +14,7 @@ namespace MaintenanceTool.Tests
     /// <summary>
     /// The Maintenance Tool's engineering system, started once for all tests as its App starts it,
     /// with the LD2 server's stand-in running for the whole run (a drive naming its function codes,
-    /// an 8400 HighLine and an i500). The program's folder is the test host's, so the start-up is pointed at
+    /// an 8400 HighLine, which its scan identifies, and an i500). The program's folder is the test host's, so the start-up is pointed at
     /// a folder of this run that holds a Simulation folder with the simulated devices' list; the
     /// Soltano configuration folder (ProgramData) is one of this run too. The user's answers in file
     /// dialogs are the test's.
@@ -37,6 +37,9 @@ param 0x5F7D 0 Byte 0
 param 0x5F4B 0 Byte 0
 device " + HighLine + @"
 param 0x1008 0 String E84AFGHC4001
+param 0x1018 1 UInt32 0x1234
+param 0x1018 2 UInt32 0x0950
+param 0x1018 3 UInt32 0x00010002
 param 0x5FFD 1 Byte 0
 param 0x5FFD 19 Byte 0
 param 0x5FF4 0 UInt16 3000

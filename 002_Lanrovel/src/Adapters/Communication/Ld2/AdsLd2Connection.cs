@@ -29,6 +29,12 @@ namespace Lanrovel.Adapters.Communication.Ld2
         /// <inheritdoc />
         public Credentials Credentials { get; set; }
 
+        /// <summary>A connection is another's when both name the same device: the same channel and address.</summary>
+        public override bool Equals(object obj) => obj is AdsLd2Connection other && other.Channel.Id == Channel.Id && other.AccessPath == AccessPath;
+
+        /// <inheritdoc />
+        public override int GetHashCode() => AccessPath?.GetHashCode() ?? 0;
+
         internal void Open()
         {
             IsOpen = true;
