@@ -10,6 +10,7 @@ using Lanrovel.Engineering.Device.Contracts.Services;
 using Lanrovel.Engineering.Navigator.Contracts.Services;
 using Lanrovel.Engineering.Parameter.Contracts.Model;
 using Lanrovel.Engineering.Parameter.Contracts.Services;
+using Lanrovel.Gui.CommonDialogs;
 using Lanrovel.MaintenanceTool;
 using Lanrovel.Model.Device;
 using Xunit;
@@ -59,15 +60,42 @@ namespace MaintenanceTool.Tests
             Assert.True(toolbar.ImportCommand.CanExecute(null));
 
             // The devices found online join the project once, however often Insert is pressed: the
-            // simulated ones (the 8400 line with its type and description), not the HighLine the scan finds again.
+            // simulated 8400 line with its type and description, not the HighLine the scan finds again.
             Assert.True(toolbar.HandleShortcut(Keys.Insert));
             Assert.True(toolbar.HandleShortcut(Keys.Insert));
             var connections = SystemManager.GetService<IConnectionManager>();
-            Assert.Equal(2, SystemManager.GetService<IDeviceManager>().Devices.Count(found => connections.GetConnection(found)?.Channel.Name == "SOLTANO.Simulation"));
+            Assert.Single(SystemManager.GetService<IDeviceManager>().Devices, found => connections.GetConnection(found)?.Channel.Name == "SOLTANO.Simulation");
             Assert.Equal(2, SystemManager.GetService<IDeviceManager>().Devices.Count(found => connections.GetConnection(found)?.Channel.Name == "EASY ADS EtherCAT"));
             IDevice simulated = SystemManager.GetService<IDeviceManager>().Devices.Single(found => (connections.GetConnection(found) as SimulationConnection)?.Id == "sim-1");
             Assert.Equal("E84AFGHC", simulated.ToString());
             Assert.Equal("8400 HighLine C", SystemManager.GetService<IDescriptionManager>().GetDescription(simulated).Name);
+        }
+
+        [Fact]
+        public void ImportAndExportRunOnAn8400WhileTheSimulationListsA9400()
+        {
+            var toolbar = new MainToolbarViewModel();
+            var devices = SystemManager.GetService<IDeviceManager>();
+            var connections = SystemManager.GetService<IConnectionManager>();
+            var before = devices.Devices.ToList();
+            Assert.True(toolbar.HandleShortcut(Keys.Insert));
+            Assert.DoesNotContain(devices.Devices, found => found.ToString().StartsWith("E94", StringComparison.Ordinal));
+            Select(devices.Devices.Single(found => (connections.GetConnection(found) as SimulationConnection)?.Id == "sim-1"));
+
+            // The user cancels the choice of the other device that each command offers.
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (sender, e) => System.Windows.Forms.Application.OpenForms.OfType<DeviceSelectionForm>().ToList().ForEach(form => form.DialogResult = System.Windows.Forms.DialogResult.Cancel);
+                timer.Start();
+                foreach (CommandBase command in new CommandBase[] { toolbar.ImportCommand, toolbar.ExportCommand })
+                {
+                    Assert.True(command.CanExecute(null), command.GetType().Name);
+                    command.Execute(null);
+                }
+            }
+
+            // Only the devices of the other tests stay in the project.
+            devices.Devices.Except(before).ToList().ForEach(devices.DeleteDevice);
         }
 
         /// <summary>Selects the device in the window's device list, which lists it.</summary>

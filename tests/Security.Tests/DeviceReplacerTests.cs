@@ -1,5 +1,6 @@
 using System.Linq;
 using Lanrovel.Engineering;
+using Lanrovel.Engineering.Communication.Contracts.Model;
 using Lanrovel.Engineering.ConnectionManager.Contracts.Model;
 using Lanrovel.Engineering.ConnectionManager.Contracts.Services;
 using Lanrovel.Engineering.Device.Contracts.Services;
@@ -49,6 +50,8 @@ namespace Security.Tests
         public void ADeviceOfATypeWithoutDescriptionComesBackUnidentified()
         {
             IDevice device = this.system.Server.Connect("10.0.0.8.1.99:1");
+            // The device at the address is now one of a type without description.
+            SecuritySystem.Set(device, 0x1008, 0, ItemDataType.String, "XYZ1");
 
             Ui.Run(() => new DeviceReplacer().RefreshDevice(device));
 

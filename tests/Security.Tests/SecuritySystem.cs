@@ -49,7 +49,7 @@ namespace Security.Tests
                 .Add(new SafetyModule())
                 .Add(new SecurityModule())
                 .InitializeModules();
-            this.Server = new Ld2Device(string.Concat(Enumerable.Range(1, 16).Select(Drive)) + "device 10.0.0.8.1.99:1\nparam 0x1008 0 String XYZ1\n");
+            this.Server = new Ld2Device(string.Concat(Enumerable.Range(1, 16).Select(Drive)) + "device 10.0.0.8.1.99:1\nparam 0x1008 0 String IOFW51AR10\n");
         }
 
         public Ld2Device Server { get; }

@@ -30,6 +30,9 @@ namespace Lanrovel.Implementations.ProjectManager
         [Dependency]
         public DeviceItems Items { get; set; }
 
+        [Dependency]
+        public IDescriptionManager Descriptions { get; set; }
+
         public ReadOnlyCollection<IDevice> Devices
         {
             get
@@ -57,6 +60,12 @@ namespace Lanrovel.Implementations.ProjectManager
             }
 
             var device = new ProjectDevice((string)name.ResultObject);
+            if (this.Descriptions.GetDescription(device) == null)
+            {
+                this.tracing.Error("No description of the device's type: {0}", device.EncodedType);
+                return null;
+            }
+
             ((DeviceConnections)this.Items.ConnectionManager).Connect(device, connection);
             return this.Add(device);
         }

@@ -54,7 +54,8 @@ namespace Lanrovel.Gui.DeviceInsertionControls.Online
             IDevice device = deviceManager.CreateDevice(info.Connection);
             if (device == null)
             {
-                return new IdentificationItem(info.Connection, null, null);
+                // A device at an open connection whose type has no description (CreateDevice adds none) is not identified.
+                return new IdentificationItem(info.Connection, null, info.Connection.IsOpen ? new IdentificationResult(info.Connection, new DeviceSecurity(false)) : null);
             }
 
             IDeviceDescription description = SystemManager.GetService<IDescriptionManager>().GetDescription(device);

@@ -14,7 +14,7 @@ namespace Lanrovel.Engineering.Device.Contracts.Services
         /// <summary>
         /// Adds the device at the connection to the project, online: opens the connection where it
         /// is closed and reads the device's type (its encoded type is the device name, object
-        /// 0x1008:0). Null when the device cannot be reached.
+        /// 0x1008:0). Null when the device cannot be reached or its type has no description.
         /// </summary>
         IDevice CreateDevice(IConnection connection);
 
