@@ -60,7 +60,7 @@ namespace Lanrovel.Gui.DeviceInsertionControls.Online
 
             IDeviceDescription description = SystemManager.GetService<IDescriptionManager>().GetDescription(device);
             bool permitted = IsCreationPermitted(info, description);
-            if (description == null || !permitted)
+            if (!permitted)
             {
                 deviceManager.DeleteDevice(device);
                 device = null;
