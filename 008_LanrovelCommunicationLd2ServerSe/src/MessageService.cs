@@ -533,7 +533,9 @@ public class MessageService : Proto.Communication.CommunicationBase
                     await KeepHeartbeatStreamRunning().ConfigureAwait(false);
                 });
             }
-            await taskHeartbeatStreamObj.ConfigureAwait(false);
+            var heartbeatTask = taskHeartbeatStreamObj;
+            syncObj.Release();
+            await heartbeatTask.ConfigureAwait(false);
         }
         catch when (clientInfo.CancellationToken.IsCancellationRequested)
         {
@@ -542,10 +544,6 @@ public class MessageService : Proto.Communication.CommunicationBase
         catch (Exception ex)
         {
             log.Error(this).Error(ex).Text("Unexpected error in HeartbeatStream.");
-        }
-        finally
-        {
-            syncObj.Release();
         }
     }
 

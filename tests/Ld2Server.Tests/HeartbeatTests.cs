@@ -27,6 +27,35 @@ public class HeartbeatTests
     }
 
     [Fact]
+    public async Task ASecondClientIsStillServedAfterTheFirstClientsHeartbeatStreamEnded()
+    {
+        await using var server = await Ld2TestServer.StartAsync();
+        var stopping = new TaskCompletionSource();
+        server.App.Lifetime.ApplicationStopping.Register(() => stopping.TrySetResult());
+        var first = server.Client.HeartbeatStream(new HeartbeatRequest());
+        using var second = server.Client.HeartbeatStream(new HeartbeatRequest());
+        var secondBeats = second.ResponseStream.MoveNext(CancellationToken.None);
+        // The first client answers until the server beats to the second one too, then ends.
+        for (var beat = 0; beat < 50 && !secondBeats.IsCompleted; beat++)
+        {
+            Assert.True(await first.ResponseStream.MoveNext(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)));
+            await server.Client.ConfirmAliveAsync(new ConfirmAliveRequest { Message = first.ResponseStream.Current.Message });
+            await Task.Delay(100);
+        }
+        Assert.True(await secondBeats.WaitAsync(TimeSpan.FromSeconds(10)));
+        first.Dispose();
+
+        // The second client answers a beat a second for longer than three unanswered 5 s retries take.
+        for (var beat = 0; beat < 18; beat++)
+        {
+            await server.Client.ConfirmAliveAsync(new ConfirmAliveRequest { Message = second.ResponseStream.Current.Message });
+            await Task.Delay(1000);
+            Assert.True(await second.ResponseStream.MoveNext(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+        Assert.False(stopping.Task.IsCompleted);
+    }
+
+    [Fact]
     public async Task StopApplicationStopsOnlyWhenNoClientHoldsItems()
     {
         await using var server = await Ld2TestServer.StartAsync();
