@@ -33,14 +33,16 @@ public class HeartbeatTests
         var stopping = new TaskCompletionSource();
         server.App.Lifetime.ApplicationStopping.Register(() => stopping.TrySetResult());
         var first = server.Client.HeartbeatStream(new HeartbeatRequest());
+        Assert.True(await first.ResponseStream.MoveNext(CancellationToken.None));
         using var second = server.Client.HeartbeatStream(new HeartbeatRequest());
         var secondBeats = second.ResponseStream.MoveNext(CancellationToken.None);
         // The first client answers until the server beats to the second one too, then ends.
-        for (var beat = 0; beat < 50 && !secondBeats.IsCompleted; beat++)
+        for (var beat = 0; beat < 50; beat++)
         {
-            Assert.True(await first.ResponseStream.MoveNext(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)));
             await server.Client.ConfirmAliveAsync(new ConfirmAliveRequest { Message = first.ResponseStream.Current.Message });
             await Task.Delay(100);
+            if (secondBeats.IsCompleted) break;
+            Assert.True(await first.ResponseStream.MoveNext(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)));
         }
         Assert.True(await secondBeats.WaitAsync(TimeSpan.FromSeconds(10)));
         first.Dispose();
