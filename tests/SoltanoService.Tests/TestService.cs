@@ -33,7 +33,7 @@ namespace SoltanoService.Tests
             Configure("Soltano.Service.xml", $"MaxReceiveSize=\"{MaxReceiveSize}\" DeadBandPerMill=\"{DeadBandPerMill}\"");
             // three simulated nodes 000, 001, 002; the Ethernet driver's device is the GCI device stand-in
             Configure("Soltano.Driver.Simulation.xml", "ConfigByFile=\"0\" NodeCnt=\"3\" Simulate8400=\"1\" Simulate9400=\"1\" TypeByRandom=\"0\" ReadDelayPerAccess=\"0\" ReadDelayPerParam=\"0\"");
-            Configure("Soltano.Driver.Ethernet.xml", "ConnectTimeout=\"2000\" VerifyByMac=\"0\" UseGciKeepAlive=\"0\" ScanableTypes=\"E94\" ScanTimeout=\"1000\" EsdcpConfigureTimeout=\"1000\"");
+            Configure("Soltano.Driver.Ethernet.xml", "ConnectTimeout=\"2000\" TxTimeout=\"5000\" VerifyByMac=\"0\" UseGciKeepAlive=\"0\" ScanableTypes=\"E94\" ScanTimeout=\"1000\" EsdcpConfigureTimeout=\"1000\"");
             Log = new Logging("SoltanoService.Tests");
             Service = Program.Start(Log);
         }
