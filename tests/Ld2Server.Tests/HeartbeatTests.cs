@@ -45,6 +45,7 @@ public class HeartbeatTests
             Assert.True(await first.ResponseStream.MoveNext(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)));
         }
         Assert.True(await secondBeats.WaitAsync(TimeSpan.FromSeconds(10)));
+        var connection = await server.OpenConnectionAsync();
         first.Dispose();
 
         // The second client answers a beat a second for longer than three unanswered 5 s retries take.
@@ -55,6 +56,9 @@ public class HeartbeatTests
             Assert.True(await second.ResponseStream.MoveNext(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)));
         }
         Assert.False(stopping.Task.IsCompleted);
+        var name = await server.CreateDefinitionAsync(connection, 0x1008, 0, ItemDataType.String);
+        var read = await server.Client.ReadItemDefinitionAsync(new ItemDefinitionReadRequest { Client = Ld2TestServer.ClientId, HandleChannel = server.Channel, HandleItem = name.HandleItemDefinition });
+        Assert.Equal("Servo drive", read.Value.StringValue);
     }
 
     [Fact]
