@@ -161,8 +161,8 @@ namespace Soltano.Protocol.Gci
         do //repeat as long as RX succeeds
         {
           var rxRes = LinkParent.ReceiveRespFrame( SegmSize, rxTimeout );
-          // When the link reports itself disconnected, the frame is dropped and nothing is
-          // counted, so the loop asks for another frame with the same expected size.
+          // When the link reports itself disconnected, the frame is dropped and the handshake
+          // ends with an error.
           if ( LinkParent.Connected )
           {
             if ( rxRes.Success )
@@ -247,6 +247,12 @@ namespace Soltano.Protocol.Gci
           else
           {
             Log.RNeop?.Neop( "disconnected", LinkParent.Id, LogMask, LogCat.Comm );
+            Log.RSync?.Sync( SyncSteps.Leave, "_handshakeLock", _handshakeLock.GetHashCode(), curHandhsakeLock );
+            if ( !rxRes.Success )
+            {
+              return new ReceiveRespRes( rxRes );
+            }
+            return new ReceiveRespRes( new DriverResult( ErrCodeServiceFailed ) );
           }
         } while ( bytesSoFarRx < size ); //repeat as long as RX loop as long as the expected response size is met
         // Pads the buffer to the expected size with zero bytes. This covers a response whose
