@@ -984,6 +984,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
                 // The server is stopped once more through the channel class, then the list is
                 // emptied so that a later search starts again from scratch.
                 AdsLd2Channel.StopLd2Server();
+                isLd2Running = false;
 
                 channels.Clear();
             }
