@@ -47,6 +47,11 @@ namespace Soltano.Protocol.TcpIp
 		/// Starts at ConnectTimeoutDefault and changes only through a non-zero Connect argument.
 		/// </summary>
 		private int _connectTimeout;
+		/// <summary>
+		/// Read left running by a timed-out receive, with the buffer it fills. Taken up by the next receive.
+		/// </summary>
+		private Task<int> _pendingRx;
+		private byte[] _pendingRxBuffer;
 
 		/// <summary>
 		/// initializing constructor.
@@ -131,6 +136,7 @@ namespace Soltano.Protocol.TcpIp
 			{
 				//get access to the underlaying stream
 				_tcpStream = _tcpClient.GetStream();
+				_pendingRx = null;
 				Log.RDbg?.Dbg("new NetworkStream", LinkId, LogMask);
 			}
 			catch (Exception exc)
@@ -210,17 +216,34 @@ namespace Soltano.Protocol.TcpIp
 		{
 			Log.RNeop?.Neop("start async RX", LinkId, timeout, LogMask, LogCat.LogCommunication);
 			int rxCnt = 0;
-			// The local function writes the captured rxCnt. On timeout the read task keeps running
-			// while rxCnt is overwritten with -1 below.
-			async Task ReceiveTask() => rxCnt = await _tcpStream.ReadAsync(buffer, 0, buffer.Length);
-			var receiveTask = Task.Run(ReceiveTask);
+			// On timeout the read task keeps running and is taken up again by the next call,
+			// so data it receives later is not lost.
+			Task<int> receiveTask = _pendingRx;
+			byte[] rxBuffer = receiveTask != null ? _pendingRxBuffer : buffer;
+			if (receiveTask == null)
+			{
+				async Task<int> ReceiveTask() => await _tcpStream.ReadAsync(buffer, 0, buffer.Length);
+				receiveTask = Task.Run(ReceiveTask);
+			}
 			var timeoutTask = Task.Delay(timeout);
 
 			if ((await Task.WhenAny(receiveTask, timeoutTask)) != receiveTask)
 			{
+				_pendingRx = receiveTask;
+				_pendingRxBuffer = rxBuffer;
 				// -1 marks a timeout and is kept apart from 0, which ReadAsync returns when the
 				// peer has closed the connection.
 				rxCnt = -1;
+			}
+			else
+			{
+				_pendingRx = null;
+				rxCnt = await receiveTask;
+				if (rxBuffer != buffer)
+				{
+					rxCnt = Math.Min(rxCnt, buffer.Length);
+					Array.Copy(rxBuffer, 0, buffer, 0, rxCnt);
+				}
 			}
 			Log.RNeop?.Neop("completed async RX", LinkId, rxCnt, LogMask, LogCat.LogCommunication);
 
