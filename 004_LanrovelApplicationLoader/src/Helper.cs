@@ -1323,7 +1323,7 @@ namespace Lanrovel.ApplicationLoader
         return false;
     }
 
-    string encodedType = lxd.Identity.LanrovelSoftwareIdentification.EncodedType;
+    string encodedType = lxd.Identity.LanrovelSoftwareIdentification.EncodedType ?? string.Empty;
 
     try
     {
@@ -1528,11 +1528,11 @@ namespace Lanrovel.ApplicationLoader
 
     if (splitMessage.Length >= 3)
     {
-        // Everything after the rebuilt key and one separator goes into {0}, underscores included.
-        // Example: "TextForProgress_0012_a_b" gives name length 20, so "a_b" is inserted. The
-        // offset comes from the rebuilt key, so the split point moves when the incoming id was
-        // written with a different number of digits.
-        result.Text = string.Format(CultureInfo.InvariantCulture, text, message.Substring(name.Length + 1));
+        // Everything after the id and its separator goes into {0}, underscores included.
+        // Example: "TextForProgress_12_a_b" inserts "a_b". The split point is taken from the
+        // incoming message, so it does not depend on how many digits the id was written with.
+        int idEnd = message.IndexOf(splitMessage[1], message.IndexOf(splitMessage[0], StringComparison.Ordinal) + splitMessage[0].Length, StringComparison.Ordinal) + splitMessage[1].Length;
+        result.Text = string.Format(CultureInfo.InvariantCulture, text, message.Substring(message.IndexOf(splitMessage[2], idEnd, StringComparison.Ordinal)));
         return result;
     }
 
