@@ -156,6 +156,11 @@ namespace Lanrovel.OpcUaClient.ControllerEngineeringInterface
                         this.Error = GetError(ex);
                         this.Connected = false;
                     }
+                    else
+                    {
+                        this.Error = GetError(new ServiceResultException(StatusCodes.BadNoCommunication, exception.Message));
+                        this.Connected = false;
+                    }
                 }
 
                 if (Error != null && Session != null && this.retrySessionConnect)
@@ -179,6 +184,11 @@ namespace Lanrovel.OpcUaClient.ControllerEngineeringInterface
                         if (ex != null)
                         {
                             this.Error = GetError(ex);
+                            this.Connected = false;
+                        }
+                        else
+                        {
+                            this.Error = GetError(new ServiceResultException(StatusCodes.BadNoCommunication, exception.Message));
                             this.Connected = false;
                         }
                     }
