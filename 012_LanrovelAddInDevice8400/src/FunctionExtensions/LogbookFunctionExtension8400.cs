@@ -32,8 +32,10 @@ namespace Lanrovel.AddIn.Device8400.FunctionExtensions
                 logReader = new LogReader();
             }
 
-            // These handlers are added on every call, so reading again on the same instance raises
-            // each event once more per earlier call.
+            // These handlers are removed before being added on every call, so reading again on the
+            // same instance raises each event only once.
+            logReader.LogbookEntriesAdded -= new EventHandler<LogbookDataEventArgs>(logReader_LogbookEntriesAdded);
+            logReader.LogbookEntriesReady -= new EventHandler<LogbookDataEventArgs>(logReader_LogbookEntriesReady);
             logReader.LogbookEntriesAdded += new EventHandler<LogbookDataEventArgs>(logReader_LogbookEntriesAdded);
             logReader.LogbookEntriesReady += new EventHandler<LogbookDataEventArgs>(logReader_LogbookEntriesReady);
 
