@@ -28,6 +28,8 @@ namespace Lanrovel.AddIn.Device8400.FunctionExtensions {
                 logReader = new LogReader();
             }
 
+            logReader.LogbookEntriesAdded -= new EventHandler<LogbookDataEventArgs>( logReader_LogbookEntriesAdded );
+            logReader.LogbookEntriesReady -= new EventHandler<LogbookDataEventArgs>( logReader_LogbookEntriesReady );
             logReader.LogbookEntriesAdded += new EventHandler<LogbookDataEventArgs>( logReader_LogbookEntriesAdded );
             logReader.LogbookEntriesReady += new EventHandler<LogbookDataEventArgs>( logReader_LogbookEntriesReady );
 
