@@ -259,8 +259,13 @@ namespace Soltano.Driver.UsbHash
             }
 
             // The device appends a HashBytes-long hash, so the payload is readBytes minus 2. A
-            // read shorter than 2 bytes gives a negative length and the array allocation throws,
-            // which no handler here catches.
+            // read shorter than 2 bytes carries no hash and is reported as a timeout.
+            if (readBytes < HashBytes)
+            {
+                this.Log.ROn?.Abort("RX frame too short", this.Id, DriverResult.LLDD_RESULT_COMMAND_TIMEOUT, readBytes, this.LogMask, LogCat.RawData, null, null, null, null, null, null, null, "ReceiveRespFrame");
+                return new RxFrameRes(new DriverResult(DriverResult.LLDD_RESULT_COMMAND_TIMEOUT));
+            }
+
             var lengthOfResponse = readBytes - HashBytes;
             var buffer = new byte[lengthOfResponse];
             Array.Copy(data, 0, buffer, 0, lengthOfResponse);
