@@ -70,6 +70,7 @@ namespace Lanrovel.Engineering.Device8400.Strategies.DeviceStrategies.Logbook
 		public Lanrovel.Engineering.ServiceDataUpload.Contracts.Model.ILogbook Read(Lanrovel.Engineering.ServiceDataUpload.Contracts.Model.ILogbookReaderObserver subscriber)
 		{
 			uint pointer = 0;
+			this.abortPending = false;
 
 			bool readNextWithoutDelay = false;
 
