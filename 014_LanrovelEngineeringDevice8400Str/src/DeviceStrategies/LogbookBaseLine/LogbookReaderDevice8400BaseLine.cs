@@ -73,6 +73,7 @@ namespace Lanrovel.Engineering.Device8400.Strategies.DeviceStrategies.LogbookBas
             var reduplicatedValue = false;
 
             LogbookDevice8400BaseLine logbook = new LogbookDevice8400BaseLine();
+            this.abortPending = false;
             
             subscriber.OnStateChanged(LogbookReaderState.Started, null, null);
 
@@ -84,8 +85,8 @@ namespace Lanrovel.Engineering.Device8400.Strategies.DeviceStrategies.LogbookBas
             // makes that exit happen at once.
             while (this.currentState == LogbookReaderState.Reading)
             {
-                // abortPending is never reset here, so once Abort is called, later Read calls on
-                // this instance stop at the first check.
+                // abortPending is cleared at the start of each Read, so an Abort only stops the
+                // read in progress.
                 if (this.abortPending)
                 {
                     this.SetState(LogbookReaderState.Aborted, subscriber);
