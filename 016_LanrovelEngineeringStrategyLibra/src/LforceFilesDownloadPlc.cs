@@ -239,7 +239,7 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
                 // The upload list is built only after the delete pass, so files uploaded here are
                 // not removed again by that pass.
                 var appData = GetApplicationData(applicationDataFile.ApplicationDataAbstractFiles, uri.AbsoluteUri, PlcDesignerFolder);
-                if (appData.Count == 0)
+                if (appData.Count == 0 && string.IsNullOrEmpty(visiWinNetData))
                 {
                     return true;
                 }
@@ -247,7 +247,7 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
 
                 // Create directory structure on the server
                 var dirs = GetDirectories(applicationDataFile.ApplicationDataAbstractFiles, uri.AbsoluteUri, PlcDesignerFolder);
-                if (dirs.Count > 0)
+                if (dirs.Count > 0 && appData.Count > 0)
                 {
                     foreach (var dir in dirs)
                     {
