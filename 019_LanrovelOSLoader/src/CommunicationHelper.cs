@@ -881,7 +881,7 @@ namespace Lanrovel.OSLoader
                     break;
 
                 // The values are compared as integers, so "5" and 5 are equal. A string that
-                // cannot be converted throws FormatException, which is not caught here.
+                // cannot be converted fails the check.
                 case CheckType.Version:
                     try
                     {
@@ -903,6 +903,10 @@ namespace Lanrovel.OSLoader
                     catch (InvalidCastException)
                     {
                         // conversion failed
+                        return false;
+                    }
+                    catch (FormatException)
+                    {
                         return false;
                     }
                     break;
