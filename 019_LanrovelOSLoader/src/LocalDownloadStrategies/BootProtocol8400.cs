@@ -692,8 +692,8 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
             Components8400 comp)
         {
             // Returns 0 only when both the device ID query and the info-address query succeed. A
-            // failed second query overrides a successful first one, but a well-formed reply with
-            // the wrong tag keeps the earlier result.
+            // failed second query overrides a successful first one, and a well-formed reply with
+            // the wrong tag is reported as a device data error.
             var res = -(int)LoaderErrorTypeT.Cimr8400Bu3C8400GetDeviceDataMr8400Ok;
             
             var subdevice = 0u;
@@ -766,6 +766,8 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                     }
 
                     // The address query is sent even if the device ID query failed.
+                    var firstRes = res;
+                    res = -(int)LoaderErrorTypeT.Cimr8400Bu3C8400GetDeviceDataMr8400Ok;
                     buffer[0] = 0x1d;
                     txLen = 1;
                     retSync = this.SyncWrite(ftHandle, buffer, txLen, subdevice);
@@ -804,7 +806,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                                     infoAddresses.PtExtFwInfo = (uint)BitConverter.ToInt32(rxBuffer, 1 + 12);
                                 }
 
-                                res = 0;
+                                res = firstRes;
                             }
                         }
                         else
@@ -1285,8 +1287,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                 if (checkCrc)
                 {
                     resData -= 2;
-                    // A failed checksum is only traced; the payload is still copied and returned,
-                    // so callers see it as valid data.
+                    // A failed checksum is traced and reported as 0 bytes received.
                     if (!Crc16Ibm.CheckChecksum(trashHeaderData))
                     {
                         SetMessage(
@@ -1295,6 +1296,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                                 MessageQualityTypes.DebugMessage,
                                 "Checksum failed",
                                 99));
+                        return 0;
                     }
                 }
 
