@@ -260,6 +260,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
             // Startup loader communication
             var doRestartBu = fw84.BaseUnitRestart;
             var doRestartCu2 = fw84.SecondControlUnitRestart;
+            this.Connected = false;
             this.LastError = this.StartComm2Loader(this.ftdiAdapter, fw84, ref currSel, ref doRestartBu, ref doRestartCu2);
             if (!this.Connected)
             {
@@ -1440,6 +1441,8 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                         {
                             bootLoaderVersion[1] = localBootLoaderVersion;
                         }
+
+                        return bootLoaderVersion;
                     }
                 }
             }
