@@ -369,7 +369,14 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                         continue;
                     }
 
-                    this.ServerDownload.WriteFileToServer("/tmp/tmp.firmware", file.File.FullName, serverWriteTimeout, FirmwareLoaderStartUp.LogFile);
+                    // An empty file, which the OPC UA transfer does not send, is left to the device's check.
+                    if (!this.ServerDownload.WriteFileToServer("/tmp/tmp.firmware", file.File.FullName, serverWriteTimeout, FirmwareLoaderStartUp.LogFile) && file.File.Length > 0)
+                    {
+                        this.LastError = ServerDownload.DownloadCommunication == "OPCUA" ? (int)FirmwareDownloadError.OpcUa : (int)FirmwareDownloadError.SFtp;
+                        FirmwareLoaderStartUp.LogFile.WriteLogLineInternalError(12, string.Format(CultureInfo.InvariantCulture, "Error during file transfer: {0}", file.File.FullName), this.LastError);
+                        Main.DownloadWarning = false;
+                        return false;
+                    }
                     // Plain files advance progress by their full length in one step after the
                     // write.
                     this.CurrentProgress += (uint)file.File.Length;
