@@ -830,6 +830,9 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                     99));
                 var lfs = listOfFiles as ILfwFileSingle[] ?? listOfFiles.ToArray();
 
+                // EEPROM Address for writing device identCode
+                this.startEeprom = bInfo.PtHwInfo;
+
                 if ((1 == (currSelTmp & 1)))
                 {
                     var tmpMem = this.bp8400.GetMemory(this.ftdiAdapter,
