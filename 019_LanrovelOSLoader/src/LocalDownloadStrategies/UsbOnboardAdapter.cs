@@ -133,6 +133,14 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                 }
                 else // wait timeout
                 {
+                    try
+                    {
+                        readPipe.Abort();
+                        readPipe.EndRead(res);
+                    }
+                    catch (USBException)
+                    {
+                    }
                     result.Value = 0;
                     result.Data = new ReadOnlyCollection<byte>(new byte[] { });
                 }
