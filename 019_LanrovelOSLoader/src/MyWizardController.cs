@@ -44,8 +44,7 @@ namespace Lanrovel.OSLoader
 
                 if (entry is IMyWizardEntry myNewWizardEntry)
                 {
-                    // Only this constructor subscribes to enable/disable requests; entries passed
-                    // through the params overload never raise a visible change.
+                    // Subscribes to enable/disable requests so the wizard can show the change.
                     myNewWizardEntry.PageEnabledStateChanged += MyEntry_PageEnabledStateChanged;
                 }
 
@@ -89,6 +88,11 @@ namespace Lanrovel.OSLoader
                     {
                         continue;
                     }
+                }
+
+                if (entry is IMyWizardEntry myNewWizardEntry)
+                {
+                    myNewWizardEntry.PageEnabledStateChanged += MyEntry_PageEnabledStateChanged;
                 }
 
                 _navigation.Add(entry.NavigationText);
