@@ -135,6 +135,8 @@ namespace CommissioningSequence.Steps
 				finally
 				{
 					this.OnPropertyChanged(nameof(this.LoadSideVelocityText));
+					this.OnPropertyChanged(nameof(this.MotorSpeedText));
+					this.OnPropertyChanged(nameof(this.MeasurementDistanceText));
 				}
 			}
 		}
@@ -1372,6 +1374,10 @@ namespace CommissioningSequence.Steps
 			}
 
 			// restore parameters before leaving
+			this.Write(chNPTODrz.ResultObject.ParameterValue);
+			this.Write(chNPTOSetpoint.ResultObject.ParameterValue);
+			this.Write(chNPTONoise.ResultObject.ParameterValue);
+			this.Write(chNPTM.ResultObject.ParameterValue);
 			this.Write(simPTSP.ResultObject.ParameterValue);
 			this.Write(simPTGA1.ResultObject.ParameterValue);
 			this.Write(simPTGA2.ResultObject.ParameterValue);
