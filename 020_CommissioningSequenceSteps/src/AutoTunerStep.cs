@@ -264,6 +264,7 @@ namespace CommissioningSequence.Steps
                     //
                     // Just tell UI the property 'LoadSideVelocityText' (string) value has changed
                     OnPropertyChanged(nameof(LoadSideVelocityText));
+                    OnPropertyChanged(nameof(MotorSpeedText));
                 }
             }
         }
@@ -692,6 +693,7 @@ namespace CommissioningSequence.Steps
 
         private void Move(IProgress<StateAndProgress> progress, CancellationToken cancellationToken)
         {
+            Action restoreOnFault = null;
             try
             {
                 //
@@ -713,6 +715,7 @@ namespace CommissioningSequence.Steps
                     Result = new StepResult(ResultValue.Failed, PredefinedError.CommunicationFault);
                     return;
                 }
+                restoreOnFault = () => Write(readResult_2824.ResultObject.ParameterValue);
                 
 				//
                 // Get current encoders increments count
@@ -731,8 +734,13 @@ namespace CommissioningSequence.Steps
                 // this value, not increments.
                 double distance = TravelingDistance / unitsPerMotorRevolution;
                 // tAcc is the ramp time in seconds, e.g. 180 / 720 = 0.25 s. A
-                // LoadSideAcceleration of 0 passes the setter's lower limit and reaches this
-                // division.
+                // LoadSideAcceleration of 0 passes the setter's lower limit, so it is refused
+                // before this division.
+                if (LoadSideAcceleration <= 0)
+                {
+                    Result = new StepResult(ResultValue.Failed, PredefinedError.ParameterLimitReached);
+                    return;
+                }
                 double tAcc = LoadSideVelocity / LoadSideAcceleration;
                 // tGes is the constant-speed time plus one ramp, e.g. 32768 / 32768 + 0.25 = 1.25
                 // s. It is used as the length of one observation period in the test movement.
@@ -747,12 +755,16 @@ namespace CommissioningSequence.Steps
                 {
                     #region Lanrovel TA-Library
                     // 2824:0 is written before the limits are raised and is restored from
-                    // readResult_2824 after the branch. Any branch that returns early therefore
-                    // leaves it changed.
+                    // readResult_2824 after the branch; after an exception the catch below
+                    // restores it and the raised limits.
                     Write(IndexId2824Sub0, 1);
 
                     // Save and set actual limits e.g. torque
                     bool goBackLimits = CheckLimitsAndSet_LanrovelTA();
+                    if (goBackLimits == true)
+                    {
+                        restoreOnFault += RestoreLimits_LanrovelTA;
+                    }
 
                     // Fault bug handling
                     CheckForBug(IndexId500ASub170);
@@ -774,6 +786,10 @@ namespace CommissioningSequence.Steps
 
                     // Save and set actual limits e.g. torque
                     bool goBackLimits = CheckLimitsAndSet_CiaAdvanced();
+                    if (goBackLimits == true)
+                    {
+                        restoreOnFault += RestoreLimits_CiaAdvanced;
+                    }
 
                     // Fault bug handling
                     CheckForBug(IndexId500DSub170);
@@ -798,8 +814,13 @@ namespace CommissioningSequence.Steps
 
                     // Save and set actual limits e.g. torque
                     bool goBackLimits = CheckLimitsAndSet_Cia();
+                    if (goBackLimits == true)
+                    {
+                        restoreOnFault += RestoreLimits_Cia;
+                    }
 
                     // Start plausi test with Lanrovel CIA 402
+                    _ = MotorSpeedText; // Refreshes MotorSpeed from the current velocity
                     Result = AutoTunerViaTestMovement(tGes, rKorr, MotorSpeed, distance, cancellationToken, progress);
 
                     // Restore actual limits e.g. torque
@@ -817,6 +838,13 @@ namespace CommissioningSequence.Steps
             }
             catch
             {
+                try
+                {
+                    restoreOnFault?.Invoke();
+                }
+                catch
+                {
+                }
                 //
                 // Result to Failed
                 Result = new StepResult(ResultValue.Failed, PredefinedError.InternalFault);
@@ -950,6 +978,8 @@ namespace CommissioningSequence.Steps
             //
             // Obtain Limits
             maxMoment = Convert.ToDouble(readResult_6072Sub0.ResultObject.ParameterValue.Value);
+            obereGrenze = Convert.ToDouble(Read(IndexId500DSub128).ResultObject.ParameterValue.Value);
+            untereGrenze = Convert.ToDouble(Read(IndexId500DSub129).ResultObject.ParameterValue.Value);
 
             //
             // Set
