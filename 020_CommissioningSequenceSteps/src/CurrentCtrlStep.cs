@@ -567,8 +567,8 @@ namespace CommissioningSequence.Steps
                     else if (lineCounter < curveLength)
                     {
                         // A row with fewer than three tab-separated fields throws
-                        // IndexOutOfRangeException. The catch below then ends the import silently
-                        // with whatever was read so far.
+                        // IndexOutOfRangeException. The catch below then ends the import with a
+                        // failed result, keeping whatever was read so far.
                         this.FrequencyCurveMeasured[0][lineCounter] = this.ExtractDoubleValue(stringData[0]);
                         this.FrequencyCurveMeasured[1][lineCounter] = this.ExtractDoubleValue(stringData[1]);
                         this.FrequencyCurveMeasured[2][lineCounter] = this.ExtractDoubleValue(stringData[2]);
@@ -655,11 +655,16 @@ namespace CommissioningSequence.Steps
                 }
 
                 // Marks the data as imported, which hides Export. Any exception skips this, and
-                // the catch swallows it without changing Result.
+                // the catch marks the Result as failed.
                 this.imported = true;
             }
-            catch
+            catch (Exception e)
             {
+                this.Result = new StepResult(ResultValue.Failed, PredefinedError.InternalFault);
+                this.Log?.Create()
+                    .Level(LogLevel.Warning)
+                    .Text(e.Message ?? "")
+                    .Write();
             }
             finally
             {
@@ -1673,7 +1678,7 @@ namespace CommissioningSequence.Steps
         }
 
         /// <summary>
-        /// Saves eight parameters, bends them for the measurement, and restores them afterwards.
+        /// Saves eleven parameters, bends them for the measurement, and restores them afterwards.
         /// The current limits 60E0/60E1 are raised to at least 20 and restored only if they were
         /// changed. Scope data is stored only if the scope finished without timeout or fault.
         /// </summary>
@@ -1696,8 +1701,11 @@ namespace CommissioningSequence.Steps
             var readP2944Sub6 = this.Read(IndexId2944Sub6);
             var readP2945 = this.Read(IndexId2945Sub0);
             var readP2820Sub1 = this.Read(IndexId2820Sub1);
+            var readP2837Sub1 = this.Read(IndexId2837Sub1);
+            var readP2837Sub2 = this.Read(IndexId2837Sub2);
+            var readP2837Sub5 = this.Read(IndexId2837Sub5);
             // Any failed read aborts before anything is written, so nothing needs restoring.
-            if (readP2824.HasError || readP2825.HasError || readP60E0.HasError || readP60E1.HasError || readP2944Sub3.HasError || readP2944Sub6.HasError || readP2945.HasError || readP2820Sub1.HasError)
+            if (readP2824.HasError || readP2825.HasError || readP60E0.HasError || readP60E1.HasError || readP2944Sub3.HasError || readP2944Sub6.HasError || readP2945.HasError || readP2820Sub1.HasError || readP2837Sub1.HasError || readP2837Sub2.HasError || readP2837Sub5.HasError)
             {
                 return new Result(PredefinedError.CommunicationFault);
             }
@@ -1796,6 +1804,9 @@ namespace CommissioningSequence.Steps
             this.Write(readP2945.ResultObject.ParameterValue);
             this.Write(readP2944Sub3.ResultObject.ParameterValue); //-->disable load torque
             this.Write(readP2944Sub6.ResultObject.ParameterValue); //-->disable stiction
+            this.Write(readP2837Sub2.ResultObject.ParameterValue);
+            this.Write(readP2837Sub1.ResultObject.ParameterValue);
+            this.Write(readP2837Sub5.ResultObject.ParameterValue);
             if (flagRestoreB)
             {
                 this.Write(readP60E0.ResultObject.ParameterValue);
