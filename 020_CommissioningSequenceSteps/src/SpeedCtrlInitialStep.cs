@@ -183,6 +183,8 @@ namespace CommissioningSequence.Steps
 
                 if (rampsAndLimitsResult.HasError || tnTvDrzResult.HasError)
                 {
+                    RestoreOriginalValues();
+                    Write(torqueReferenceResult.ResultObject.ParameterValue); // Restores the original settings of torque limits or activates them
                     this.Result = new StepResult(ResultValue.Failed, PredefinedError.CommunicationFault);
                     return;
                 }
@@ -202,6 +204,7 @@ namespace CommissioningSequence.Steps
                 // left with the tuning ramps and limits.
                 if (RestoreOriginalValues().HasError)
                 {
+                    Write(torqueReferenceResult.ResultObject.ParameterValue); // Restores the original settings of torque limits or activates them
                     this.Result = new StepResult(ResultValue.Failed, PredefinedError.CommunicationFault);
                     return;
                 }
