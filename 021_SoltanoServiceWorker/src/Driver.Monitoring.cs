@@ -23,14 +23,14 @@ namespace Soltano.Service.Worker
         /// </summary>
         private void SuspendUpdate()
         {
-            _updateSuspensionCount++;
-            _log.RNeop?.Neop("enter/leave", _updateSuspensionCount, Log.Master.Mask(CAT_CONNECTION));
+            var count = Interlocked.Increment(ref _updateSuspensionCount);
+            _log.RNeop?.Neop("enter/leave", count, Log.Master.Mask(CAT_CONNECTION));
         }
 
         private void ResumeUpdate()
         {
-            _updateSuspensionCount--;
-            _log.RNeop?.Neop("enter/leave", _updateSuspensionCount, Log.Master.Mask(CAT_CONNECTION));
+            var count = Interlocked.Decrement(ref _updateSuspensionCount);
+            _log.RNeop?.Neop("enter/leave", count, Log.Master.Mask(CAT_CONNECTION));
         }
 
         private void StartMonitoring()

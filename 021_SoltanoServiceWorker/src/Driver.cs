@@ -28,7 +28,7 @@ namespace Soltano.Service.Worker
         /// Nesting count of foreground driver calls; the monitoring thread idles while it is above
         /// zero.
         /// </summary>
-        private uint _updateSuspensionCount = 0;
+        private int _updateSuspensionCount = 0;
 
         public SoltanoServerWorker Server { get; }
         public string Id { get; }
