@@ -69,7 +69,15 @@ namespace Soltano.Service.Worker
             }
 
             _log.RStd?.Std("initialize driver", Name);
-            DriverInterface.Initialize();
+            try
+            {
+                DriverInterface.Initialize();
+            }
+            catch
+            {
+                _openCount--;
+                throw;
+            }
             // Cleared before IsOpen is set so a restarted monitor loop waits between cycles again.
             _closeRequested = false;
             IsOpen = true;
