@@ -45,10 +45,19 @@ namespace Soltano.Service.Worker
                     _log.Std("buffer overrun", request.HandleClient, cnt, messageSize, bindingBufferFillLimit);
                     loop = true;
                     // Halving shrinks the batch fast: 100 queued items that do not fit retry with
-                    // 50, then 25, 12, 6, 3, 1, 0. Because integer division ends at 0, an empty
-                    // list is eventually measured, which ends the loop unless even an empty
-                    // message is over the limit.
-                    cnt /= 2;
+                    // 50, then 25, 12, 6, 3, 1. A single result that does not fit on its own can
+                    // never be handed out, so it is dropped from the queue and the remaining
+                    // results are tried again.
+                    if (cnt == 1)
+                    {
+                        _log.Std("result too large, dropped", request.HandleClient, MonitoringResults[request.HandleGroup].Results[0].Parameter.Id, messageSize, bindingBufferFillLimit);
+                        MonitoringResults[request.HandleGroup].Results.RemoveAt(0);
+                        cnt = MonitoringResults[request.HandleGroup].Results.Count;
+                    }
+                    else
+                    {
+                        cnt /= 2;
+                    }
                     // The list is rebuilt from index 0 on the next pass, so it must be emptied
                     // here or the first items would be sent twice.
                     resultParameters.Clear ();
@@ -118,8 +127,8 @@ namespace Soltano.Service.Worker
             }
             else
             {
-                // Nothing was handed out, either because the queue was empty or because not even
-                // one item fit under the limit.
+                // Nothing was handed out, either because the queue was empty or because every
+                // queued item was too large for the limit and was dropped.
                 result.Error = new Error(0xDDE00002u, 4096u);
             }
             _log.Std("leave", request.HandleClient, request.HandleGroup, rxCount, resultParameters.Count, itemsGoodCount, result.Error.ErrorCode, messageSize);
