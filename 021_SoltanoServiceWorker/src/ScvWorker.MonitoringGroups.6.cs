@@ -65,7 +65,7 @@ namespace Soltano.Service.Worker
             try
             {
                 //read config
-                while (reader.Read())
+                do
                 {
                     if (reader.NodeType == System.Xml.XmlNodeType.Element)
                     {
@@ -87,7 +87,7 @@ namespace Soltano.Service.Worker
                             }
                         }
                     }
-                }
+                } while (reader.Read());
             }
             catch (System.Xml.XmlException exc)
             {
