@@ -48,7 +48,7 @@ namespace Soltano.Driver.Common
                 // earlier one.
                 configReader.MoveToContent();
 
-                while (configReader.Read())
+                do
                 {
                     if (configReader.NodeType != XmlNodeType.Element)
                         continue;
@@ -64,7 +64,7 @@ namespace Soltano.Driver.Common
                             ConfigData.Add(configReader.Name, configReader.Value);
                         }
                     }
-                }
+                } while (configReader.Read());
             }
             catch (XmlException ex)
             {
