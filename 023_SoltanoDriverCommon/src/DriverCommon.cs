@@ -114,13 +114,14 @@ namespace Soltano.Driver.Common
             if (connectionCnt == 0)     // last remaining connection end. disconnect
             {
                 Log.RStd?.Std("disconnect", connection, link.ReferenceCnt, LogMask);
-                // If the disconnect fails, the method returns early. The reference count has
-                // already been lowered, but the link stays in LinkManagement and ConnectionCnt is
+                // If the disconnect fails, the method returns early. The reference count is
+                // restored, the link stays in LinkManagement and ConnectionCnt is
                 // left unchanged.
                 DriverResult res = link.Disconnect();
                 if (res.Failed)
                 {
                     Log.ROn?.Abort("disconnect failed", connection, ConnectionCnt, res.ErrorCode, LogMask, LogCat.Initialize);
+                    link.ReferenceCnt++;
                     return res;
                 }
 
@@ -613,8 +614,7 @@ namespace Soltano.Driver.Common
                         if (readPerConnectionThreads[connection].Join(PerDeviceRwThreadTimeout))
                         {
                             // A null result means the link threw and the thread stored null. The
-                            // parameters of that connection then get no per-item result, and only
-                            // the overall code becomes ErrNodeOffline.
+                            // parameters of that connection then each get ErrNodeOffline.
                             if (readResultsPerConnection[connection] != null)
                             {
                                 // The indexer throws KeyNotFoundException if the thread ended
@@ -635,6 +635,8 @@ namespace Soltano.Driver.Common
                             {
                                 Log.RNeop?.Neop("disconnected", connection, LanrovelErrorCodes.ErrNodeOffline, LogMask, LogCat.Blacklist);
                                 totalRes.SetDrvRes(new DriverResult(LanrovelErrorCodes.ErrNodeOffline));
+                                foreach (DrvParameter param in sortedParameters[connection])
+                                    totalRes.Add(new DrvReadParameterResult(param, LanrovelErrorCodes.ErrNodeOffline));
                             }
                         }
                         else
@@ -997,6 +999,8 @@ namespace Soltano.Driver.Common
                             {
                                 Log.RNeop?.Neop("disconnected", connection, LanrovelErrorCodes.ErrNodeOffline, LogMask, LogCat.Blacklist);
                                 totalRes.SetDrvRes(new DriverResult(LanrovelErrorCodes.ErrNodeOffline));
+                                foreach (DrvWriteParameterRequest par in sortedValuesPerParameter[connection])
+                                    totalRes.Add(new DrvWriteParameterResult(par.Parameter, LanrovelErrorCodes.ErrNodeOffline));
                             }
                         }
                         else
