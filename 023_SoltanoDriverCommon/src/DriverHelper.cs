@@ -143,7 +143,7 @@ namespace Soltano.Driver.Common
             IntPtr buffer = Marshal.AllocCoTaskMem(size);
 
             // copy the data
-            Marshal.StructureToPtr(structData, buffer, true);
+            Marshal.StructureToPtr(structData, buffer, false);
 
             // return the pointer
             return buffer;
