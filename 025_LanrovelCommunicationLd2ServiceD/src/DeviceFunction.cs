@@ -80,11 +80,12 @@ namespace Lanrovel.Communication.Ld2.Service.Driver.Polyfill.Dynamic.Compiled
 
             object[] parameters = results
                                 .Select(r => r.Value)
+                                .Concat(Enumerable.Repeat<object>(null!, this.parameterFunctions.Value.Length - results.Count))
                                 .ToArray();
 
             // A positive configured size wins; zero or a negative value falls back to the
             // expression, which receives the parameter values in the same order as the boolean
-            // expression.
+            // expression, with unread trailing values passed as null (default for value types).
             int readBlockSize = this.Settings.MaxReadBlockSize > 0
                 ? this.Settings.MaxReadBlockSize
                 : Convert.ToInt32(this.maxReadDelegate.Value.DynamicInvoke(parameters));
@@ -153,7 +154,7 @@ namespace Lanrovel.Communication.Ld2.Service.Driver.Polyfill.Dynamic.Compiled
                     {
                         // Unknown counts as a match without evaluating the final expression; in
                         // that case IsDeviceAsync still computes block sizes from a partial value
-                        // list, which holds fewer arguments than the block size delegates take.
+                        // list, padding the unread values with defaults.
                         return testRes == ParameterTestResult.Unknown;
                     }
                 }
