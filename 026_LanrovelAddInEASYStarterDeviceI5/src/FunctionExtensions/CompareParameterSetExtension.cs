@@ -20,9 +20,9 @@ namespace Lanrovel.AddIn.EASYStarter.DeviceI500.FunctionExtensions
         /// </summary>
         public IParameterCompareListController GetParameterCompareListController()
         {
-            // The controller made here gets no Context, unlike the one FunctionStrategyFactory
+            // The controller made here gets the Context, like the one FunctionStrategyFactory
             // creates for the same interface.
-            return new ParCompareListController();
+            return new ParCompareListController { Context = Context };
         }
     }
 }
