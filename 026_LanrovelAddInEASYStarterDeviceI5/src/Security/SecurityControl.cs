@@ -30,8 +30,8 @@ namespace Lanrovel.AddIn.EASYStarter.DeviceI500.Security
         public void Initialize(IAddInControlDescription controlDescription, IDevice device)
         {
             this.AddInControlDescription = controlDescription;
-            // Device is never assigned here, so the Device property stays null; only the embedded
-            // settings control receives the device.
+            this.Device = device;
+            // The embedded settings control also receives the device.
             this.securitySettingsControl.Initialize(device);
         }
 
