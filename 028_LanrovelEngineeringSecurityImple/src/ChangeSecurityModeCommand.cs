@@ -35,9 +35,9 @@ namespace Lanrovel.Engineering.Security.Implementations
                 return new Result(Resources.ErrorCommandInUse);
             }
 
-            // The status parameter receives the literal 2 rather than the securityStatus argument.
+            // The status parameter receives the requested securityStatus argument.
             // This write must happen before the command trigger at 132.
-            Result statusResult = WriteParameter(securityStatusParameter, 2);
+            Result statusResult = WriteParameter(securityStatusParameter, (byte)securityStatus);
             if (statusResult.HasError)
             {
                 tracing?.LeaveMethod(statusResult.ErrorObject);

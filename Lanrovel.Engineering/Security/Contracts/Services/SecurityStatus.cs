@@ -1,8 +1,8 @@
 namespace Lanrovel.Engineering.Security.Contracts.Services
 {
     /// <summary>
-    /// The security status a device reports in object 0x5905:10 (one byte). Disabled is value 2, the
-    /// value the change of the security mode writes.
+    /// The security status a device reports in object 0x5905:10 (one byte). The change of the security
+    /// mode writes the value it is given.
     /// </summary>
     public enum SecurityStatus : byte
     {
