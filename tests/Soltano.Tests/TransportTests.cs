@@ -46,6 +46,25 @@ namespace Soltano.Tests
         }
 
         [Fact]
+        public void Tcp_AnAnswerArrivingAfterATimeout_IsReceivedByTheNextReceive()
+        {
+            var listener = new TcpListener(AnyPort);
+            listener.Start();
+            var tcp = new ProtocolTcpIp(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, null, new Dictionary<string, string>(), TestLog.Log, LogCat.None);
+            Assert.True(tcp.Connect(2000).Success);
+            using (var device = listener.AcceptTcpClient())
+            {
+                Assert.True(tcp.ReceiveFrame(16, 200).Failed);
+                device.GetStream().Write(new byte[] { 6, 7 }, 0, 2);
+                var answer = tcp.ReceiveFrame(16, 2000);
+                Assert.True(answer.Success);
+                Assert.Equal(new byte[] { 6, 7 }, answer.Data.Take(answer.Size));
+            }
+            tcp.Disconnect();
+            listener.Stop();
+        }
+
+        [Fact]
         public async Task Udp_TransmitsReceivesAndListensToSeveralSenders()
         {
             var udp = new ProtocolUdpIp(null, null, TestLog.Log, LogCat.None);
