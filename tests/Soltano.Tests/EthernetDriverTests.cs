@@ -17,11 +17,13 @@ namespace Soltano.Tests
 
         private static DrvParameter P(string connection, ushort index, byte subIndex, VTTypes type) => new DrvParameter(connection, 1, index, subIndex, (ushort)type);
 
-        private static DeviceInfo DeviceInfoOf(IDriver driver, string connection)
+        private static LinkCommon LinkOf(IDriver driver, string connection)
         {
             var links = (IDictionary<string, ILinkCommon>)typeof(DriverCommon).GetProperty("LinkManagement", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(driver);
-            return ((LinkCommon)links[connection]).DeviceInfo;
+            return (LinkCommon)links[connection];
         }
+
+        private static DeviceInfo DeviceInfoOf(IDriver driver, string connection) => LinkOf(driver, connection).DeviceInfo;
 
         [Fact]
         public void Device_IsIdentifiedReadWrittenKeptAlive_AndReconnectedFromItsProperties()
@@ -92,6 +94,25 @@ namespace Soltano.Tests
                 Assert.True(driver.Disconnect(connection).Success);
             }
             driver.Shutdown();
+        }
+
+        [Fact]
+        public void Read_OnALinkReportingItselfDisconnected_FailsInsteadOfGivingNoData()
+        {
+            Drivers.Configure(Config, $"{Timing} VerifyByMac=\"0\" UseGciKeepAlive=\"0\" ScanableTypes=\"E94\"");
+            using (var server = GciTcpServer.Start(Drivers.DeviceFile, 0))
+            {
+                var connection = $"127.0.0.1:{server.Port}";
+                var driver = Drivers.Load("Soltano.Driver.EthernetNrt");
+                Assert.True(driver.Initialize().Success);
+                Assert.True(driver.Connect(connection).Success);
+                var link = LinkOf(driver, connection);
+                link.Connected = false;
+                Assert.Equal(0xDDE11008u, link.ReadParameter(P(connection, 4096, 0, VTTypes.INT32)).ErrorCode);
+                link.Connected = true;
+                Assert.True(driver.Disconnect(connection).Success);
+                driver.Shutdown();
+            }
         }
 
         [Fact]
