@@ -40,5 +40,23 @@ namespace Soltano.Tests
                     USBDevice.Detach(device);
             }
         }
+
+        [Fact]
+        public void AnswerShorterThanItsHash_FailsTheConnectAsATimeout()
+        {
+            var device = USBDevice.Attach(LanrovelGuid, "Lanrovel", "L-3", request => new byte[] { 1 });
+            try
+            {
+                Drivers.Configure("Soltano.Driver.UsbHash.xml", "TxTimeout=\"5000\" RxTimeout=\"1000\" RxTimeoutGCI=\"2000\" UseGciKeepAlive=\"0\" RxDelayTime=\"1\"");
+                var driver = Drivers.Load("Soltano.Driver.UsbHash");
+                Assert.True(driver.Initialize().Success);
+                Assert.Equal(DriverResult.LLDD_RESULT_COMMAND_TIMEOUT, driver.Connect(LanrovelGuid + "_L-3").ErrorCode);
+                driver.Shutdown();
+            }
+            finally
+            {
+                USBDevice.Detach(device);
+            }
+        }
     }
 }
