@@ -2,6 +2,7 @@ using Lanrovel.Communication.Ld2.Service.Contracts.Handles;
 using Lanrovel.Communication.Ld2.Service.Driver.Contracts;
 using Lanrovel.Communication.Ld2.Service.Driver.Contracts.Results;
 using Lanrovel.Communication.Ld2.Service.Driver.Polyfill;
+using Lanrovel.Communication.Ld2.Service.Driver.Polyfill.Contracts;
 using Lanrovel.Communication.Ld2.Service.Driver.Polyfill.Dynamic.Compiled;
 using Lanrovel.Logging;
 using Xunit;
@@ -30,6 +31,16 @@ public class DeviceFunctionTests
         Assert.False((await new DeviceFunction(setting, new Log()).IsDeviceAsync(ReadAsync)).IsMatch);
         setting.BooleanExpression = "b == 7";
         Assert.True((await new DeviceFunction(setting, new Log()).IsDeviceAsync(ReadAsync)).IsMatch);
+    }
+
+    [Fact]
+    public async Task AnUnknownTestBeforeTheLastParameterGivesTheBlockSizeOfTheExpression()
+    {
+        var setting = Setting("false", new ParameterSetting { OrderNumber = 1, Index = 2, VariableName = "b", BooleanExpression = "b == 7", ResultBehaviour = ParameterResultBehaviour.SuccessIsFail }, new ParameterSetting { OrderNumber = 2, Index = 3, VariableName = "c" });
+        setting.MaxReadBlockSize = 0;
+        setting.MaxReadBlockSizeExpression = "b + c";
+        var result = await new DeviceFunction(setting, new Log()).IsDeviceAsync(ReadAsync);
+        Assert.Equal((true, 7, 1), (result.IsMatch, result.MaxReadBlockSize, result.MaxWriteBlockSize));
     }
 
     private static DeviceSetting Setting(string expression, params ParameterSetting[] parameters)
