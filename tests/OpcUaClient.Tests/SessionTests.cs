@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading;
 using Lanrovel.OpcUaClient.ControllerEngineeringInterface;
@@ -78,6 +79,18 @@ namespace OpcUaClient.Tests
 
                 controller.Server.Stop();
                 Assert.Equal(ErrorGroup.ControllerContact, controller.Connect().Error.Group);
+            }
+        }
+
+        [Fact]
+        public void AFailureThatIsNoServiceErrorLeavesTheSessionUnconnected()
+        {
+            using (var controller = new Controller("127.0.0.16", 4840) { Server = { Certificate = Controller.Certificate, SecurityNone = false } })
+            {
+                var session = new ControllerSession(SessionPurpose.Device, controller.Application, controller.Host, new UserIdentity(), null,
+                    args => throw new InvalidOperationException("The trust question could not be asked."));
+                Assert.False(session.Connected);
+                Assert.Equal(ErrorGroup.ControllerContact, session.Error.Group);
             }
         }
 
