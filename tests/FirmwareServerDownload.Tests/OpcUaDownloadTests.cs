@@ -62,6 +62,22 @@ namespace FirmwareServerDownload.Tests
         }
 
         [Fact]
+        public void AFileTheControllerCannotWriteStopsTheDownloadBeforeProgramming()
+        {
+            using (Controller("127.0.0.65", Firmware.DeviceType))
+            {
+                // a folder takes the settings file's place
+                Directory.CreateDirectory(Path.Combine(this.Root, "tmp", "tmp.firmware", "defaults.par"));
+
+                int exitCode = this.Run("127.0.0.65", Firmware.Write(this.home));
+
+                string log = File.ReadAllText(Path.Combine(this.home, "run.log"));
+                Assert.True(exitCode == 11, log);
+                Assert.DoesNotContain("The device checks the transferred data.", log);
+            }
+        }
+
+        [Fact]
         public void AControllerOfAnotherTypeIsRefusedBeforeAFileIsWritten()
         {
             using (Controller("127.0.0.63", "IOFW68A01"))
