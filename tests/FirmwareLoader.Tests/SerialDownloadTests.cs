@@ -112,6 +112,44 @@ namespace FirmwareLoader.Tests
         }
 
         [Fact]
+        public void An8400BootLoaderOutsideTheRangeItsImageNamesIsRefused()
+        {
+            string file = this.WriteImages("84.lfw", "LFW84AVSC0010001", string.Empty, (1, Image(1, 600), ",1,0x1234,,Boot-4-9"));
+            BootLoader8400 loader = Loader8400();
+            using (var line = new PseudoTerminal(loader.Serve))
+            {
+                Assert.Equal((false, -114), Download(file, "DiagnosisAdapter", download => ((IFirmwareDownloadConnect8400)download).Connect(line.SlavePath)));
+            }
+
+            Assert.Equal(0, loader.Units[0].Erasures);
+        }
+
+        [Fact]
+        public void ASecondDownloadStopsWhenTheControlUnitNoLongerStartsItsLoader()
+        {
+            string file = this.WriteImages("84.lfw", "LFW84AVSC0010001", "HardwareInterfaceIdControlUnit=0x1234", (1, Image(1, 600), string.Empty));
+            BootLoader8400 loader = Loader8400();
+            using (var line = new PseudoTerminal(loader.Serve))
+            {
+                var provider = new FirmwareProvider();
+                IFirmware firmware = provider.OpenFirmware(file);
+                IFirmwareDownload download = CommunicationHelper.GetFirmwareDownloadStrategy(firmware, "DiagnosisAdapter", provider);
+                try
+                {
+                    Assert.True(((IFirmwareDownloadConnect8400)download).Connect(line.SlavePath));
+                    Assert.True(download.Download(firmware, CommunicationHelper.GetTimeouts(firmware, new ProgramConfiguration())));
+                    loader.Units.Remove(0);
+                    Assert.False(download.Download(firmware, CommunicationHelper.GetTimeouts(firmware, new ProgramConfiguration())));
+                    Assert.Equal(-109, download.LastError);
+                }
+                finally
+                {
+                    download.Disconnect();
+                }
+            }
+        }
+
+        [Fact]
         public void TheBootLoaderFramesCarryTheCrc16IbmLowByteFirst()
         {
             byte[] frame = Encoding.ASCII.GetBytes("123456789").Concat(new byte[2]).ToArray();
