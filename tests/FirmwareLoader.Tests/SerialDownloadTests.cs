@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using BootLoaders;
 using Lanrovel.Engineering.Firmware.Contracts.Model;
 using Lanrovel.Engineering.Firmware.Contracts.Strategies;
@@ -96,6 +97,27 @@ namespace FirmwareLoader.Tests
 
             Assert.Equal(new[] { unit, eeprom, fpga }, new byte[] { 0, 6, 7 }.Select(gateway => loader.Units[gateway].InternalFlash.ToArray()));
             Assert.All(loader.Units.Values, loaded => Assert.Equal(1, loaded.Restarts));
+        }
+
+        [Fact]
+        public void AnOnboardUsbReadThatTimedOutLeavesTheNextAnswerToTheNextRead()
+        {
+            USBDeviceInfo usb = USBDevice.Attach(UsbOnboard, "Lanrovel", "I5-1", frame => frame);
+            var adapter = new UsbOnboardAdapter();
+            try
+            {
+                Assert.Equal(0, adapter.Open("I5-1"));
+                adapter.SetReadWriteTimeouts(200, 200);
+                Assert.Equal(0u, adapter.Read(3).Value);
+                Assert.Equal(3u, adapter.Write(new byte[] { 1, 2, 3 }, 3).Value);
+                Thread.Sleep(300);
+                Assert.Equal(new byte[] { 1, 2, 3 }, adapter.Read(3).Data);
+            }
+            finally
+            {
+                adapter.Close();
+                USBDevice.Detach(usb);
+            }
         }
 
         [Fact]
