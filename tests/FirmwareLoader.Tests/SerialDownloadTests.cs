@@ -100,6 +100,34 @@ namespace FirmwareLoader.Tests
         }
 
         [Fact]
+        public void AnI500EepromLoadedAloneIsSavedFromAboveTheHardwareInformation()
+        {
+            byte[] eeprom = Image(5, 100), stored = Image(8, 100);
+            string file = this.WriteImages("i5.lfw", "LFWI5MA000010001", string.Empty, (64, eeprom, string.Empty));
+            BootLoader8400 loader = LoaderI500("01.02.03.04");
+            Put(loader.Units[0], 0x200 + 1024, stored);
+            using (var line = new PseudoTerminal(loader.Serve))
+            {
+                var provider = new FirmwareProvider();
+                var firmware = (Firmwarei300)provider.OpenFirmware(file);
+                firmware.StoreEepromFile = Path.Combine(this.folder, "eeprom.bin");
+                IFirmwareDownload download = CommunicationHelper.GetFirmwareDownloadStrategy(firmware, "DiagnosisAdapter", provider);
+                try
+                {
+                    Assert.True(((IFirmwareDownloadConnect8400)download).Connect(line.SlavePath));
+                    Assert.True(download.Download(firmware, CommunicationHelper.GetTimeouts(firmware, new ProgramConfiguration())));
+                }
+                finally
+                {
+                    download.Disconnect();
+                }
+            }
+
+            Assert.Equal(eeprom, loader.Units[6].InternalFlash);
+            Assert.Equal(stored, File.ReadAllBytes(Path.Combine(this.folder, "eeprom.bin")));
+        }
+
+        [Fact]
         public void AnOnboardUsbReadThatTimedOutLeavesTheNextAnswerToTheNextRead()
         {
             USBDeviceInfo usb = USBDevice.Attach(UsbOnboard, "Lanrovel", "I5-1", frame => frame);
