@@ -175,6 +175,20 @@ namespace FirmwareLoader.Tests
         }
 
         [Fact]
+        public void An8400WhoseLoaderGivesNoDeviceIdIsNotLoaded()
+        {
+            string file = this.WriteImages("84.lfw", "LFW84AVSC0010001", "HardwareInterfaceIdControlUnit=0x1234", (1, Image(1, 600), string.Empty));
+            BootLoader8400 loader = Loader8400();
+            loader.Units[0].Ekz = string.Empty;
+            using (var line = new PseudoTerminal(loader.Serve))
+            {
+                Assert.Equal((false, -108), Download(file, "DiagnosisAdapter", download => ((IFirmwareDownloadConnect8400)download).Connect(line.SlavePath)));
+            }
+
+            Assert.Equal(0, loader.Units[0].Erasures);
+        }
+
+        [Fact]
         public void ASecondDownloadStopsWhenTheControlUnitNoLongerStartsItsLoader()
         {
             string file = this.WriteImages("84.lfw", "LFW84AVSC0010001", "HardwareInterfaceIdControlUnit=0x1234", (1, Image(1, 600), string.Empty));
