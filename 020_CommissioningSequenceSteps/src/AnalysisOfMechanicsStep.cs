@@ -824,9 +824,10 @@ namespace CommissioningSequence.Steps
 				// back to false.
 				this.imported = true;
 			}
-			catch
+			catch (Exception e)
 			{
-				// Nothing to do here, Results already written.
+				this.Result = new StepResult(ResultValue.Failed, PredefinedError.InternalFault);
+				this.Log?.Create().Level(LogLevel.Warning).Text(e.Message).Write();
 			}
 			finally
 			{
