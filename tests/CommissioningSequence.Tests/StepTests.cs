@@ -81,6 +81,21 @@ namespace CommissioningSequence.Tests
             // Position gain: raised by 60 from the speed gain six times past 330, then one step less, half of it.
             Assert.InRange(Value(sequence, 0x2980, 0), 0.5 * (330 - 60), 0.5 * (330 + 0.675));
             Assert.Equal(0.0, Value(sequence, 0x2921, 1));
+            // The ramp's speed is the velocity set last, 18000 units/s at 360 units a revolution, in rpm.
+            Assert.Equal(3000.0, Value(sequence, 0x2921, 3));
+        }
+
+        [Fact]
+        public void AutoTunerRefusesAnAccelerationOfZero()
+        {
+            Sequence sequence = this.drives.Connect(TestMovement);
+            var step = new AutoTunerStep(sequence);
+            step.Activate();
+            step.LoadSideAccelerationText = "0";
+
+            RunToEnd(step, () => step.StatusAndProgress.Status == Step.Status.NotRunning, () => step.StartMovement(CancellationToken.None));
+
+            Assert.Equal(PredefinedError.ParameterLimitReached, step.Result.ErrorObject);
         }
 
         [Fact]
