@@ -118,6 +118,8 @@ namespace CommissioningSequence.Tests
             Assert.Equal(PredefinedError.InitialGainToLow, step.Result.ErrorObject);
             Assert.Equal(step.VpOptRes, Value(sequence, 0x2942, 1), 9);
             Assert.Equal(T1 * 1e6, Value(sequence, 0x2923, 13), 2);
+            // The excitation source is switched back off.
+            Assert.Equal(0.0, Value(sequence, 0x2837, 5));
         }
 
         [Fact]
@@ -144,6 +146,9 @@ namespace CommissioningSequence.Tests
             Assert.Equal(120.0, Value(sequence, 0x2944, 1), 0);
             Assert.Equal(600.0, Value(sequence, 0x2944, 4), 0);
             Assert.Equal(TorqueSetPointOffset, Value(sequence, 0x2609, 2));
+            // The excitation source and damping are back at their values before the measurement.
+            Assert.Equal(0.0, Value(sequence, 0x2837, 5));
+            Assert.Equal(10.0, Value(sequence, 0x2837, 2));
         }
 
         [Fact]
