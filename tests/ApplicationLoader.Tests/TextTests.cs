@@ -26,5 +26,11 @@ namespace ApplicationLoader.Tests
             Assert.Equal("C00011/0 could not be written.", Helper.GetErrorObjectTextFromResource("TextForErrorObject_1_C00011/0").Text);
             Assert.Equal("User abort", Helper.GetErrorObjectTextFromResource("User abort").Text);
         }
+
+        [Fact]
+        public void AProgressIdWrittenWithoutLeadingZerosKeepsItsWholeArgument()
+        {
+            Assert.Equal("Writing /Program.bin", Helper.GetNotifyProgressTextFromResource("TextForProgress_3_/Program.bin").Text);
+        }
     }
 }
