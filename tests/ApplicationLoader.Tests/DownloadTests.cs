@@ -65,6 +65,26 @@ namespace ApplicationLoader.Tests
         }
 
         [Fact]
+        public void AProjectWithoutPlcFilesStillPutsItsVisualisationFilesOnTheFtpServer()
+        {
+            IDevice controller = this.loader.Connect(LoaderFixture.Controller);
+            string project = this.loader.Zip(
+                "hmi-only.zip",
+                ("ApplicationData.xml", "<ApplicationData PlcDesignerExportFolder=\"plc\" VisiWinNetExportFolder=\"hmi\" />"),
+                ("PlcDesignerExport/ExportFolderContent.xml", "<Content />"),
+                ("VisiWinNetExport/panel.xml", "<Panel />"));
+
+            using (var ftp = new FtpServer(this.loader.Folder))
+            {
+                ftp.Put("plc/old.txt", "old");
+                var ftpData = new Dictionary<Key, string> { { Key.Ip, "127.0.0.1:" + ftp.Port }, { Key.FtpUser, "anonymous" }, { Key.FtpPassword, "loader" } };
+
+                Assert.True(this.loader.Download(new Helper(), project, controller, ftpData, NonBusServerCommunication.Ftp));
+                Assert.Equal("<Panel />", ftp.Get("hmi/panel.xml"));
+            }
+        }
+
+        [Fact]
         public void AProgramTakesItsCurveDataWhereTheDeviceHasNoSecondFlashAndACurveFileGoesDown()
         {
             IDevice drive = this.loader.Connect(LoaderFixture.ProgramDrive);
