@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Lanrovel.AddIn.Device8400.FunctionExtensions;
 using Lanrovel.Engineering;
@@ -54,11 +55,28 @@ namespace Drive8400.Tests
             Assert.Equal(new[] { "Quick stop", "Unknown", "Unknown", "00000.00.20", "03.0099.00001", "Motor current", "0.00 %", "Not assigned", "0" }, read.Items[1].Values.Skip(2).Take(9));
         }
 
+        [Fact]
+        public void ReadingAgainOnTheSameExtensionGivesEachEntryOnce()
+        {
+            ILogbookFunctionExtension extension = SystemManager.FunctionStrategyManager.GetFunctionStrategy<ILogbookFunctionExtension>(this.drives.Server.Connect(Drives.C));
+            ReadLogbook(extension);
+            int added = 0;
+            extension.LogbookEntriesAdded += (sender, e) => Interlocked.Add(ref added, e.Items.Count);
+
+            ReadLogbook(extension);
+            Assert.Equal(2, added);
+        }
+
         /// <summary>Reads the logbook through the function extension the add-in hands out for the device, until the read is complete.</summary>
         private static LogbookDataEventArgs ReadLogbook(IDevice device, Type extensionType)
         {
             ILogbookFunctionExtension extension = SystemManager.FunctionStrategyManager.GetFunctionStrategy<ILogbookFunctionExtension>(device);
             Assert.IsType(extensionType, extension);
+            return ReadLogbook(extension);
+        }
+
+        private static LogbookDataEventArgs ReadLogbook(ILogbookFunctionExtension extension)
+        {
             var ready = new TaskCompletionSource<LogbookDataEventArgs>();
             extension.LogbookEntriesReady += (sender, e) => ready.TrySetResult(e);
             extension.ReadLogbookEntries();
