@@ -80,6 +80,18 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void AModeChangeWritesTheStatusAskedFor()
+        {
+            IDevice device = this.system.Connect(15);
+            Task firmware = SecuritySystem.Answer(device, 0x5905, 11, 1, 0);
+
+            Assert.False(SystemManager.GetService<ISecurityService>().ChangeSecurityMode(device, SecurityStatus.plcOpenSafety).HasError);
+
+            firmware.Wait();
+            Assert.Equal((byte)3, SecuritySystem.Get(device, 0x5905, 12, ItemDataType.Byte));
+        }
+
+        [Fact]
         public void ACommandTheDeviceNeverFinishesEndsInATimeout()
         {
             IDevice device = this.system.Connect(10);
