@@ -194,9 +194,9 @@ namespace Soltano.Service.Wcf
 
             try
             {
-                // Every element in the document is visited, not only the root. If several Config
+                // Every element in the document is visited, the root too. If several Config
                 // elements carry MaxReceiveSize, the last one read wins.
-                while (xmlConfig.Read())
+                do
                 {
                     if (xmlConfig.NodeType == XmlNodeType.Element)
                     {
@@ -220,7 +220,7 @@ namespace Soltano.Service.Wcf
                             }
                         }
                     }
-                }
+                } while (xmlConfig.Read());
             }
             catch (XmlException e)
             {
