@@ -82,5 +82,31 @@ namespace SoltanoService.Tests
             Assert.Equal(added.Results.Select(result => result.Handle).OrderBy(h => h), received.OrderBy(h => h));
             Service.UnregisterClient(new UnregisterClientRequest { HandleClient = client });
         }
+
+        [Fact]
+        public void AnUpdateLargerThanTheBufferDoesNotHoldBackTheOverrunData()
+        {
+            var (client, connection, group) = ActiveGroup("oversized");
+            var large = new Parameter { HandleConnection = connection, Index = 0x5300, DataType = 8 };
+            var small = new Parameter { HandleConnection = connection, Index = 0x5301, DataType = 3 };
+            TestDriver.Values[large.Id] = new string('x', 2 * TestService.MaxReceiveSize);
+            TestDriver.Values[small.Id] = 7;
+            Assert.True(Service.AddMonitoringParameters(new AddMonitoringParametersRequest { HandleClient = client, HandleGroup = group, MonitoringParameters = new[] { large, small }.ToList() }).Success);
+            Thread.Sleep(500);
+
+            MonitoringResultWithOverrun reply = null;
+            Assert.True(TestService.Eventually(() => (reply = Updates(client, group)).MonitoringResults.Count > 0 || reply.DataOverrun));
+            var received = reply.MonitoringResults.ToList();
+            var request = new GetMonitoringUpdatesOverrunDataRequestWithPreRxItemsCnt { HandleClient = client, HandleGroup = group };
+            for (var i = 0; reply.DataOverrun && i < 10; i++)
+            {
+                request.PreRxItemsCnt = (uint)received.Count;
+                reply = Service.GetMonitoringUpdatesOverrunDataWithOverrun(request);
+                received.AddRange(reply.MonitoringResults);
+            }
+            Assert.False(reply.DataOverrun);
+            Assert.Equal(7, received.Single().Value);
+            Service.UnregisterClient(new UnregisterClientRequest { HandleClient = client });
+        }
     }
 }
