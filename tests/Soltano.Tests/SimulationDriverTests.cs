@@ -63,6 +63,18 @@ namespace Soltano.Tests
         }
 
         [Fact]
+        public void SettingsOnTheRootElement_AreRead()
+        {
+            var folder = Path.Combine(TestLog.ProgramData, "LCommunication", "Communication", "Soltano");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, Config), $"<Config ConfigByFile=\"0\" NodeCnt=\"2\" Simulate9400=\"1\" {NoDelays} />");
+            var driver = Drivers.Load("Soltano.Driver.Simulation");
+            Assert.True(driver.Initialize().Success);
+            Assert.Equal(new[] { "000", "001" }, driver.Scan("").AvailableConnections);
+            driver.Shutdown();
+        }
+
+        [Fact]
         public void RandomValues_StayInTheRangeOfTheirDataType()
         {
             Drivers.Configure(Config, $"ConfigByFile=\"0\" NodeCnt=\"1\" Simulate9400=\"1\" {NoDelays}");
