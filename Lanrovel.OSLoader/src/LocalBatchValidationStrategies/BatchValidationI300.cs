@@ -71,8 +71,8 @@ namespace Lanrovel.OSLoader.LocalBatchValidationStrategies
 			this.ResultFile = null;
 			this.CommunicationType = string.Empty;
 			this.additionalIntData = new List<int>();
-			// With exactly seven arguments 255 is put first in the additional int data, ahead of
-			// the value parsed from position 7.
+			// With exactly seven arguments, where position 7 is left out, 255 stands in the
+			// additional int data for its value.
 			if (cmdLine.Count == 7)
 			{
 				this.additionalIntData.Add(255);
