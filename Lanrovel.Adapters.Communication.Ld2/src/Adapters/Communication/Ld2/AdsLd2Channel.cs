@@ -646,7 +646,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
                     }
                     else
                     {
-                        var grpcRemoveItemRequest = new RemoveConnectionRequest
+                        var grpcRemoveConnectionRequest = new RemoveConnectionRequest
                         {
                             Client = Process.GetCurrentProcess().Id,
                             HandleChannel = new ChannelHandle { Value = Handle },
@@ -661,7 +661,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
                         {
                             try
                             {
-                                var response = await GrpcClient.Instance.CommunicationService.RemoveConnectionAsync(grpcRemoveItemRequest).ConfigureAwait(false);
+                                var response = await GrpcClient.Instance.CommunicationService.RemoveConnectionAsync(grpcRemoveConnectionRequest).ConfigureAwait(false);
                                 removeConnectionTcs.SetResult(response);
                             }
                             catch (Exception e)
@@ -787,9 +787,9 @@ namespace Lanrovel.Adapters.Communication.Ld2
                     createDefinitionTcs.SetException(e);
                 }
             });
-            var grpcCreateItemDefinitionResponse = createDefinitionTask.Result;
+            var createdDefinition = createDefinitionTask.Result;
             tracing.LeaveMethod(createDefinitionTask.Result);
-            return grpcCreateItemDefinitionResponse;
+            return createdDefinition;
         }
 
         internal Collection<IResult<IItemDefinition, IItem>> AddItems(IList<IItemDefinition> itemDefinitions)
@@ -1115,9 +1115,9 @@ namespace Lanrovel.Adapters.Communication.Ld2
                     readItemDefinitionsTcs.SetException(e);
                 }
             });
-            var grpcReadItemResponse = readItemDefinitionsTask.Result;
-            tracing.LeaveMethod(grpcReadItemResponse);
-            return grpcReadItemResponse;
+            var readResults = readItemDefinitionsTask.Result;
+            tracing.LeaveMethod(readResults);
+            return readResults;
         }
 
         internal IResult<IItem, object> ReadItem(IItem item)

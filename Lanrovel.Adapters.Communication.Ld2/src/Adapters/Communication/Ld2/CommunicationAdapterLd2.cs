@@ -54,7 +54,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
         /// This is the base value that CreateItemDefinitionByCode subtracts a code from to get the
         /// item index.
         /// </summary>
-        private const int HexNumber = 24575;
+        private const int CodeToIndexBase = 24575;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="CommunicationAdapterLd2"/> class.
@@ -106,12 +106,12 @@ namespace Lanrovel.Adapters.Communication.Ld2
                 ld2StartingTask = _taskFactory.StartNew(StartLd2Server);
             }
 
-            var idsens = new ReadOnlyCollection<IChannel>(channels);
-            idsens.Aggregate("", (current, item) => current + item.Name + "  |  ");
+            var readOnlyChannels = new ReadOnlyCollection<IChannel>(channels);
+            readOnlyChannels.Aggregate("", (current, item) => current + item.Name + "  |  ");
 
             tracing.LeaveMethod(channels);
 
-            return idsens;
+            return readOnlyChannels;
         }
 
         /// <inheritdoc />
@@ -455,10 +455,10 @@ namespace Lanrovel.Adapters.Communication.Ld2
             {
                 throw new ArgumentException("Invalid connection type!", nameof(connection));
             }
-            // The code is turned into an index by subtracting it from HexNumber. For example, code
+            // The code is turned into an index by subtracting it from CodeToIndexBase. For example, code
             // 10 gives index 24565 and code 0 gives 24575. The subCode is passed through unchanged
             // as the sub index.
-            int adsIndex = HexNumber - code;
+            int adsIndex = CodeToIndexBase - code;
             int adsSubIndex = subCode;
 
             var itemDefinition = new AdsItemDefinition(adsLd2Connection, adsLd2Connection.AccessPath,
