@@ -361,8 +361,8 @@ public class MessageService : Proto.Communication.CommunicationBase
     /// <returns>Task of StopApplicationResponse</returns>
     public override Task<StopApplicationResponse> StopApplication(StopApplicationRequest request, Grpc.Core.ServerCallContext context)
     {
-        var successSemaphore = channelCache.Channels.Where(channel => channel.ItemCache.IsAnyClientConnected).Any();
-        if (!successSemaphore)
+        var anyClientConnected = channelCache.Channels.Where(channel => channel.ItemCache.IsAnyClientConnected).Any();
+        if (!anyClientConnected)
         {
             IStopApplication? stopApplication = provider.GetService<IStopApplication>();
             stopApplication?.Stop();
@@ -716,7 +716,7 @@ public class MessageService : Proto.Communication.CommunicationBase
         while (!cancel.IsCancellationRequested)
         {
             var data = await access.ReadFilePartAsync(start.Handle).ConfigureAwait(false);
-            var progress = start.Size == 0 ? 0 : Math.Max(0, Math.Min(100, Convert.ToInt32(Math.Round(Convert.ToDouble(100) * (data.StartPosition + data.Data.Length) / start.Size))));
+            var progress = start.Size == 0 ? 0 : Math.Max(0, Math.Min(100, Convert.ToInt32(Math.Round(100.0 * (data.StartPosition + data.Data.Length) / start.Size))));
             var contentData = data.IsLast ? data.Data.Take(Convert.ToInt32(Math.Min(start.Size - data.StartPosition, data.Data.Length))).ToArray() : data.Data;
             var resp = new ReadFileResponse
             {
@@ -900,7 +900,7 @@ public class MessageService : Proto.Communication.CommunicationBase
             var res =  mapper.Map<BulkWriteDefinitionResponse>(request);
             foreach (var r in res.ItemResponses)
             {
-                r.Error = (uint)(uint.TryParse(e.Message, out var parsedError) ? parsedError : 0);
+                r.Error = uint.TryParse(e.Message, out var parsedError) ? parsedError : 0;
             }
 
             return res;
