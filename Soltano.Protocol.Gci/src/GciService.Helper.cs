@@ -107,7 +107,7 @@ namespace Soltano.Protocol.Gci
         private uint CheckRespErr(GciFrame msg, [CallerMemberName] string method = "")
         {
             // The P0 state is checked first; a nonzero state is returned as the error.
-            if (msg.State != (uint) GciErr.NoError)
+            if (msg.State != GciErr.NoError)
             {
                 _log.ROn?.Error(method, "P0", msg.State, _logMask);
                 return msg.State;
@@ -119,7 +119,7 @@ namespace Soltano.Protocol.Gci
                 _log.ROn?.Error(method, "GMQ", msg.Gmq, msg.State, _logMask);
                 return msg.State;
             }
-            return (uint) GciErr.NoError;
+            return GciErr.NoError;
         }
 
         #endregion Error Handling Helper

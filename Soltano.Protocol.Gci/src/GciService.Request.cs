@@ -64,16 +64,16 @@ namespace Soltano.Protocol.Gci
                 case VTTypes.VISIBLE_STRING:
                     // The string length is compared against the slot size in characters, and that
                     // same count of bytes is copied from the unmanaged pointer.
-                    var array = value.ToString();
-                    var length = array.Length;
+                    var text = value.ToString();
+                    var length = text.Length;
                     if (length > dataSlotSize)
                     {
                         _log.ROn?.Abort("GCI segment size violation", length, dataSlotSize, LSD.WriteGtVTSgSz, _logMask);
                         return new GenerateRqstRes(LSD.WriteGtVTSgSz, LanrovelExtErrorClass.EcCrossTraffic);
                     }
-                    var bsource = new byte[length];
-                    Marshal.Copy(DriverHelper.GetPtrFromString(array), bsource, 0, length);
-                    gciMsg.SetData(bsource);
+                    var textBytes = new byte[length];
+                    Marshal.Copy(DriverHelper.GetPtrFromString(text), textBytes, 0, length);
+                    gciMsg.SetData(textBytes);
                     break;
                 case VTTypes.OCTET_STRING:
                     // The cast throws if the value is not a byte array.
@@ -227,7 +227,7 @@ namespace Soltano.Protocol.Gci
                 // the form the device expects.
                 var index = (ushort) CodeOrIndex(parameter.Index);
                 var gciDataSlot = new GciParWriteBlockRequDataSlot(msgPayld, index);
-                if (gciDataSlot.Error == (uint) LSD.Good)
+                if (gciDataSlot.Error == LSD.Good)
                 {
                     Buffer.BlockCopy(gciDataSlot.SlotBytes, 0, msgData, par, 8);
                     if (_log.StdReleased)
@@ -269,7 +269,7 @@ namespace Soltano.Protocol.Gci
             {
                 var index = (ushort) CodeOrIndex(parameter.Index);
                 var gciDataSlot = new GciParReadBlockRequDataSlot(parameter, index);
-                if (gciDataSlot.Error == (uint) LSD.Good)
+                if (gciDataSlot.Error == LSD.Good)
                 {
                     Buffer.BlockCopy(gciDataSlot.SlotBytes, 0, msgData, par, 4);
                     par += 4;
@@ -357,7 +357,7 @@ namespace Soltano.Protocol.Gci
             gciMsg.SetByteOfParameter(0, 2, gciVt);
             gciMsg.SetUshortOfParameter(1, 0, index);
             gciMsg.SetByteOfParameter(2, 0, parameter.SubIndex);
-            return (uint) GciErr.NoError;
+            return GciErr.NoError;
         }
 
         #endregion Generic functions

@@ -350,7 +350,7 @@ namespace Soltano.Protocol.Gci
                     _log.RStd?.Warn("GCI type", parameter.Id, gt, gciMsg.DataType, LSD.WriteNotSupp, _logMask);
                 }
             }
-            return (uint) GciErr.NoError;
+            return GciErr.NoError;
         }
 
         /// <summary>
@@ -405,7 +405,7 @@ namespace Soltano.Protocol.Gci
                 _log.ROn?.Abort("count", paramListCnt, count, LSD.WriteGtVTSgSz, _logMask);
                 return LSD.WriteGtVTSgSz;
             }
-            return (uint) GciErr.NoError;
+            return GciErr.NoError;
         }
 
         /// <summary>
@@ -439,7 +439,7 @@ namespace Soltano.Protocol.Gci
                 _log.ROn?.Error("item", parameterIndex, parameter.Id, slot.DataError, _logMask);
                 return slot.DataError;
             }
-            return (uint) GciErr.NoError;
+            return GciErr.NoError;
         }
 
         #endregion Generic functions
@@ -568,8 +568,8 @@ namespace Soltano.Protocol.Gci
 
             // The bytes are decoded with the system default code page, and trailing NUL padding is
             // removed.
-            var lused = Encoding.Default.GetString(gciMsg.GetData());
-            object result = !string.IsNullOrEmpty(lused) ? lused.TrimEnd('\0') : lused;
+            var text = Encoding.Default.GetString(gciMsg.GetData());
+            object result = !string.IsNullOrEmpty(text) ? text.TrimEnd('\0') : text;
             return new DrvReadParameterResult(parameter, result);
         }
 
