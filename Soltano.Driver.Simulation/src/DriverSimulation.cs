@@ -231,8 +231,8 @@ namespace Soltano.Driver.Simulation
             // already initialized ?
             if (!Initialized)
             {
-                Log.OnCompAbortDbg("driver not initialized", Name, 3722514436U /*SoltanoErrorCodes.DrvNotInitialized*/, LogCat.Scan);
-                return new DrvScanResult(3722514436U /*SoltanoErrorCodes.DrvNotInitialized*/);
+                Log.OnCompAbortDbg("driver not initialized", Name, LanrovelErrorCodes.ErrNotInit, LogCat.Scan);
+                return new DrvScanResult(LanrovelErrorCodes.ErrNotInit);
             }
 
             var nodeCnt = new List<string>();
@@ -267,8 +267,8 @@ namespace Soltano.Driver.Simulation
             // already initialized ?
             if (!Initialized)
             {
-                Log.OnCompAbortDbg("driver not initialized", Name, connection, 3722514436U /*SoltanoErrorCodes.DrvNotInitialized*/, LogCat.Global);
-                return new DriverResult(3722514436U /*SoltanoErrorCodes.DrvNotInitialized*/);
+                Log.OnCompAbortDbg("driver not initialized", Name, connection, LanrovelErrorCodes.ErrNotInit, LogCat.Global);
+                return new DriverResult(LanrovelErrorCodes.ErrNotInit);
             }
 
             // already connected ? -> ref cnt incremented
@@ -329,13 +329,13 @@ namespace Soltano.Driver.Simulation
 
             // create and open link
             var link = new LinkSimulation(connection, config, this, Log);
-            var td = link.Connect();
+            var connectResult = link.Connect();
 
             // open failed ?
-            if (td.Failed)
+            if (connectResult.Failed)
             {
-                Log.OnCompAbortDbg("connect failed", connection, td.ErrorCode, LogCat.Global);
-                return td;
+                Log.OnCompAbortDbg("connect failed", connection, connectResult.ErrorCode, LogCat.Global);
+                return connectResult;
             }
 
             // lockCnt only tags the sync log entries so that the before, inside and after lines of
