@@ -97,7 +97,7 @@ namespace Soltano.Driver.UsbHash
                 Log.ROn?.Abort("driver not initialized", Name, ErrorCodes.SoltanoErrorCodes.ErrNotInit, LogMask, LogCat.Enter);
                 return new DrvScanResult(ErrorCodes.SoltanoErrorCodes.ErrNotInit);
             }
-            var rtpList = new List<string>();
+            var foundDevices = new List<string>();
             try
             {
                 foreach (var guid in usbGuidList)
@@ -136,11 +136,11 @@ namespace Soltano.Driver.UsbHash
                             }
                             if (desc?.SerialNumber != null)
                             {
-                                rtpList.Add(guid + "_" + desc.SerialNumber);
+                                foundDevices.Add(guid + "_" + desc.SerialNumber);
                             }
                             else
                             {
-                                rtpList.Add(guid + "_0");
+                                foundDevices.Add(guid + "_0");
                             }
                             // The device is opened only to read its descriptor and is closed again
                             // before the next one.
@@ -149,7 +149,7 @@ namespace Soltano.Driver.UsbHash
                     }
                 }
                 // An empty list is reported as a communication error, not as an empty success.
-                if (rtpList.Count == 0)
+                if (foundDevices.Count == 0)
                 {
                     Log.ROn?.Abort("No device found", ErrorCodes.SoltanoErrorCodes.ErrComm, LogMask);
                     return new DrvScanResult(ErrorCodes.SoltanoErrorCodes.ErrComm);
@@ -160,8 +160,8 @@ namespace Soltano.Driver.UsbHash
                 Log.ROn?.Error("No device", e.ToString(), ErrorCodes.SoltanoErrorCodes.ErrComm, LogMask);
                 return new DrvScanResult(ErrorCodes.SoltanoErrorCodes.ErrComm);
             }
-            Log.RStd?.Std("leave", rtpList.Count, LogMask, LogCat.Enter);
-            return new DrvScanResult(rtpList);
+            Log.RStd?.Std("leave", foundDevices.Count, LogMask, LogCat.Enter);
+            return new DrvScanResult(foundDevices);
         }
 
         /// <summary>

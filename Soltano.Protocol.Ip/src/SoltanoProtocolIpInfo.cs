@@ -10,8 +10,8 @@ namespace Soltano.Protocol.Ip
         /// </summary>
         public static string Version()
         {
-            var cAss = Assembly.GetExecutingAssembly();
-            return $"{cAss.GetName().CodeBase.Remove(0, 8)} - {cAss.GetName().Version}";
+            var asm = Assembly.GetExecutingAssembly();
+            return $"{asm.GetName().CodeBase.Remove(0, 8)} - {asm.GetName().Version}";
         }
     }
 }

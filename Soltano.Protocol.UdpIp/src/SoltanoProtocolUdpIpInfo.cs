@@ -13,12 +13,12 @@ namespace Soltano.Protocol.UdpIp
         /// <returns>complete version string of assembly</returns>
         public static string Version()
         {
-            var name = Assembly.GetExecutingAssembly();
+            var assembly = Assembly.GetExecutingAssembly();
             // CodeBase starts with a file URI prefix; removing its first 8 characters leaves the
             // local path, followed by the assembly version.
-            return name.GetName()
-                       .CodeBase.Remove(0, 8) + " - " + name.GetName()
-                                                            .Version;
+            return assembly.GetName()
+                           .CodeBase.Remove(0, 8) + " - " + assembly.GetName()
+                                                                    .Version;
         }
     } // class SoltanoProtocolUdpIpInfo
 } // namespace Soltano.Protocol.UdpIp
