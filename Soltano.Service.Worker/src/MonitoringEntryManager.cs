@@ -111,7 +111,7 @@ namespace Soltano.Service.Worker
         /// Keyed by parameter address so each device parameter is read only once however many
         /// groups or entries want it.
         /// </summary>
-        private readonly ConcurrentDictionary<string, MonitoringEntriesPerParameter> _monitoringEntryHostings = new ConcurrentDictionary<string, MonitoringEntriesPerParameter>();
+        private readonly ConcurrentDictionary<string, MonitoringEntriesPerParameter> _entriesPerParameter = new ConcurrentDictionary<string, MonitoringEntriesPerParameter>();
 
         /// <summary>
         /// Key combines connection Id, index, subindex and data type; the same index read as a
@@ -140,24 +140,24 @@ namespace Soltano.Service.Worker
             var parameterAddress = GetParameterAddress(connection, parameter);
             // Only the first entry for an address adds a read request and counts as added; later
             // ones just attach to the existing mapping.
-            if (_monitoringEntryHostings.ContainsKey(parameterAddress) == false)
+            if (_entriesPerParameter.ContainsKey(parameterAddress) == false)
             {
                 var parameterData = new ParameterData(_driver, connection.Id,  handleConnection, parameter);
                 // Read request is queued before the mapping is stored, so the request list and the
                 // mapping must stay in step.
                 _parent.ReadRequests.Add(parameterData);
                 _counters.AddedEntries++;
-                _monitoringEntryHostings.TryAdd(parameterAddress, new MonitoringEntriesPerParameter(handleGroup, handle));
+                _entriesPerParameter.TryAdd(parameterAddress, new MonitoringEntriesPerParameter(handleGroup, handle));
                 _log.RNeop?.Neop("register unknown parameter", handleGroup, handle, parameterAddress, LogMask);
             }
-            else if (_monitoringEntryHostings[parameterAddress].EntriesPerParameter.ContainsKey(handleGroup) == false)
+            else if (_entriesPerParameter[parameterAddress].EntriesPerParameter.ContainsKey(handleGroup) == false)
             {
-                _monitoringEntryHostings[parameterAddress].AddGroup(handleGroup, handle);
+                _entriesPerParameter[parameterAddress].AddGroup(handleGroup, handle);
                 _log.RNeop?.Neop("register unknown group", handleGroup, handle, parameterAddress, LogMask);
             }
-            else if (_monitoringEntryHostings[parameterAddress].EntriesPerParameter[handleGroup].Contains(handle) == false)
+            else if (_entriesPerParameter[parameterAddress].EntriesPerParameter[handleGroup].Contains(handle) == false)
             {
-                _monitoringEntryHostings[parameterAddress].AddEntry(handleGroup, handle);
+                _entriesPerParameter[parameterAddress].AddEntry(handleGroup, handle);
                 _log.RNeop?.Neop("register unknown entry", handleGroup, handle, parameterAddress, LogMask);
             }
             else
@@ -173,14 +173,14 @@ namespace Soltano.Service.Worker
 
         public MonitoringEntriesPerParameter GetEntriesPerParameter(string parameterAddress)
         {
-            if (_monitoringEntryHostings.ContainsKey(parameterAddress) == false)
+            if (_entriesPerParameter.ContainsKey(parameterAddress) == false)
             {
                 _log.ROn?.Error("unknown parameter", parameterAddress, LogMask);
                 // Null for an address never registered through AddToReadList; callers must handle
                 // it.
                 return null;
             }
-            return _monitoringEntryHostings[parameterAddress];
+            return _entriesPerParameter[parameterAddress];
         }
     }
 }

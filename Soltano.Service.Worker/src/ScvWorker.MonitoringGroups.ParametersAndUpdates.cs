@@ -142,7 +142,7 @@ namespace Soltano.Service.Worker
                 // The counter is cast to byte, so the id shown in the sync log wraps after 255. It
                 // only pairs the waiting, acquired and leave entries of one call and does not take
                 // part in locking.
-                var lockCnt = (byte)++MonitoringResultsLockCnt;
+                var lockCnt = ++MonitoringResultsLockCnt;
                 _log.RSync?.Sync(WaitingForRes, nameof(MonitoringResults), MonitoringResults.GetHashCode(), lockCnt);
 
                 MonitoringResultWithOverrun getResultsResult;
@@ -199,9 +199,9 @@ namespace Soltano.Service.Worker
                 // The overrun request is copied into a GetMonitoringUpdatesRequest so that
                 // GetActiveGroup and FillMonitoringResultWithOverrun can be reused. Only the
                 // client and group handles are carried over.
-                var reqCasted = new GetMonitoringUpdatesRequest() { HandleClient = request.HandleClient, HandleGroup = request.HandleGroup };
+                var updatesRequest = new GetMonitoringUpdatesRequest() { HandleClient = request.HandleClient, HandleGroup = request.HandleGroup };
 
-                var getGrpResult = GetActiveGroup(reqCasted);
+                var getGrpResult = GetActiveGroup(updatesRequest);
                 if (getGrpResult.Failed)
                 {
                     _log.ROn?.Abort(request.HandleClient, request.HandleGroup, getGrpResult.Error.ErrorCode, Service, ServiceGroup);
@@ -209,7 +209,7 @@ namespace Soltano.Service.Worker
                 }
                 var grp = getGrpResult.MonitoringGroup;
 
-                var lockCnt = (byte)++MonitoringResultsLockCnt;
+                var lockCnt = ++MonitoringResultsLockCnt;
                 _log.RSync?.Sync(WaitingForRes, nameof(MonitoringResults), MonitoringResults.GetHashCode(), lockCnt);
 
                 MonitoringResultWithOverrun retVal;
@@ -228,7 +228,7 @@ namespace Soltano.Service.Worker
                         return retVal1;
                     }
 
-                    retVal = FillMonitoringResultWithOverrun(reqCasted, bindingBufferFillLimit);
+                    retVal = FillMonitoringResultWithOverrun(updatesRequest, bindingBufferFillLimit);
                     _log.ROn?.On("leave", request.HandleClient, request.HandleGroup, retVal.MonitoringResults.Count(), retVal.DataOverrun, Service, ServiceMonitoringUpdates);
                 }
                 _log.RSync?.Sync(LeaveRes, nameof(MonitoringResults), MonitoringResults.GetHashCode(), lockCnt);

@@ -104,17 +104,15 @@ namespace Soltano.Service.Worker
                 _log.RSync?.Sync(SyncSteps.RequestLockDone, nameof(MonitoringGroups), MonitoringGroups.GetHashCode(), monitoringGroupsLockCnt);
                 foreach (MonitoringGroup monitoringGroup in MonitoringGroups.Entries)
                 {
-                    MonitoringGroup item = monitoringGroup;
-                    val = (byte)(item.GroupLockCnt + 1);
-                    item.GroupLockCnt = val;
-                    byte num = val;
-                    _log.RSync?.Sync(SyncSteps.RequestLockReq, "GroupLock", monitoringGroup.GroupLock.GetHashCode(), num);
+                    val = (byte)(monitoringGroup.GroupLockCnt + 1);
+                    monitoringGroup.GroupLockCnt = val;
+                    byte groupLockCnt = val;
+                    _log.RSync?.Sync(SyncSteps.RequestLockReq, "GroupLock", monitoringGroup.GroupLock.GetHashCode(), groupLockCnt);
                     lock (monitoringGroup.GroupLock)
                     {
-                        _log.RSync?.Sync(SyncSteps.RequestLockDone, "GroupLock", monitoringGroup.GroupLock.GetHashCode(), num);
-                        MonitoringGroup monitoringGroup1 = monitoringGroup;
-                        val = (byte)(monitoringGroup1.MonitoringEntriesLockCnt + 1);
-                        monitoringGroup1.MonitoringEntriesLockCnt = val;
+                        _log.RSync?.Sync(SyncSteps.RequestLockDone, "GroupLock", monitoringGroup.GroupLock.GetHashCode(), groupLockCnt);
+                        val = (byte)(monitoringGroup.MonitoringEntriesLockCnt + 1);
+                        monitoringGroup.MonitoringEntriesLockCnt = val;
                         byte monitoringEntriesLockCnt = val;
                         _log.RSync?.Sync(SyncSteps.RequestLockReq, "MonitoringEntries", monitoringGroup.MonitoringEntries.GetHashCode(), monitoringEntriesLockCnt);
                         lock (monitoringGroup.MonitoringEntries)
@@ -136,7 +134,7 @@ namespace Soltano.Service.Worker
                             _log.RSync?.Sync(SyncSteps.RequestLockDoneSendDone, "MonitoringEntries", monitoringGroup.MonitoringEntries.GetHashCode(), monitoringEntriesLockCnt);
                         }
                     }
-                    _log.RSync?.Sync(SyncSteps.RequestLockDoneSendDone, "GroupLock", monitoringGroup.GroupLock.GetHashCode(), num);
+                    _log.RSync?.Sync(SyncSteps.RequestLockDoneSendDone, "GroupLock", monitoringGroup.GroupLock.GetHashCode(), groupLockCnt);
                 }
             }
             _log.RSync?.Sync(SyncSteps.RequestLockDoneSendDone, nameof(MonitoringGroups), MonitoringGroups.GetHashCode(), monitoringGroupsLockCnt);
