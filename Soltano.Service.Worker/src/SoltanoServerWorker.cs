@@ -81,8 +81,8 @@ namespace Soltano.Service.Worker
 			// rejected even though the channel exists.
 			if (channel.HandleClient != handleClient)
 			{
-				_log.ROn?.Abort("invalid client", channel.HandleClient, handleClient, 3722510347, LogCat.WorkerChannel, LogCat.Client);
-				return new GetChannelResult(new Error(3722510347, 4096));
+				_log.ROn?.Abort("invalid client", channel.HandleClient, handleClient, (uint)ServiceErrors.ClientInvalid, LogCat.WorkerChannel, LogCat.Client);
+				return new GetChannelResult(new Error((uint)ServiceErrors.ClientInvalid, (uint)ErrorGroups.INTERNAL));
 			}
 			_log.RDbg?.Dbg("found", handleChannel, channel.Name, LogCat.WorkerChannel);
 			return new GetChannelResult(channel);
