@@ -171,7 +171,7 @@ namespace Lanrovel.Communication.Ld2.Service.Driver.Polyfill.Dynamic.Compiled
                 logX.Text(TextData.DeviceFunctionBooleanExpression, boolValue);
                 // Only a boxed true counts as a match; null or any non-bool result is treated as
                 // no match.
-                return boolValue is true && (bool)boolValue == true;
+                return boolValue is true;
             }
             finally
             {

@@ -264,7 +264,7 @@ namespace Soltano.Driver.Common
 
 
 
-                double wait = (double)BlackListCycle - (DateTime.UtcNow - dtStart).TotalMilliseconds;
+                double wait = BlackListCycle - (DateTime.UtcNow - dtStart).TotalMilliseconds;
                 // If the pass already used up the whole cycle, the loop skips the wait and starts
                 // the next pass at once.
                 if (wait > 0)

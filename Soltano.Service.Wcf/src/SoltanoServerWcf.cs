@@ -103,7 +103,7 @@ namespace Soltano.Service.Wcf
             var binding = new NetNamedPipeBinding
             {
                 MaxBufferSize = bufferSize,
-                MaxReceivedMessageSize = (long)bufferSize,
+                MaxReceivedMessageSize = bufferSize,
                 Name = "SOLTANOServiceNamedPipe"
             };
 
