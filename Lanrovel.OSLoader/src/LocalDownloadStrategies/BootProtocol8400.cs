@@ -1174,7 +1174,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
             // (start tag and 16-bit length), one more byte for a gateway address, two more for the
             // CRC. Example: a 1-byte reply through gateway 2 with CRC expects 1 + 3 + 1 + 2 = 7
             // bytes.
-            var exLength = size + 3;
+            var exLength = size + C8400MsgHeaderSize;
             if (gateway > 0)
             {
                 exLength++;
@@ -1236,7 +1236,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
 
             // Total received frame length including the 3 header bytes; compared to the expected
             // length only for tracing.
-            uint lenAct = sizeLen + 3;
+            uint lenAct = sizeLen + C8400MsgHeaderSize;
 
             if (exLength != lenAct)
             {
@@ -1274,10 +1274,10 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                         99));
 
                 // Payload starts after the header, one byte later when a gateway byte follows it.
-                uint addData = 3;
+                uint addData = C8400MsgHeaderSize;
                 if (0 < gateway)
                 {
-                    addData = 4;
+                    addData = C8400MsgHeaderSizeGateway;
                 }
 
                 // Payload length returned to callers. Example: a 7-byte frame through a gateway
@@ -1538,10 +1538,10 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
             // header is 5E 00 04.
             newMsg[1] = (byte)(txLength >> 8);
             newMsg[2] = (byte)(txLength);
-            uint offSet = 3;
+            uint offSet = C8400MsgHeaderSize;
             if (0 < gateway)
             {
-                offSet = 4;
+                offSet = C8400MsgHeaderSizeGateway;
             }
 
             // The payload follows the header, after the gateway address byte when there is one.
