@@ -115,18 +115,18 @@ namespace CommissioningSequence.Steps
 					// Input is rounded to 4 decimals and clamped to the limits. Unparsable text
 					// leaves the old value, and the change event still fires so the view shows it
 					// again.
-					double someValue = Convert.ToDouble(value);
-					someValue = Math.Round(someValue, 4);
-					if (someValue < this.LowLimitOfLoadSideVelocity)
+					double velocity = Convert.ToDouble(value);
+					velocity = Math.Round(velocity, 4);
+					if (velocity < this.LowLimitOfLoadSideVelocity)
 					{
-						someValue = this.LowLimitOfLoadSideVelocity;
+						velocity = this.LowLimitOfLoadSideVelocity;
 					}
-					else if (someValue > this.HighLimitOfLoadSideVelocity)
+					else if (velocity > this.HighLimitOfLoadSideVelocity)
 					{
-						someValue = this.HighLimitOfLoadSideVelocity;
+						velocity = this.HighLimitOfLoadSideVelocity;
 					}
-					this.loadSideVelocityText = someValue.ToString(CultureSettings.RegionalSettings);
-					this.LoadSideVelocity = someValue;
+					this.loadSideVelocityText = velocity.ToString(CultureSettings.RegionalSettings);
+					this.LoadSideVelocity = velocity;
 				}
 				catch
 				{

@@ -2089,7 +2089,7 @@ namespace CommissioningSequence.Steps
             // 10000 steps, so the last trial is about 1.001e-3 s. The trial with the smallest
             // mismatch between the rotated points and the resonance point wins.
             var aStep = 1e-6;
-            var badBa = aStep;
+            var bestDeadTime = aStep;
             var minDelta = 10000000.0;
             double deltaBa;
 
@@ -2105,7 +2105,7 @@ namespace CommissioningSequence.Steps
                 // mismatches.
                 if (deltaBa < minDelta)
                 {
-                    badBa = aStep;
+                    bestDeadTime = aStep;
                     minDelta = deltaBa;
                 }
 
@@ -2115,8 +2115,8 @@ namespace CommissioningSequence.Steps
             // The chosen dead time is removed from the 10 Hz and -45° points, and the second-order
             // terms are read back. t2 comes from the slope between them and t1 from the
             // extrapolation to ω = 0.
-            var shift1 = new Complex(Math.Cos(w1 * badBa), Math.Sin(-w1 * badBa));
-            var shift2 = new Complex(Math.Cos(w2 * badBa), Math.Sin(-w2 * badBa));
+            var shift1 = new Complex(Math.Cos(w1 * bestDeadTime), Math.Sin(-w1 * bestDeadTime));
+            var shift2 = new Complex(Math.Cos(w2 * bestDeadTime), Math.Sin(-w2 * bestDeadTime));
             p1 = new Complex(0.0, w2 - w1);
             p0 = ((phaselimit * shift2) - (g0 * shift1)) / p1;
             var t2 = p0.Real;
@@ -2138,7 +2138,7 @@ namespace CommissioningSequence.Steps
             // The loop is rebuilt at the resonance frequency with the identified dead time and
             // time constants. Only the controller gain factor aStep is then varied.
             var w0 = 2 * Math.PI * freqAt90_d;
-            var gLoop = new Complex(Math.Cos(w0 * badBa), Math.Sin(w0 * badBa));
+            var gLoop = new Complex(Math.Cos(w0 * bestDeadTime), Math.Sin(w0 * bestDeadTime));
             var gFoldGov = new Complex(1.0, w0 * tn);
             p1 = new Complex(0.0, w0 * tn) * gLoop * t1;
             p0 = -(w0 * w0 * tn) * gLoop * t2;

@@ -63,9 +63,9 @@ namespace Lanrovel.Engineering.StartUp
                 {
                     // Application.ExecutablePath is the full path of the exe file, so its
                     // Directory is the install folder. Example: "C:\Tool\Eng.exe" gives "C:\Tool".
-                    var executablePath = new FileInfo(Application.ExecutablePath);
+                    var executableFile = new FileInfo(Application.ExecutablePath);
 
-                    applicationDirectory = executablePath.Directory;
+                    applicationDirectory = executableFile.Directory;
                 }
 
                 return applicationDirectory;

@@ -28,16 +28,16 @@ namespace Lanrovel.MaintenanceTool
 
             // Template parts are looked up by name; when a template lacks them, that styling step
             // is skipped.
-            if (toolBar.Template.FindName("OverflowButton", toolBar) is ToggleButton overflowGrip)
+            if (toolBar.Template.FindName("OverflowButton", toolBar) is ToggleButton overflowButton)
             {
-                overflowGrip.Background = SystemColors.ControlBrush;
+                overflowButton.Background = SystemColors.ControlBrush;
             }
 
-            var mainPanelBorder = toolBar.Template.FindName("PART_ToolBarOverflowPanel", toolBar) as ToolBarOverflowPanel;
-            if (mainPanelBorder != null)
+            var overflowPanel = toolBar.Template.FindName("PART_ToolBarOverflowPanel", toolBar) as ToolBarOverflowPanel;
+            if (overflowPanel != null)
             {
-                mainPanelBorder.Background = SystemColors.ControlBrush;
-                mainPanelBorder.Margin = new Thickness(0);
+                overflowPanel.Background = SystemColors.ControlBrush;
+                overflowPanel.Margin = new Thickness(0);
             }
         }
 

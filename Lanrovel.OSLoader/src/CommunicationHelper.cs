@@ -2261,8 +2261,8 @@ namespace Lanrovel.OSLoader
                                                 value.ResultObject != null &&
                                                 !string.IsNullOrEmpty(value.ResultObject.ToString()))
                                             {
-                                                var ew94 = fw as IFirmware9400;
-                                                if (ew94 == null)
+                                                var fw9400 = fw as IFirmware9400;
+                                                if (fw9400 == null)
                                                 {
                                                     return new ConsistentCheckResult(CodeCheckErrors.InvalidFirmware);
                                                 }
@@ -2270,14 +2270,14 @@ namespace Lanrovel.OSLoader
                                                 // The preselection is reset to this firmware's own
                                                 // revision before any multi-firmware choice can
                                                 // change it.
-                                                ew94.PreSelectedHwType = ew94.HwVersion;
-                                                var fw94HwVersion = ew94.HwVersionFromDeviceValue(value.ResultObject.ToString());
+                                                fw9400.PreSelectedHwType = fw9400.HwVersion;
+                                                var fw94HwVersion = fw9400.HwVersionFromDeviceValue(value.ResultObject.ToString());
                                                 // A device reporting revision 3 is accepted for
                                                 // revision 4 firmware; any other difference needs a
                                                 // match in the multi-firmware list.
-                                                if (ew94.HwVersion != fw94HwVersion && (ew94.HwVersion != HwVersion9400.B0004 || fw94HwVersion != HwVersion9400.B0003))
+                                                if (fw9400.HwVersion != fw94HwVersion && (fw9400.HwVersion != HwVersion9400.B0004 || fw94HwVersion != HwVersion9400.B0003))
                                                 {
-                                                    var fwVersion = GetRevisionString(ew94.HwVersion);
+                                                    var fwVersion = GetRevisionString(fw9400.HwVersion);
                                                     var onlineVersion = GetRevisionString(fw94HwVersion);
                                                     // multi firmware - try all firmwares with the given hardware revision - D5-75195
                                                     if (commSettings != null && commSettings.Any() && commSettings[0] != null)
@@ -2295,7 +2295,7 @@ namespace Lanrovel.OSLoader
                                                                 if (checkedFw != null && checkedFw.HwVersion == fw94HwVersion)
                                                                 {
                                                                     // ok for the moment
-                                                                    ew94.PreSelectedHwType = checkedFw.HwVersion;
+                                                                    fw9400.PreSelectedHwType = checkedFw.HwVersion;
                                                                     found = true;
                                                                     break;
                                                                 }
@@ -2342,13 +2342,13 @@ namespace Lanrovel.OSLoader
                                         {
                                             // Option1 - IW1 get is only available on ftp path
                                             // no checks with this path
-                                            var ew84 = fw as IFirmware8400;
-                                            if (ew84 == null)
+                                            var fw8400 = fw as IFirmware8400;
+                                            if (fw8400 == null)
                                             {
                                                 return new ConsistentCheckResult(true);
                                             }
                                             // check if moteccontrol and exceptionally try, but check version
-                                            if (ew84.IsMotec && ew84.IsMci)
+                                            if (fw8400.IsMotec && fw8400.IsMci)
                                             {
                                                 if (readResults.TryGetValue(CodeDescriptionTag.ModuleFunctionSoftware, out value))
                                                 {

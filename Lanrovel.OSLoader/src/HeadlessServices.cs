@@ -22,33 +22,33 @@ namespace Lanrovel.OSLoader
             evalCodeSeqResult = new EvalCodeSequencesResult();
             ReadOnlyCollection<IRawCodeDescription> infoCodeSequence = provider.GetInfoCodeSequence(firmware, communicationType);
 
-            IFirmwareiX00 fwinoxN = firmware as IFirmwareiX00;
+            IFirmwareiX00 firmwareIx00 = firmware as IFirmwareiX00;
 
             // The hardware platform check runs only for iX00 firmware of the Corial or MisOnly
             // subtype.
-            if (fwinoxN != null && (fwinoxN.SubType == IxSubType.Corial || fwinoxN.SubType == IxSubType.MisOnly))
+            if (firmwareIx00 != null && (firmwareIx00.SubType == IxSubType.Corial || firmwareIx00.SubType == IxSubType.MisOnly))
             {
-                ReadOnlyCollection<IRawCodeDescription> hardPlatSeq = provider.GetHardwarePlatformSequence(fwinoxN);
+                ReadOnlyCollection<IRawCodeDescription> hardPlatSeq = provider.GetHardwarePlatformSequence(firmwareIx00);
 
                 if (hardPlatSeq != null)
                 {
                     EvalCodeSequencesResult hardPlatformResult = CommunicationHelper.EvalCodeSequence(channelNames, connectionId, hardPlatSeq, FirmwareLoaderStartUp.LogFile, credentials);
-                    string lastResult;
+                    string hardwarePlatform;
                     if (hardPlatformResult != null
                         && hardPlatformResult.ReadResults.Count != 0
                         && !hardPlatformResult.ReadResults.FirstOrDefault().HasError)
                     {
-                        lastResult = hardPlatformResult.ReadResults.FirstOrDefault()?.ResultObject.ToString();
+                        hardwarePlatform = hardPlatformResult.ReadResults.FirstOrDefault()?.ResultObject.ToString();
                     }
                     else
                     {
                         // When the read fails or is empty, the platform is taken as "1"; for
                         // example, HwPlatform "1,3" still passes.
-                        lastResult = "1";
+                        hardwarePlatform = "1";
                     }
                     // HwPlatform is a comma list compared exactly, so "1, 3" would not match "3"
                     // because of the space.
-                    if (!fwinoxN.HwPlatform.Split(',').ToList().Contains(lastResult))
+                    if (!firmwareIx00.HwPlatform.Split(',').ToList().Contains(hardwarePlatform))
                     {
                         FirmwareLoaderStartUp.LogFile.WriteLogLineInternalError((int)ReturnCode.NoError, Resources.ConnectDeviceControl_NotUsableDevices, (int)ReturnCode.NoError);
                         FirmwareLoaderStartUp.LogFile.WriteLogLineInternalError((int)ReturnCode.NoError, Resources.ConnectDeviceControl_NotMatchingHardwarePlatform, (int)ReturnCode.NoError);

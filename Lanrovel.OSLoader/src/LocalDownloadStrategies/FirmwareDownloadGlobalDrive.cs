@@ -359,7 +359,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
 
             var loop = 0;
             IComPortResultHandler result = null;
-            var varReady = false;
+            var cpuIdRead = false;
 
             // Port im Standardbaudrate öffnen (wurde bereits im ersten Schritt gemacht)
             // bis CPU ID gelesen werden kann
@@ -391,7 +391,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                     result = cpIn.ReadByte(2000);
                     if (result.Result && (result.Value != 0) && (101 != result.Value))
                     {
-                        varReady = true;
+                        cpuIdRead = true;
                         break;
                     }
                 }
@@ -400,7 +400,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
             }
 
             // CPU ID
-            if (varReady)
+            if (cpuIdRead)
             {
                 this.cpuId = result.Value;
                 return true;
@@ -603,10 +603,10 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
 
             // The block count goes to the device as two bytes at the old baud rate, low byte then
             // high byte, before the baud change.
-            var dummy = (byte)numBlocks;
+            var blockCountByte = (byte)numBlocks;
 
             // send number of blocks low
-            if (!cpIn.SendByte(dummy))
+            if (!cpIn.SendByte(blockCountByte))
             {
                 return -22;
             }
@@ -614,9 +614,9 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
             Thread.Sleep(20);
 
             // send number of blocks high
-            dummy = (byte)(numBlocks >> 8);
+            blockCountByte = (byte)(numBlocks >> 8);
 
-            if (!cpIn.SendByte(dummy))
+            if (!cpIn.SendByte(blockCountByte))
             {
                 return -23;
             }
