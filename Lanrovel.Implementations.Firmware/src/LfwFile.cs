@@ -593,8 +593,7 @@ namespace Lanrovel.Implementations.Firmware
 		/// </summary>
 		private static string ByteArrayToString(byte[] arr)
 		{
-			System.Text.UTF8Encoding enc = new System.Text.UTF8Encoding();
-			return enc.GetString(arr);
+			return new System.Text.UTF8Encoding().GetString(arr);
 		}
 		#endregion
 

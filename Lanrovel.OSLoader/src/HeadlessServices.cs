@@ -95,7 +95,7 @@ namespace Lanrovel.OSLoader
                                 infoCodeResultDic.Add(cdt, item);
                                 if (!item.HasError)
                                 {
-                                    onlineValueCache.Add(codeSeqTagDicForPostListInfoCodes[CommunicationHelper.GetDictionaryKey(code, subcode)], item.ResultObject);
+                                    onlineValueCache.Add(cdt, item.ResultObject);
                                 }
                             }
                         }

@@ -348,7 +348,7 @@ namespace Lanrovel.OpcUaClient.ControllerEngineeringInterface
             {
                 if ((uint)field.GetValue(null) == statusCode)
                 {
-                    return field.Name.ToString();
+                    return field.Name;
                 }
             }
             return "Unknown";

@@ -46,8 +46,7 @@ namespace Lanrovel.SmartMotor
             var script = new Script(args[1]);
             // The script's result becomes the process exit code; any exception while loading or
             // running gives -1.
-            int error = script.Execute();
-            return error;
+            return script.Execute();
           }
           catch (Exception exception)
           {

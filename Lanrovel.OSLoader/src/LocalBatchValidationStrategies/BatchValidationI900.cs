@@ -188,8 +188,7 @@ namespace Lanrovel.OSLoader.LocalBatchValidationStrategies
 			// handle special arguments: get Version and help can only occur as 3rd argument
 			if (cmdLine.Count == 3)
 			{
-				int retVal1 = BatchValidationCommon.HandleSpecialComands(cmdLine);
-				return retVal1;
+				return BatchValidationCommon.HandleSpecialComands(cmdLine);
 			}
 
 			// check whether the call comes from the C500 batch file

@@ -636,7 +636,7 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
             if (this.messageThread != null && this.messageThread.IsAlive)
             {
                 this.stopWorker = true;
-                this.messageThread.Join((int)1000);
+                this.messageThread.Join(1000);
             }
 
             if (this.ftdiAdapter != null)
