@@ -1181,7 +1181,7 @@ namespace Lanrovel.OSLoader
 
                 // Error numbers: 41 connect failure, 42 receive failure, 45 file unavailable, 43
                 // not logged in, 44 any other error.
-                if (ex.Status == WebExceptionStatus.ConnectFailure)  //CS-65421
+                if (ex.Status == WebExceptionStatus.ConnectFailure)
                 {
                     result.EthernetExceptionText = ex.Message;
                     result.ErrorNumber = 41;
@@ -1427,7 +1427,7 @@ namespace Lanrovel.OSLoader
                 responseObject.Close();
                 // Aborting after the response is closed releases the request so that it cannot be
                 // reused later.
-                targetFtpWebRequest.Abort(); //C8-58930: Bugfix for "Accessing a disposed object"
+                targetFtpWebRequest.Abort(); // avoids "Accessing a disposed object"
 
             }
             catch (WebException exgeneral)
@@ -2083,7 +2083,6 @@ namespace Lanrovel.OSLoader
                 return new ConsistentCheckResult(CodeCheckErrors.TypeKeyMissing);
             }       
 
-            // KIWI - D8-101990 / CS-21237
             bool noFtpPath = false;
             string firmwareTypeString = string.Empty;
 
@@ -2167,7 +2166,7 @@ namespace Lanrovel.OSLoader
                                         // parsed also passes.
                                         Version onlineVersion = Version.Parse(Regex.Replace(value.ResultObject.ToString(), @"[^0-9.]", ""));
 
-                                        // only the first digit is used C7-1347
+                                        // only the first digit is used
                                         if (onlineVersion.Major >= 2)
                                         {
                                             return new ConsistentCheckResult(true);
@@ -2252,7 +2251,7 @@ namespace Lanrovel.OSLoader
                                                 return new ConsistentCheckResult(CodeCheckErrors.TypeKeyCheck, fileSafety, onlineSafety);
                                             }
                                         }
-                                        // software version does not work as expected - because of hw restrictions and main-sub-firmware - see CS-13671
+                                        // software version does not work as expected - because of hw restrictions and main-sub-firmware
                                         // so just a simple check
                                         if (readResults.TryGetValue(CodeDescriptionTag.HwRevision, out value))
                                         {
@@ -2279,7 +2278,7 @@ namespace Lanrovel.OSLoader
                                                 {
                                                     var fwVersion = GetRevisionString(fw9400.HwVersion);
                                                     var onlineVersion = GetRevisionString(fw94HwVersion);
-                                                    // multi firmware - try all firmwares with the given hardware revision - D5-75195
+                                                    // multi firmware - try all firmwares with the given hardware revision
                                                     if (commSettings != null && commSettings.Any() && commSettings[0] != null)
                                                     {
                                                         // commSettings[0] may carry the other firmwares of a
@@ -2395,7 +2394,7 @@ namespace Lanrovel.OSLoader
 
                                                 if (string.Compare(motecCtrlTypeFile, "V", StringComparison.OrdinalIgnoreCase) == 0)
                                                 {
-                                                    // CS-29046 - C02 / CS-34032, C23 - version only to check
+                                                    // C02 / C23: version only to check
                                                     if (version < 8)
                                                     {
                                                         return new ConsistentCheckResult(CodeCheckErrors.FirmwareVersionCheck, major, "8");
@@ -2445,7 +2444,7 @@ namespace Lanrovel.OSLoader
                                         }
                                     }
 
-                                    // CS-25394: only read and check IW1 via FTP, but not under USB or EtherNET/IP
+                                    // only read and check IW1 via FTP, but not under USB or EtherNET/IP
                                     // check if IW1 is greater than 9 if controller is V1 inside main firmware 38.4.11
                                     if (downloadConnection == "FTP" &&
                                         string.Compare(motecCtrlTypeFile, "V", StringComparison.OrdinalIgnoreCase) == 0)
@@ -2497,7 +2496,6 @@ namespace Lanrovel.OSLoader
                         return new ConsistentCheckResult(true);
                     }
 
-                    // KIWI - D8-101990 / CS-21237
                     if (fw is IFirmwarei300)
                     {
                         // In this block dev and fwTyp are already known to differ. An i300
@@ -2511,7 +2509,7 @@ namespace Lanrovel.OSLoader
                         {
                             return new ConsistentCheckResult(CodeCheckErrors.TypeKeyCheck, oldStyleFwTyp, dev);
                         }
-                        else //C7-5232 bugfix
+                        else
                         {
                             if (!FirmwareLoaderStartUp.DisableCodeBasedChecks)
                             {
@@ -2597,7 +2595,7 @@ namespace Lanrovel.OSLoader
                 case HwVersion9400.B0003:
                 // Rev 4 and Rev 3 give the same text, in line with the Rev 3/Rev 4 tolerance in
                 // MinimalConsistentCheck.
-                case HwVersion9400.B0004: // D5-77831 - 9400 Rev 4 should fit for Rev 3 firmware
+                case HwVersion9400.B0004: // 9400 Rev 4 should fit for Rev 3 firmware
                     return "Rev 3";
                 case HwVersion9400.B0005:
                     return "Rev 5";
