@@ -579,9 +579,6 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
         /// <param name="waitAfterExecution">The maximum number of milliseconds to wait as time to update over Sercos. If the update has been completed before, the waiting time is reduced accordingly.</param>
         /// <param name="message">Message shown in progress notification.</param>
         /// <returns>True on success otherwise false.</returns>
-        /// <remarks>
-        /// For long term developments see I40-23404.
-        /// </remarks>
         private bool ExecuteCommand(int index, int subIndex, int waitBeforeExecution, int waitAfterExecution, string message)
         {
             var commandParameter = this.ParameterManager.GetIndexParameter(this.Device, index, subIndex);
@@ -962,9 +959,6 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
         /// Determine whether the LDA contains any PLC data.
         /// </summary>
         /// <returns>True if the LDA contains any PLC data otherwise false</returns>
-        /// <remarks>
-        /// See I40-35863 and also for C517 I40-7741
-        /// </remarks>
         private bool PlcAvailable()
         {
             var lxd = this.LxdDescriptionManager.GetLxd(this.Device);
