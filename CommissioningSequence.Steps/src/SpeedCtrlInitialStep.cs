@@ -202,14 +202,14 @@ namespace CommissioningSequence.Steps
 
                 // A failed restore overrides a successful tuning result, because the drive is then
                 // left with the tuning ramps and limits.
-                if (RestoreOriginalValues().HasError)
+                IResult<bool> restoreResult = RestoreOriginalValues();
+                Write(torqueReferenceResult.ResultObject.ParameterValue); // Restores the original settings of torque limits or activates them
+                if (restoreResult.HasError)
                 {
-                    Write(torqueReferenceResult.ResultObject.ParameterValue); // Restores the original settings of torque limits or activates them
                     this.Result = new StepResult(ResultValue.Failed, PredefinedError.CommunicationFault);
                     return;
                 }
 
-                Write(torqueReferenceResult.ResultObject.ParameterValue); // Restores the original settings of torque limits or activates them
                 // The pause gives the last writes time to take effect before the step reports
                 // NotRunning in the finally block.
                 Thread.Sleep(500);
