@@ -991,9 +991,6 @@ namespace Lanrovel.OSLoader.LocalDownloadStrategies
                         return -108;
                     }
 
-                    // EEPROM Address for writing device identCode
-                    this.startEeprom = bInfo.PtHwInfo;
-
                     var hwIdent = string.Empty;
 
                     // check firmware ident string (extended type)
