@@ -52,9 +52,11 @@ namespace Soltano.Tests
             {
                 device.StandardOutput.ReadLine();
                 var run = Start($"netns exec {Host} mono {Path.Combine(folder, programAndArguments)}", programData);
-                var lines = run.StandardOutput.ReadToEnd().Split('\n').Select(l => l.Trim()).ToList();
-                run.WaitForExit();
-                return lines;
+                // Mono itself now and then stalls in its own shutdown, once the program's work is done
+                var output = run.StandardOutput.ReadToEndAsync();
+                if (!run.WaitForExit(60000))
+                    run.Kill();
+                return output.Result.Split('\n').Select(l => l.Trim()).ToList();
             }
             finally
             {

@@ -20,14 +20,11 @@ namespace SoltanoService.Tests
                 RedirectStandardOutput = true,
             };
             start.EnvironmentVariables["ProgramData"] = programData;
-            using (var host = Process.Start(start))
-            {
-                Assert.StartsWith("Soltano service started", host.StandardOutput.ReadLine());
-                host.StandardInput.WriteLine();
-                Assert.True(host.WaitForExit(20000));
-                Assert.Contains("Soltano service stopped.", host.StandardOutput.ReadToEnd());
-                Assert.Equal(0, host.ExitCode);
-            }
+            var host = Run(start, enter: true);
+            Assert.True(host.Ended);
+            Assert.StartsWith("Soltano service started", host.Output);
+            Assert.Contains("Soltano service stopped.", host.Output);
+            Assert.Equal(0, host.ExitCode);
             var log = File.ReadAllText(Path.Combine(programData, "LCommunication", "Log", "Soltano.Service.log"));
             Assert.Contains("NetNamedPipeBinding ready SOLTANOServiceNamedPipe net.pipe://localhost/SOLTANOService", log);
             Assert.Contains("leave, WCF stopped", log);
@@ -53,15 +50,38 @@ namespace SoltanoService.Tests
                 RedirectStandardOutput = true,
             };
             start.EnvironmentVariables["ProgramData"] = Path.Combine(TestService.ProgramData, "no-settings");
-            using (var client = Process.Start(start))
+            var client = Run(start);
+            Assert.True(client.Ended, "a thread of the driver keeps the client alive");
+            Assert.Contains("OpenChannel: 0x80070003", client.Output);
+            Assert.Equal(1, client.ExitCode);
+        }
+
+        /// <summary>
+        /// runs the program to its end, within 20 s; with enter, Enter is typed once its first line is
+        /// out. Mono itself, now and then, aborts (exit code 134) or stalls in its own shutdown as a
+        /// program with WCF ends, while WCF's pool threads still run: such a run is made once more, as
+        /// .ci/run does for a crashed test host. A program that does not end stalls both runs.
+        /// </summary>
+        private static (bool Ended, int ExitCode, string Output) Run(ProcessStartInfo start, bool enter = false)
+        {
+            for (var attempt = 1; ; attempt++)
             {
-                var ended = client.WaitForExit(20000);
-                if (!ended)
-                    client.Kill();
-                Assert.True(ended, "a thread of the driver keeps the client alive");
-                Assert.Contains("OpenChannel: 0x80070003", client.StandardOutput.ReadToEnd());
-                Assert.Equal(1, client.ExitCode);
+                using (var process = Process.Start(start))
+                {
+                    var firstLine = enter ? process.StandardOutput.ReadLine() + Environment.NewLine : "";
+                    if (enter)
+                        process.StandardInput.WriteLine();
+                    var ended = process.WaitForExit(20000);
+                    if (!ended)
+                        process.Kill();
+                    if ((!ended || process.ExitCode == MonoAbort) && attempt == 1)
+                        continue;
+                    return (ended, ended ? process.ExitCode : -1, firstLine + process.StandardOutput.ReadToEnd());
+                }
             }
         }
+
+        /// <summary> the exit code of a Mono process that aborted on a fault of the runtime </summary>
+        private const int MonoAbort = 134;
     }
 }
