@@ -35,7 +35,11 @@ namespace SoltanoService.Tests
             Configure("Soltano.Driver.Simulation.xml", "ConfigByFile=\"0\" NodeCnt=\"3\" Simulate8400=\"1\" Simulate9400=\"1\" TypeByRandom=\"0\" ReadDelayPerAccess=\"0\" ReadDelayPerParam=\"0\"");
             Configure("Soltano.Driver.Ethernet.xml", "ConnectTimeout=\"2000\" TxTimeout=\"5000\" VerifyByMac=\"0\" UseGciKeepAlive=\"0\" ScanableTypes=\"E94\" ScanTimeout=\"1000\" EsdcpConfigureTimeout=\"1000\"");
             Log = new Logging("SoltanoService.Tests");
-            Service = Program.Start(Log);
+            var service = Program.Start(Log);
+            // the tests call the service directly; its WCF host is closed at once, as Mono can crash
+            // unloading the test domain while the host's listener threads still run
+            service.OnStop();
+            Service = service;
         }
 
         /// <summary> writes %ProgramData%/LCommunication/Communication/Soltano/xmlName with the items (name="value" ...) </summary>
