@@ -11,9 +11,9 @@ using Xunit;
 namespace SoltanoService.Tests
 {
     /// <summary>
-    /// The service as the start joins it, its host open, under a temporary ProgramData whose
-    /// Soltano.Service.xml sets a small reply size and a deadband of 10 %. WCF dispatches one call
-    /// at a time on this one object, so the tests run one after another.
+    /// The service as the start joins it, its WCF host opened and closed again, under a temporary
+    /// ProgramData whose Soltano.Service.xml sets a small reply size and a deadband of 10 %. WCF
+    /// dispatches one call at a time on this one object, so the tests run one after another.
     /// </summary>
     internal static class TestService
     {
@@ -36,8 +36,8 @@ namespace SoltanoService.Tests
             Configure("Soltano.Driver.Ethernet.xml", "ConnectTimeout=\"2000\" TxTimeout=\"5000\" VerifyByMac=\"0\" UseGciKeepAlive=\"0\" ScanableTypes=\"E94\" ScanTimeout=\"1000\" EsdcpConfigureTimeout=\"1000\"");
             Log = new Logging("SoltanoService.Tests");
             var service = Program.Start(Log);
-            // the tests call the service directly; its WCF host is closed at once, as Mono can crash
-            // unloading the test domain while the host's listener threads still run
+            // the tests call the service directly; its WCF host is closed at once, so the listener
+            // callbacks the close sets off run now: Mono can crash if they run as it unloads the tests
             service.OnStop();
             Service = service;
         }
