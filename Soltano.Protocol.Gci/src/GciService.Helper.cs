@@ -112,12 +112,12 @@ namespace Soltano.Protocol.Gci
                 _log.ROn?.Error(method, "P0", msg.State, _logMask);
                 return msg.State;
             }
-            // Bit 0x40 of GMQ flags an error even when P0 is zero, and the P0 state is still what
-            // gets returned.
+            // Bit 0x40 of GMQ flags an error even when P0 is zero; as P0 holds no code then, the
+            // general failure is returned.
             if ((msg.Gmq & 0x40) != 0)
             {
                 _log.ROn?.Error(method, "GMQ", msg.Gmq, msg.State, _logMask);
-                return msg.State;
+                return LSD.WriteGenFail;
             }
             return GciErr.NoError;
         }

@@ -62,6 +62,11 @@ namespace Soltano.Tests
             var refused = _gci.EvaluateParReadResp(Answer(read, f => f.SetUshortOfParameter(0, 0, 0x900A)), Number);
             Assert.True(refused.Failed);
             Assert.Equal(0x900Au, refused.ErrorCode);
+
+            // An error flagged only in the GMQ byte (bit 0x40), with P0 zero
+            var flagged = Answer(read);
+            flagged[2] |= 0x40;
+            Assert.Equal(LSD.WriteGenFail, _gci.EvaluateParReadResp(flagged, Number).ErrorCode);
         }
 
         [Fact]
