@@ -274,6 +274,7 @@ namespace Soltano.Driver.UsbHash
             if (!CheckReceivedHash(readBytes, data, buffer, out var hash, out var hashCalculated))
             {
                 this.Log.ROn?.Error("Hash not valid", this.Id, hash, hashCalculated, this.LogMask, LogCat.Framework, null, null, null, null, null, null, null, "ReceiveRespFrame");
+                return new RxFrameRes(LanrovelErrorCodes.ErrDataInvalid);
             }
             else
             {

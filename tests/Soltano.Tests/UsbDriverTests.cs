@@ -1,5 +1,7 @@
+using System.Linq;
 using MadWizard.WinUSBNet;
 using Soltano.Driver.Contracts;
+using Soltano.ErrorCodes;
 using Xunit;
 
 namespace Soltano.Tests
@@ -44,13 +46,25 @@ namespace Soltano.Tests
         [Fact]
         public void AnswerShorterThanItsHash_FailsTheConnectAsATimeout()
         {
-            var device = USBDevice.Attach(LanrovelGuid, "Lanrovel", "L-3", request => new byte[] { 1 });
+            AnAnswer_FailsTheConnect(request => new byte[] { 1 }, DriverResult.LLDD_RESULT_COMMAND_TIMEOUT);
+        }
+
+        [Fact]
+        public void AnswerWhoseHashDoesNotMatch_FailsTheConnect()
+        {
+            // the request echoed as a response, its hash left as it was
+            AnAnswer_FailsTheConnect(request => request.Select((value, i) => i == 0 ? (byte)1 : i == 2 ? (byte)0x80 : value).ToArray(), LanrovelErrorCodes.ErrDataInvalid);
+        }
+
+        private static void AnAnswer_FailsTheConnect(System.Func<byte[], byte[]> answer, uint errorCode)
+        {
+            var device = USBDevice.Attach(LanrovelGuid, "Lanrovel", "L-3", answer);
             try
             {
                 Drivers.Configure("Soltano.Driver.UsbHash.xml", "TxTimeout=\"5000\" RxTimeout=\"1000\" RxTimeoutGCI=\"2000\" UseGciKeepAlive=\"0\" RxDelayTime=\"1\"");
                 var driver = Drivers.Load("Soltano.Driver.UsbHash");
                 Assert.True(driver.Initialize().Success);
-                Assert.Equal(DriverResult.LLDD_RESULT_COMMAND_TIMEOUT, driver.Connect(LanrovelGuid + "_L-3").ErrorCode);
+                Assert.Equal(errorCode, driver.Connect(LanrovelGuid + "_L-3").ErrorCode);
                 driver.Shutdown();
             }
             finally
