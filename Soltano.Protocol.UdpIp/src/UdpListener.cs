@@ -62,13 +62,15 @@ namespace Soltano.Protocol.UdpIp
 
             _listening = true;
             _target = target;
-            // Timeout -1 leaves the socket without a send or receive timeout; the listen duration
-            // is enforced by the sleep below.
-            _listenClient = ProtocolUdpIp.PrepareClient(local:local,
-                                                        timeout:-1,
-                                                        options:options);
+            // Messages of an earlier listen on this instance are not returned again.
+            _messages.Clear();
 
             try {
+                // Timeout -1 leaves the socket without a send or receive timeout; the listen
+                // duration is enforced by the sleep below.
+                _listenClient = ProtocolUdpIp.PrepareClient(local:local,
+                                                            timeout:-1,
+                                                            options:options);
                 StartListen();
 
                 // The socket has no receive timeout, so the listen window is this sleep; closing
