@@ -36,9 +36,6 @@ namespace Soltano.Service.Worker
         private readonly Logging _log;
         private ISoltanoServiceInterface _serviceInterface;
 
-        private Dictionary<OpenConnectionRequest, HandleResult> _openConnThreadResults;
-        private Dictionary<CloseConnectionRequest, ServerResult> _closeConnThreadResults;
-
         /// <summary>
         /// These counters number lock passes for the Sync trace only. They guard nothing, and as
         /// bytes they wrap after 255.

@@ -89,13 +89,12 @@ namespace Soltano.Service.Worker
             _log.RNeop?.Neop("enter", request.HandleClient, connRequs.Count, LogCat.ScWrkrConn, LogCat.Api);
 
             var dictThreads = new Dictionary<OpenConnectionRequest, Thread>();
-            // This is a shared field, replaced on every call. Two overlapping batch calls would
-            // overwrite each other's result map.
-            _openConnThreadResults = new Dictionary<OpenConnectionRequest, HandleResult>();
+            // Each call has its own result map, so overlapping batch calls keep theirs apart.
+            var openConnThreadResults = new Dictionary<OpenConnectionRequest, HandleResult>();
 
             foreach (var connRequest in connRequs)
             {
-                var thread = new Thread(() => OpenConnThreadMethod(connRequest))
+                var thread = new Thread(() => OpenConnThreadMethod(connRequest, openConnThreadResults))
                 {
                     Priority = Thread.CurrentThread.Priority
                 };
@@ -116,9 +115,9 @@ namespace Soltano.Service.Worker
                 // one, because OpenConnection catches its own exceptions.
                 dictThreads[connRequest].Join();
 
-                lock (_openConnThreadResults)
+                lock (openConnThreadResults)
                 {
-                    var connResult = new OpenSingleConnectionResult(_openConnThreadResults[connRequest], connRequest);
+                    var connResult = new OpenSingleConnectionResult(openConnThreadResults[connRequest], connRequest);
                     connResults.Add(connResult);
 
                     if (connResult.Failed)
@@ -205,13 +204,13 @@ namespace Soltano.Service.Worker
 
             var dictThreads = new Dictionary<uint, Thread>();
             var dictRequests = new Dictionary<uint, CloseConnectionRequest>();
-            // Shared field replaced on every call, like the open-results map.
-            _closeConnThreadResults = new Dictionary<CloseConnectionRequest, ServerResult>();
+            // Each call has its own result map, like the open-results map.
+            var closeConnThreadResults = new Dictionary<CloseConnectionRequest, ServerResult>();
 
             foreach (var connHandle in connHandles)
             {
                 var threadRequ = new CloseConnectionRequest { HandleClient = request.HandleClient, HandleConnection = connHandle };
-                var thread = new Thread(() => CloseConnThreadMethod(threadRequ))
+                var thread = new Thread(() => CloseConnThreadMethod(threadRequ, closeConnThreadResults))
                 {
                     Priority = Thread.CurrentThread.Priority
                 };
@@ -229,14 +228,14 @@ namespace Soltano.Service.Worker
             var errCount = 0;
             foreach (var connHandle in connHandles)
             {
-                // CloseConnection has no try/catch, so if it throws on that thread, no result is
-                // added and this lookup fails with KeyNotFoundException.
+                // Join before reading makes sure the thread has added its entry, a failure of
+                // CloseConnection included.
                 dictThreads[connHandle].Join();
 
-                lock (_closeConnThreadResults)
+                lock (closeConnThreadResults)
                 {
                     var threadRequ = dictRequests[connHandle];
-                    var connResult = new CloseSingleConnectionResult(_closeConnThreadResults[threadRequ].Error, threadRequ);
+                    var connResult = new CloseSingleConnectionResult(closeConnThreadResults[threadRequ].Error, threadRequ);
                     connResults.Add(connResult);
                     if (connResult.Failed)
                     {
@@ -252,23 +251,33 @@ namespace Soltano.Service.Worker
             return connsResult;
         }
 
-        private void OpenConnThreadMethod(OpenConnectionRequest request)
+        private void OpenConnThreadMethod(OpenConnectionRequest request, Dictionary<OpenConnectionRequest, HandleResult> openConnThreadResults)
         {
             var result = this.OpenConnection(request);
 
-            lock (_openConnThreadResults)
+            lock (openConnThreadResults)
             {
-                _openConnThreadResults.Add(request, result);
+                openConnThreadResults.Add(request, result);
             }
         }
 
-        private void CloseConnThreadMethod(CloseConnectionRequest request)
+        private void CloseConnThreadMethod(CloseConnectionRequest request, Dictionary<CloseConnectionRequest, ServerResult> closeConnThreadResults)
         {
-            var result = this.CloseConnection(request);
-
-            lock (_closeConnThreadResults)
+            ServerResult result;
+            try
             {
-                _closeConnThreadResults.Add(request, result);
+                result = this.CloseConnection(request);
+            }
+            catch (Exception ex)
+            {
+                // As OpenConnection does, an exception becomes an error result carrying its HResult.
+                _log.ROn?.Catch("ABORT", ex.ToString(), ex.HResult, LogCat.ScWrkr, LogCat.Api);
+                result = new ServerResult(new Error((uint)ex.HResult));
+            }
+
+            lock (closeConnThreadResults)
+            {
+                closeConnThreadResults.Add(request, result);
             }
         }
 

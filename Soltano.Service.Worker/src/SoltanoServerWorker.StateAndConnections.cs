@@ -218,22 +218,20 @@ namespace Soltano.Service.Worker
         lock (_connections)
         {
           _log.RSync?.Sync (SyncSteps.Locked, "_connections", _connections.GetHashCode (), _connectionsLockCnt);
-        }
 
-        // The lock has already been released here, so the count and the entries are read without
-        // holding it.
-        if (_connections.Entries.Count > 0)
-        {
-          foreach (Connection c in _connections.Entries)
+          // The count and the entries are read while the lock is held.
+          if (_connections.Entries.Count > 0)
           {
-            _log.Std (c.Handle, c.Id, c.HandleClient, c.HandleChannel);
+            foreach (Connection c in _connections.Entries)
+            {
+              _log.Std (c.Handle, c.Id, c.HandleClient, c.HandleChannel);
+            }
+          }
+          else
+          {
+            _log.Std ("no connections");
           }
         }
-        else
-        {
-          _log.Std ("no connections");
-        }
-        // This release trace is logged after the listing, not where the lock actually ends.
         _log.RSync?.Sync (SyncSteps.Release, "_connections", _connections.GetHashCode (), _connectionsLockCnt);
       }
     }

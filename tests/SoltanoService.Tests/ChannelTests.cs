@@ -46,6 +46,26 @@ namespace SoltanoService.Tests
             Assert.True(Service.UnregisterClient(new UnregisterClientRequest { HandleClient = client }).Success);
         }
 
+        [Fact]
+        public void ADisconnectThatThrowsFailsItsCloseInABatch()
+        {
+            var client = TestService.Register("closing");
+            var connection = TestService.OpenConnection(client, TestService.OpenChannel(client, TestDriver.DriverId), "dev1");
+            TestDriver.DisconnectThrows = true;
+            try
+            {
+                var closed = Service.CloseConnections(new CloseConnectionRequests { HandleClient = client, HandleConnections = new List<uint> { connection } });
+                Assert.False(closed.Results.Single().Success);
+            }
+            finally
+            {
+                TestDriver.DisconnectThrows = false;
+            }
+
+            Assert.True(Service.CloseConnection(new CloseConnectionRequest { HandleClient = client, HandleConnection = connection }).Success);
+            Assert.True(Service.UnregisterClient(new UnregisterClientRequest { HandleClient = client }).Success);
+        }
+
         /// <summary>
         /// ESDCP broadcasts, so the client example, which runs the service in its process, and the
         /// device stand-in run in two network namespaces of their own, joined by a veth pair.

@@ -28,7 +28,10 @@ namespace SoltanoService.Tests
         public DrvScanResultExtended ScanExtended(string configData) => new DrvScanResultExtended(new DrvScanResultPerDevice[0]);
         public DriverResult ConfigureDevice(IDictionary<string, object> configData) => new DriverResult();
         public DriverResult Connect(string connection, string configData = "") => new DriverResult(connection == "dev1" ? LSD.Good : LanrovelErrorCodes.ErrConnectionInvalid);
-        public DriverResult Disconnect(string connection) => new DriverResult();
+        public DriverResult Disconnect(string connection) => DisconnectThrows ? throw new System.InvalidOperationException("disconnect failed") : new DriverResult();
+
+        /// <summary> set by a test: the disconnect throws, as a driver's may </summary>
+        public static volatile bool DisconnectThrows;
 
         public DrvReadParameterResult ReadParameter(DrvParameter parameter)
             => Values.TryGetValue(parameter.ParamId, out var value) ? new DrvReadParameterResult(parameter, value) : new DrvReadParameterResult(parameter, LanrovelErrorCodes.ErrParamInvalid);
