@@ -53,18 +53,17 @@ namespace Lanrovel.Communication.Ld2.Service.Driver.Polyfill.Dynamic.Compiled
             ReadSingleResult result = await readFunction(parameter)
                 .ConfigureAwait(false);
 
-            // With no transform the raw read result passes through unchanged, including a failed
-            // one.
-            if (string.IsNullOrWhiteSpace(Setting.ValueExpression))
+            // With no transform, or after a failed read, the raw read result passes through
+            // unchanged.
+            if (string.IsNullOrWhiteSpace(Setting.ValueExpression) || result.Result.Failed)
             {
                 return result;
             }
 
-            Delegate del = this.valueDelegate.Value;
             try
             {
-                // The delegate runs on every result, including a failed read, so its value may not
-                // fit the parameter type and invocation may throw.
+                Delegate del = this.valueDelegate.Value;
+                // The value may not fit the parameter type, so invocation may throw.
                 object value = del.DynamicInvoke(result.Value);
                 return new ReadSingleResult(parameter, value, true);
             }
@@ -90,9 +89,9 @@ namespace Lanrovel.Communication.Ld2.Service.Driver.Polyfill.Dynamic.Compiled
                 return ParameterTestResult.Success;
             }
 
-            Delegate del = this.booleanDelegate.Value;
             try
             {
+                Delegate del = this.booleanDelegate.Value;
                 bool exprRes = (bool)del.DynamicInvoke(value.Value);
 
                 if (Setting.ResultBehaviour == ParameterResultBehaviour.SuccessIsOk)
@@ -112,8 +111,8 @@ namespace Lanrovel.Communication.Ld2.Service.Driver.Polyfill.Dynamic.Compiled
             }
             catch
             {
-                // An exception while testing, such as a null result unboxed to bool, counts as
-                // Fail rather than propagating.
+                // An exception while compiling or testing, such as a null result unboxed to bool,
+                // counts as Fail rather than propagating.
                 return ParameterTestResult.Fail;
             }
         }

@@ -22,6 +22,12 @@ public class DeviceFunctionTests
 
         var divideByZero = Setting("b > 0", new ParameterSetting { OrderNumber = 1, Index = 2, VariableName = "b", ValueExpression = "10 / (b - 7)" });
         Assert.False((await new DeviceFunction(divideByZero, new Log()).IsDeviceAsync(ReadAsync)).IsMatch);
+
+        // A transform that does not parse, and one on a read that failed (a + 1 would give 1)
+        var unparsable = Setting("b > 0", new ParameterSetting { OrderNumber = 1, Index = 2, VariableName = "b", ValueExpression = "b +" });
+        Assert.False((await new DeviceFunction(unparsable, new Log()).IsDeviceAsync(ReadAsync)).IsMatch);
+        var transformedMissing = Setting("a == 1", new ParameterSetting { OrderNumber = 1, Index = 1, VariableName = "a", ValueExpression = "a + 1" });
+        Assert.False((await new DeviceFunction(transformedMissing, new Log()).IsDeviceAsync(ReadAsync)).IsMatch);
     }
 
     [Fact]
