@@ -100,6 +100,9 @@ namespace Ld2Adapter.Tests
             Assert.Equal(1234, communication.Read(channel, byCode).ResultObject);
             Assert.True(communication.Write(channel, byIndex, 30).ResultObject);
             Assert.Equal((ushort)30, communication.Read(channel, byIndex).ResultObject);
+            // A value that does not convert to the definition's type is not written.
+            Assert.ThrowsAny<Exception>(() => adapter.Write(channel, byIndex, "thirty"));
+            Assert.Equal((ushort)30, communication.Read(channel, byIndex).ResultObject);
             Assert.All(adapter.Write(channel, new Dictionary<IItemDefinition, object> { [byCode] = 5, [byIndex] = 50 }), result => Assert.True(result.ResultObject));
             Assert.Equal(new object[] { 5, (ushort)50 }, adapter.Read(channel, new[] { byCode, byIndex }).Select(result => result.ResultObject));
             // The device's error for a missing parameter (1, not found).

@@ -181,17 +181,17 @@ namespace Lanrovel.Adapters.Communication.Ld2
         internal bool Open()
         {
             tracing.EnterMethod();
-            // The handle passed to the constructor is replaced by the one the service reports for
-            // this Id, so every request below uses the server's value.
-            UpdateChannelHandleValue();
-            var grpcOpenChannelRequest = new ChannelOpenRequest()
-            {
-                Client = Process.GetCurrentProcess().Id,
-                HandleChannel = new ChannelHandle { Value = Handle },
-            };
-
             try
             {
+                // The handle passed to the constructor is replaced by the one the service reports
+                // for this Id, so every request below uses the server's value.
+                UpdateChannelHandleValue();
+                var grpcOpenChannelRequest = new ChannelOpenRequest()
+                {
+                    Client = Process.GetCurrentProcess().Id,
+                    HandleChannel = new ChannelHandle { Value = Handle },
+                };
+
                 tracing.WriteIf("LD2", "Sending Grpc Open Channel request:=> Client:{0} ChannelHandle: {1}", grpcOpenChannelRequest.Client, grpcOpenChannelRequest.HandleChannel.Value);
                 // Create the task and hook up the awaiter for the result
                 var openChannelTcs = new TaskCompletionSource<ChannelStateResponse>();
@@ -363,7 +363,10 @@ namespace Lanrovel.Adapters.Communication.Ld2
                 tracing.WriteIf("LD2", "Response: State:{0} ChannelHandle:{1}", grpcCloseChannelResponse.State.State, grpcCloseChannelResponse.HandleChannel.Value);
                 // Connection objects are dropped locally even though no per-connection close is
                 // sent here.
-                connetions.Clear();
+                lock (connetions)
+                {
+                    connetions.Clear();
+                }
                 var grpcCloseItemGroupRequest = new ItemGroupCloseRequest
                 {
                     Client = Process.GetCurrentProcess().Id,
@@ -577,14 +580,17 @@ namespace Lanrovel.Adapters.Communication.Ld2
                 // Remove-then-add moves an already known connection to the end of the list. Either
                 // way the list holds it exactly once, and UpdateConnectionStateChange can find it
                 // by handle.
-                if (!connetions.Contains(adsLd2Connection))
+                lock (connetions)
                 {
-                    connetions.Add(adsLd2Connection);
-                }
-                else
-                {
-                    connetions.Remove(adsLd2Connection);
-                    connetions.Add(adsLd2Connection);
+                    if (!connetions.Contains(adsLd2Connection))
+                    {
+                        connetions.Add(adsLd2Connection);
+                    }
+                    else
+                    {
+                        connetions.Remove(adsLd2Connection);
+                        connetions.Add(adsLd2Connection);
+                    }
                 }
                 // This mirrors the server's IsOpen flag. The local connection has already been
                 // opened or closed above to match it.
@@ -670,7 +676,10 @@ namespace Lanrovel.Adapters.Communication.Ld2
                             }
                         });
                         adsLd2Connection.Close();
-                        connetions.Remove(adsLd2Connection);
+                        lock (connetions)
+                        {
+                            connetions.Remove(adsLd2Connection);
+                        }
                     }
                     tracing.WriteIf("LD2", "Response: ChannelHandle: {0} ConnectionHandle: {1} IsOpen: {2} IsExchangedDevice: {3}", grpcOpenOrCloseConnectionResponse.HandleChannel.Value,
                         grpcOpenOrCloseConnectionResponse.HandleConnection.Value, grpcOpenOrCloseConnectionResponse.IsOpen, grpcOpenOrCloseConnectionResponse.IsExchangedDevice);
@@ -863,10 +872,9 @@ namespace Lanrovel.Adapters.Communication.Ld2
                         foreach (var itemValue in response.Handles)
                         {
 
-                            // Server results are matched to definitions by definition handle. A
-                            // definition with a null handle throws here, because the expression
-                            // reads .Value without a null check.
-                            var itemDefinition = itemDefinitions.Cast<AdsItemDefinition>().FirstOrDefault(adsItem => adsItem.ItemHandleGrpc.Value == itemValue.HandleDefintion.Value);
+                            // Server results are matched to definitions by definition handle; a
+                            // definition without a handle, left out of the request, matches none.
+                            var itemDefinition = itemDefinitions.Cast<AdsItemDefinition>().FirstOrDefault(adsItem => adsItem.ItemHandleGrpc?.Value == itemValue.HandleDefintion.Value);
                             if (itemDefinition != null)
                             {
                                 tracing.WriteIf("LD2", "Parameter:({0}:{1}) ItemHandle: {2} ItemDefinitionHandle:{3} Value:{4} Error:{5}", itemDefinition.Index,
@@ -1538,7 +1546,14 @@ namespace Lanrovel.Adapters.Communication.Ld2
                 {
                     {
                         var result = response.ResponseStream.Current;
-                        var connection = connetions.FirstOrDefault(c => c.ConnectionHandle == result.HandleConnection.Value);
+                        // A copy taken under the lock, as other threads open, remove and clear
+                        // connections meanwhile.
+                        AdsLd2Connection[] knownConnections;
+                        lock (connetions)
+                        {
+                            knownConnections = connetions.ToArray();
+                        }
+                        var connection = knownConnections.FirstOrDefault(c => c.ConnectionHandle == result.HandleConnection.Value);
                         if (connection != null)
                         {
                             if (result.IsOpen)
@@ -1554,7 +1569,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
                         // The channel is operational as long as at least one known connection is
                         // open. ChannelStateChanged is raised on every notification whether the
                         // state changed or not.
-                        if (!connetions.Any(c => c.IsOpen))
+                        if (!knownConnections.Any(c => c.IsOpen))
                         {
                             IsOperational = false;
                             ChannelStateChanged?.Invoke(this, new ChannelEventArgs(this));
@@ -1837,9 +1852,8 @@ namespace Lanrovel.Adapters.Communication.Ld2
         }
 
         /// <summary>
-        /// Converts a caller value to the wire Value according to the definition's type. Conversion
-        /// failures are only traced and yield an empty Value, so the write still goes out carrying
-        /// no value.
+        /// Converts a caller value to the wire Value according to the definition's type. A conversion
+        /// failure is traced and thrown, so no write goes out carrying no value.
         /// </summary>
         private Value CreateWriteValue(AdsItemDefinition itemDefinition, object value)
         {
@@ -1927,6 +1941,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
             catch (Exception e)
             {
                 tracing.Exception(e);
+                throw;
             }
             return valueResult;
         }
@@ -2006,6 +2021,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
             catch (Exception e)
             {
                 tracing.Exception(e);
+                throw;
             }
             return itemValue;
         }
