@@ -65,6 +65,8 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
         public bool DownloadLforceProjectFiles(IApplicationDataFile applicationDataFile, ILforceProjectsFilesDownloadParameter parameter, ILforceProjectsFilesTransferNotification notification)
         {
             this.Notification = notification;
+            // An abort of an earlier download does not stop this one.
+            this.Aborted = false;
 
             // Each required service is resolved on every call. The first missing one is reported
             // by name, and nothing is sent to the device.
@@ -205,7 +207,7 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
         public void Abort()
         {
             // The flag is checked only between file operations in DownloadIsmFiles. Later steps
-            // run to completion once they have started.
+            // run to completion once they have started. The next download clears it.
             this.Aborted = true;
         }
 
@@ -406,17 +408,15 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
                     // plain bools.
                     if (IsmFilesAcceptedForStandardDownload.Contains(abstractFile.Name) && !(abstractFile.Name.Equals("IO_LINK_DATA") & ioLinkDataFileIsDirty))
                     {
-                        // An accepted file with Size 0 fails this condition and ends the whole
-                        // download with false. This happens even though DownloadSingleFile reports
-                        // success for it. A boot application or user data file therefore only
-                        // counts as downloaded when it has content.
-                        if (this.DownloadSingleFile(connection, abstractFile) && 0 < abstractFile.Size)
+                        // An accepted file with Size 0 is written too. A boot application or user
+                        // data file only counts as downloaded when it has content.
+                        if (this.DownloadSingleFile(connection, abstractFile))
                         {
-                            if (abstractFile.Name.Equals("PLC_BOOT_APP"))
+                            if (abstractFile.Name.Equals("PLC_BOOT_APP") && 0 < abstractFile.Size)
                             {
                                 nonEmptyPlcBootAppDownloaded = true;
                             }
-                            else if (abstractFile.Name.Equals("USER_DATA"))
+                            else if (abstractFile.Name.Equals("USER_DATA") && 0 < abstractFile.Size)
                             {
                                 userDataDownloaded = true;
                             }
@@ -760,7 +760,7 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
 
                         // A failure on one terminal is only notified and does not stop the others.
                         // The method still returns true.
-                        this.ParameterizeSingleIoLinkDevice(terminalCapabilities, ioLinkParameterFileData, ioLinkDeviceDescription, out var parameterizationDone);
+                        this.ParameterizeSingleIoLinkDevice(terminalNumber, terminalCapabilities, ioLinkParameterFileData, ioLinkDeviceDescription, out var parameterizationDone);
 
                         if (parameterizationDone)
                         {
@@ -780,13 +780,13 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
         /// <summary>
         /// Parameterize one IO-Link device with the download information given in ioLinkParameterFileData.
         /// </summary>
-        private void ParameterizeSingleIoLinkDevice(ITerminalCapabilities terminalCapabilities, IoLinkParameterFileData ioLinkParameterFileData, IoLinkDeviceDescription ioLinkDeviceDescription, out bool parameterizationDone)
+        private void ParameterizeSingleIoLinkDevice(int terminalNumber, ITerminalCapabilities terminalCapabilities, IoLinkParameterFileData ioLinkParameterFileData, IoLinkDeviceDescription ioLinkDeviceDescription, out bool parameterizationDone)
         {
             parameterizationDone = false;
 
             // The device must be connected and match the vendor and device IDs from the file.
             // Otherwise only a message is shown.
-            if (!this.ParameterizeIoLinkDeviceIsPermitted(terminalCapabilities.TerminalNumber, ioLinkParameterFileData))
+            if (!this.ParameterizeIoLinkDeviceIsPermitted(terminalNumber, ioLinkParameterFileData))
             {
                 return;
             }
@@ -798,17 +798,17 @@ namespace Lanrovel.Engineering.StrategyLibrary.EASYStarter.Downloads
                 return;
             }
 
-            this.ProgressMessage = string.Format(Resources.WritingIoLinkParameterValues, terminalCapabilities.TerminalNumber);
+            this.ProgressMessage = string.Format(Resources.WritingIoLinkParameterValues, terminalNumber);
             this.ReportIoLinkParameterization(new Percentage(0));
 
             var backupMethodChanged = this.ChangeBackupMethodFromRestoreToBackupAndRestore(terminalCapabilities);
             // The written list is a snapshot of the parameter values. Progress from the block
             // write is routed through ReportIoLinkParameterization under the terminal message set
             // just above.
-            var writeBlockResult = parameterCommunicationService.WriteBlock(ioLinkParameterFileData.ParameterValues.ToList(), smiAccessParameter, terminalCapabilities.TerminalNumber, ioLinkDeviceDescription, null, new Progress<Percentage>(this.ReportIoLinkParameterization), 10 /*177_DeviceState_Parameterization_active*/);
+            var writeBlockResult = parameterCommunicationService.WriteBlock(ioLinkParameterFileData.ParameterValues.ToList(), smiAccessParameter, terminalNumber, ioLinkDeviceDescription, null, new Progress<Percentage>(this.ReportIoLinkParameterization), 10 /*177_DeviceState_Parameterization_active*/);
             if (writeBlockResult.CondensedResult != WriteBlockResult.CondensedResultValues.Success)
             {
-                this.Notification.NotifyError(string.Format(Resources.ParameterizingIoLinkDeviceFailed, terminalCapabilities.TerminalNumber));
+                this.Notification.NotifyError(string.Format(Resources.ParameterizingIoLinkDeviceFailed, terminalNumber));
                 return;
             }
 

@@ -127,6 +127,17 @@ namespace ApplicationLoader.Tests
             Assert.Null(this.loader.ReadFile(drive, "/USER_DATA"));
         }
 
+        [Fact]
+        public void AMotecApplicationWithAnEmptyBootApplicationIsDownloaded()
+        {
+            IDevice drive = this.loader.Connect(LoaderFixture.Motec);
+            string application = this.MotecApplication("emptyboot.lda", "IOFW67ARE0", ("USER_DATA", "user"), ("PLC_BOOT_APP", string.Empty));
+            string log = Path.Combine(this.loader.Folder, "emptyboot.log");
+
+            Assert.True(this.loader.Download(new Helper(), application, drive, null, NonBusServerCommunication.BusServer, log), File.ReadAllText(log));
+            Assert.Equal("user", this.loader.ReadFile(drive, "/USER_DATA"));
+        }
+
         /// <summary>A device application with the manifest, an up-to-date IO_LINK_DATA and IO-Link port 1's file, and the files given.</summary>
         private string MotecApplication(string name, string encodedType, params (string Name, string Content)[] files)
         {
