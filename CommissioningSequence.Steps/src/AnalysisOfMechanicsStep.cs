@@ -507,10 +507,6 @@ namespace CommissioningSequence.Steps
 					}
 				}
 			}
-			catch
-			{
-				// nothing to do in this case
-			}
 			finally
 			{
 				if (sw != null)

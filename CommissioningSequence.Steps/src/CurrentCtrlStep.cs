@@ -247,15 +247,15 @@ namespace CommissioningSequence.Steps
 
         public override void Export(string targetFilePath)
         {
-            // Exceptions while writing are swallowed, so a failed export can leave a partial file
-            // without any report. finally still flushes and closes the writer.
+            // Exceptions while writing reach the caller; finally still flushes and closes the
+            // writer.
             StreamWriter sr = null;
             try
             {
                 sr = new StreamWriter(targetFilePath, false);
 
                 // The time course must have been measured or imported first. With timeCourse[0]
-                // null this throws, and the export is abandoned silently.
+                // null this throws, and the export is abandoned.
                 int ttLength = this.timeCourse[0].Length;
                 double[] ttTime = new double[ttLength];
                 for (var i = 0; i < ttLength; i++)
@@ -362,9 +362,6 @@ namespace CommissioningSequence.Steps
                             this.timeCourse[0][i]);
                     }
                 }
-            }
-            catch
-            {
             }
             finally
             {

@@ -179,6 +179,11 @@ namespace CommissioningSequence.Tests
                 Assert.Equal(new[] { "Invalid file!" }, messages);
                 Assert.Null(mechanics.Result);
                 Assert.Null(mechanics.FrequenzverlaufGemessenSumme[0]);
+
+                // An export into a folder that does not exist fails, and says so.
+                string unwritable = Path.Combine(file + ".missing", "export.txt");
+                Assert.ThrowsAny<IOException>(() => measured.Export(unwritable));
+                Assert.ThrowsAny<IOException>(() => mechanics.Export(unwritable));
             }
             finally
             {
