@@ -22,16 +22,16 @@ namespace Lanrovel.AddIn.EASYStarter.DeviceI500.Extras
             this.SelectConnectionViewModel = new SelectConnectionViewModel(device);
 
             // Services are injected only when the system manager is initialized; otherwise
-            // SafetyManager stays null and InitializePasswords would fail when it uses it.
+            // SafetyManager stays null and the passwords are not read.
             if (Engineering.SystemManager.IsInitialized)
             {
                 // Services from the EA system.
                 Engineering.SystemManager.InjectServices(this);
-            }
 
-            // This has to run after injection because it reads the stored passwords through
-            // SafetyManager.
-            this.InitializePasswords();
+                // This has to run after injection because it reads the stored passwords through
+                // SafetyManager.
+                this.InitializePasswords();
+            }
         }
 
         [Dependency]
