@@ -661,8 +661,7 @@ namespace Lanrovel.Adapters.Communication.Ld2
                         };
                         var removeConnectionTcs = new TaskCompletionSource<RemoveConnectionResponse>();
                         var removeConnectionTask = removeConnectionTcs.Task;
-                        // The remove request is not awaited. The connection is dropped locally
-                        // whether or not the service removes it.
+                        // The connection is dropped locally whether or not the service removes it.
                         _ = _taskFactory.StartNew(async () =>
                         {
                             try
@@ -680,6 +679,9 @@ namespace Lanrovel.Adapters.Communication.Ld2
                         {
                             connetions.Remove(adsLd2Connection);
                         }
+                        // Waiting for the service's answer keeps a late remove from dropping the
+                        // connection when the same address is opened again right after.
+                        removeConnectionTask.Wait();
                     }
                     tracing.WriteIf("LD2", "Response: ChannelHandle: {0} ConnectionHandle: {1} IsOpen: {2} IsExchangedDevice: {3}", grpcOpenOrCloseConnectionResponse.HandleChannel.Value,
                         grpcOpenOrCloseConnectionResponse.HandleConnection.Value, grpcOpenOrCloseConnectionResponse.IsOpen, grpcOpenOrCloseConnectionResponse.IsExchangedDevice);
