@@ -116,6 +116,14 @@ namespace Ld2Adapter.Tests
             Assert.True(adapter.RemoveItem(channel, items[0]).ResultObject);
             Assert.True(Assert.Single(adapter.RemoveItems(channel, new[] { items[1] })).ResultObject);
             Close(adapter, channel);
+
+            // A definition made while the channel is closed has no handle on the server; added
+            // beside another, it is left out.
+            IItemDefinition offline = adapter.CreateItemDefinitionByIndex(connection, 0x2001, 3, ItemDataType.UShort, 0).ResultObject;
+            var (reopened, openChannel, openConnection) = OpenServo();
+            IItemDefinition online = reopened.CreateItemDefinitionByIndex(openConnection, 0x2001, 3, ItemDataType.UShort, 0).ResultObject;
+            Assert.NotNull(Assert.Single(reopened.AddItems(openChannel, new[] { offline, online })).ResultObject);
+            Close(reopened, openChannel);
         }
 
         [Fact]
